@@ -1,0 +1,149 @@
+using System.IO;
+using Microsoft.EntityFrameworkCore;
+using System.Windows;
+using GalvoFen.Helps;
+using GalvoFen.License;
+using GalvoFen.Services;
+using GalvoFen.Services.Hardware;
+using GalvoFen.Services.Seeds;
+
+namespace GalvoFen
+{
+    /// <summary>
+    /// Điểm khởi động: cổng bản quyền → master DB dùng chung → dọn dẹp / cập nhật nền →
+    /// splash → MainWindow.
+    /// </summary>
+    public partial class App : Application
+    {
+        /// <summary>master.db dùng chung cho mọi project (định mức, giá, quy định).</summary>
+        public static MasterDbContext? SharedMasterDb { get; private set; }
+
+        /// <summary>Documents\GalvoFen\master.db — cùng đường dẫn EstimateContext dùng.</summary>
+        public static string MasterDbPath { get; } = Path.Combine(
+            Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "GalvoFen", "master.db");
+
+        /// <summary>true khi master.db chưa có lúc khởi động (lần chạy đầu, seed lâu hơn).</summary>
+        public static bool IsFirstRun { get; private set; }
+
+        static readonly string LogDir = Path.Combine(
+            Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "GalvoFen");
+        static readonly object LogLock = new();
+
+        /// <summary>Ghi lỗi vào %LocalAppData%\GalvoFen\error.log; không bao giờ ném.</summary>
+        public static void WriteErrorLog(string where, Exception ex)
+        {
+            try
+            {
+                lock (LogLock)
+                {
+                    Directory.CreateDirectory(LogDir);
+                    File.AppendAllText(Path.Combine(LogDir, "error.log"),
+                        $"[{DateTime.Now:yyyy-MM-dd HH:mm:ss}] {where}: {ex}{Environment.NewLine}");
+                }
+            }
+            catch { /* logging must never throw */ }
+        }
+
+        /// <summary>
+        /// Xoá master.db rồi tạo lại schema rỗng. Trả về tên các bảng đã bị xoá; người gọi seed lại.
+        /// </summary>
+        public static List<string> ResetMasterDb()
+        {
+            var wiped = new List<string>();
+            if (SharedMasterDb != null)
+            {
+                var conn = SharedMasterDb.Database.GetDbConnection();
+                conn.Open();
+                using (var cmd = conn.CreateCommand())
+                {
+                    cmd.CommandText = "SELECT name FROM sqlite_master WHERE type='table' AND name NOT LIKE 'sqlite_%' ORDER BY name";
+                    using var r = cmd.ExecuteReader();
+                    while (r.Read()) wiped.Add(r.GetString(0));
+                }
+                SharedMasterDb.Dispose();
+                SharedMasterDb = null;
+                Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
+            }
+            foreach (var f in new[] { MasterDbPath, MasterDbPath + "-wal", MasterDbPath + "-shm" })
+                if (File.Exists(f)) File.Delete(f);
+            SharedMasterDb = MasterDbContext.OpenOrCreate(MasterDbPath);
+            return wiped;
+        }
+
+        protected override void OnStartup(StartupEventArgs e)
+        {
+            base.OnStartup(e);
+            DispatcherUnhandledException += (_, args) => WriteErrorLog("Dispatcher", args.Exception);
+            // Only the main window ends the app; the licence and start dialogs come before it.
+            ShutdownMode = ShutdownMode.OnExplicitShutdown;
+
+            // 1) Licence gate: without a ready licence the program does not continue.
+            if (LicenseService.Current.NeedsActivation && new ActivationDialog().ShowDialog() != true)
+            {
+                Shutdown();
+                return;
+            }
+
+            // 2) master.db dùng chung, seed quy định từ Resources/Seeds khi còn rỗng.
+            try
+            {
+                IsFirstRun = !File.Exists(MasterDbPath);
+                SharedMasterDb = MasterDbContext.OpenOrCreate(MasterDbPath);
+                if (IsFirstRun)
+                    new RegulationSeedImporter(SharedMasterDb).ImportAllFromDirectory();
+            }
+            catch (Exception ex)
+            {
+                WriteErrorLog("App.MasterDb", ex);
+                BTMessage.ShowError("Không mở được cơ sở dữ liệu dùng chung:\n" + MasterDbPath, ex);
+                Shutdown();
+                return;
+            }
+
+            // 3) Start-up work that nothing else starts.
+            WebView2Warmup.Start();
+            _ = UpdateService.CheckForUpdatesInBackgroundAsync();
+            try { ProjectContext.CleanupStaleWorkingFolders(); }
+            catch (Exception ex) { WriteErrorLog("App.CleanupStaleWorkingFolders", ex); }
+            ProjectContext.CurrentChanged += (_, args) =>
+            {
+                try { LegacyFolderMigrator.MigrateIfNeeded(args.NewContext); }
+                catch (Exception ex) { WriteErrorLog("App.LegacyFolderMigrator", ex); }
+            };
+
+            // 4) A .inb given on the command line opens before MainWindow loads.
+            string? inb = e.Args.FirstOrDefault(a =>
+                a.EndsWith(".inb", StringComparison.OrdinalIgnoreCase) && File.Exists(a));
+            if (inb != null)
+            {
+                try { ProjectFileService.Instance.OpenProject(inb); }
+                catch (Exception ex)
+                {
+                    WriteErrorLog("App.OpenCommandLineProject", ex);
+                    BTMessage.ShowError("Không mở được dự án:\n" + inb, ex);
+                }
+            }
+
+            // 5) Splash, then the main window.
+            BootSplashService.Report(5, "Đang khởi động…");
+            var main = new MainWindow();
+            MainWindow = main;
+            ShutdownMode = ShutdownMode.OnMainWindowClose;
+            main.Show();
+
+            // 6) Machine check in the background; its toast appears when done.
+            if (!HardwareCheckService.Instance.Current.Benchmarked)
+                _ = RunHardwareCheckAsync();
+        }
+
+        static async Task RunHardwareCheckAsync()
+        {
+            try
+            {
+                await HardwareCheckService.Instance.RunAsync(CancellationToken.None);
+                HardwareToast.ShowFor(HardwareCheckService.Instance.Current);
+            }
+            catch (Exception ex) { WriteErrorLog("App.HardwareCheck", ex); }
+        }
+    }
+}
