@@ -13,6 +13,7 @@ using System.Windows.Data;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Shapes;
+using GalvoFen.Models;
 using GalvoFen.Services;
 
 namespace GalvoFen
