@@ -60,7 +60,7 @@ public partial class PhaseWIN : Window
 
     private static async Task<List<string>> SelectedKeysAsync()
     {
-        PhaseSelection lines = await PhaseSelection.ReadAsync(true);
+        PhaseSelection.Result lines = await PhaseSelection.ReadAsync(true);
         return lines.Keys(PhaseSelection.MemberMode);
     }
 

@@ -14,8 +14,8 @@ public static class PhaseRules
     /// từ các loại tác vụ đang gán cho nó.
     ///
     /// <list type="bullet">
-    ///   <item><description>Lắp đặt chưa bắt đầu ⇒ <see cref="PhaseStatus.Future"/>; đang chạy ⇒ <see cref="PhaseStatus.Erecting"/>; xong sau mốc ⇒ <see cref="PhaseStatus.Erected"/>; xong trước mốc ⇒ <see cref="PhaseStatus.Gone"/>.</description></item>
-    ///   <item><description>Tạm thời: xong trước mốc ⇒ <see cref="PhaseStatus.PreOut"/>; chưa bắt đầu ⇒ <see cref="PhaseStatus.Future"/>; còn lại ⇒ <see cref="PhaseStatus.Fabricating"/>.</description></item>
+    ///   <item><description>Lắp đặt chưa bắt đầu ⇒ <see cref="PhaseStatus.Future"/>; đang chạy ⇒ <see cref="PhaseStatus.InProgress"/>; xong sau mốc ⇒ <see cref="PhaseStatus.New"/>; xong trước mốc ⇒ <see cref="PhaseStatus.Existing"/>.</description></item>
+    ///   <item><description>Tạm thời: xong trước mốc ⇒ <see cref="PhaseStatus.Gone"/>; chưa bắt đầu ⇒ <see cref="PhaseStatus.Future"/>; còn lại ⇒ <see cref="PhaseStatus.Temporary"/>.</description></item>
     ///   <item><description>Phá dỡ ghi đè các pha khác trừ <see cref="PhaseStatus.Future"/> và <see cref="PhaseStatus.Gone"/>.</description></item>
     /// </list>
     /// </summary>
@@ -44,24 +44,24 @@ public static class PhaseRules
             // half-open: a span starting exactly at view is still Future, and one finishing
             // exactly at start is already Gone.
             if (construct.Start >= view) status = PhaseStatus.Future;
-            else if (construct.Finish > view) status = PhaseStatus.Erecting;
-            else if (construct.Finish > start) status = PhaseStatus.Erected;
-            else status = PhaseStatus.Gone;
+            else if (construct.Finish > view) status = PhaseStatus.InProgress;
+            else if (construct.Finish > start) status = PhaseStatus.New;
+            else status = PhaseStatus.Existing;
         }
         else if (temporary != null)
         {
             // Finishing before the start mark is checked first, so a temporary span wholly before
-            // start is PreOut even if view is also past it.
-            if (temporary.Finish <= start) status = PhaseStatus.PreOut;
+            // start is Gone even if view is also past it.
+            if (temporary.Finish <= start) status = PhaseStatus.Gone;
             else if (temporary.Start >= view) status = PhaseStatus.Future;
-            else status = PhaseStatus.Fabricating;
+            else status = PhaseStatus.Temporary;
         }
         else if (other != null)
         {
-            // Other types only show as Erecting while overlapping the window (start, view);
+            // Other types only show as InProgress while overlapping the window (start, view);
             // otherwise they stay Unlinked.
             status = other.Start < view && other.Finish > start
-                ? PhaseStatus.Erecting
+                ? PhaseStatus.InProgress
                 : PhaseStatus.Unlinked;
         }
         else status = PhaseStatus.Unlinked;
