@@ -158,7 +158,7 @@ namespace GalvoFen.Anim4D
         public bool IsSite => Obj.IsSite;
 
         /// <summary>Dòng site ở Site layout (null nếu không phải site hoặc đã bị xoá).</summary>
-        public GalvoFen.Simulation.SiteItem SiteRef
+        public SiteItem SiteRef
         {
             get
             {

@@ -5,7 +5,6 @@ using System.Windows.Input;
 using System.Windows.Media.Media3D;
 using GalvoFen.Coord;
 using Point = System.Windows.Point;
-using GalvoFen.Project;
 using GalvoFen.ViewModels;
 using Cursors = System.Windows.Input.Cursors;
 using MouseButtonEventArgs = System.Windows.Input.MouseButtonEventArgs;

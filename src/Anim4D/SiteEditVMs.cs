@@ -1,7 +1,6 @@
 using System.Globalization;
 using System.Windows;
 using GalvoFen.Coord;
-using GalvoFen.Project;
 using GalvoFen.ViewModels;
 
 namespace GalvoFen.Anim4D;

@@ -8,7 +8,7 @@ using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Threading;
-using MessageBox = GalvoFen.Anim4D.BTMessage;
+using MessageBox = GalvoFen.BTMessage;
 
 namespace GalvoFen.Anim4D
 {

@@ -2,9 +2,7 @@ using System;
 using System.ComponentModel;
 using System.Runtime.CompilerServices;
 using System.Windows;
-using GalvoFen.Data;
 using GalvoFen.Phasing;
-using GalvoFen.UI.Wpf;
 
 namespace GalvoFen.Anim4D;
 

@@ -86,7 +86,7 @@ namespace GalvoFen.Anim4D
             var profiles = AppearanceProfileService.Current;
             // The warning is raised when any task's 4D Type profile does not hide elements before
             // start.
-            if (tasks.Any(t => profiles.For(t.Sim4DType).Before.Look != Sim4DLook.Hidden))
+            if (tasks.Any(t => profiles.For(t.Sim4DType).Before.Look != Sim4DLook.Hide))
                 baseWarn.Add("Hiệu ứng \"vào\" hợp với công tác có 4D Type Thi công hoặc Tạm thời "
                            + "(trước khi bắt đầu thì ẩn); công tác Phá dỡ, Bảo trì sẽ trông lạ.");
             _vm.BaseWarn = string.Join(" ", baseWarn);

@@ -1,0 +1,11 @@
+namespace GalvoFen.Anim4D
+{
+    public sealed class SiteRouteQty
+    {
+    }
+
+    public sealed class SiteElecSpread
+    {
+    }
+
+}
