@@ -1,7 +1,7 @@
 using GalvoFen.Building;
 namespace GalvoFen.Evnovik; public static partial class ElementEdit
 {
-    public sealed class SketchReq { public string Fam { get; init; } = ""; public string Type { get; init; } = ""; public string Base { get; init; } = ""; public double BaseOff { get; init; } public IReadOnlyList<IReadOnlyList<(double X, double Y)>> Loops { get; init; } = System.Array.Empty<IReadOnlyList<(double, double)>>(); public IReadOnlyList<IReadOnlyList<double>>? Bulges { get; init; } public IReadOnlyList<string>? Grid { get; init; } public SlabSlope? Slope { get; init; } }
+    public sealed partial class SketchReq { public string Fam { get; init; } = ""; public string Type { get; init; } = ""; public string Base { get; init; } = ""; public double BaseOff { get; init; } public IReadOnlyList<IReadOnlyList<(double X, double Y)>> Loops { get; init; } = System.Array.Empty<IReadOnlyList<(double, double)>>(); public IReadOnlyList<IReadOnlyList<double>>? Bulges { get; init; } public IReadOnlyList<string>? Grid { get; init; } public SlabSlope? Slope { get; init; } }
     public sealed record RampReq { public string Fam { get; init; } = ""; public string Type { get; init; } = ""; public string Base { get; init; } = ""; public double CX { get; init; } public double CY { get; init; } public double R1 { get; init; } public double R2 { get; init; } public double StartDeg { get; init; } public double SweepDeg { get; init; } public double RisePerTurn { get; init; } public int SegPerTurn { get; init; } = 4; public double Z0 { get; init; } } public sealed record EndMove(string Id, string End, double X, double Y, double? Bulge);
     // 二维仿射 + 影射变换。右乘点列:P' = A·P + T,列向量 (x,y)。
     // 行主序 2×3:[A B Tx; C D Ty]。行列式 = A·D − B·C;<0 为影射(镜像)。

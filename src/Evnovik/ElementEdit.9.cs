@@ -7,7 +7,6 @@ using System.Text.Json;
 namespace GalvoFen.Evnovik;
 
 public static partial class ElementEdit {
-    public sealed partial record Segment(string Base, double BaseOff, string Top, double TopOff);
 
     /// <summary>
     /// Positional members are written out by hand, so equality, hashing and deconstruction cover

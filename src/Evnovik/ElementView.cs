@@ -1,0 +1,2 @@
+namespace GalvoFen.Evnovik;
+public static class ElementView { }
