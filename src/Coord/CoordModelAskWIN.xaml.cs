@@ -1,6 +1,5 @@
 using System.Windows;
 using System.Windows.Input;
-using GalvoFen.Shell;
 
 namespace GalvoFen.Coord
 {
@@ -52,9 +51,9 @@ namespace GalvoFen.Coord
         void BtnOk_Click(object sender, RoutedEventArgs e)
         {
             // RdKeep starts checked, so Keep is the fallback when no other button is checked.
-            Choice = RdMap.IsChecked == true ? CoordAskChoice.MatchMap
-                   : RdCenter.IsChecked == true ? CoordAskChoice.MatchCenter
-                   : RdPbp.IsChecked == true ? CoordAskChoice.MatchPbp
+            Choice = RdMap.IsChecked == true ? CoordAskChoice.Map
+                   : RdCenter.IsChecked == true ? CoordAskChoice.Center
+                   : RdPbp.IsChecked == true ? CoordAskChoice.Pbp
                    : RdManual.IsChecked == true ? CoordAskChoice.Manual
                    : CoordAskChoice.Keep;
             DialogResult = true;

@@ -9,11 +9,6 @@ using System.Windows.Controls;
 using Clipboard = System.Windows.Clipboard;
 using System.Windows.Input;
 using Microsoft.Win32;
-using GalvoFen.Timeliner;
-using GalvoFen.Procurement;
-using GalvoFen.ATN;
-using GalvoFen.RFI;
-using GalvoFen.Report;
 
 namespace GalvoFen.Coord;
 
@@ -858,6 +853,54 @@ public partial class CoordFrameWIN : Window
         x.Text = CoordText.F(pr[0], 3);
         y.Text = CoordText.F(pr[1], 3);
         z.Text = CoordText.F(pr[2], 3); // 3 số thập phân, đủ khớp khi dán sang ô của mô hình khác
+    }
+
+    /// <summary>Điểm vừa bấm trên 3D: ghi vào ô của lần bấm (g/f/t) và giữ điểm chính xác.</summary>
+    private void OnPicked(CoordPick p)
+    {
+        if (_closed)
+            return;
+        _lastPick = p;
+        TxtPick.Text = p.Describe();
+        int i = p.Tag.EndsWith("2") ? 1 : 0;
+        switch (p.Tag)
+        {
+            case "g1" or "g2":
+                SetXyz(i == 0 ? TxtG1X : TxtG2X, i == 0 ? TxtG1Y : TxtG2Y, i == 0 ? TxtG1Z : TxtG2Z, p);
+                _geoSrc[i] = (double[])p.Shared.Clone();
+                break;
+            case "f1" or "f2":
+            {
+                var pr = ToProj(p.Shared);
+                (i == 0 ? TxtF1X : TxtF2X).Text = CoordText.F(pr[0], 3);
+                (i == 0 ? TxtF1Y : TxtF2Y).Text = CoordText.F(pr[1], 3);
+                _fixSrc[i] = (double[])p.Shared.Clone();
+                break;
+            }
+            case "t1" or "t2":
+            {
+                TextBox a = i == 0 ? TxtT1A : TxtT2A, b = i == 0 ? TxtT1B : TxtT2B;
+                if (CbbDst.SelectedIndex == 1)
+                {
+                    // Chỗ đúng theo Bắc/Đông: cần hệ quốc gia của dự án.
+                    if (p.N == null || p.E == null) { Status("Dự án chưa khai hệ toạ độ quốc gia, chưa có Bắc, Đông của điểm.", true); return; }
+                    a.Text = CoordText.F(p.N.Value, 3);
+                    b.Text = CoordText.F(p.E.Value, 3);
+                    _dstSrc[i] = null;
+                }
+                else
+                {
+                    var pr = ToProj(p.Shared);
+                    a.Text = CoordText.F(pr[0], 3);
+                    b.Text = CoordText.F(pr[1], 3);
+                    _dstSrc[i] = (double[])p.Shared.Clone();
+                }
+                break;
+            }
+            default:
+                return;
+        }
+        Status("Đã lấy điểm " + (p.Label != "" ? p.Label : p.Tag) + (p.Snapped ? " (bám đỉnh)." : "."));
     }
 
     private void OnPickEnded(string tag, bool cancelled)
