@@ -23,6 +23,9 @@ namespace GalvoFen
 
         public void SetViewModel(SetVM vm) => DataContext = vm;
 
+        private void trvSet_SelectedItemChanged(object sender, RoutedPropertyChangedEventArgs<object> e)
+            => (DataContext as SetVM)?.SetSelectedItemChange.Execute(trvSet);
+
         // ===== Right-click: just selects the item under the cursor. =====
 
         private void trvSet_PreviewMouseRightButtonDown(object sender, MouseButtonEventArgs e)

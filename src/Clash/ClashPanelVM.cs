@@ -1154,3 +1154,6 @@ public class ClashPanelVM : BaseViewModel
         return string.Join("; ", parts) + ".";
     }
 }
+
+/// <summary>Màn hình của panel va chạm: danh sách phép kiểm tra, hoặc kết quả.</summary>
+public enum ClashPanelScreen { TestList, Results }

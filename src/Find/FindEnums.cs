@@ -1,0 +1,15 @@
+namespace GalvoFen.Find
+{
+    /// <summary>Phép so sánh của một điều kiện tìm kiếm. Tên được lưu trong bộ tìm kiếm (JSON).</summary>
+    public enum FindOperator
+    {
+        Contains, NotContains, Equals, NotEquals, StartsWith, EndsWith, Wildcard,
+        GreaterThan, GreaterOrEqual, LessThan, LessOrEqual, HasValue, NoValue
+    }
+
+    /// <summary>Cách ghép điều kiện / nhóm điều kiện.</summary>
+    public enum FindLogic { And, Or }
+
+    /// <summary>Phạm vi tìm: mọi mô hình, một mô hình, hay trong lựa chọn hiện tại.</summary>
+    public enum FindScopeKind { AllModels, Model, Ids }
+}
