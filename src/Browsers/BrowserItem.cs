@@ -108,3 +108,6 @@ public class BrowserItem : INotifyPropertyChanged
 
     public event PropertyChangedEventHandler PropertyChanged;
 }
+
+/// <summary>Cấp của một nút trong cây mô hình: mô hình → tầng → hạng mục/họ → cấu kiện.</summary>
+public enum Group { Model, Level, Category, Family, Element }

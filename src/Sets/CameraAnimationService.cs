@@ -16,7 +16,6 @@ using Microsoft.Win32;
 
 using GalvoFen.Anim4D;
 using GalvoFen.Clash;
-using GalvoFen.Emit;
 using GalvoFen.Phasing;
 using GalvoFen.Services;
 using GalvoFen.TimeLiner;
