@@ -475,7 +475,7 @@ public static class ElementTaskLinks
         var byId = new Dictionary<string, GanttTask>(StringComparer.Ordinal);
         foreach (var t in project.Tasks)
             if (!string.IsNullOrEmpty(t.Id) && t.TaskType != TaskType.Summary
-                && t.Sim4DType is Sim4DTaskType.Normal or Sim4DTaskType.Temporary) byId[t.Id] = t;
+                && t.Sim4DType is Sim4DTaskType.Construct or Sim4DTaskType.Temporary) byId[t.Id] = t;
         // Tên công tác có dấu: bỏ dấu để khớp từ khoá.
         var folded = new Dictionary<string, string>(StringComparer.Ordinal);
         // Folded names are computed once per task id and reused for every call of the delegate.

@@ -53,7 +53,7 @@ public class ClashTestDefinition
     public string Name { get; set; } = "New clash test";
     public ClashSelectionSpec SelectionA { get; set; } = new();
     public ClashSelectionSpec SelectionB { get; set; } = new();
-    public ClashType Type { get; set; } = ClashType.HardClash;
+    public ClashType Type { get; set; } = ClashType.Hard;
     /// <summary>
     /// Defaults to 0.010 in the unit used by the clash engine.
     /// </summary>

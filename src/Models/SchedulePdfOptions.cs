@@ -98,12 +98,12 @@ public class SchedulePdfOptions
     // ── Default snapshot ─────────────────────────────────────────────────────────
 
     /// <summary>Factory default for the dialog. <paramref name="colorByStatus"/> selects
-    /// <see cref="ScheduleBarColorMode.ColorByStatus"/> instead of
+    /// <see cref="ScheduleBarColorMode.Status"/> instead of
     /// <see cref="ScheduleBarColorMode.Default"/>.</summary>
     public static SchedulePdfOptions CreateDefault(string scheduleName, bool colorByStatus = false) => new()
     {
         Subtitle = string.IsNullOrWhiteSpace(scheduleName) ? "" : "Dự án: " + scheduleName.Trim(),
-        BarColor = colorByStatus ? ScheduleBarColorMode.ColorByStatus : ScheduleBarColorMode.Default,
+        BarColor = colorByStatus ? ScheduleBarColorMode.Status : ScheduleBarColorMode.Default,
     };
 
     /// <summary>Shallow copy, so the dialog can edit it without touching the source options.</summary>

@@ -147,9 +147,9 @@ public class ClashRepository
         using var tx = _ctx.Database.BeginTransaction();
         try
         {
-            // 在刪除舊結果之前,先把「已核定」(Status != Pending) 的判定索引起來。
+            // 在刪除舊結果之前,先把「已核定」(Status != New) 的判定索引起來。
             // 重跑只有碰撞點一樣時(同 IFC GUID 兩端)才繼承核定;
-            // 否則新碰撞點一律從零開始(Pending)。
+            // 否則新碰撞點一律從零開始(New)。
             // 主鍵用 IFC GUID(全域唯一),fallback 才用 (EntityHash),且只用於舊紀錄沒有 IFC GUID 的情況。
             var existingReviewedByGuidPair = new Dictionary<(string a, string b), (int status, string assigned, string notes, byte[]? shot, string? viewpoint)>();
             var existingReviewedByHashPair = new Dictionary<(int a, int b), (int status, string assigned, string notes, byte[]? shot, string? viewpoint)>();
@@ -161,7 +161,7 @@ public class ClashRepository
                 var reviewedRows = _ctx.ClashItems
                     .AsNoTracking()
                     .Where(i => _ctx.ClashResultGroups.Any(g => g.Id == i.GroupId && g.TestId == testId)
-                             && (i.Status != (int)ClashStatus.Pending
+                             && (i.Status != (int)ClashStatus.New
                                  || (i.AssignedTo != null && i.AssignedTo != "")
                                  || (i.Notes != null && i.Notes != "")
                                  || i.Screenshot != null
@@ -171,7 +171,7 @@ public class ClashRepository
                 foreach (var r in reviewedRows)
                 {
                     var pair = (r.GlobalIdA, r.GlobalIdB);
-                    bool hasReview = r.Status != (int)ClashStatus.Pending
+                    bool hasReview = r.Status != (int)ClashStatus.New
                                   || !string.IsNullOrEmpty(r.AssignedTo)
                                   || !string.IsNullOrEmpty(r.Notes)
                                   || (r.Screenshot != null && r.Screenshot.Length > 0)

@@ -388,7 +388,7 @@ namespace GalvoFen.Services
                     BimColor = t.BimColor ?? "#2196F3",
                     BaselineStart = t.BaselineStart,
                     BaselineFinish = t.BaselineFinish,
-                    Sim4DType = Enum.TryParse<Sim4DTaskType>(t.Sim4DType, out var s4) ? s4 : Sim4DTaskType.Construction,
+                    Sim4DType = Enum.TryParse<Sim4DTaskType>(t.Sim4DType, out var s4) ? s4 : Sim4DTaskType.Construct,
                     MaterialCost = t.MaterialCost,
                     LaborCost = t.LaborCost,
                     MachineCost = t.MachineCost,
