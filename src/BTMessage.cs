@@ -28,6 +28,11 @@ public static class BTMessage
         ShowCore(content, DefaultTitle(title), title, MessageButtons.Custom, null, MessageResult.None, null, buttonContent);
     }
 
+    public static void Warn(string content)
+    {
+        Show(content, MessageInfo.Warning, MessageButtons.OK, null, null);
+    }
+
     public static MessageResult Show(string content, MessageInfo type = MessageInfo.Information, MessageButtons buttons = MessageButtons.OK,
         string? title = null, Window? owner = null, MessageResult defaultResult = MessageResult.None)
     {

@@ -69,7 +69,7 @@ namespace GalvoFen
         /// command (JumpToUndoHistoryCommand preferred, else JumpToHistoryCommand). Null means no
         /// history support and the menu shows a hint instead; an empty list means no steps.
         /// </summary>
-        public IReadOnlyList<(string Text, Action Jump)> History(bool undo)
+        public IReadOnlyList<(string, Action)> History(bool undo)
         {
             try
             {

@@ -41,7 +41,7 @@ namespace GalvoFen
         /// undo chooses the undo list when true and the redo list when false; each label comes with
         /// an action that jumps to that entry.
         /// </summary>
-        public IReadOnlyList<(string Label, System.Action Jump)> History(bool undo)
+        public IReadOnlyList<(string, System.Action)> History(bool undo)
         {
             List<(string, System.Action)> list = new();
             Services.Bim3dUndoHistoryEntry[] rows = undo ? S.BuildUndoHistoryEntries() : S.BuildRedoHistoryEntries();
