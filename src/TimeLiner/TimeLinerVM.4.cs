@@ -44,14 +44,14 @@ namespace GalvoFen.TimeLiner
                 // The moved task is selected again so the user can see which task the undo step
                 // affected.
                 _vm.SelectedTask = _task;
-                _vm.RebuildWbs(schedule: true);
+                _vm.RebuildWbs(true);
                 _vm.RefreshVisible();
             }
             public void Redo()
             {
                 _task.SetDates(_newStart, _newFinish);
                 _vm.SelectedTask = _task;
-                _vm.RebuildWbs(schedule: true);
+                _vm.RebuildWbs(true);
                 _vm.RefreshVisible();
             }
         }

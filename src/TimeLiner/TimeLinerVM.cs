@@ -1,4 +1,3 @@
-#if GALVOFEN_PRO
 using GalvoFen.Commands;
 using System;
 using System.Collections.Generic;
@@ -504,4 +503,3 @@ namespace GalvoFen.TimeLiner
         }
     }
 }
-#endif

@@ -213,7 +213,7 @@ public sealed class Video4DExportService : BaseViewModel
         vm.SimDate = date;
         if (opt.UseCameraSync)
         {
-            try { CameraAnimationService.Instance.OnSimTime(date, vm.Project.ProjectStart, vm.Project.ProjectEnd, respectAnimSetting: true); }
+            try { CameraAnimationService.Instance.OnSimTime(date, vm.Project.ProjectStart, vm.Project.ProjectEnd, true); }
             catch { }
         }
     }
@@ -221,7 +221,7 @@ public sealed class Video4DExportService : BaseViewModel
     /// <summary>Đẩy đồng hồ animation (Anim4D) tới ngày.</summary>
     static void AnimClock(TimeLinerVM vm, DateTime date, Video4DExportOptions opt, bool playing)
     {
-        try { AnimationService.Instance.OnSimClock(date, Math.Max(0.01, opt.DaysPerSecond), playing, respectSimPlaying: true, vm); }
+        try { AnimationService.Instance.OnSimClock(date, Math.Max(0.01, opt.DaysPerSecond), playing, true, vm); }
         catch { }
     }
 
@@ -555,7 +555,7 @@ public sealed class Video4DExportService : BaseViewModel
                     await Task.Delay(200);
             }
             // trả lại trạng thái mô phỏng người dùng đang xem (animation + viewer 3D)
-            try { AnimationService.Instance.OnSimClock(vm.SimDate, vm.SimSpeed, vm.IsSimPlaying, respectSimPlaying: true, vm); }
+            try { AnimationService.Instance.OnSimClock(vm.SimDate, vm.SimSpeed, vm.IsSimPlaying, true, vm); }
             catch { }
             // ActiveDefinitionId is read here before it is cleared on the next line.
             RestoreView(restore, ActiveDefinitionId);

@@ -65,19 +65,19 @@ public partial class Video4DExportWIN : Window
         TxtCaption.IsEnabled = _lastCaption;
         ChkWait.IsChecked = _lastWait;
         ChkFrames.IsChecked = _lastFrames;
-        CbbQuality.ItemsSource = CameraAnimationService.ExportQualities.Select(q => q.name).ToList();
+        CbbQuality.ItemsSource = CameraAnimationService.ExportQualities.Select(q => q.Label).ToList();
         CbbQuality.SelectedIndex = CameraAnimationService.CurrentExportQuality;
         // Any non-default quality forces frame-by-frame recording. Unchecking frame-by-frame
         // resets quality to index 0, so the two never disagree.
         CbbQuality.SelectionChanged += (_, _) => { if (CbbQuality.SelectedIndex > 0) ChkFrames.IsChecked = true; };
         ChkFrames.Unchecked += (_, _) => { if (CbbQuality.SelectedIndex > 0) CbbQuality.SelectedIndex = 0; };
-        CbbGrade.ItemsSource = CameraAnimationService.ExportGrades.Select(g => g.name).ToList();
+        CbbGrade.ItemsSource = CameraAnimationService.ExportGrades.Select(g => g.Label).ToList();
         CbbGrade.SelectedIndex = CameraAnimationService.CurrentExportGrade;
         // Grade follows the same rule as quality. Several Unchecked handlers are attached to
         // ChkFrames, and all of them run.
         CbbGrade.SelectionChanged += (_, _) => { if (CbbGrade.SelectedIndex > 0) ChkFrames.IsChecked = true; };
         ChkFrames.Unchecked += (_, _) => { if (CbbGrade.SelectedIndex > 0) CbbGrade.SelectedIndex = 0; };
-        CbbBlur.ItemsSource = CameraAnimationService.ExportBlurs.Select(b => b.name).ToList();
+        CbbBlur.ItemsSource = CameraAnimationService.ExportBlurs.Select(b => b.Label).ToList();
         CbbBlur.SelectedIndex = CameraAnimationService.CurrentExportBlur;
         // Blur follows the same rule as quality and grade.
         CbbBlur.SelectionChanged += (_, _) => { if (CbbBlur.SelectedIndex > 0) ChkFrames.IsChecked = true; };
