@@ -1,11 +1,7 @@
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using GalvoFen.Building;
-using GalvoFen.Render;
-using GalvoFen.Sheets;
-using GalvoFen.Sweeps;
 using GalvoFen.Types;
-using Twin.Geo;
 
 namespace GalvoFen.Evnovik;
 
