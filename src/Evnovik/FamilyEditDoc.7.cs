@@ -328,7 +328,7 @@ public sealed partial class FamilyEditDoc
         public JsonArray planes = null!;
         public JsonArray dims = null!;
         public JsonArray pars = null!;
-        public List<(string, double)> cols = null!;
+        public List<(string K, double V)> cols = null!;
         public int nd;
         public FamilyEditPlane? driven;
         public string ext = "";

@@ -320,41 +320,31 @@ public sealed partial class FamilyEditDoc
     }
 
     /// <summary>Dựng hồ sơ mới từ mẫu: tham số, mặt, kích thước và một kiểu mặc định.</summary>
-    private sealed class NewDraft
+    private sealed partial class TemplateBuild
     {
-        public List<FamilyEditPlane> tp;
-        public int nd;
-        public JsonArray pars;
-        public List<(string K, double V)> cols;
-        public JsonArray planes;
-        public string ext;
-        public FamilyEditPlane driven;
-        public EvnovikTemplate t;
-        public string name;
-        public JsonArray dims;
         /// <summary>
         /// This returns null when the template has no origin plane on that axis.
         /// </summary>
-        public string OriginPlaneId(string ax) => tp.FirstOrDefault(p => p.Axis == ax && p.Origin)?.Id;
+        public string OriginOf(string ax) => tp.FirstOrDefault(p => p.Axis == ax && p.Origin)?.Id;
         /// <summary>
         /// This is a pre-increment, so when nd starts at 0 the first id is "d1".
         /// </summary>
         public string NextDimId() => "d" + (++nd);
-        public void AddTypeLength(string pk, string pn, double pv)
+        public void AddParam(string pk, string pn, double pv)
         {
             // Type lengths have a floor of 50 and also become a column of the default type row.
             pars.Add(new JsonObject { ["key"] = pk, ["name"] = pn, ["kind"] = "family", ["by"] = "type", ["data"] = "length", ["group"] = "Kích thước", ["default"] = pv, ["min"] = 50 });
             cols.Add((pk, pv));
         }
-        public void AddInstanceLength(string pk, string pn, double pv)
+        public void AddInstanceParam(string pk, string pn, double pv)
             => pars.Add(new JsonObject { ["key"] = pk, ["name"] = pn, ["kind"] = "family", ["by"] = "instance", ["data"] = "length", ["group"] = "Kích thước", ["default"] = pv, ["min"] = 300 });
         public void AddPlane(string pid, string pn, string pax)
             => planes.Add(new JsonObject { ["id"] = pid, ["name"] = pn, ["axis"] = pax, ["ref"] = "strong" });
         /// <summary>
         /// This picks the planes on the extrusion axis other than the driven plane.
         /// </summary>
-        public bool IsOtherPlane(FamilyEditPlane p) => p.Axis == ext && p.Id != driven.Id;
-        public FamilyEditDoc Create(JsonArray sol)
+        public bool IsExtPlane(FamilyEditPlane p) => p.Axis == ext && p.Id != driven.Id;
+        public FamilyEditDoc Finish(JsonArray sol)
         {
             // The type row key joins the column values with "x" in invariant culture. For example,
             // 200 and 2400.5 give "200x2400.5". The decimal point does not depend on the user's
