@@ -1,0 +1,41 @@
+using GalvoFen.Evnovik;
+using Xunit;
+
+namespace GalvoFen.Tests.Evnovik;
+
+public class ElementGeometryTests
+{
+    [Fact]
+    public void Xf_RotateAndMirror()
+    {
+        var r = ElementEdit.Xf.Rotate(90, 1, 0);
+        var (x, y) = r.Apply(2, 0);
+        Assert.Equal(1, x, 9); Assert.Equal(1, y, 9);
+        Assert.False(r.Reflect);
+        var m = ElementEdit.Xf.MirrorLine(0, 0, 0, 1);
+        Assert.True(m.Reflect && m.Valid);
+        Assert.Equal(-3, m.Apply(3, 2).Item1, 9);
+    }
+
+    [Fact]
+    public void RampSegments_SplitsSweepEvenly()
+    {
+        var (n, seg) = ElementEdit.RampSegments(new ElementEdit.RampReq { SweepDeg = 360, SegPerTurn = 12 });
+        Assert.Equal(12, n); Assert.Equal(30, seg, 9);
+        Assert.NotNull(ElementEdit.CheckRamp(new ElementEdit.RampReq { R1 = 2, R2 = 2.05, SweepDeg = 90, RisePerTurn = 3 }));
+    }
+
+    [Fact]
+    public void SlabSlope_HeightAndJsonRoundTrip()
+    {
+        var s = new SlabSlope { AX = 0, AY = 0, BX = 10, BY = 0, ZA = 0, ZB = 0.5 };
+        Assert.Equal(0.25, s.HeightAt(5, 3), 9);
+        Assert.Equal(0.05, s.Grade, 9);
+        var back = SlabSlope.FromJson(s.ToJson());
+        Assert.Equal(s, back);
+        var arc = new SlabSlope { AX = -1, AY = 0, BX = 1, BY = 0, Bulge = 1, ZA = 0, ZB = 1 };
+        Assert.Equal(System.Math.PI, arc.Length, 6);
+        Assert.Equal(0.5, arc.HeightAt(0, -1), 6);
+        Assert.Null(ElementEdit.CheckSlope(s));
+    }
+}
