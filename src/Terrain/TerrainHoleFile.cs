@@ -18,7 +18,7 @@ public sealed class TerrainHoleFile
         public double X { get; set; } = double.NaN;
         public double Y { get; set; } = double.NaN;
         public double? Z { get; set; }             // null = mặt đất (cao độ miệng trống)
-        public List<(string layer, double bottom)> Rows { get; } = new();
+        public List<(string Layer, double Bottom)> Rows { get; } = new();
     }
 
     public string FileName { get; private set; } = "";

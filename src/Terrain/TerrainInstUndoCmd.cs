@@ -4,8 +4,6 @@ using System.Text.Json;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media.Media3D;
-using GalvoFen.BIM3D;
-using GalvoFen.BIM3D.Controls;
 using GalvoFen.Models;
 using GalvoFen.Services;
 using GalvoFen.Types;
@@ -43,7 +41,7 @@ namespace GalvoFen.Terrain
             // untouched.
             TerrainDoc working = svc.Doc.Clone();
             // Throws if the item was removed since the change was recorded.
-            InstHost h = TypeCore.Host(working, _id) ?? throw new InvalidOperationException(
+            ITerrainTypeHost h = TypeCore.Host(working, _id) ?? throw new InvalidOperationException(
                 "Hố, tuyến không còn trong dự án.");
             TerrainProps.RestoreInst(h, s);
             if (!svc.Commit(working, out string? err))

@@ -1,7 +1,6 @@
 using System.Globalization;
 using System.Text.Json;
 using System.Windows;
-using GalvoFen.Dialogs;
 using GalvoFen.Services;
 using GalvoFen.Types;
 using GalvoFen.ViewProps;

@@ -122,8 +122,8 @@ public sealed class TerrainShoreLevelRow : TerrainRowBase
     /// <summary>Công tác lắp/tháo đã gắn (Ref rỗng = chưa gắn): mã, tên và ngày bắt đầu/kết thúc đã lưu (số ngày OA).</summary>
     public string? InstallRef { get; private set; } public string? InstallName { get; private set; } public double? InstallStart { get; private set; } public double? InstallFinish { get; private set; }
     public string? RemoveRef { get; private set; } public string? RemoveName { get; private set; } public double? RemoveStart { get; private set; } public double? RemoveFinish { get; private set; }
-    public void SetInstall(string? r, string? n, double? s, double? f) => (InstallRef, InstallName, InstallStart, InstallFinish) = (r, n, s, f);
-    public void SetRemove(string? r, string? n, double? s, double? f) => (RemoveRef, RemoveName, RemoveStart, RemoveFinish) = (r, n, s, f);
+    public void SetInstall(string? r = null, string? n = null, double? s = null, double? f = null) => (InstallRef, InstallName, InstallStart, InstallFinish) = (r, n, s, f);
+    public void SetRemove(string? r = null, string? n = null, double? s = null, double? f = null) => (RemoveRef, RemoveName, RemoveStart, RemoveFinish) = (r, n, s, f);
     public void WriteLinks(TerrainShoreLevel l)
     {
         l.InstallTaskRef = InstallRef; l.InstallTaskName = InstallName; l.InstallStart = InstallStart; l.InstallFinish = InstallFinish;

@@ -82,6 +82,15 @@ public static class TerrainSoils
 	/// <summary>Kẹp giá trị vào [lo, hi]; null/không hữu hạn → null.</summary>
 	public static double? Clamp(double? v, double lo, double hi) => v == null || !double.IsFinite(v.Value) ? null : System.Math.Max(lo, System.Math.Min(hi, v.Value));
 
+	/// <summary>Nhóm cấp đất: cấp phụ (IIa, III-b...) gộp về cấp La Mã đứng đầu; không có thì giữ nguyên.</summary>
+	public static string SoilGroup(string? grade)
+	{
+		var g = (grade ?? "").Trim();
+		int n = 0;
+		while (n < g.Length && (g[n] == 'I' || g[n] == 'V')) n++;
+		return n > 0 ? g[..n] : g;
+	}
+
 	/// <summary>Chiều dày lớp mặc định (m) theo loại khu vực.</summary>
 	public static double DefaultThick(string kind) => kind switch { "road" => 0.30, "yard" => 0.20, "concrete" => 0.15, "gravel" => 0.10, _ => 0 };
 

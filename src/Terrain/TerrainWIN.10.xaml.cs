@@ -8,7 +8,6 @@ using System.Windows.Media;
 using System.Windows.Media.Effects;
 using System.Windows.Threading;
 using GalvoFen.Coord;
-using GalvoFen.Data.Repositories;
 
 namespace GalvoFen.Terrain
 {

@@ -22,7 +22,7 @@ namespace GalvoFen.Terrain
                 return;
             if (!await TerrainBridge.IsReadyAsync())
             {
-                Status("3D View chưa sẵn sàng, mở tab 3D rồi thử lại.", error: true);
+                Status("3D View chưa sẵn sàng, mở tab 3D rồi thử lại.", warn: true);
                 return;
             }
             Status("Đang đọc cấu kiện đang chọn...");
@@ -35,7 +35,7 @@ namespace GalvoFen.Terrain
             // An area needs at least three polygon points; fewer cannot enclose anything.
             if (sel == null || !sel.Ok || sel.Poly.Count < 3)
             {
-                Status(sel?.Reason ?? "Không đọc được cấu kiện đang chọn.", error: true);
+                Status(sel?.Reason ?? "Không đọc được cấu kiện đang chọn.", warn: true);
                 return;
             }
             string kind = (CbbNewKind.SelectedValue as string) ?? "grade";
@@ -63,7 +63,7 @@ namespace GalvoFen.Terrain
             var row = SelectedArea;
             if (row == null)
             {
-                Status("Chọn 1 vùng trong bảng.", error: true);
+                Status("Chọn 1 vùng trong bảng.", warn: true);
                 return;
             }
             if (!BTMessage.Confirm($"Xoá vùng \"{row.Area.Name}\"?", "Địa hình", this, MessageInfo.Warning, true))
@@ -95,7 +95,7 @@ namespace GalvoFen.Terrain
             var row = SelectedArea;
             if (row == null)
             {
-                Status("Chọn 1 vùng trong bảng.", error: true);
+                Status("Chọn 1 vùng trong bảng.", warn: true);
                 return;
             }
             string kind = AreaKindKey;
@@ -103,7 +103,7 @@ namespace GalvoFen.Terrain
             var area = doc.Areas.FirstOrDefault(a => a.Id == row.Area.Id);
             if (area == null)
             {
-                Status("Vùng không còn trong dự án.", error: true);
+                Status("Vùng không còn trong dự án.", warn: true);
                 return;
             }
             if (kind == "grade")
@@ -116,7 +116,7 @@ namespace GalvoFen.Terrain
                 // Slope ratios are limited to 0 to 10; 0 means a vertical face.
                 if (mc < 0 || mc > 10 || mf < 0 || mf > 10)
                 {
-                    Status("Mái m từ 0 (vách đứng) đến 10.", error: true);
+                    Status("Mái m từ 0 (vách đứng) đến 10.", warn: true);
                     return;
                 }
                 // The K value from the combo box, defaulting to 0.95, is the reference for reading
@@ -136,7 +136,7 @@ namespace GalvoFen.Terrain
                     return;
                 if (th < 0 || th > 5)
                 {
-                    Status("Bề dày lớp phủ từ 0 đến 5 m.", error: true);
+                    Status("Bề dày lớp phủ từ 0 đến 5 m.", warn: true);
                     return;
                 }
                 string col = (TxtCoverColor.Text ?? "").Trim();
@@ -144,7 +144,7 @@ namespace GalvoFen.Terrain
                 // kind.
                 if (col.Length > 0 && !TerrainSoils.IsColor(col))
                 {
-                    Status("Màu cần dạng #RRGGBB, vd #8e8b84. Để trống: theo loại.", error: true);
+                    Status("Màu cần dạng #RRGGBB, vd #8e8b84. Để trống: theo loại.", warn: true);
                     TxtCoverColor.Focus();
                     return;
                 }
@@ -200,7 +200,7 @@ namespace GalvoFen.Terrain
             FlushEdits();
             if (SiteTasks.Definitions().Count == 0)
             {
-                Status("Dự án chưa có tiến độ (tab 4D, TimeLiner) nên chưa gắn được công tác.", error: true);
+                Status("Dự án chưa có tiến độ (tab 4D, TimeLiner) nên chưa gắn được công tác.", warn: true);
                 return null;
             }
             // Opens on the definition of the current link if it has one, otherwise on the last
@@ -231,7 +231,7 @@ namespace GalvoFen.Terrain
             // schedule task, not from the dialog row.
             if (tk == null)
             {
-                Status("Không tìm thấy công tác vừa chọn trong tiến độ.", error: true);
+                Status("Không tìm thấy công tác vừa chọn trong tiến độ.", warn: true);
                 return null;
             }
             // Dates are truncated to whole days; finish is clamped to at least start, so a task
@@ -246,7 +246,7 @@ namespace GalvoFen.Terrain
             var row = SelectedPit;
             if (row == null || row.Pit.IsRamp)
             {
-                Status("Chọn 1 hố trong bảng.", error: true);
+                Status("Chọn 1 hố trong bảng.", warn: true);
                 return;
             }
             // Picking a task stores it and then reuses the Apply handler, so the link is saved
@@ -276,13 +276,13 @@ namespace GalvoFen.Terrain
             var row = SelectedPit;
             if (row == null || row.Pit.IsRamp)
             {
-                Status("Chọn 1 hố trong bảng.", error: true);
+                Status("Chọn 1 hố trong bảng.", warn: true);
                 return;
             }
             // Backfill needs a target level before a task can be linked to it.
             if (string.IsNullOrWhiteSpace(TxtFillLevel.Text))
             {
-                Status("Nhập cao độ Lấp đất tới Z trước.", error: true);
+                Status("Nhập cao độ Lấp đất tới Z trước.", warn: true);
                 TxtFillLevel.Focus();
                 return;
             }
@@ -298,7 +298,7 @@ namespace GalvoFen.Terrain
             if (r != null && r.Pit.FillTaskRef == t.Ref)
                 Status($"Hố \"{r.Pit.Name}\" lấp đất theo \"{t.Name}\"."
                     + (early ? " Lưu ý: công tác lấp bắt đầu trước khi đào xong." : ""),
-                    error: early);
+                    warn: early);
         }
 
         private void BtnFillTaskOff_Click(object sender, RoutedEventArgs e)
@@ -313,7 +313,7 @@ namespace GalvoFen.Terrain
         {
             if (SelectedArea == null)
             {
-                Status("Chọn 1 vùng trong bảng.", error: true);
+                Status("Chọn 1 vùng trong bảng.", warn: true);
                 return;
             }
             // The dialog wording depends on the area kind currently selected in the editor, not

@@ -4,7 +4,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using GalvoFen.Coord;
-using GalvoFen.Core;
 
 namespace GalvoFen.Terrain;
 

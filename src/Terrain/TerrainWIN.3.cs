@@ -131,7 +131,7 @@ namespace GalvoFen.Terrain
         /// Returns true and keeps the old value when the text is unchanged and the old value is
         /// finite, so a displayed value that would not parse back exactly is never rewritten.
         /// </summary>
-        private bool TryReadCoord(string text, string orig, double old, string who, out double v)
+        private bool TryXY(string text, string orig, double old, string who, out double v)
         {
             // On failure v remains the old value for callers that ignore the return, unless the
             // parser has already overwritten it.

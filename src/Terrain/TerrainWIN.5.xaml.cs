@@ -6,7 +6,6 @@ using System.Linq;
 using System.Text;
 using Microsoft.Win32;
 using GalvoFen.Coord;
-using GalvoFen.Viewer;
 using System.Windows;
 using System.Windows.Controls;
 

@@ -5,7 +5,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using GalvoFen.Coord;
-using GalvoFen.Tree;
 
 namespace GalvoFen.Terrain;
 
@@ -450,12 +449,12 @@ public partial class TerrainWIN
         _pits.Clear();
         // Only one level of children is listed. Each child appears directly under its parent, and
         // a child whose parent is missing does not appear at all.
-        foreach (var p in doc.Pits.Where(q => !TerrainDoc.IsChild(q)))
+        foreach (var p in doc.Pits.Where(q => q.Host == null))
         {
             var row = new TerrainPitRow(p);
             row.Apply(build?.Pits.FirstOrDefault(q => q.Id == p.Id));
             _pits.Add(row);
-            foreach (var c in doc.Pits.Where(q => q.ParentId == p.Id))
+            foreach (var c in doc.Pits.Where(q => q.Host == p.Id))
             {
                 var crow = new TerrainPitRow(c, p);
                 crow.Apply(build?.Pits.FirstOrDefault(q => q.Id == c.Id));

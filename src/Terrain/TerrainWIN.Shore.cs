@@ -2,9 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Windows;
-using GalvoFen.BinhDoDiaChat;
 using GalvoFen.Coord;
-using GalvoFen.WinV2;
 
 namespace GalvoFen.Terrain
 {

@@ -298,7 +298,7 @@ public partial class TerrainWIN
             m.K = r.K is FStrut or "tie" or "corner" or "knee" ? r.K : m.K;   // loại khác: giữ nguyên
             m.Layer = r.LayerKey == "1" ? 1 : 0;
             m.Jack = string.IsNullOrEmpty(r.JackKey) ? null : r.JackKey;
-            if (!ParseLvs(r.LvText, "Thanh " + m.Id, levelCount, out var lv)) return null;
+            var lv = ParseLevels(r.LvText, "Thanh " + m.Id, levelCount); if (lv == null) return null;
             m.Lv = lv.Count == 0 ? null : lv;
             var ctx = "Thanh " + m.Id;
             if (!TryXY(r.XaText, r.XaOrig, m.A[0], ctx + ", X đầu A", out var xa) ||
@@ -361,7 +361,7 @@ public partial class TerrainWIN
                     // 0.125.
                     gap = Math.Round(gv) / 1000;      // mm nguyên -> m
                 }
-                if (!ParseLvs(r.LvText, "Cạnh " + r.No, levelCount, out var lv)) return null;
+                var lv = ParseLevels(r.LvText, "Cạnh " + r.No, levelCount); if (lv == null) return null;
                 bool? dbl = r.DblKey == "2" ? true : r.DblKey == "1" ? false : null;
                 // An edge that is on, with default pairing and gap, is not stored, so only
                 // departures from the default are kept.

@@ -4,9 +4,7 @@ using System.Windows;
 using System.Windows.Controls;
 using GalvoFen.Anim4D;
 using GalvoFen.Coord;
-using GalvoFen.Hub;
 using GalvoFen.Plan;
-using GalvoFen.Terrain.Geo;
 using GalvoFen.Types;
 
 namespace GalvoFen.Terrain {

@@ -51,7 +51,7 @@ public partial class TerrainWIN
         var kpType = TypeService.Instance.Get(_shKpType);
         if (kpType is { Family: FKp })
         {
-            shore.KpSec = ShoringFamilies.SecOf(FKp, kpType.Values).designation;
+            shore.KpSec = ShoringFamilies.SecOf(FKp, kpType.Values).Sec;
             shore.KpTypeId = kpType.Id;
         }
         else shore.KpSec = CbbShKpSec.SelectedItem as string ?? "H400";

@@ -4,8 +4,6 @@ using System.Text;
 using System.Windows;
 using System.Windows.Controls;
 using GalvoFen.Coord;
-using GalvoFen.Forms;
-using GalvoFen.Util;
 
 namespace GalvoFen.Terrain;
 
@@ -49,8 +47,8 @@ public partial class TerrainWIN : Window
             for (int li = 0; li < gv.Layers.Length; li++)
             {
                 if (gv.Layers[li] < 0.0005) continue;
-                _vols.Add(new("", gv.Name, "Đào", LayerCol(li), LayerGrade(li), gv.Layers[li], "m³"));
-                addFillSoil(LayerGrade(li), gv.Layers[li]);
+                _vols.Add(new("", gv.Name, "Đào", LayerName(li, layers), LayerGrade(li, layers), gv.Layers[li], "m³"));
+                addFillSoil(LayerGrade(li, layers), gv.Layers[li]);
             }
             if (gv.Fill >= 0.0005)
             {
@@ -91,8 +89,8 @@ public partial class TerrainWIN : Window
                     for (int li = 0; li < st.Layers.Length; li++)
                     {
                         if (st.Layers[li] < 0.0005) continue;
-                        _vols.Add(new("", p.Name, label, LayerCol(li), LayerGrade(li), st.Layers[li], "m³"));
-                        addFillSoil(LayerGrade(li), st.Layers[li]);
+                        _vols.Add(new("", p.Name, label, LayerName(li, layers), LayerGrade(li, layers), st.Layers[li], "m³"));
+                        addFillSoil(LayerGrade(li, layers), st.Layers[li]);
                     }
                     var fl = st.Fill;
                     if (fl is not null && fl.Gross >= 0.0005)
@@ -126,8 +124,8 @@ public partial class TerrainWIN : Window
                 for (int li = 0; li < st.Layers.Length; li++)
                 {
                     if (st.Layers[li] < 0.0005) continue;
-                    _vols.Add(new("", p.Name, label, LayerCol(li), LayerGrade(li), st.Layers[li], "m³"));
-                    addFillSoil(LayerGrade(li), st.Layers[li]);
+                    _vols.Add(new("", p.Name, label, LayerName(li, layers), LayerGrade(li, layers), st.Layers[li], "m³"));
+                    addFillSoil(LayerGrade(li, layers), st.Layers[li]);
                 }
             }
             // Đối chiếu với công thức lăng trụ, không cộng vào tổng

@@ -76,7 +76,7 @@ public sealed class TerrainLayerRow : TerrainRowBase {
 }
 
 /// <summary>Một dòng bảng Giếng. Host ≠ null = giếng con nằm trong giếng cha — không hiện đáy/độ sâu riêng.</summary>
-public sealed class TerrainPitRow(TerrainPit p, TerrainPit host) : TerrainRowBase {
+public sealed class TerrainPitRow(TerrainPit p, TerrainPit host = null) : TerrainRowBase {
 	public TerrainPit Pit { get; } = p;
 	public TerrainPit Host { get; } = host;
 	public TerrainPitInfo Info { get; private set; }
