@@ -131,7 +131,7 @@ namespace GalvoFen.Browsers
             (bool ok, string msg) result;
             try
             {
-                result = await PlanViewService.OpenWallAsync(TypePlacement.PlanFamily(f.Id), null, false);
+                result = await PlanViewService.OpenAsync(TypePlacement.PlanFamily(f.Id), null, false);
             }
             catch (System.Exception ex)
             {

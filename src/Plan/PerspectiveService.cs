@@ -751,7 +751,7 @@ namespace GalvoFen.Plan
                 if (d == null) return;
                 if (d.IsMain)
                 {
-                    PlanViewService.OpenVG("3d");
+                    PlanViewService.OpenVisibilityGraphics("3d");
                     return;
                 }
 

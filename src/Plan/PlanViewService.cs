@@ -372,7 +372,7 @@ namespace GalvoFen.Plan
             {
                 try { var w = Window.GetWindow(uc); if (w != null && !(w is MainWindow) && !wins.Contains(w)) wins.Add(w); } catch { }
             }
-            foreach (var t in GalvoFen.Services.PerspectiveService.OpenTabs)
+            foreach (var t in GalvoFen.Plan.PerspectiveService.OpenTabs)
             {
                 try { var w = Window.GetWindow(t); if (w != null && !(w is MainWindow) && !wins.Contains(w)) wins.Add(w); } catch { }
             }

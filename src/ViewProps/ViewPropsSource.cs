@@ -93,7 +93,7 @@ namespace GalvoFen.ViewProps
                 (r, v) => { p.SetVisualStyleFromProps((v as string) ?? "shaded"); return Task.CompletedTask; }));
             rows.Add(Cm(ViewPropRow.Button("Đồ hoạ", "vg", "Visibility/Graphics", "Sửa...",
                 "Ẩn hiện theo loại cấu kiện IFC, nhóm thiết bị GalvoFen của 3D View (VV)."),
-                (r, v) => { PlanViewService.OpenVG("3d"); return Task.CompletedTask; }));
+                (r, v) => { PlanViewService.OpenVisibilityGraphics("3d"); return Task.CompletedTask; }));
             rows.Add(Cm(ViewPropRow.Button("Đồ hoạ", "mat", "Vật liệu của dự án", "Sửa...",
                 "Bảng vật liệu của dự án: màu Shaded, mẫu bề mặt, mẫu mặt cắt, hình ảnh Realistic."),
                 (r, v) => { p.OpenMaterialFromProps(); return Task.CompletedTask; }));

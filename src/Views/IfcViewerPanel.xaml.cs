@@ -39,7 +39,7 @@ namespace GalvoFen.Views
             }
             catch (Exception ex)
             {
-                GalvoFen.Controls.BTMessage.ShowError(
+                GalvoFen.BTMessage.ShowError(
                     "Không mở được cửa sổ Công trình.\n\n" + ex.Message, ex);
             }
         }
@@ -294,7 +294,7 @@ namespace GalvoFen.Views
             }
             catch (Exception ex)
             {
-                GalvoFen.Controls.BTMessage.ShowError(
+                GalvoFen.BTMessage.ShowError(
                     "Không mở được cửa sổ giai đoạn.\n\n" + ex.Message, ex);
             }
         }
@@ -360,7 +360,7 @@ namespace GalvoFen.Views
             try { GalvoFen.Phasing.PhaseView3D.Instance.SetPhase(id); }
             catch (Exception ex)
             {
-                GalvoFen.Controls.BTMessage.ShowError(
+                GalvoFen.BTMessage.ShowError(
                     "Không áp được giai đoạn lên 3D.\n\n" + ex.Message, ex);
             }
         }
@@ -371,7 +371,7 @@ namespace GalvoFen.Views
             try { GalvoFen.Phasing.PhaseView3D.Instance.SetFilter(id); }
             catch (Exception ex)
             {
-                GalvoFen.Controls.BTMessage.ShowError(
+                GalvoFen.BTMessage.ShowError(
                     "Không áp được bộ lọc giai đoạn.\n\n" + ex.Message, ex);
             }
         }
@@ -384,7 +384,7 @@ namespace GalvoFen.Views
             }
             catch (Exception ex)
             {
-                GalvoFen.Controls.BTMessage.ShowError(
+                GalvoFen.BTMessage.ShowError(
                     "Không mở được mặt bằng.\n\n" + ex.Message, ex);
             }
         }
@@ -522,7 +522,7 @@ namespace GalvoFen.Views
 
         void BtnVG_Click(object sender, RoutedEventArgs e)
         {
-            try { GalvoFen.Plan.PlanViewService.OpenVG("3d"); }
+            try { GalvoFen.Plan.PlanViewService.OpenVisibilityGraphics("3d"); }
             catch (Exception) { }
         }
 
@@ -1001,7 +1001,7 @@ namespace GalvoFen.Views
             }
             catch (Exception ex)
             {
-                GalvoFen.Controls.BTMessage.ShowError(
+                GalvoFen.BTMessage.ShowError(
                     "Không mở được cửa sổ Nhập mô hình diễn hoạt.\n\n" + ex.Message, ex);
             }
         }
@@ -1014,7 +1014,7 @@ namespace GalvoFen.Views
             }
             catch (Exception ex)
             {
-                GalvoFen.Controls.BTMessage.ShowError(
+                GalvoFen.BTMessage.ShowError(
                     "Không mở được cửa sổ Soạn cảnh diễn hoạt.\n\n" + ex.Message, ex);
             }
         }
@@ -1026,7 +1026,7 @@ namespace GalvoFen.Views
             }
             catch (Exception ex)
             {
-                GalvoFen.Controls.BTMessage.ShowError(
+                GalvoFen.BTMessage.ShowError(
                     "Không mở được cửa sổ Hệ toạ độ dự án.\n\n" + ex.Message, ex);
             }
         }
@@ -1039,7 +1039,7 @@ namespace GalvoFen.Views
             }
             catch (Exception ex)
             {
-                GalvoFen.Controls.BTMessage.ShowError(
+                GalvoFen.BTMessage.ShowError(
                     "Không mở được cửa sổ Địa hình.\n\n" + ex.Message, ex);
             }
         }
@@ -1052,7 +1052,7 @@ namespace GalvoFen.Views
             }
             catch (Exception ex)
             {
-                GalvoFen.Controls.BTMessage.ShowError(
+                GalvoFen.BTMessage.ShowError(
                     "Không mở được cửa sổ Bố trí mặt bằng thi công.\n\n" + ex.Message, ex);
             }
         }
