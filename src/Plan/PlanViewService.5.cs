@@ -20,7 +20,6 @@ using System.Windows.Media.Imaging;
 using System.Windows.Threading;
 using GalvoFen.Icons;
 using GalvoFen.Panels;
-using GalvoFen.Translators;
 using GalvoFen.ViewModels;
 using GalvoFen.Views;
 using GalvoFen.Anim4D;

@@ -4,10 +4,7 @@ using System.Linq;
 using System.Text.Json;
 using System.Threading.Tasks;
 using System.Windows;
-using GalvoFen.Core;
-using GalvoFen.Project;
 using GalvoFen.Terrain;
-using GalvoFen.ViewerAdv;
 using GalvoFen.Views;
 using Microsoft.Web.WebView2.Core;
 

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Text.Json;
 using System.Windows;
 using System.Windows.Threading;
-using GalvoFen.Chrome;
 using GalvoFen.ViewModels;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.Wpf;

@@ -8,10 +8,6 @@ using System.Windows.Shapes;
 using Microsoft.Data.Sqlite;
 using Microsoft.Web.WebView2.Core;
 using QuestPDF.Fluent;
-using GalvoFen.Editor;
-using GalvoFen.Estimating;
-using GalvoFen.Infrastructure;
-using GalvoFen.Shell;
 using WinPath = System.IO.Path;
 namespace GalvoFen.Plan;
 public partial class PlanViewTabUC : UserControl, IEditorTabHeaderProvider, ILiveTab, IQuickAccessHost, ITabUndo, ITabViewCmds

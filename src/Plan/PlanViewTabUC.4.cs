@@ -13,10 +13,6 @@ using System.Windows.Shapes;
 using Microsoft.Data.Sqlite;
 using Microsoft.Web.WebView2.Core;
 using QuestPDF.Fluent;
-using GalvoFen.Editor;
-using GalvoFen.Estimating;
-using GalvoFen.Infrastructure;
-using GalvoFen.Shell;
 using WinPath = System.IO.Path;
 
 namespace GalvoFen.Plan;
@@ -29,20 +25,6 @@ public partial class PlanViewTabUC : UserControl, IEditorTabHeaderProvider, ILiv
     // Mỗi lệnh có biểu tượng, nhãn, tên IFC, mô tả, họ biểu tượng, loại
     // lệnh và điều kiện hiện theo khung nhìn.
     // ========================================================================
-
-    private record CreateCmd(string Icon, string Label, string Ifc, string Desc, string Family, string CmdType, object? Arg,
-        Action<PlanViewTabUC>? Run, Func<PlanViewDef, bool>? Show, bool Single, bool NoTag,
-        Func<PlanViewTabUC, IReadOnlyList<CreateSub>>? Subs, bool SkipSubPick = false, bool CarryType = false, bool Tool = false);
-    /// <summary>
-    /// One choice inside a command's sub-menu; Run, when set, acts directly, otherwise CmdType and
-    /// Arg select the tool, as in CreateCmd.
-    /// </summary>
-    private record CreateSub(string Icon, string Label, string Desc, string CmdType, object? Arg, Action<PlanViewTabUC>? Run);
-    /// <summary>
-    /// A ribbon group of create commands. Adopt names another group's key; the Datum group sets it
-    /// to "building", so its commands are tied to that group.
-    /// </summary>
-    private record CreateCat(string Id, string Icon, string Title, string Desc, string Family, CreateCmd[] Cmds, string? Adopt = null);
 
     /// <summary>
     /// Order here is the order of the groups on the create ribbon. Building and Site come from

@@ -6,14 +6,10 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using GalvoFen.Controls;
-using GalvoFen.IO;
 using GalvoFen.Panels;
-using GalvoFen.Styles;
-using GalvoFen.Theme;
 using GalvoFen.ViewModels;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.Wpf;
-using static GalvoFen.Commands.CommandCenter;
 
 namespace GalvoFen.Plan
 {

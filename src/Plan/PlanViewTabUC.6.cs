@@ -1,9 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
 using GalvoFen.Anim4D;
-using GalvoFen.Anim4D.SiteCreate;
-using GalvoFen.Anim4D.TimelineV2;
-using GalvoFen.Anim4D.TimTarget;
 using GalvoFen.Evnovik;
 using GalvoFen.Types;
 using GalvoFen.Models;

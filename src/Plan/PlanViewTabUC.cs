@@ -8,7 +8,6 @@ using System.Windows.Media;
 using System.Windows.Threading;
 using System.Runtime.InteropServices;
 using System.Text.Json;
-using GalvoFen.TransferData;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.Wpf;
 
@@ -19,20 +18,6 @@ namespace GalvoFen.Plan;
 /// </summary>
 public partial class PlanViewTabUC : UserControl, IEditorTabHeaderProvider, ILiveTab, IQuickAccessHost, ITabUndo, ITabViewCmds
 {
-    /// <summary>Nút lệnh tạo mới phần tử: mã lệnh bridge (undo được) + mã khóa combo loại + biểu tượng. Nút bấm và dòng "Đổi loại" dùng chung bảng này.</summary>
-    private sealed record CreateCmd(string Name, string Tip, string Geo, string? Cmd, string? Key = null, Func<PlanViewDef, bool>? When = null, string? Arg = null, string Short = "-", bool SepBefore = false, IReadOnlyList<CreateCmd>? Subs = null)
-    {
-        /// <summary>Nút cỡ nhỏ (2 dòng cùng một cột). Mặc định mọi lệnh là nút cỡ lớn.</summary>
-        public bool Small { get; init; }
-        /// <summary>Cỡ nhỏ mà vẫn là công cụ vẽ — bật/tắt chế độ ngay từ panel (lưới trục).</summary>
-        public bool Draw { get; init; }
-        /// <summary>Lệnh quản lý — bày thành nút trên tiêu đề panel Create của tab đang chọn, không phải nút vẽ.</summary>
-        public bool Manage { get; init; }
-    }
-
-    /// <summary>Nút trên panel Create: một phần tử khi tab tương ứng chỉ có một dòng, hoặc tab có nhiều dòng.</summary>
-    private sealed record CreateCat(string Key, string Label, string? Tab, string Tip, string Geo, IReadOnlyList<CreateCmd> Items);
-
     private bool _createOn;
     private string? _createLast;
     private bool _createCompact;
@@ -42,7 +27,6 @@ public partial class PlanViewTabUC : UserControl, IEditorTabHeaderProvider, ILiv
     private bool _placingHooked;
     private bool _fitPending;
     private bool _layoutHooked;
-    private const string BldIcon = "M10,4 H54 V12 H10 Z M20,12 H44 V52 H20 Z M24,16 V48 H40 V16 Z M10,52 H54 V60 H10 Z";
     private JsonElement _ctxLast;
     private bool _ctxHas;
     private bool _phaseBarSync;
