@@ -522,7 +522,7 @@ namespace GalvoFen.Views
 
         void BtnVG_Click(object sender, RoutedEventArgs e)
         {
-            try { GalvoFen.Plan.PlanViewService.OpenVG("3d"); }
+            try { GalvoFen.Plan.PlanViewService.OpenVisibilityGraphics("3d"); }
             catch (Exception) { }
         }
 
