@@ -1,0 +1,47 @@
+namespace GalvoFen.Models;
+
+// Enums of the estimate engine; stored ones keep the numbers and names the databases hold.
+
+public enum EstimateStage { ThietKeKyThuat, DetailedDesign, Adjustment }
+
+/// <summary>Contract form of the estimate (stored by name).</summary>
+public enum ContractType { TraBienPhap }
+
+public enum ConsultingFeeMethod { PercentRate, TableLookup, SubEstimate, PercentOfOtherFee }
+
+/// <summary>Stored as int: Direct = 0 (always rate-locked on load), SubEstimate = 2 (catalogue default).</summary>
+public enum OtherCostMethod { Direct, PercentRate, SubEstimate, TableLookup }
+
+public enum EquipmentCategory { Purchase, Fabrication, Installation, Other }
+
+/// <summary>Stored by name; "Detailed" is the column default.</summary>
+public enum EquipmentCostMethod { Detailed, RateBased }
+
+public enum DirectCostMethod { MarketPrice, Compensation }
+
+/// <summary>Stored as int; the column default 1 is Avg.</summary>
+public enum LaborPriceLevel { Min, Avg, Max }
+
+public enum GeneralCostBasis { TotalDirect, LaborCost }
+
+public static class GeneralCostBasisExtensions
+{
+    public static string ToDbString(this GeneralCostBasis b) => b.ToString();
+}
+
+public enum InterpolationMode { Linear, StepDown, StepUp }
+
+/// <summary>NĐ67/2023 Annex III: installation share of the insured value.</summary>
+public enum InstallationShare { Below50, From50 }
+
+public enum MixDesignType { None, Concrete, Mortar, Road }
+
+public enum AdditiveKind { None, WaterReducing, SuperPlasticizer, Polycarboxylate }
+
+public enum AdditiveContext { Normal, Special }
+
+public enum AdditiveDosageMode { Fixed, PercentOfCement }
+
+public enum PriceIndexCategory { Combined, Material, Labor, Machine }
+
+public enum NormScope { Master, Project }
