@@ -29,7 +29,6 @@ public static class GeneralCostBasisExtensions
     public static string ToDbString(this GeneralCostBasis b) => b.ToString();
 }
 
-public enum InterpolationMode { Linear, StepDown, StepUp }
 
 /// <summary>NĐ67/2023 Annex III: installation share of the insured value.</summary>
 public enum InstallationShare { Below50, From50 }

@@ -35,7 +35,7 @@ public abstract class BracketTableBase
     public string RegulationCode { get; set; } = "";
     /// <summary>Work type key; "*" = every work type.</summary>
     public string WorkTypeKey { get; set; } = "*";
-    /// <summary>Name of an <see cref="Models.InterpolationMode"/> member.</summary>
+    /// <summary>Name of an <see cref="Services.Estimates.InterpolationMode"/> member.</summary>
     public string InterpolationMode { get; set; } = "Linear";
     public string BracketsJson { get; set; } = "[]";
     public string SourceDocument { get; set; } = "";

@@ -1,0 +1,65 @@
+namespace GalvoFen.Models {
+public class NormTemplateVariant {}
+public class NormTemplateAxis {}
+public class NormTemplateOption {}
+public class ProjectTemplate {}
+public class InbPricePackageData {}
+public class InvalidInbPriceFormatException {}
+public class MissingPriceReport {}
+public class MissingPriceItem {}
+public class BoqBidPackage {}
+public class BoqBidPackageEntity {}
+public class BoqBidder {}
+public class BoqBidderEntity {}
+public class BoqBidSubmission {}
+public class BoqBidSubmissionEntity {}
+public class BoqInstanceEntity {}
+public class BoqBidLineValue {}
+public class BoqBidEvaluationBreakdown {}
+public class BoqBidErrorCorrection {}
+public class BoqBidDeviationAdjustment {}
+public class BoqBidLifecycleAdjustment {}
+public class BoqDumpingWarning {}
+public class BoqLineComparisonStat {}
+public class BoqBidComparisonResult {}
+public class BoqBidderComparisonRow {}
+public class BoqBidValidationWarning {}
+public class BoqQuantitySourceRef {}
+public class BoqTenderExportResult {}
+public class BoqBidderExportResult {}
+public class BoqExportedLineItemRowRef {}
+public static class LaborGradeRepair {}
+public static class NormCodeParser {}
+public enum BoqStandardCode {}
+public enum BoqColumnLifecycle {}
+public enum BoqBidPackageStatus {}
+public enum BoqEvaluationMethod {}
+public enum BoqBidImportOutcome {}
+public enum BoqBidValidationSeverity {}
+public enum BoqErrorCorrectionRule {}
+public enum DeleteNormResult {}
+}
+namespace GalvoFen.Services {
+public class NormLibraryService {}
+public class NormTemplateService {}
+public class CompanyNormStore {}
+public class ProjectTemplateStore {}
+public class NormImportService {}
+public class NormImportProfile {}
+public class InbPriceFile {}
+public class MachineShiftSpecCatalog {}
+public class VCodeTechnicalSpecStore {}
+public class BidSummaryReportService {}
+public class BidTableReportService {}
+public class ConstructionPackageReportService {}
+}
+namespace GalvoFen.Services.Seeds {
+public enum SeedKind { Consulting, ProjectMgmt, OtherCost, Construction }
+public class SeedImportReport {}
+public class SeedFileReport {}
+public class SeedDocument {}
+public class SeedMeta {}
+public class RegulationSeedExcelReader {}
+public class MachineShiftSpecJsonDoc {}
+public class MachineShiftSpecSeedReport {}
+}
