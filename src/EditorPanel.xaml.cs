@@ -63,7 +63,7 @@ public partial class EditorPanel : UserControl
         Loaded += (_, _) =>
         {
             // Tạo tab 3D View khi nạp control
-            _viewerTabItem = new EditorTabItem("📐 3D View", _viewerPanel, isCloseable: true);
+            _viewerTabItem = new EditorTabItem("📐 3D View", _viewerPanel, canTearOff: true);
             // The viewer tab is added first, so it takes the first position on the strip and
             // becomes active when there is no other tab.
             AddTabItem(_viewerTabItem);
@@ -138,7 +138,7 @@ public partial class EditorPanel : UserControl
         else
             content = BuildEditorContent(tab);
 
-        var item = new EditorTabItem(tab.DisplayTitle, content, isCloseable: true, editorTab: tab);
+        var item = new EditorTabItem(tab.DisplayTitle, content, canTearOff: true, editorTab: tab);
         AddTabItem(item);
 
         // CustomContent có thể được tạo SAU lúc EnsureHeader: cập nhật

@@ -88,8 +88,7 @@ namespace GalvoFen
                                 "Chưa chọn cấu kiện nào.");
                             break;
                         }
-                        await HideAllExceptPublic(sel, "Chỉ hiện phần đang chọn",
-                            showConfirmation: false);
+                        await HideAllExceptPublic(sel, "Chỉ hiện phần đang chọn");
                         break;
                     }
                     case "undo":
@@ -243,7 +242,7 @@ namespace GalvoFen
                     var ctx = item.TryGetProperty("ctx", out var cEl) && cEl.ValueKind == JsonValueKind.String ? cEl.GetString() : null;
                     // Ids the viewer returns that were not in the request have no caller label, so
                     // a label is rebuilt from modelId and raw.
-                    var label = waiter.LabelByRaw.TryGetValue((modelId, raw), out var lab) ? lab : PsetsDataService.Instance.ToBimGlobalId(modelId, raw);
+                    var label = waiter.LabelByRaw.TryGetValue((modelId, raw), out var lab) ? lab : PsetsDataService.Instance.EncodeGlobalId(modelId, raw);
                     // A blank context is stored as null, so the label still counts as answered.
                     // Blank GUID contexts below are left out entirely instead.
                     result.Contexts[label] = string.IsNullOrWhiteSpace(ctx) ? null : ctx;
@@ -625,7 +624,7 @@ namespace GalvoFen
         private void AppMenuClose_Click(object sender, RoutedEventArgs e) => CloseAppMenu();
 
         private void AppMenuStartScreen_Click(object sender, RoutedEventArgs e) =>
-            RunFromAppMenu(() => ShowStartScreen(autoOpenProject: false));
+            RunFromAppMenu(() => ShowStartScreen());
 
         private void AppMenuNew_Click(object sender, RoutedEventArgs e) =>
             RunFromAppMenu(() => FileMenuCommands.NewCommand.Execute(null));

@@ -225,9 +225,9 @@ public partial class MainWindow
         var setPanelUC = new SetUC();
         setPanelUC.SetViewModel(_vm.setVM);
         var qtoPanelUC = new ProjectBrowserUC();
-        qtoPanelUC.SetViewModel(_vm.qtoVM, dockable: true);
+        qtoPanelUC.SetViewModel(_vm.qtoVM, wireDialogEvents: true);
         var clashPanelUC = new ClashPanelUC();
-        clashPanelUC.SetViewModel(_vm.clashVM, dockable: true);
+        clashPanelUC.SetViewModel(_vm.clashVM, wireDialogEvents: true);
 
         // Attach the undo key bindings to every panel so focus inside the panel
         // subtree carries the binding.

@@ -11,9 +11,6 @@ using System.Text.RegularExpressions;
 using System.Collections.Generic;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Win32;
-using GalvoFen.Helpers;
-using GalvoFen.Enums;
-using GalvoFen.Classes;
 using GalvoFen.ViewModels;
 using GalvoFen.Services;
 namespace GalvoFen;
@@ -72,11 +69,6 @@ public partial class MainWindow : Window
     private CoreWebView2? CoreWeb
                 => WebViewer?.CoreWebView2;
 
-    private async Task ReloadViewerAsync()
-    {
-        await _vm.browserVM.BuildTreeFromModelTree();
-    }
-
     /// <summary>
     /// Diệt một process (cả cây con) bằng `taskkill /T /F` — đồng bộ, chờ tối đa 3 giây.
     /// Không dùng Process.Kill trên đối tượng Process có thể đã bị Dispose (sẽ ném
@@ -111,19 +103,6 @@ public partial class MainWindow : Window
         // Any exception, not just a dispose error, is treated as the process having exited.
         try { return p.HasExited; }
         catch { return true; }
-    }
-
-    /// <summary>Chờ kết quả ifcGuidLookup từ viewer.</summary>
-    private sealed class GuidLookupWaiter
-    {
-        /// <summary>
-        /// Continuations run asynchronously, so completing this source does not run the awaiting
-        /// code inline on the thread that sets the result.
-        /// </summary>
-        public TaskCompletionSource<IfcGuidLookupResult?> Tcs { get; } =
-            new(TaskCreationOptions.RunContinuationsAsynchronously);
-        // (ModelId, id thô trong viewer) → label cục bộ đang chờ phân giải.
-        public Dictionary<(string ModelId, int Label), int> LabelByRaw { get; } = new();
     }
 
     /// <summary>

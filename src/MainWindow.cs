@@ -19,7 +19,6 @@ using System.Windows.Automation.Provider;
 using System.Windows.Data;
 using System.Windows.Input;
 using System.Windows.Threading;
-using GalvoFen.Helpers;
 using GalvoFen.Models;
 using GalvoFen.Services;
 using GalvoFen.ViewModels;

@@ -5,8 +5,6 @@ using GalvoFen.Controls;
 using GalvoFen.Services;
 using GalvoFen.ViewModels;
 using ClosedXML.Excel;
-using GalvoFen.Component.TimeLineForm;
-using GalvoFen.Views.ComponentWindow;
 using System;
 using System.Collections.Generic;
 using System.Linq;

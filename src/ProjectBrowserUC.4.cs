@@ -1,9 +1,7 @@
 using GalvoFen.Anim4D;
 using GalvoFen.Browsers;
-using GalvoFen.Helpers;
 using GalvoFen.Panels;
 using GalvoFen.Plan;
-using GalvoFen.Plan.Layout;
 using GalvoFen.Schedules;
 using GalvoFen.Services;
 using GalvoFen.ViewModels;

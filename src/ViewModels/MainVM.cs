@@ -8,7 +8,6 @@ using GalvoFen.Panels;
 using GalvoFen.Schedules;
 using GalvoFen.Services;
 using GalvoFen.Sets;
-using GalvoFen.Spawns;
 using GalvoFen.TimeLiner;
 using GalvoFen.Types;
 using Microsoft.Win32;
