@@ -168,7 +168,7 @@ namespace GalvoFen.Anim4D
                     // Any failure while reading the site layout service is treated as a deleted
                     // site item.
                     return System.Linq.Enumerable.FirstOrDefault(
-                        GalvoFen.Services.SiteLayoutService.Instance.Doc.Items, i => i.Id == Obj.Site);
+                        SiteLayoutService.Instance.Doc.Items, i => i.Id == Obj.Site);
                 }
                 catch
                 {
