@@ -252,10 +252,9 @@ public static partial class ElementEdit
         if (!cur.IsSketch) return Result.Fail("Chỉ mái (cấu kiện đặt bằng phác có cạnh mái) mới sửa cạnh mái được.");
         var bad = CheckRoof(cur, re); if (bad != null) return Result.Fail(bad);
         var got = BimElement.PackRoof(re);
-        BimElement next = cur with { RoofE = got };
         // Edge ids are kept if still valid, otherwise rebuilt, so per-edge data stays matched to
         // edges.
-        next.EdgeIds = cur.EdgeIdsValid ? cur.EdgeIds : EdgeIdsOf(cur);
+        BimElement next = cur with { RoofE = got, EdgeIds = cur.EdgeIdsValid ? cur.EdgeIds : EdgeIdsOf(cur) };
         var after = next;
         // Comparing the serialized roof data avoids an undo step for an edit that changes nothing.
         if ((after.RoofJson()?.ToJsonString() ?? "") == (cur.RoofJson()?.ToJsonString() ?? "")) return Result.None(""); // không đổi thật
@@ -328,7 +327,7 @@ public static partial class ElementEdit
                     double ux = P[(u + 1) % n].X - P[u].X, uy = P[(u + 1) % n].Y - P[u].Y, ul = Math.Sqrt(ux * ux + uy * uy);
                     ends = ends.Where(j2 => Math.Abs(ux * (P[j2].Y - P[u].Y) - uy * (P[j2].X - P[u].X)) < 10 * ul + 5
                         && Math.Abs((P[j2].X - P[u].X) * ux + (P[j2].Y - P[u].Y) * uy) > ul + 5).ToList();
-                    if (ends.Any(j => e.SketchLoopsOf(RoofLoop(e, j)).Count > 1)) ends.Clear();
+                    if (ends.Count > 0 && e.Sketch!.Count > 1) ends.Clear();
                 }
                 for (int j = 0; j < n; j++) M[0][j] = ends.Contains(j) ? new RoofEdge(0, false) : new RoofEdge(null, null);
                 if (ends.Count == 0) note = "Không tìm được cạnh đầu hồi cho hình này: chọn cạnh đầu hồi trên hình (bấm đúp cạnh, hoặc nút Đầu hồi).";

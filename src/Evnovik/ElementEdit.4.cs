@@ -286,7 +286,17 @@ public static partial class ElementEdit
     }
     static void MergeChord(List<SplitEdge> L, int chord)
     {
-        int first = L.FindIndex(l => l.A == chord || l.B == chord); if (first < 0) return;
+        int first = L.FindIndex(l => l.Id == chord); if (first < 0) return;
+        // Cạnh i thẳng (không cung).
+        bool ChordID(int i) => Math.Abs(L[i].Bu) < 1e-9;
+        // Cạnh i rồi cạnh j nối tiếp thành một đường thẳng cùng chiều.
+        bool SameChordLink(int i, int j)
+        {
+            var a = L[i].A; var b = L[j].A; var c = L[(j + 1) % L.Count].A;
+            double ux = b.X - a.X, uy = b.Y - a.Y, vx = c.X - b.X, vy = c.Y - b.Y;
+            double lu = Math.Sqrt(ux * ux + uy * uy), lv = Math.Sqrt(vx * vx + vy * vy);
+            return Math.Abs(L[i].Bu) < 1e-9 && lu > 1e-9 && lv > 1e-9 && Math.Abs(ux * vy - uy * vx) / (lu * lv) < 1e-9 && ux * vx + uy * vy > 0;
+        }
         int m = (first + 1) % L.Count;                       // the OTHER run that also reaches the chord
         // Merging is allowed only while more than three runs remain, so the result stays at least
         // a triangle.

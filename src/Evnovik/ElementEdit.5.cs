@@ -20,15 +20,17 @@ public static partial class ElementEdit
         e = e with { RoofE = re is not null ? BimElement.PackRoof(re) : e.RoofE, EdgeIds = EdgeIdsOf(e) };
         var ids = e.EdgeIds;
         var line = RoofSplitLine(e, edge);
-        if (!line.Ok) return Result.Fail(line.Err);
+        if (!line.OK) return Result.Fail(line.Err);
         var P = e.Sketch[0];
         int n = P.Count;
         var B = e.BulgesOf(0);
         var E = Enumerable.Range(0, n).Select(k => new SplitEdge(P[k], B[k], ids[0][k], e.RoofOf(0)[k])).ToList();
-        // Only Kind 0 gables are used as the re-entrant vertex; First throws if there is none, so
-        // RoofSplitLine is expected to fail first in that case.
-        int vx = RoofReentrantGables(e).First(q => q.Kind == 0).Vertex;
-        int g = line.Vertex, h = line.Hit;
+        // The re-entrant vertex is the corner of the gable on this edge; RoofSplitLine has already
+        // failed when there is none.
+        int vx = RoofReentrantGables(e).First(q => q.Edge == edge).Vertex;
+        int g = line.Start, h = line.End;
+        // Các cạnh gốc từ đỉnh a tới trước đỉnh b, đi theo chiều vòng.
+        List<SplitEdge> ChordOf(int a, int b) { var r = new List<SplitEdge>(); for (int k = a; k != b; k = (k + 1) % n) r.Add(E[k]); return r; }
         // The cut edge gets an id one above the largest existing id, so it cannot collide with any
         // edge id already in use.
         int newEdge = MaxEdgeId(ids) + 1;
@@ -78,9 +80,9 @@ public static partial class ElementEdit
         // The new piece gets Jo cleared; only the kept piece keeps the original Jo value.
         var other = RoofPiece(e, ns, backN, nid, false) with { Jo = null };
         docN.Set(self); docN.Set(other);
-        // Elements that are not roofs, have no Up, and attach their top to the old roof now also
-        // attach to the new roof, so walls under either half stay attached.
-        foreach (var a in docN.All.Where(x => x.Fam != "roof" && x.Up is null && x.AttTop.Contains(e.Id)).ToList())
+        // Elements that are not roofs and attach their top to the old roof now also attach to the
+        // new roof, so walls under either half stay attached.
+        foreach (var a in docN.All.Where(x => x.Fam != "roof" && x.AttTop.Contains(e.Id)).ToList())
             docN.Set(a with { AttTop = BimElement.PackAtt(a.AttTop.Concat(new[] { nid }), a.Id) });
         var rc = CommitStep(doc, docN, "Chia " + word + " tại góc lõm");
         if (rc != null) return Result.Fail(rc);
@@ -130,7 +132,7 @@ public static partial class ElementEdit
         if (s.Points.Any(p => Math.Abs(p.Z) > 100)) return "Cao độ điểm sửa phải trong khoảng cộng trừ 100 m.";
         // Each line must join two different existing points; indices are zero-based, in the range
         // [0, Points.Count).
-        if (s.Lines.Any(l => l.A == l.B || l.A < 0 || l.B < 0 || l.A >= s.Points.Count || l.B >= s.Points.Count)) return "Đường chia không hợp lệ.";
+        if (s.Lines.Any(l => l.From == l.To || l.From < 0 || l.To < 0 || l.From >= s.Points.Count || l.To >= s.Points.Count)) return "Đường chia không hợp lệ.";
         // The pairwise check is O(n²); ShapeMaxPoints above limits how much work it does.
         for (int i = 0; i < s.Points.Count; i++)
             for (int j = i + 1; j < s.Points.Count; j++)
@@ -237,7 +239,7 @@ public static partial class ElementEdit
         P.RemoveAt(k);
         // Lines that touch the removed point are dropped, and indices above k shift down by one to
         // keep the remaining lines valid.
-        var Ls = sh.Lines!.Where(l => l.A != k && l.B != k).Select(l => (l.A > k ? l.A - 1 : l.A, l.B > k ? l.B - 1 : l.B)).ToList();
+        var Ls = sh.Lines!.Where(l => l.From != k && l.To != k).Select(l => (l.From > k ? l.From - 1 : l.From, l.To > k ? l.To - 1 : l.To)).ToList();
         var ns = new SlabShape { Points = P, Lines = Ls };
         return ns.Points.Count == 0 || ns.IsFlat ? null : ns;
     }

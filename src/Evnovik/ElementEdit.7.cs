@@ -261,7 +261,7 @@ public static partial class ElementEdit
             // unchanged, the method returns None below.
             if (Dist(fx, fy, m.X, m.Y) < 1e-6 && Math.Abs(bulge - e.Bulge) < 1e-12) continue;
             var snapXY = SnapEnd(lib, null, m.X, m.Y);
-            var nn = WithEnd(e with { Bulge = NormBulge(bulge) }, endA, snapXY.X, snapXY.Y, snapXY.Grids, out string? no);
+            var nn = WithEnd(e with { Bulge = NormBulge(bulge) }, endA, snapXY.X, snapXY.Y, snapXY.Grid, out string? no);
             if (nn == null) return Result.Fail(no!);
             if (!SameCurve(e, nn))
                 return Result.Fail(Cap(word) + " chỉ cắt, kéo theo đường định vị của nó (thẳng theo phương cũ, cung theo đường tròn cũ).");
@@ -366,12 +366,12 @@ public static partial class ElementEdit
         do { newId = BimElement.NewId(); } while (before.Get(newId) != null);
         var a1 = e with
         {
-            X2 = R6(snap.X), Y2 = R6(snap.Y), Grid2 = snap.Grids == null ? null : new List<string>(snap.Grids),
+            X2 = R6(snap.X), Y2 = R6(snap.Y), Grid2 = snap.Grid == null ? null : new List<string>(snap.Grid),
             Bulge = NormBulge(bHead), EndOff = 0, ZB = zMid, Rot = Deg(snap.X - ax, snap.Y - ay),
         };
         var a2 = e with
         {
-            Id = newId, X = R6(snap.X), Y = R6(snap.Y), Grid = snap.Grids == null ? null : new List<string>(snap.Grids),
+            Id = newId, X = R6(snap.X), Y = R6(snap.Y), Grid = snap.Grid == null ? null : new List<string>(snap.Grid),
             Bulge = NormBulge(bTail), StartOff = 0, ZA = zMid,
             Rot = Deg(bx - snap.X, by - snap.Y), Jo = null,
         };
@@ -408,7 +408,7 @@ public static partial class ElementEdit
         {
             Done = true, Ids = new List<string> { e.Id, newId },
             Report = "Đã tách " + word + " thành 2 đoạn: " + (len1 * 1000).ToString("N0", Vn) + " mm và " + (a2.PathLength * 1000).ToString("N0", Vn) + " mm"
-                + (snap.Grids != null ? ", chỗ tách bám giao trục" : "") + (hostedCopies.Count > 0 ? ", " + N(hostedCopies.Count) + " cửa sang đoạn sau" : "")
+                + (snap.Grid != null ? ", chỗ tách bám giao trục" : "") + (hostedCopies.Count > 0 ? ", " + N(hostedCopies.Count) + " cửa sang đoạn sau" : "")
                 + (phases > 0 ? ", đoạn sau giữ giai đoạn" : "") + (linked > 0 ? ", đoạn sau giữ liên kết tiến độ" : "")
                 + ". Ctrl+Z để hoàn tác.",
         };

@@ -87,8 +87,7 @@ public static partial class ElementEdit {
     public sealed record RoofReentrant(int Edge, int Vertex, bool In, bool Arc);
 
     /// <summary>
-    /// Private, so it is only built and read inside ElementEdit; the unnamed tuple makes A's parts
-    /// Item1 and Item2.
+    /// Private, so it is only built and read inside ElementEdit.
     /// </summary>
-    private sealed record SplitEdge((double, double) A, double Bu, int Id, RoofEdge R);
+    private sealed record SplitEdge((double X, double Y) A, double Bu, int Id, RoofEdge R);
 }

@@ -24,7 +24,7 @@ public static partial class ElementEdit
     const double Tol = 0.01;
     /// Cấu kiện theo tuyến ngắn nhất (50 mm).
     const double MinLength = 0.05;
-    const double RoofKeepTol = 0.001;
+    const double RoofKeepTol = 0.01;
     const double TrimTol = 0.001;
     const int GridCellsMax = 2000;
     const int ShapeMaxPoints = 500;
@@ -34,13 +34,22 @@ public static partial class ElementEdit
 
     static double R6(double v) => Math.Round(v, 6);
     static (double, double) Rd((double X, double Y) p) => (R6(p.X), R6(p.Y));
+    static double Rd(double v) => R6(v);
+
+    /// Khoảng cách từ a tới đường thẳng pq; t = vị trí chiếu của a trên pq (0 ở p, 1 ở q).
+    static double hkp((double X, double Y) a, (double X, double Y) p, (double X, double Y) q, out double t)
+    {
+        double dx = q.X - p.X, dy = q.Y - p.Y, L2 = dx * dx + dy * dy;
+        t = L2 < 1e-18 ? 0 : ((a.X - p.X) * dx + (a.Y - p.Y) * dy) / L2;
+        return L2 < 1e-18 ? Dist(a.X, a.Y, p.X, p.Y) : Math.Abs((a.X - p.X) * dy - (a.Y - p.Y) * dx) / Math.Sqrt(L2);
+    }
     static string N(long n) => n.ToString("N0", Vn);
     static double Dist(double ax, double ay, double bx, double by) => Math.Sqrt((bx - ax) * (bx - ax) + (by - ay) * (by - ay));
     static string Cap(string s) => string.IsNullOrEmpty(s) ? s : char.ToUpper(s[0], Vn) + s[1..];
     static double NormDeg(double d) { d = Math.Round(d % 360, 9); return d < 0 ? d + 360 : d; }
 
     /// Danh từ của thư viện (theo mẫu).
-    static string WordOf(string fam) => EvnovikLibrary.Instance.Get(fam)?.Template?.Word ?? "cấu kiện";
+    internal static string WordOf(string fam) => EvnovikLibrary.Instance.Get(fam)?.Template?.Word ?? "cấu kiện";
 
     static bool _hooked;
     /// Đăng ký nguồn loại của thư viện và phía 3D View một lần.
@@ -57,7 +66,7 @@ public static partial class ElementEdit
         err = null;
         var f = EvnovikLibrary.Instance.Get(fam);
         if (f == null) { err = "Không còn thư viện này trong dự án."; return null; }
-        if (!string.IsNullOrEmpty(type) && TypeService.Instance.Get(type)?.FamilyId != f.FamilyId) { err = "Không còn loại này trong thư viện " + f.Row.Name + "."; return null; }
+        if (!string.IsNullOrEmpty(type) && TypeService.Instance.Get(type)?.Family != f.FamilyId) { err = "Không còn loại này trong thư viện " + f.Row.Name + "."; return null; }
         return f;
     }
 
@@ -65,11 +74,11 @@ public static partial class ElementEdit
     static string? CommitStep(ElementDoc before, ElementDoc after, string label)
     {
         if (!ElementService.Instance.Commit(after, out var err)) return err;
-        try { if (!Bim3dUndoService.Instance.IsApplying) Bim3dUndoService.Instance.Push(new Undo(label, before, after)); } catch (Exception) { }
+        try { if (!Bim3dUndoService.Instance.IsApplying) Bim3dUndoService.Instance.Push(new ElementUndo(label, before, after)); } catch (Exception) { }
         return null;
     }
 
-    sealed class Undo(string label, ElementDoc before, ElementDoc after) : IBim3dUndoCommand
+    sealed class ElementUndo(string label, ElementDoc before, ElementDoc after) : IBim3dUndoCommand
     {
         public string Description => label;
         public string Tag => "elements";
@@ -192,7 +201,7 @@ public static partial class ElementEdit
 
     /// Trần nổi hệ ô (mẫu có vai trò lưới, vẽ phác, có ô).
     public static bool IsGridCeilingEl(BimElement? e) =>
-        e != null && e.IsSketch && (EvnovikTemplates.Get(e.Tpl)?.GridRoles.Count ?? 0) > 0 && e.GridO != null;
+        e != null && e.IsSketch && EvnovikLibrary.Instance.Get(e.Fam)?.IsGridCeiling == true;
 
     // ---------------------------------------------------------------- đặt
 
@@ -214,7 +223,7 @@ public static partial class ElementEdit
     }
 
     /// Đặt các cấu kiện vẽ phác (sàn, ram...) trong 1 bước hoàn tác.
-    static Result PlaceSketches(IReadOnlyList<SketchReq> parts)
+    internal static Result PlaceSketches(IReadOnlyList<SketchReq> parts)
     {
         EnsureHooked();
         if (parts.Count == 0) return Result.None();

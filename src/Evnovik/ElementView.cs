@@ -24,7 +24,7 @@ public sealed class ElementView
     {
         if (_inited) return;
         _inited = true;
-        ElementService.Instance.ViewChanged += _ => _ = Instance.PushAsync();
+        ElementService.Instance.ViewChanged += ids => { _ = Instance.PushAsync(); };
     }
 
     /// Tin của phần cấu kiện.
@@ -37,7 +37,7 @@ public sealed class ElementView
     public event System.Action? SelectionChanged;
 
     /// Khung gửi lựa chọn cuối (null = 3D View chính).
-    public LiveViewHost? SelectionSource { get; private set; }
+    internal LiveViewHost? SelectionSource { get; private set; }
 
     /// Ngữ cảnh ribbon cấu kiện của 3D View chính (JSON do trang gửi).
     public string MainCtx { get; private set; } = "";
@@ -77,7 +77,7 @@ public sealed class ElementView
     public void OnViewerMessage(string type, JsonElement msg) => OnViewerMessageFrom(type, msg, null);
 
     /// Tin "element…" của trang.
-    public void OnViewerMessageFrom(string type, JsonElement msg, LiveViewHost? src)
+    internal void OnViewerMessageFrom(string type, JsonElement msg, LiveViewHost? src)
     {
         switch (type)
         {
@@ -202,7 +202,7 @@ public sealed class ElementView
     }
 
     public Task ClearSelectionAsync() => Eval(SelectionSource, "select([])");
-    public Task ToastAsync(LiveViewHost? src, string text, int ms) => Eval(src, "toast(" + Js(text) + "," + ms + ")");
+    internal Task ToastAsync(LiveViewHost? src, string text, int ms) => Eval(src, "toast(" + Js(text) + "," + ms + ")");
     public Task PropsNowAsync() => Eval(SelectionSource, "props()");
     public Task FollowLevelAsync(string levelId) => Eval(null, "followLevel(" + Js(levelId) + ")");
     /// Chọn mọi cấu kiện cùng loại với <paramref name="id"/>.

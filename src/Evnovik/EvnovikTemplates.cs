@@ -64,8 +64,11 @@ public sealed class EvnovikTemplate
     public string OffsetName { get; init; } = "Dời mặt trên";
     public string ZJustDefault { get; init; } = "top";
     public bool ExtLeft { get; init; }
-    /// Vai trò lưới: cấu kiện bám giao trục (x, y).
-    public IReadOnlyList<string> GridRoles { get; init; } = System.Array.Empty<string>();
+    /// Vai trò của tham số trong trần nổi hệ ô: a, b = khổ ô hai phương, rep = kiểu lặp theo phần tử.
+    public IReadOnlyDictionary<string, string> GridRoles { get; init; } = new Dictionary<string, string>();
+    public string? GridRole(string role) => GridRoles.TryGetValue(role, out var k) ? k : null;
+    /// Cấu kiện theo tuyến có cao độ riêng hai đầu (dầm dốc).
+    public bool Slope { get; init; }
     public string JoinMat { get; init; } = "concrete";
     /// none | choice | always
     public string LoadBearingMode { get; init; } = "none";
@@ -121,12 +124,12 @@ public static class EvnovikTemplates
     {
         new() { Id = "footing", Name = "Móng", Word = "móng", Placement = "point", Json = PointPlanes, CategoryName = "Móng", CategoryKey = "footing",
                 RibbonGroup = "Kết cấu", RibbonOrder = 10, RibbonIcon = "M2,12 H14 V15 H2 Z M6,4 H10 V12 H6 Z", ZJustDefault = "top",
-                GridRoles = new[] { "x", "y" }, NameCode = "MO", MarkPrefix = "M", EstimateKind = "footing", InstanceBuiltins = Point, EstBuiltins = Concrete, Symbols = Cut },
+                NameCode = "MO", MarkPrefix = "M", EstimateKind = "footing", InstanceBuiltins = Point, EstBuiltins = Concrete, Symbols = Cut },
         new() { Id = "column", Name = "Cột", Word = "cột", Placement = "point", Stretch = true, Json = PointPlanes, CategoryName = "Cột", CategoryKey = "column",
                 RibbonGroup = "Kết cấu", RibbonOrder = 20, RibbonIcon = "M5,1 H11 V15 H5 Z", ZJustDefault = "bottom", HeightParam = "H",
-                GridRoles = new[] { "x", "y" }, NameCode = "CO", MarkPrefix = "C", EstimateKind = "column", InstanceBuiltins = Line, EstBuiltins = Concrete, Symbols = Cut },
+                NameCode = "CO", MarkPrefix = "C", EstimateKind = "column", InstanceBuiltins = Line, EstBuiltins = Concrete, Symbols = Cut },
         new() { Id = "beam", Name = "Dầm", Word = "dầm", Placement = "line", Json = LinePlanes, CategoryName = "Dầm", CategoryKey = "beam",
-                RibbonGroup = "Kết cấu", RibbonOrder = 30, RibbonIcon = "M1,6 H15 V10 H1 Z", NameCode = "DA", MarkPrefix = "D", EstimateKind = "beam",
+                RibbonGroup = "Kết cấu", RibbonOrder = 30, RibbonIcon = "M1,6 H15 V10 H1 Z", Slope = true, NameCode = "DA", MarkPrefix = "D", EstimateKind = "beam",
                 InstanceBuiltins = Line, EstBuiltins = Concrete, Symbols = Cut },
         new() { Id = "wall", Name = "Tường", Word = "tường", Placement = "line", Json = LinePlanes, Layers = true, WallLayers = true, HeightParam = "H",
                 CategoryName = "Tường", CategoryKey = "wall", RibbonGroup = "Kiến trúc", RibbonOrder = 40, RibbonIcon = "M1,4 H15 V12 H1 Z",
@@ -137,7 +140,8 @@ public static class EvnovikTemplates
                 VoidMarginParam = "voidMargin", NameCode = "SA", MarkPrefix = "S", EstimateKind = "floor", InstanceBuiltins = Sketch, EstBuiltins = Concrete, Symbols = Cut },
         new() { Id = "ceiling", Name = "Trần", Word = "trần", Placement = "sketch", BodyUp = true, Json = SketchPlanes, Layers = true, LayerCoreName = "Tấm trần",
                 OffsetName = "Cao độ trần", CategoryName = "Trần", CategoryKey = "ceiling", RibbonGroup = "Kiến trúc", RibbonOrder = 60,
-                RibbonIcon = "M1,4 H15 V6 H1 Z", JoinMat = "other", NameCode = "TR", MarkPrefix = "TR", InstanceBuiltins = Sketch, Symbols = Cut },
+                RibbonIcon = "M1,4 H15 V6 H1 Z", JoinMat = "other",
+                GridRoles = new Dictionary<string, string> { ["a"] = "OA", ["b"] = "OB", ["rep"] = "OLap" }, NameCode = "TR", MarkPrefix = "TR", InstanceBuiltins = Sketch, Symbols = Cut },
         new() { Id = "roof", Name = "Mái", Word = "mái", Placement = "sketch", BodyUp = true, Roof = true, Json = SketchPlanes, Layers = true, LayerCoreName = "Bản mái",
                 RoofSlopeParam = "roofSlope", RoofOverParam = "roofOver", CategoryName = "Mái", CategoryKey = "roof", RibbonGroup = "Kiến trúc", RibbonOrder = 70,
                 RibbonIcon = "M1,12 L8,3 L15,12 Z", NameCode = "MA", MarkPrefix = "MA", EstimateKind = "floor", InstanceBuiltins = Sketch, EstBuiltins = Concrete, Symbols = Cut },

@@ -20,6 +20,10 @@ public sealed record RoofEdge
     /// </summary>
     public static readonly RoofEdge Default = new();
 
+    public RoofEdge() { }
+    /// <summary>Đua mái và định dốc; null = theo mặc định.</summary>
+    public RoofEdge(double? overhang, bool? defines) { Overhang = overhang; Defines = defines; }
+
     public bool? Defines { get; init; }
     public double? Slope { get; init; }
     public double? Overhang { get; init; }
