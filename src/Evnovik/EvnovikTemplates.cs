@@ -59,7 +59,7 @@ public sealed class EvnovikTemplate
     public string RoofSlopeParam { get; init; } = "";
     public string RoofOverParam { get; init; } = "";
     public string VoidMarginParam { get; init; } = "";
-    public double VoidMarginDefault { get; init; }
+    public double? VoidMarginDefault { get; init; }
     public bool VoidOnly { get; init; }
     public string OffsetName { get; init; } = "Dời mặt trên";
     public string ZJustDefault { get; init; } = "top";

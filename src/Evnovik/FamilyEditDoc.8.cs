@@ -121,7 +121,7 @@ public sealed partial class FamilyEditDoc
 
     public static readonly (string, string)[] LineViews = [("plan", "Mặt bằng"), ("front", "Mặt đứng")];
 
-    public static readonly (string, string)[] Lods = [("coarse", "Thô"), ("medium", "Vừa"), ("fine", "Chi tiết")];
+    public static readonly (string Key, string Text)[] Lods = [("coarse", "Thô"), ("medium", "Vừa"), ("fine", "Chi tiết")];
 
     /// <summary>Viết lại một trường chữ của đối tượng qua bộ đổi biểu thức.</summary>
     private static void RewriteText(JsonObject o, string k, string where, ref OffsetPass pass)

@@ -34,6 +34,9 @@ public sealed record FamilyEditSolid(
 {
   /// <summary>The <c>solid</c> / <c>void:host</c> / <c>void:self</c> key.</summary>
   public string KindKey => Kind == "void" ? "void:" + (Cuts == "host" ? "host" : "self") : "solid";
+  public bool IsVoid => Kind == "void";
+  public string Label => Name.Length > 0 ? Name : Id;
+  public string? Material => Mat;
 }
 
 /// <summary>

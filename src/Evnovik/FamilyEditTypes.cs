@@ -6,19 +6,15 @@ using System.Windows.Media;
 namespace GalvoFen.Evnovik;
 
 /// Một mặt tham chiếu: của nguồn hoặc của mẫu (Template), mặt gốc (Origin), mặt do kích thước mẫu đẩy (Driven).
-public sealed record FamilyEditPlane(string Id, string Name, string Axis, string Ref, bool Template, bool Origin, string Driven)
-{
-    /// Vị trí mặt theo hình loại đang sửa (0 khi chưa tính).
-    public double At { get; init; }
-}
+public sealed record FamilyEditPlane(string Id, string Name, string Axis, string Ref, bool Template, bool Origin, string Driven);
 
 /// Kích thước giữa 2 mặt song song, hoặc chuỗi mặt cách đều (Eq).
 public sealed record FamilyEditDim(string Id, string From, string To, string Value, IReadOnlyList<string>? Eq, string Axis)
 {
     public bool IsEq => Eq is { Count: > 1 };
     public string Label => IsEq ? "EQ " + string.Join(" ", Eq!) : From + " → " + To + " = " + Value;
-    /// Mặt đầu và mặt cuối của chuỗi cách đều.
-    public string Ref => IsEq ? Eq![0] + " → " + Eq![^1] : From;
+    /// Tổng khoảng của chuỗi cách đều khi ghi bằng số (0 khi là công thức).
+    public double Ref => double.TryParse(Value, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var v) ? v : 0;
 }
 
 /// Tham số hoặc kích thước đẩy một mặt; Slope = mặt đi bao nhiêu khi giá đổi 1.
@@ -80,7 +76,7 @@ public sealed class FamilyEditPlaneRow : FamilyEditRowBase<FamilyEditPlaneRow>
     public FamilyEditPlaneRow(FamilyEditPlane p, string id, string note, string axis, List<string> axes,
         string reference, List<string> refs, string pos, System.Action<FamilyEditPlaneRow, string, string> commit) : base(commit)
     {
-        Plane = p; Id = id; Note = note; _name = p.Name; Axis = axis; Axes = axes; _ref = reference; Refs = refs; Pos = pos;
+        Plane = p; Id = id; Note = note; _name = p.Name; Axis = axis; Axes = axes; _ref = reference; Refs = refs; PosText = pos;
     }
     public FamilyEditPlane Plane { get; }
     public string Id { get; }
@@ -91,7 +87,7 @@ public sealed class FamilyEditPlaneRow : FamilyEditRowBase<FamilyEditPlaneRow>
     public List<string> Axes { get; }
     public string Ref { get => _ref; set => Set(ref _ref, value, "ref"); }
     public List<string> Refs { get; }
-    public string Pos { get; }
+    public string PosText { get; }
 }
 
 public sealed class FamilyEditDimRow : FamilyEditRowBase<FamilyEditDimRow>
@@ -100,7 +96,7 @@ public sealed class FamilyEditDimRow : FamilyEditRowBase<FamilyEditDimRow>
     public FamilyEditDimRow(FamilyEditDim d, string id, string text, string axis, int axisIndex, string from, string to,
         string value, string measured, string label, System.Action<FamilyEditDimRow, string, string> commit) : base(commit)
     {
-        Dim = d; Id = id; Text = text; Axis = axis; AxisIndex = axisIndex; _from = from; _to = to; _value = value; Measured = measured; Label = label;
+        Dim = d; Id = id; Text = text; Axis = axis; AxisIndex = axisIndex; _from = from; _to = to; _value = value; NowText = measured; Label = label;
     }
     public FamilyEditDim Dim { get; }
     public string Id { get; }
@@ -111,7 +107,7 @@ public sealed class FamilyEditDimRow : FamilyEditRowBase<FamilyEditDimRow>
     public string From { get => _from; set => Set(ref _from, value, "from"); }
     public string To { get => _to; set => Set(ref _to, value, "to"); }
     public string Value { get => _value; set => Set(ref _value, value, "value"); }
-    public string Measured { get; }
+    public string NowText { get; }
     public string Label { get; }
 }
 
@@ -164,7 +160,7 @@ public sealed class FamilyEditLineRow : FamilyEditRowBase<FamilyEditLineRow>
     }
     public string Id { get; }
     public string View { get; }
-    public string ViewName => FamilyEditDoc.LineViewName(View);
+    public string ViewText => FamilyEditDoc.LineViewName(View);
     public int Count { get; }
     public List<FamilyEditOpt> Subs { get; }
     public string Name { get => _name; set => Set(ref _name, value, "name"); }
@@ -172,6 +168,16 @@ public sealed class FamilyEditLineRow : FamilyEditRowBase<FamilyEditLineRow>
     public string When { get => _when; set => Set(ref _when, value, "when"); }
     public string Lod { get => _lod; set => Set(ref _lod, value, "lod"); }
     public bool Closed { get => _closed == "true"; set => Set(ref _closed, value ? "true" : "false", "closed"); }
+}
+
+public partial class FamilyEditWIN
+{
+    internal static readonly System.Globalization.CultureInfo Vn = System.Globalization.CultureInfo.GetCultureInfo("vi-VN");
+    static readonly Brush ErrBrush = Frozen(Colors.IndianRed), IdleBrush = Frozen(Colors.Gray),
+        OkBrush = Frozen(Colors.SeaGreen), WarnBrush = Frozen(Colors.DarkOrange);
+    static Brush Frozen(Color c) { var b = new SolidColorBrush(c); b.Freeze(); return b; }
+    /// Khối hiện trên mặt bằng.
+    bool InMain(string id) => _doc.SolidInPlan(id);
 }
 
 /// Các mức tham chiếu của mặt trong họ.

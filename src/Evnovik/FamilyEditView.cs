@@ -37,6 +37,9 @@ public static class FamilyEditView
     private static readonly Typeface Face = new Typeface("Segoe UI");
 
     /// <summary>(trục ngang, trục đứng, trục sâu) khi nhìn theo hướng đã chọn.</summary>
+    /// <summary>Số thứ tự của trục: x 0, y 1, z 2 (khác: -1).</summary>
+    public static int AxisIndex(string axis) => axis switch { "x" => 0, "y" => 1, "z" => 2, _ => -1 };
+
     public static (string H, string V, string Depth) Axes(string view) => view switch
     {
         "front" => ("x", "z", "y"),

@@ -378,7 +378,7 @@ public partial class FamilyEditWIN
     {
         _shape = _doc.Shape(_type);
         // Plane positions are shown only when the shape built; otherwise the column is blank.
-        double? pos = _shape?.Pos;
+        var pos = _shape?.Pos;
         double k = _doc.LenK;
 
         var planes = _doc.Planes;
@@ -386,7 +386,7 @@ public partial class FamilyEditWIN
             p, p.Id, PlaneNote(p),
             p.Axis, WithValue(_doc.PlaneAxes(), p.Axis),
             p.Ref, p.Template ? new List<string>() : DataDatabase.FamilyRefs.ToList(),
-            pos.HasValue ? FamilyEditDoc.Num(p.At * k) : "",
+            pos != null && pos.TryGetValue(p.Id, out var at) ? FamilyEditDoc.Num(at * k) : "",
             CommitPlane)).ToList();
         GridPlanes.ItemsSource = planeRows;
         GridPlanes.SelectedItem = planeRows.FirstOrDefault(x => x.Id == _selPlane);

@@ -8,7 +8,6 @@ using System.Windows.Input;
 using System.Windows.Media.Imaging;
 using System.Windows.Threading;
 using GalvoFen.Controls;
-using GalvoFen.Resources;
 using GalvoFen.Services;
 using GalvoFen.Types;
 using Microsoft.Win32;

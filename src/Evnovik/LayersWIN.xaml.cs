@@ -36,7 +36,7 @@ namespace GalvoFen.Evnovik
         private int _projectN;
 
         public static IReadOnlyList<Opt> FnOptions { get; } = EvnovikLayerSet.Functions
-            .Select(f => new Opt { Value = f.Value, Label = f.Label }).ToList();
+            .Select(f => new Opt { Value = f.Id, Label = f.Name }).ToList();
 
         private static readonly string[] Common = { "Gạch ceramic", "Gạch granite", "Đá granite tự nhiên", "Gỗ công nghiệp", "Vữa xi măng M75", "Vữa xi măng M50", "Vữa tạo dốc", "Bê tông lót M100", "Màng chống thấm", "Sơn chống thấm", "Vữa trát trần", "Sơn nước", "Thạch cao", "Tấm cách nhiệt XPS" };
         private static readonly string[] CommonCeil = { "Tấm thạch cao", "Tấm thạch cao chống ẩm", "Bả matit", "Sơn lót kháng kiềm", "Sơn phủ nội thất", "Sơn nước trong nhà", "Vữa trát trần", "Khung xương trần chìm", "Khung xương trần nổi", "Bông thủy tinh", "Tấm cách nhiệt XPS", "Tấm nhôm", "Tấm PVC", "Gỗ ốp trần" };
@@ -63,7 +63,7 @@ namespace GalvoFen.Evnovik
             public override string ToString() => Label;
         }
 
-        private List<Opt> _refOptions = EvnovikLayerSet.Refs.Select(f => new Opt { Value = f.Value, Label = f.Label }).ToList();
+        private List<Opt> _refOptions = EvnovikLayerSet.Refs.Select(f => new Opt { Value = f.Id, Label = f.Name }).ToList();
         private string _coreName = "Lõi kết cấu";
         private string _offName = "Dời mặt trên";
         private readonly ObservableCollection<LayerRow> _rows = new ObservableCollection<LayerRow>();
@@ -82,7 +82,7 @@ namespace GalvoFen.Evnovik
             _coreEdit = coreEdit && coreMm.HasValue;
             _wall = wall;
             _up = !wall && (tpl?.BodyUp ?? false);
-            if (tpl != null && !wall) { _refOptions = EvnovikLayerSet.RefsFor(tpl).Select(f => new Opt { Value = f.Value, Label = f.Label }).ToList(); _coreName = tpl.LayerCoreName; _offName = tpl.OffsetName; }
+            if (tpl != null && !wall) { _refOptions = EvnovikLayerSet.RefsFor(tpl).Select(f => new Opt { Value = f.Id, Label = f.Name }).ToList(); _coreName = tpl.LayerCoreName; _offName = tpl.OffsetName; }
             TxtTitle.Text = title;
             if (wall) WallMode(); else if (_up) UpMode();
 

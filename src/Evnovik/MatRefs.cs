@@ -1,3 +1,4 @@
+using System.IO;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
@@ -13,7 +14,7 @@ namespace GalvoFen.Evnovik;
 // hoặc một cấu kiện (thân) trỏ vào vật liệu dự án bằng liên kết
 // cứng, không bao giờ bằng tên.
 
-public enum MatUse { Body, Layer, Part }
+public enum MatUse { Body, Layer, Part, Structure = Body, Structural = Body, Finish = Part }
 
 /// <summary>
 /// Nâng cấp tài liệu: tách "Tên" gõ tay thành vật liệu dự án có

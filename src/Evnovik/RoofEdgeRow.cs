@@ -2,9 +2,6 @@ using System.ComponentModel;
 using System.Globalization;
 using System.Runtime.CompilerServices;
 using System.Text.Json;
-using GalvoFen.Ifc;
-using GalvoFen.Ui;
-using GalvoFen.Ui.Dialogs;
 using Microsoft.Win32;
 
 namespace GalvoFen.Evnovik

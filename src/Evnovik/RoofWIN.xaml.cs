@@ -32,7 +32,7 @@ public partial class RoofWIN : Window
     private static readonly Brush Fill = new SolidColorBrush(Color.FromArgb(0x22, 0x8D, 0x3A, 0x24));
     private static readonly Brush ErrFill = new SolidColorBrush(Color.FromArgb(0x22, 0xC6, 0x28, 0x28));
     private static readonly Brush Rf06B = new SolidColorBrush(Color.FromRgb(0xB0, 0x00, 0x20));
-    private readonly Model.BimElement _e;
+    private readonly BimElement _e;
     private readonly string _word;
     private readonly double _c, _s, _defS, _defO;
     private readonly List<List<List<(double X, double Y)>>> _geo;
@@ -48,7 +48,7 @@ public partial class RoofWIN : Window
     private List<Rf06> _rf = new();
     private string _pvInfo = "", _pvErr;
 
-    private RoofWIN(Model.BimElement e)
+    private RoofWIN(BimElement e)
     {
         InitializeComponent();
         _e = e;

@@ -92,7 +92,7 @@ public partial class ShapeWIN : Window
                 map[i] = row;
             }
             foreach (var l in sh.Lines)
-                if (map.TryGetValue(l.A, out var a1) && map.TryGetValue(l.B, out var b1)) _lines.Add((a1, b1));
+                if (map.TryGetValue(l.From, out var a1) && map.TryGetValue(l.To, out var b1)) _lines.Add((a1, b1));
         }
         Renumber();
         GridPts.ItemsSource = _rows;
