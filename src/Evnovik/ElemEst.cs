@@ -39,6 +39,8 @@ public sealed class ElemEstEl
     public bool Ok { get; set; }
     public string Tpl { get; set; } = "";
     public string Fam { get; set; } = "";
+    /// Vật liệu nối: concrete | masonry | other.
+    public string Mat { get; set; } = "";
     public string TypeName { get; set; } = "";
     public string Mark { get; set; } = "";
     public string Level { get; set; } = "";
@@ -64,7 +66,7 @@ public sealed class ElemEstLine : INotifyPropertyChanged
     public string LevelId { get; init; } = "";
     public string Level { get; init; } = "";
     public string Work { get; init; } = "";
-    public string KindCodes { get; init; } = "";
+    public string[] KindCodes { get; init; } = [];
     public string Kinds { get; init; } = "";
     public string What { get; init; } = "";
     public string Detail { get; init; } = "";

@@ -249,6 +249,46 @@ public static partial class ElementEdit
         return cerr != null ? Result.Fail(cerr) : new Result { Done = true, Ids = ids, Report = "Đã đặt " + N(ids.Count) + " " + w + ". Ctrl+Z để hoàn tác." };
     }
 
+    /// Đặt cấu kiện điểm tại mọi giao điểm của các trục chọn; mẫu kéo giãn theo tầng thì chia theo tầng khi Split.
+    public static Result AtCrossings(GridPlaceReq r)
+    {
+        EnsureHooked();
+        var f = CheckFam(r.Fam, r.Type, out var err);
+        if (f == null) return Result.Fail(err!);
+        var word = WordOf(f.FamilyId);
+        var b = BuildingService.Instance.Doc;
+        if (!b.Levels.Any(l => l.Id == r.Base)) return Result.Fail("Không có tầng này: chọn lại tầng.");
+        bool stretch = f.Template?.Stretch == true && r.Top.Length > 0;
+        var segs = new List<Segment>();
+        if (stretch)
+        {
+            if (CheckLineTop(f.Template, b, r.Base, r.BaseOff, r.Top, r.TopOff, out _) is { } te) return Result.Fail(te);
+            double z0 = b.Levels.First(l => l.Id == r.Base).Elev, z1 = b.Levels.First(l => l.Id == r.Top).Elev;
+            var mid = r.Split ? b.Levels.Where(l => l.Elev > z0 + 1e-6 && l.Elev < z1 - 1e-6).OrderBy(l => l.Elev).Select(l => l.Id).ToList() : new List<string>();
+            var stops = new List<string> { r.Base }; stops.AddRange(mid); stops.Add(r.Top);
+            for (int i = 0; i + 1 < stops.Count; i++)
+                segs.Add(new Segment(stops[i], i == 0 ? r.BaseOff : 0, stops[i + 1], i + 2 == stops.Count ? r.TopOff : 0));
+        }
+        else segs.Add(new Segment(r.Base, r.BaseOff, "", 0));
+        var sel = r.Grids?.ToHashSet(StringComparer.Ordinal);
+        var cs = Crossings(b).Where(c => sel == null || (sel.Contains(c.A) && sel.Contains(c.B))).ToList();
+        if (cs.Count == 0) return Result.Fail("Các trục chọn không cắt nhau.");
+        if (cs.Count * segs.Count > 20000) return Result.Fail("Quá nhiều " + word + " (" + N(cs.Count * segs.Count) + ") trong 1 lần đặt.");
+        var doc = ElementService.Instance.Doc; var work = doc.Clone();
+        var ids = new List<string>(); int skipped = 0;
+        foreach (var c in cs)
+            foreach (var sg in segs)
+            {
+                if (doc.All.Any(e => e.Tpl == f.Row.Tpl && !e.IsLine && e.Base == sg.Base && Dist(e.X, e.Y, c.X, c.Y) < Tol)) { skipped++; continue; }
+                var e = NewEl(f, r.Type, c.X, c.Y, r.Rot, sg, new List<string> { c.A, c.B });
+                work.Set(e); ids.Add(e.Id);
+            }
+        if (ids.Count == 0) return Result.None("Các giao trục chọn đều đã có " + word + ".");
+        err = CommitStep(doc, work, "Đặt " + N(ids.Count) + " " + word + " tại giao trục");
+        return err != null ? Result.Fail(err) : new Result { Done = true, Ids = ids, Skipped = skipped,
+            Report = "Đã đặt " + N(ids.Count) + " " + word + " tại giao trục" + (skipped > 0 ? ", bỏ qua " + N(skipped) + " chỗ đã có" : "") + ". Ctrl+Z để hoàn tác." };
+    }
+
     /// Đặt loại vào tầng thấp nhất tại gốc toạ độ dự án (mặt bằng đang mở sẽ cho kéo đến chỗ cần).
     public static Result PlaceOnLevel(string fam, string type)
     {

@@ -137,7 +137,7 @@ public sealed class EvnovikParam
     /// Mã sid để làm tiêu đề chia nhóm trong bảng.
     public string Sid { get; init; } = "";
     /// Các lựa chọn (giá trị, nhãn).
-    public System.Collections.Generic.List<(string Value, string Label)> Options { get; init; } = new();
+    public System.Collections.Generic.List<(string Key, string Text)> Options { get; init; } = new();
     public object? Default { get; init; }
     public double? Min { get; init; }
     public double? Max { get; init; }

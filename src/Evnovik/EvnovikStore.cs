@@ -7,6 +7,7 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using GalvoFen.Services;
 using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Storage;
 
 namespace GalvoFen.Evnovik;
 
@@ -18,7 +19,7 @@ public sealed class EvnovikRow
     public string Tpl { get; init; } = "";
     public int Rev { get; init; }
     public string Json { get; set; } = "";
-    public byte[]? Preview { get; init; }
+    public byte[]? Preview { get; set; }
     public string SrcPath { get; set; } = "";
     public string LoadedAt { get; set; } = "";
 
@@ -37,6 +38,7 @@ public sealed class EvnovikLayer
     public string Mat { get; set; } = "";
     public double T { get; set; }
     public bool Var { get; set; }
+    public EvnovikLayer Clone() => (EvnovikLayer)MemberwiseClone();
 }
 
 /// Những gì EvnovikMigrate.Upgrade đã làm với một file cũ.
@@ -45,6 +47,8 @@ public sealed class EvnovikUpgradeInfo
     public int From { get; set; }
     public string? Core { get; set; }
     public List<string>? CoreCandidates { get; set; }
+    /// Tham số đã đổi khoá vì trùng tên dựng sẵn: khoá cũ → khoá mới.
+    public Dictionary<string, string> Renames { get; } = new();
 }
 
 /// SQL thô trên CSDL dự án.

@@ -20,6 +20,8 @@ public sealed class EvnovikBuiltin
     public string None { get; init; } = "";
     public string Tip { get; init; } = "";
     public List<(string Key, string Text)> Options { get; init; } = new();
+    /// Chọn được theo loại hoặc theo cấu kiện.
+    public bool ByChoice { get; init; }
 }
 
 /// Một kiểu nét ký hiệu của mẫu trên một hình chiếu.
@@ -47,6 +49,8 @@ public sealed class EvnovikTemplate
     public bool Layers { get; init; }
     public bool WallLayers { get; init; }
     public string LayerCoreName { get; init; } = "Lõi kết cấu";
+    /// Mốc cao độ chọn được của cấu tạo (null = top, core).
+    public IReadOnlyList<string>? LayerRefs { get; init; }
     public string Group { get; init; } = "Kết cấu công trình";
     public string CategoryName { get; init; } = "";
     public string CategoryKey { get; init; } = "";
@@ -92,7 +96,7 @@ public static class EvnovikTemplates
 {
     static EvnovikBuiltin B(string key, string name, string group = "Ràng buộc", string data = "text") => new() { Key = key, Name = name, Group = group, Data = data };
 
-    static readonly EvnovikBuiltin[] Point = { B("baseLevel", "Tầng tham chiếu"), B("baseOffset", "Dời mặt trên", data: "length"), B(EvnovikFamily.MaterialKey, "Vật liệu kết cấu", "Vật liệu") };
+    static readonly EvnovikBuiltin[] Point = { B("baseLevel", "Tầng tham chiếu"), B("baseOffset", "Dời mặt trên", data: "length"), new() { Key = EvnovikFamily.MaterialKey, Name = "Vật liệu kết cấu", Group = "Vật liệu", ByChoice = true } };
     static readonly EvnovikBuiltin[] Line = { B("baseLevel", "Tầng tham chiếu"), B("baseOffset", "Dời chân", data: "length"), B("topLevel", "Tầng đỉnh"),
         B("topOffset", "Dời đỉnh", data: "length"), B("yJust", "Canh ngang"), B("zJust", "Canh đứng"), B(EvnovikFamily.MaterialKey, "Vật liệu kết cấu", "Vật liệu") };
     static readonly EvnovikBuiltin[] Sketch = { B("baseLevel", "Tầng"), B("baseOffset", "Dời mặt trên", data: "length"), B(EvnovikFamily.MaterialKey, "Vật liệu kết cấu", "Vật liệu") };
@@ -138,11 +142,11 @@ public static class EvnovikTemplates
         new() { Id = "floor", Name = "Sàn", Word = "sàn", Placement = "sketch", Json = SketchPlanes, Layers = true, SketchSlope = true, LayerCoreName = "Bản sàn",
                 CategoryName = "Sàn", CategoryKey = "floor", RibbonGroup = "Kết cấu", RibbonOrder = 50, RibbonIcon = "M1,7 H15 V10 H1 Z",
                 VoidMarginParam = "voidMargin", NameCode = "SA", MarkPrefix = "S", EstimateKind = "floor", InstanceBuiltins = Sketch, EstBuiltins = Concrete, Symbols = Cut },
-        new() { Id = "ceiling", Name = "Trần", Word = "trần", Placement = "sketch", BodyUp = true, Json = SketchPlanes, Layers = true, LayerCoreName = "Tấm trần",
+        new() { Id = "ceiling", Name = "Trần", Word = "trần", Placement = "sketch", BodyUp = true, Json = SketchPlanes, Layers = true, LayerCoreName = "Tấm trần", LayerRefs = new[] { "bottom", "core" },
                 OffsetName = "Cao độ trần", CategoryName = "Trần", CategoryKey = "ceiling", RibbonGroup = "Kiến trúc", RibbonOrder = 60,
                 RibbonIcon = "M1,4 H15 V6 H1 Z", JoinMat = "other",
                 GridRoles = new Dictionary<string, string> { ["a"] = "OA", ["b"] = "OB", ["rep"] = "OLap" }, NameCode = "TR", MarkPrefix = "TR", InstanceBuiltins = Sketch, Symbols = Cut },
-        new() { Id = "roof", Name = "Mái", Word = "mái", Placement = "sketch", BodyUp = true, Roof = true, Json = SketchPlanes, Layers = true, LayerCoreName = "Bản mái",
+        new() { Id = "roof", Name = "Mái", Word = "mái", Placement = "sketch", BodyUp = true, Roof = true, Json = SketchPlanes, Layers = true, LayerCoreName = "Bản mái", LayerRefs = new[] { "bottom", "core", "top" },
                 RoofSlopeParam = "roofSlope", RoofOverParam = "roofOver", CategoryName = "Mái", CategoryKey = "roof", RibbonGroup = "Kiến trúc", RibbonOrder = 70,
                 RibbonIcon = "M1,12 L8,3 L15,12 Z", NameCode = "MA", MarkPrefix = "MA", EstimateKind = "floor", InstanceBuiltins = Sketch, EstBuiltins = Concrete, Symbols = Cut },
         new() { Id = "door", Name = "Cửa đi", Word = "cửa đi", Placement = "hosted", Json = PointPlanes, HostParam = "t", CategoryName = "Cửa đi", CategoryKey = "door",

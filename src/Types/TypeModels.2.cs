@@ -283,8 +283,8 @@ public sealed class TypeRuleIssue
 public sealed class TypeComputed
 {
     public Dictionary<string, object?> Values { get; init; } = new(StringComparer.Ordinal);
-    public Dictionary<string, bool> Relevant { get; init; } = new(StringComparer.Ordinal);   // Thông số nào có nghĩa với giá trị hiện tại (thiếu = có)
-    public List<TypeRuleIssue> Issues { get; init; } = new();
+    public Dictionary<string, bool> Relevant { get; set; } = new(StringComparer.Ordinal);   // Thông số nào có nghĩa với giá trị hiện tại (thiếu = có)
+    public List<TypeRuleIssue> Issues { get; set; } = new();
     public bool HasError => Issues.Any(i => i.IsError);
     public string? FirstError => Issues.FirstOrDefault(i => i.IsError)?.Message;
     /// <summary>

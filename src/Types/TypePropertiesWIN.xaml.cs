@@ -516,7 +516,7 @@ public partial class TypePropertiesWIN : Window
         }
 
         // Thông số số hoặc có cách đọc riêng: đọc chuỗi đã gõ, sai thì báo và trả lại giá trị cũ.
-        if (def.Kind == ParamKind.Number || def.Read != null)
+        if (def.Kind == ParamKind.Num || def.Read != null)
         {
             // A failed parse leaves the stored value as it was and puts its text back in the row.
             // _dirty is not set.
