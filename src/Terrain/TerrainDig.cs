@@ -135,6 +135,12 @@ public sealed class TerrainDigLane
 
 public static class TerrainDigUi
 {
+    /// <summary>Góc quay gầu thường dùng (độ).</summary>
+    public static List<TerrainOption> Swings { get; } = new() { new("90", "90°"), new("120", "120°"), new("135", "135°"), new("180", "180°") };
+    /// <summary>Loại đợt đào.</summary>
+    public static List<TerrainOption> Kinds { get; } = new()
+    { new("main", "Cả hố"), new("local", "Cục bộ đài móng"), new("free", "Vùng vẽ"), new("level", "Theo cao độ") };
+
     /// <summary>Bề rộng luống theo máy: dây cung quét của gầu, 2·R·sin(góc/2).</summary>
     public static double LaneWidth(double reach, double swingDeg)
         => 2 * reach * Math.Sin(swingDeg * Math.PI / 360);

@@ -178,7 +178,7 @@ namespace GalvoFen.Terrain
 
         /// <summary>Thông tin công tác gắn kèm của hạng mục đang chọn.</summary>
         static void ShowTask(TextBlock tb, Button off, TaskLink t, string none,
-            Dictionary<string, List<SiteTaskRow>> cache)
+            Dictionary<string, List<SiteTaskRow>> cache = null)
         {
             off.IsEnabled = t != null;
             if (t == null) { tb.Text = none; tb.ToolTip = null; return; }

@@ -149,7 +149,7 @@ namespace GalvoFen.Terrain
         /// Selects the hole and shows its rows before posting the message, so the user sees the
         /// rows the message refers to.
         /// </summary>
-        private void ShowHoleStatus(string m, TerrainHoleVM hole)
+        private void FocusHole(TerrainHoleVM hole, string m)
         {
             GridHoles.SelectedItem = hole;
             GridHoleRows.ItemsSource = hole.Rows;

@@ -365,6 +365,16 @@ public partial class TerrainWIN
                 added.Add(r.Layer.Trim());
             }
         var list = holes.Select(HoleFileToBorehole).ToList();
+        // Hố trong file → hố khoan của dự án; lớp theo tên (đã thêm ở trên) → Id lớp.
+        TerrainBorehole HoleFileToBorehole(TerrainHoleFile.Hole h) => new TerrainBorehole
+        {
+            Id = TerrainSoils.NewHoleId(), Name = h.Name.Trim(), X = h.X, Y = h.Y, Z = h.Z,
+            Rows = h.Rows.OrderBy(r => r.Bottom).Select(r => new TerrainHoleRow
+            {
+                Layer = doc.Layers.FirstOrDefault(l => string.Equals(l.Name.Trim(), r.Layer.Trim(), StringComparison.OrdinalIgnoreCase))?.Id ?? "",
+                Bottom = r.Bottom,
+            }).ToList(),
+        };
         if (doc.Boreholes.Count > 0)
         {
             var thay = BTMessage.Confirm("Thay toàn bộ " + doc.Boreholes.Count + " hố khoan đang có bằng " + list.Count + " hố trong file?\nChọn Không: thêm vào (hố trùng tên được thay).",

@@ -360,7 +360,7 @@ public partial class TerrainWIN
         BtnShoreDesign.IsEnabled = BtnShoreDesignNew.IsEnabled = false;
         Status("Đang mở mặt bằng để thiết kế hệ chống hố \"" + pitName + "\"...", false);
         (bool ok, string msg) r;
-        try { r = await PlanViewService.OpenShoreDesignAsync(pitId, useEmpty); }
+        try { r = await PlanViewService.EnterShoreDesignAsync(pitId, useEmpty); }
         catch (Exception e) { r = (false, "Không mở được mặt bằng: " + e.Message); }
         // The window may close while the call is awaited. Nothing is touched afterwards.
         if (_closed) return;

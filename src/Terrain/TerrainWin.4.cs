@@ -168,7 +168,7 @@ public sealed class TerrainEdgeRow(int no, double len, string kind) : TerrainRow
 
 /// <summary>Một dòng bảng tổng hợp khối lượng lớp đất.</summary>
 public sealed class TerrainVolRow : TerrainRowBase {
-	public TerrainVolRow(string pit, string pitFull, string stage, string layer, string grade, double vol, string unit, bool bold) {
+	public TerrainVolRow(string pit, string pitFull, string stage, string layer, string grade, double vol, string unit, bool bold = false) {
 		Pit = pit; PitFull = pitFull; Stage = stage; Layer = layer; Grade = grade; Vol = vol; Unit = unit; Bold = bold;
 	}
 	public string Unit { get; }
