@@ -1,0 +1,159 @@
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
+using GalvoFen.Evnovik;
+using GalvoFen.Models;
+using GalvoFen.Services;
+
+namespace GalvoFen.Terrain;
+
+/// <summary>
+/// Khối lượng địa hình → dòng dự toán: đào hố theo cấp đất, đắp trả, san nền (đào theo cấp, đắp),
+/// lắp dựng hệ chống, ép cừ. Khoá dòng (ghi vào QuantitySource) là "terrain|việc|id[|cấp]".
+/// </summary>
+public static class TerrainEstimate
+{
+    public const string KeyPrefix = "terrain|";
+
+    public static readonly TerrainEstChoice[] KpModes = [new("rent", "Thuê"), new("direct", "Mua, tính trực tiếp")];
+    public static readonly TerrainEstChoice[] SheetMethods = [new("ep", "Ép, nhổ bằng máy ép"), new("rung", "Đóng, nhổ bằng búa rung")];
+    public static readonly TerrainEstChoice[] SheetModes = [new("rent", "Thuê"), new("buy", "Mua")];
+    public static readonly TerrainEstChoice[] DwConcretes = [new("pump", "Bơm"), new("tremie", "Ống đổ (tremie)")];
+    public static readonly TerrainEstChoice[] DwSlurries = [new("bentonite", "Bentonite"), new("polyme", "Polyme")];
+    public static readonly TerrainEstChoice[] DwSteels = [new("100|0.75", "Thép 100 kg/m³"), new("150|0.75", "Thép 150 kg/m³"), new("200|0.75", "Thép 200 kg/m³")];
+
+    /// <summary>Hệ số đơn vị định mức: số đứng đầu đơn vị ("100m³" → 100, "10 m dài" → 10), không có → 1.</summary>
+    public static double UnitFactor(string? unit)
+    {
+        var s = (unit ?? "").Trim();
+        int n = 0;
+        while (n < s.Length && (char.IsDigit(s[n]) || s[n] == '.' || s[n] == ',')) n++;
+        return n > 0 && double.TryParse(s[..n].Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out var f) && f > 0 ? f : 1;
+    }
+
+    public static List<TerrainEstLine> Build(TerrainDoc doc, TerrainVolumeResult vol, TerrainEstOptions o,
+        NormTemplateService ts, List<string> warn, TerrainBuildResult? build)
+    {
+        var lines = new List<TerrainEstLine>();
+        var missing = new SortedSet<string>(StringComparer.Ordinal);
+        string GradeOf(int li) => li < vol.Layers.Count && vol.Layers[li].Grade.Length > 0 ? vol.Layers[li].Grade : "I";
+
+        void Add(string key, string group, string what, string layer, double volume, string baseUnit, string tpl,
+                 Dictionary<string, string> want, string note, string? taskRef, string? taskName)
+        {
+            if (volume < 0.0005) return;
+            var t = ts.All.FirstOrDefault(x => string.Equals(x.TemplateId, tpl, StringComparison.OrdinalIgnoreCase));
+            var notes = new List<string>();
+            NormItem? item = null;
+            if (t == null) missing.Add(tpl);
+            else if (ElementEstimate.Pick(t, want, notes) is { } v)
+            {
+                try { item = ts.BuildNormItem(t, v, null, "", 0, "", "", "", "", "", "", null, "", 0); }
+                catch (Exception ex) { notes.Add("Không dựng được công tác: " + ex.Message); }
+            }
+            else notes.Add("Mẫu " + tpl + " không có biến thể phù hợp");
+            string unit = item?.Unit ?? t?.Unit ?? baseUnit;
+            var parts = (taskRef ?? "").Split('|');
+            lines.Add(new TerrainEstLine
+            {
+                Key = key, Group = group, What = what, Layer = layer, Volume = volume, BaseUnit = baseUnit,
+                Norm = item, TemplateId = tpl, Quantity = Math.Round(volume / UnitFactor(unit), 4), Unit = unit,
+                TaskId = parts.Length > 1 ? parts[1] : "", TaskName = taskName ?? "",
+                Note = note, Warning = string.Join("; ", notes),
+            });
+        }
+
+        foreach (var pv in vol.Pits.Where(p => p.Ok))
+        {
+            var pit = doc.Pits.FirstOrDefault(p => p.Id == pv.Id);
+            string tpl = o.PitTemplate != "auto" ? o.PitTemplate : pv.Depth <= 1.5 && pv.Area < 20 ? "DAO_MONG_TC" : "DAO_MONG_MD";
+            var byGrade = new SortedDictionary<string, double>(StringComparer.Ordinal);
+            for (int li = 0; li < pv.Layers.Length; li++)
+                byGrade[TerrainSoils.SoilGroup(GradeOf(li))] = byGrade.GetValueOrDefault(TerrainSoils.SoilGroup(GradeOf(li))) + pv.Layers[li];
+            if (pv.FillSoil > 0) byGrade["I"] = byGrade.GetValueOrDefault("I") + pv.FillSoil;
+            foreach (var (g, v) in byGrade)
+                Add(KeyPrefix + "pit|" + pv.Id + "|" + g, "Đào đất", "Đào hố móng " + pv.Name, "Cấp " + g, v, "m³", tpl,
+                    Want(("grade", g), ("soil", g), ("machine", o.PitMachine), ("bucket", o.PitMachine)),
+                    "Địa hình: đào hố \"" + pv.Name + "\", đất cấp " + g, pit?.TaskRef, pit?.TaskName);
+            if (pv.Backfill is { Net: > 0 } bf)
+                Add(KeyPrefix + "fill|" + pv.Id, "Đắp đất", "Đắp trả hố " + pv.Name, "K" + K(bf.K), bf.Net, "m³", o.BackfillTemplate,
+                    Want(("k", K(bf.K)), ("compact", K(bf.K))),
+                    "Địa hình: đắp trả hố \"" + pv.Name + "\", độ chặt K" + K(bf.K), pit?.FillTaskRef, pit?.FillTaskName);
+        }
+
+        foreach (var gv in vol.Grades.Where(g => g.Ok))
+        {
+            var area = doc.Areas.FirstOrDefault(a => a.Id == gv.Id);
+            var byGrade = new SortedDictionary<string, double>(StringComparer.Ordinal);
+            for (int li = 0; li < gv.Layers.Length; li++)
+                byGrade[TerrainSoils.SoilGroup(GradeOf(li))] = byGrade.GetValueOrDefault(TerrainSoils.SoilGroup(GradeOf(li))) + gv.Layers[li];
+            if (gv.FillSoil > 0) byGrade["I"] = byGrade.GetValueOrDefault("I") + gv.FillSoil;
+            foreach (var (g, v) in byGrade)
+                Add(KeyPrefix + "gcut|" + gv.Id + "|" + g, "San nền", "Đào san nền " + gv.Name, "Cấp " + g, v, "m³", o.GradeCutTemplate,
+                    Want(("grade", g), ("soil", g), ("machine", o.GradeMachine), ("bucket", o.GradeMachine)),
+                    "Địa hình: đào san nền \"" + gv.Name + "\", đất cấp " + g, area?.TaskRef, area?.TaskName);
+            Add(KeyPrefix + "gfill|" + gv.Id, "San nền", "Đắp san nền " + gv.Name, "K" + K(gv.K), gv.Fill, "m³", o.GradeFillTemplate,
+                Want(("k", K(gv.K)), ("compact", K(gv.K))),
+                "Địa hình: đắp san nền \"" + gv.Name + "\", độ chặt K" + K(gv.K), area?.TaskRef, area?.TaskName);
+        }
+
+        foreach (var pi in build?.Pits ?? new())
+        {
+            var pit = doc.Pits.FirstOrDefault(p => p.Id == pi.Id);
+            if (pit == null) continue;
+            if (pi.Shoring is { Ok: true, SteelT: > 0 } sh)
+                Add(KeyPrefix + "shore|" + pi.Id, "Hệ chống", "Lắp dựng hệ chống " + pit.Name, sh.ModeName ?? "", sh.SteelT, "tấn", o.ShoreInstallTemplate,
+                    Want(("mode", o.KpMode), ("rent", o.RentRound)),
+                    "Hệ chống: hố \"" + pit.Name + "\", " + (o.KpMode == "rent" ? "thép thuê" : "thép mua"), pit.KpTaskRef, pit.KpTaskName);
+            if (pi.Sheet is { N: > 0 } s)
+                AddSheet(pi.Id, pit.Name, s, pit.SheetTaskRef, pit.SheetTaskName);
+        }
+        foreach (var wi in build?.Walls ?? new())
+        {
+            var w = doc.Walls.FirstOrDefault(x => x.Id == wi.Id);
+            if (w != null && wi.Sheet is { N: > 0 } s) AddSheet(wi.Id, w.Name, s, w.SheetTaskRef, w.SheetTaskName);
+        }
+
+        void AddSheet(string id, string name, TerrainSheetInfo s, string? taskRef, string? taskName)
+            => Add(KeyPrefix + "sheet|" + id, "Tường chắn", (o.SheetMethod == "ep" ? "Ép cừ " : "Đóng cừ ") + name, s.Type ?? "",
+                s.SumLen, "m", o.SheetMethod == "ep" ? "EP_CU_LARSEN" : "DONG_CU_LARSEN",
+                Want(("type", s.Type ?? ""), ("mode", o.SheetMode)),
+                "Tường chắn: \"" + name + "\", " + s.N + " cây cừ " + (s.Name ?? s.Type) + (o.SheetMode == "rent" ? ", cừ thuê" : ", cừ mua"), taskRef, taskName);
+
+        if (missing.Count > 0) warn.Add("Thiếu mẫu công tác: " + string.Join(", ", missing) + ".");
+        if (lines.Any(l => l.Norm == null)) warn.Add("Có dòng chưa dựng được công tác từ mẫu (rê chuột lên dòng để xem lý do).");
+        return lines;
+    }
+
+    private static string K(double k) => Math.Round(k * 100).ToString(CultureInfo.InvariantCulture);
+
+    private static Dictionary<string, string> Want(params (string Key, string Value)[] kv)
+        => kv.ToDictionary(x => x.Key, x => x.Value, StringComparer.OrdinalIgnoreCase);
+
+    /// <summary>
+    /// Ghép dòng với dòng dự toán đã nạp lần trước (cùng khoá): đổi công tác / đổi khối lượng / không đổi;
+    /// dòng dự toán của địa hình không còn khối lượng thành dòng xoá.
+    /// </summary>
+    public static void Compare(List<TerrainEstLine> lines, IEnumerable<EstimateItem> items)
+    {
+        var own = items.Where(i => i.QuantitySource?.StartsWith(KeyPrefix, StringComparison.Ordinal) == true).ToList();
+        var used = new HashSet<EstimateItem>(ReferenceEqualityComparer.Instance);
+        foreach (var l in lines)
+        {
+            var it = own.FirstOrDefault(i => !used.Contains(i) && i.QuantitySource == l.Key);
+            if (it == null) { l.Action = "add"; continue; }
+            used.Add(it);
+            l.Existing = it;
+            l.Action = l.Norm != null && !string.Equals(it.NormCode, l.Norm.Code, StringComparison.OrdinalIgnoreCase) ? "norm"
+                     : Math.Abs(it.Quantity - l.Quantity) > 5e-5 ? "qty" : "same";
+            if (l.Action == "same") l.Include = false;
+        }
+        foreach (var it in own.Where(i => !used.Contains(i)))
+            lines.Add(new TerrainEstLine
+            {
+                Key = it.QuantitySource, What = "Không còn khối lượng", Existing = it, Action = "remove",
+                Note = "Dòng dự toán lấy từ địa hình nhưng không còn khối lượng cho công tác này: " + it.Name,
+            });
+    }
+}
