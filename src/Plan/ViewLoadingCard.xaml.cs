@@ -1,0 +1,17 @@
+using System.Windows.Controls;
+
+namespace GalvoFen.Plan;
+
+/// <summary>Thẻ tiến trình mở khung xem: tên khung, bước đang làm, thanh tiến trình (không rõ phần trăm thì chạy vòng).</summary>
+public partial class ViewLoadingCard : UserControl
+{
+    public ViewLoadingCard() => InitializeComponent();
+
+    public void Set(string title, string step, double? frac)
+    {
+        TxtTitle.Text = title;
+        TxtStep.Text = step;
+        Bar.IsIndeterminate = frac == null;
+        if (frac is double f) Bar.Value = Math.Clamp(f, 0, 1);
+    }
+}
