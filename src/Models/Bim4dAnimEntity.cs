@@ -77,3 +77,20 @@ public class Bim4dAnimInsertEntity
     [MaxLength(32)]
     public string UpdatedAt { get; set; } = "";
 }
+
+/// <summary>Effect of one task (TaskEffectDef as JSON); Id is built from timeliner and task.</summary>
+public class Bim4dTaskEffectEntity
+{
+    [Key, MaxLength(64)]
+    public string Id { get; set; } = "";
+
+    [MaxLength(64)]
+    public string TimeLinerId { get; set; } = "";
+
+    [MaxLength(64)]
+    public string TaskId { get; set; } = "";
+
+    public string Kind { get; set; } = "";
+    public string Json { get; set; } = "";
+    public string UpdatedAt { get; set; } = "";
+}

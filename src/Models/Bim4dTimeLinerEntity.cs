@@ -173,3 +173,56 @@ public class Bim4dDependencyEntity
     /// </summary>
     public int LagDays { get; set; }
 }
+
+/// <summary>Labour of one role on a task (LaborAssignment), kept in OrderIndex order.</summary>
+[Table("b4d_LaborAssignments")]
+public class Bim4dLaborAssignmentEntity
+{
+    [Key]
+    public long Id { get; set; }
+
+    [MaxLength(64)]
+    public string TaskId { get; set; } = "";
+
+    [ForeignKey("TaskId")]
+    public Bim4dTaskEntity? Task { get; set; }
+
+    [MaxLength(255)]
+    public string Role { get; set; } = "";
+
+    public double SkillLevel { get; set; } = 3;
+    public int Count { get; set; }
+
+    [MaxLength(64)]
+    public string? EstimateItemId { get; set; }
+
+    public int OrderIndex { get; set; }
+}
+
+/// <summary>Task ↔ model element link; key (TaskId, EntityLabel). Rows are written by raw SQL.</summary>
+[Table("b4d_TaskIfcLinks")]
+public class Bim4dTaskIfcLinkEntity
+{
+    [MaxLength(64)]
+    public string TaskId { get; set; } = "";
+
+    [ForeignKey("TaskId")]
+    public Bim4dTaskEntity? Task { get; set; }
+
+    [MaxLength(64)]
+    public string EntityLabel { get; set; } = "";
+}
+
+/// <summary>Task ↔ estimate item link; key (TaskId, ItemId).</summary>
+[Table("b4d_TaskItemLinks")]
+public class Bim4dTaskItemLinkEntity
+{
+    [MaxLength(64)]
+    public string TaskId { get; set; } = "";
+
+    [ForeignKey("TaskId")]
+    public Bim4dTaskEntity? Task { get; set; }
+
+    [MaxLength(64)]
+    public string ItemId { get; set; } = "";
+}

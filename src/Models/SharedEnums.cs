@@ -7,6 +7,9 @@ public enum ResourceType { Material, Labor, Machine }
 
 public enum TaskType { Task, Summary, Milestone }
 
+/// <summary>Progress state of a task, from its percent complete and finish date.</summary>
+public enum TaskStatus { NotStarted, InProgress, Completed, Delayed }
+
 /// <summary>4D kind of a task; AppearanceProfileSet indexes its slots by this value (0..n-1).</summary>
 public enum Sim4DTaskType { Construct, Demolish, Temporary, MaintenancePaint }
 
@@ -64,3 +67,6 @@ public enum MatchReason { NoMatch, NormCodeExact, NameFuzzy }
 public enum BuildingType { Townhouse, Rowhouse, Skyscraper, Factory }
 
 public enum ConstructionOrganization { Parallel, Sequential, FlowLine }
+
+/// <summary>Kind of an OutputMessage line.</summary>
+public enum MessageType { Info, Warning, Error }

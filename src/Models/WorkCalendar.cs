@@ -2,14 +2,6 @@ using System.Text.Json.Serialization;
 
 namespace GalvoFen.Models;
 
-public enum DependencyType
-{
-    StartToStart,
-    FinishToFinish,
-    StartToFinish,
-    FinishToStart
-}
-
 /// <summary>
 /// Working-time calendar: which days are work days (weekend rules, holidays) and the daily shift.
 /// Immutable — build a new instance when a rule changes.
@@ -282,7 +274,7 @@ public sealed class WorkCalendar
     /// Applies a lag: calendar days when <paramref name="elapsed"/>, otherwise work days keeping the
     /// time of day.
     /// </summary>
-    public DateTime Shift(DateTime t, int lagDays, bool elapsed)
+    public DateTime Shift(DateTime t, int lagDays, bool elapsed = false)
     {
         // A lag of zero returns t unsnapped, even when it falls on a day off.
         if (lagDays == 0 || !IsValid(t)) return t;

@@ -350,14 +350,14 @@ public sealed class EvmService
                 completedPV += bac;
             }
 
-            double ev = bac * task.PercentComplete / 100.0;
-            double ac = task.ActualCost;
-            if (ev > 0 || ac > 0)
+            double taskEv = bac * task.PercentComplete / 100.0;
+            double taskAc = task.ActualCost;
+            if (taskEv > 0 || taskAc > 0)
             {
                 var (as_, af) = GetActualWindow(task, cut);
                 double aw = axis.W(as_), afw = axis.W(af);
-                if (ev > 0) m.Ev.Add(new Win(as_, af, aw, afw, ev));
-                if (ac > 0) m.Ac.Add(new Win(as_, af, aw, afw, ac));
+                if (taskEv > 0) m.Ev.Add(new Win(as_, af, aw, afw, taskEv));
+                if (taskAc > 0) m.Ac.Add(new Win(as_, af, aw, afw, taskAc));
 
                 if (as_ < m.MinDate) m.MinDate = as_;
                 // The chart range only extends to recorded actual finishes. An open window ends at
@@ -653,11 +653,11 @@ public sealed class EvmService
     // ------------------------------------------------------------------
 
     /// <summary>Định dạng tiền VND ngắn gọn (13,5 tr, 3 tỷ, 316 tỷ).</summary>
-    public static string FormatMoneyShort(double v, bool showPlus = false)
+    public static string FormatMoneyShort(double v, bool signed = false)
     {
         if (double.IsNaN(v) || double.IsInfinity(v)) return "—";
         // A typographic minus sign is used instead of a hyphen, and "+" is added only on request.
-        string sign = v < 0 ? "−" : (showPlus && v > 0 ? "+" : "");
+        string sign = v < 0 ? "−" : (signed && v > 0 ? "+" : "");
         double a = Math.Abs(v);
         string measure;
         // Fewer decimals are shown as amounts grow. For example, 3.456 billion gives "3,46 tỷ",

@@ -21,7 +21,7 @@ public static class InbProjectFile
     public const string TemplateExtension = ".int";
 
     /// <summary>Format version mới nhất mà app này hiểu. Manifest có version > số này -> từ chối mở.</summary>
-    public const int CurrentFormatVersion = 2;
+    public const int CurrentFormatVersion = Bim4dJsonMigrator.TargetFormatVersion;
 
     /// <summary>Số bản backup data*.db giữ lại.</summary>
     public const int MaxBackupFiles = 5;
@@ -71,7 +71,7 @@ public static class InbProjectFile
         {
             // From here the context owns the folder; later rejections dispose it and also call
             // CleanupSafe in case disposing did not delete it.
-            ctx = ProjectContext.OpenFolder(workingFolder, ownsFolder: true);
+            ctx = ProjectContext.OpenFolder(workingFolder, isTransient: true);
         }
         catch (Exception ex)
         {

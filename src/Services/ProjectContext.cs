@@ -311,7 +311,7 @@ namespace GalvoFen.Services
         }
 
         /// <summary>Đọc assembly version, dùng làm AppVersion trong manifest.</summary>
-        private static string GetAppVersion()
+        internal static string GetAppVersion()
         {
             try
             {

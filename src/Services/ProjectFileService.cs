@@ -139,6 +139,8 @@ namespace GalvoFen.Services
                 // Errors are logged, not thrown, so a database that fails to initialise does not
                 // undo the project switch.
                 EstimateContext.Instance.Initialize(projectCtx);
+                // Legacy JSON data moves into data.db once the project's own database is open.
+                ProjectMigrations.Run(projectCtx);
             }
             catch (Exception ex)
             {
