@@ -1,8 +1,4 @@
 namespace GalvoFen.Models {
-public class NormTemplateVariant {}
-public class NormTemplateAxis {}
-public class NormTemplateOption {}
-public class ProjectTemplate {}
 public class InbPricePackageData {}
 public class InvalidInbPriceFormatException {}
 public class MissingPriceReport {}
@@ -29,7 +25,6 @@ public class BoqTenderExportResult {}
 public class BoqBidderExportResult {}
 public class BoqExportedLineItemRowRef {}
 public static class LaborGradeRepair {}
-public static class NormCodeParser {}
 public enum BoqStandardCode {}
 public enum BoqColumnLifecycle {}
 public enum BoqBidPackageStatus {}
@@ -37,15 +32,8 @@ public enum BoqEvaluationMethod {}
 public enum BoqBidImportOutcome {}
 public enum BoqBidValidationSeverity {}
 public enum BoqErrorCorrectionRule {}
-public enum DeleteNormResult {}
 }
 namespace GalvoFen.Services {
-public class NormLibraryService {}
-public class NormTemplateService {}
-public class CompanyNormStore {}
-public class ProjectTemplateStore {}
-public class NormImportService {}
-public class NormImportProfile {}
 public class InbPriceFile {}
 public class MachineShiftSpecCatalog {}
 public class VCodeTechnicalSpecStore {}

@@ -145,8 +145,8 @@ public class NormOverrideEntity
 {
     public long Id { get; set; }
     public string Code { get; set; } = "";
-    /// <summary>"" for the master library, else the project id that owns the override.</summary>
-    public string ProjectId { get; set; } = "";
+    /// <summary><see cref="NormScope"/>: Master = state library, Project = company/project override.</summary>
+    public int Scope { get; set; }
     public string Name { get; set; } = "";
     public string Unit { get; set; } = "";
     public string Chapter { get; set; } = "";
