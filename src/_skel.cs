@@ -35,19 +35,10 @@ public enum BoqErrorCorrectionRule {}
 }
 namespace GalvoFen.Services {
 public class InbPriceFile {}
-public class MachineShiftSpecCatalog {}
 public class VCodeTechnicalSpecStore {}
 public class BidSummaryReportService {}
 public class BidTableReportService {}
 public class ConstructionPackageReportService {}
 }
 namespace GalvoFen.Services.Seeds {
-public enum SeedKind { Consulting, ProjectMgmt, OtherCost, Construction }
-public class SeedImportReport {}
-public class SeedFileReport {}
-public class SeedDocument {}
-public class SeedMeta {}
-public class RegulationSeedExcelReader {}
-public class MachineShiftSpecJsonDoc {}
-public class MachineShiftSpecSeedReport {}
 }

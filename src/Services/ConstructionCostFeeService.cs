@@ -19,12 +19,12 @@ public class ConstructionCostFeeService
         _db = db ?? throw new ArgumentNullException(nameof(db));
     }
 
-    public List<GeneralCostRegulation> GetRegulations(bool includeInactive = true)
+    public List<GeneralCostRegulation> GetRegulations(bool includeInactive = true, bool activeOnly = false)
     {
         var q = _db.GeneralCostRegulations.AsQueryable();
         // Inactive regulations are filtered out only when the caller asks; the default returns
         // every row, ordered by SortOrder.
-        if (!includeInactive) q = q.Where(r => r.IsActive);
+        if (!includeInactive || activeOnly) q = q.Where(r => r.IsActive);
         var items = q.OrderBy(r => r.SortOrder).ToList();
         // Nạp vào catalog cho BangChiPhiViewModel/Mapper đọc synchronous.
         if (includeInactive) GeneralCostRegulationCatalog.Register(items);

@@ -24,10 +24,10 @@ public class ConsultingFeeService
 
     // ===== Regulation (revision layer) =====
 
-    public List<ConsultingRegulation> GetRegulations(bool includeInactive = true)
+    public List<ConsultingRegulation> GetRegulations(bool includeInactive = true, bool activeOnly = false)
     {
         var q = _db.ConsultingRegulations.AsQueryable();
-        if (!includeInactive)
+        if (!includeInactive || activeOnly)
             q = q.Where(r => r.IsActive);
         return q.OrderBy(r => r.SortOrder).ToList();
     }

@@ -20,10 +20,10 @@ public class MixDesignService
     public MixDesignService(MasterDbContext db) => _db = db ?? throw new ArgumentNullException(nameof(db));
 
     /// <summary>Lấy tất cả bảng cấp phối đang active, sắp theo ShortCode.</summary>
-    public List<MixDesign> GetAll(bool includeInactive = false)
+    public List<MixDesign> GetAll(bool includeInactive = false, bool activeOnly = true)
     {
         var q = _db.MixDesigns.AsNoTracking().AsQueryable();
-        if (!includeInactive) q = q.Where(e => e.IsActive);
+        if (!includeInactive && activeOnly) q = q.Where(e => e.IsActive);
         // The first ToList ends the database query so the mapper runs in memory on detached rows.
         return q.OrderBy(e => e.ShortCode).ToList().Select(MixDesignMapper.FromEntity).ToList();
     }

@@ -16,10 +16,10 @@ public class ProjectMgmtFeeService
     public ProjectMgmtFeeService(MasterDbContext db) => _db = db ?? throw new ArgumentNullException(nameof(db));
 
     /// <summary>Danh sách quy định — sắp theo SortOrder tăng dần.</summary>
-    public List<ProjectMgmtRegulation> GetRegulations(bool includeInactive = true)
+    public List<ProjectMgmtRegulation> GetRegulations(bool includeInactive = true, bool activeOnly = false)
     {
         var q = _db.ProjectMgmtRegulations.AsQueryable();
-        if (!includeInactive) q = q.Where(r => r.IsActive);
+        if (!includeInactive || activeOnly) q = q.Where(r => r.IsActive);
         return q.OrderBy(r => r.SortOrder).ToList();
     }
 
