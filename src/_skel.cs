@@ -1,6 +1,4 @@
 namespace GalvoFen.Models {
-public class InbPricePackageData {}
-public class InvalidInbPriceFormatException {}
 public class MissingPriceReport {}
 public class MissingPriceItem {}
 public class BoqBidPackage {}
@@ -34,7 +32,6 @@ public enum BoqBidValidationSeverity {}
 public enum BoqErrorCorrectionRule {}
 }
 namespace GalvoFen.Services {
-public class InbPriceFile {}
 public class VCodeTechnicalSpecStore {}
 public class BidSummaryReportService {}
 public class BidTableReportService {}
