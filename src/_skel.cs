@@ -1,6 +1,4 @@
 namespace GalvoFen.Models {
-public class MissingPriceReport {}
-public class MissingPriceItem {}
 public class BoqBidPackage {}
 public class BoqBidPackageEntity {}
 public class BoqBidder {}
@@ -22,7 +20,6 @@ public class BoqQuantitySourceRef {}
 public class BoqTenderExportResult {}
 public class BoqBidderExportResult {}
 public class BoqExportedLineItemRowRef {}
-public static class LaborGradeRepair {}
 public enum BoqStandardCode {}
 public enum BoqColumnLifecycle {}
 public enum BoqBidPackageStatus {}
@@ -32,7 +29,6 @@ public enum BoqBidValidationSeverity {}
 public enum BoqErrorCorrectionRule {}
 }
 namespace GalvoFen.Services {
-public class VCodeTechnicalSpecStore {}
 public class BidSummaryReportService {}
 public class BidTableReportService {}
 public class ConstructionPackageReportService {}
