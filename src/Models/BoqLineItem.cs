@@ -28,7 +28,7 @@ public sealed class BoqLineItem : INotifyPropertyChanged
     public string Unit { get; set; } = "";
 
     /// <summary>Khối lượng: tổng nhiều nguồn (manual + cấu kiện BIM) hoặc số nhập tay.</summary>
-    public List<BoqQuantitySourceRef> QuantitySources { get; set; } = new();
+    public List<BoqQuantitySourceRef> QuantitySourceRefs { get; set; } = new();
 
     /// <summary>
     /// Tổng khối lượng. Có thể được công cụ tính tổng khối lượng tự động
@@ -38,8 +38,9 @@ public sealed class BoqLineItem : INotifyPropertyChanged
     public double Quantity
     {
         get => _quantity;
-        // Raises PropertyChanged on every set, even when the value does not change.
-        set { _quantity = value; OnPropertyChanged(); }
+        // Raises PropertyChanged on every set, even when the value does not change. A set from
+        // outside a resolver context is a manual edit.
+        set { _quantity = value; OnPropertyChanged(); if (!IsResolverContext) IsManuallyOverridden = true; }
     }
 
     /// <summary>
@@ -56,7 +57,17 @@ public sealed class BoqLineItem : INotifyPropertyChanged
     public Dictionary<string, string?> CustomFieldValues { get; set; } = new();
 
     /// <summary>Thứ tự hiển thị hiện tại (do người dùng tự sắp xếp / theo code).</summary>
-    public int SortOrder { get; set; }
+    public int Order { get; set; }
+
+    /// <summary>True while a quantity resolver or loader writes <see cref="Quantity"/>.</summary>
+    public bool IsResolverContext { get; set; }
+
+    private string _sourceDisplay = "", _sourceTooltip = "";
+    private bool _hasDuplicateSource;
+    /// <summary>Text, tooltip and duplicate flag of the "Nguồn khối lượng" column.</summary>
+    public string SourceDisplay { get => _sourceDisplay; set { _sourceDisplay = value; OnPropertyChanged(); } }
+    public string SourceTooltip { get => _sourceTooltip; set { _sourceTooltip = value; OnPropertyChanged(); } }
+    public bool HasDuplicateSource { get => _hasDuplicateSource; set { _hasDuplicateSource = value; OnPropertyChanged(); } }
 
     public event PropertyChangedEventHandler? PropertyChanged;
     private void OnPropertyChanged([CallerMemberName] string? name = null)

@@ -284,7 +284,7 @@ namespace GalvoFen.Services
                     BoqColumnDataType.Unit         => 10,
                     BoqColumnDataType.Number       => 14,
                     BoqColumnDataType.Formula      => 16,
-                    BoqColumnDataType.Choice       => 18,
+                    BoqColumnDataType.ChoiceList   => 18,
                     _                              => 16
                 };
             }
