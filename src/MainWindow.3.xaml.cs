@@ -375,8 +375,8 @@ public static MainWindow Instance { get; private set; }
 
 Microsoft.Web.WebView2.Wpf.WebView2 WebViewer => _editorPanel?.ViewerPanel?.Viewer;
 
-        readonly Dictionary<string, (string, TaskCompletionSource<(bool, string)>)> _modelOpWaiters =
-            new Dictionary<string, (string, TaskCompletionSource<(bool, string)>)>();
+        readonly Dictionary<string, (string ModelId, TaskCompletionSource<(bool, string)> Tcs)> _modelOpWaiters =
+            new Dictionary<string, (string ModelId, TaskCompletionSource<(bool, string)> Tcs)>();
         readonly Dictionary<string, GuidLookupWaiter> _guidLookupWaiters =
             new Dictionary<string, GuidLookupWaiter>(StringComparer.Ordinal);
         List<QuickAccessItem> _qat = new List<QuickAccessItem>();
