@@ -28,7 +28,13 @@ public sealed class BoqLineItem : INotifyPropertyChanged
     public string Unit { get; set; } = "";
 
     /// <summary>Khối lượng: tổng nhiều nguồn (manual + cấu kiện BIM) hoặc số nhập tay.</summary>
-    public List<BoqQuantitySourceRef> QuantitySources { get; set; } = new();
+    public List<BoqQuantitySourceRef> QuantitySourceRefs { get; set; } = new();
+
+    /// <summary>
+    /// true while code (source recalculation, loading) writes <see cref="Quantity"/>; otherwise a
+    /// write to Quantity is a user edit and sets <see cref="IsManuallyOverridden"/>.
+    /// </summary>
+    public bool IsResolverContext { get; set; }
 
     /// <summary>
     /// Tổng khối lượng. Có thể được công cụ tính tổng khối lượng tự động
@@ -39,7 +45,12 @@ public sealed class BoqLineItem : INotifyPropertyChanged
     {
         get => _quantity;
         // Raises PropertyChanged on every set, even when the value does not change.
-        set { _quantity = value; OnPropertyChanged(); }
+        set
+        {
+            _quantity = value;
+            OnPropertyChanged();
+            if (!IsResolverContext) IsManuallyOverridden = true;
+        }
     }
 
     /// <summary>
@@ -56,7 +67,17 @@ public sealed class BoqLineItem : INotifyPropertyChanged
     public Dictionary<string, string?> CustomFieldValues { get; set; } = new();
 
     /// <summary>Thứ tự hiển thị hiện tại (do người dùng tự sắp xếp / theo code).</summary>
-    public int SortOrder { get; set; }
+    public int Order { get; set; }
+
+    private string _sourceDisplay = "";
+    private string _sourceTooltip = "";
+    private bool _hasDuplicateSource;
+
+    /// <summary>Nhãn cột "Nguồn khối lượng" (BoqPanelVM.RefreshSourceDisplays).</summary>
+    public string SourceDisplay { get => _sourceDisplay; set { if (_sourceDisplay != value) { _sourceDisplay = value; OnPropertyChanged(); } } }
+    public string SourceTooltip { get => _sourceTooltip; set { if (_sourceTooltip != value) { _sourceTooltip = value; OnPropertyChanged(); } } }
+    /// <summary>true khi một nguồn của dòng này cũng là nguồn của dòng khác.</summary>
+    public bool HasDuplicateSource { get => _hasDuplicateSource; set { if (_hasDuplicateSource != value) { _hasDuplicateSource = value; OnPropertyChanged(); } } }
 
     public event PropertyChangedEventHandler? PropertyChanged;
     private void OnPropertyChanged([CallerMemberName] string? name = null)

@@ -33,6 +33,7 @@ namespace GalvoFen.Panels
         private static readonly HashSet<string> NonUserEditLineItemProperties = new(StringComparer.Ordinal)
         {
             "Id", "BoqInstanceId", "Order", "IsResolverContext",
+            "SourceDisplay", "SourceTooltip", "HasDuplicateSource",   // labels the panel computes
         };
 
         public BoqPanelVM()
