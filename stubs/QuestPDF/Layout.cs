@@ -104,14 +104,16 @@ namespace QuestPDF.Elements
             var used = base.Layout(c, s, x, y, w, h, out rest);
             if (c.G != null && used > 0)
             {
+                // drawn around the box given (a table cell or row item is as tall as its row)
+                var bh = rest == null ? Math.Max(used, h) : used;
                 void Edge(float t, float x1, float y1, float x2, float y2)
                 {
                     if (t > 0) c.G.DrawLine(new XPen(Render.ToX(Color), t), x1, y1, x2, y2);
                 }
                 Edge(T, x, y, x + w, y);
-                Edge(B, x, y + used, x + w, y + used);
-                Edge(L, x, y, x, y + used);
-                Edge(R, x + w, y, x + w, y + used);
+                Edge(B, x, y + bh, x + w, y + bh);
+                Edge(L, x, y, x, y + bh);
+                Edge(R, x + w, y, x + w, y + bh);
             }
             return used;
         }
@@ -125,8 +127,8 @@ namespace QuestPDF.Elements
         {
             if (c.G != null)
             {
-                var used = Measure(c, s, w, h, out _);
-                if (used > 0) c.G.DrawRectangle(new XSolidBrush(Render.ToX(Color)), x, y, w, used);
+                var used = Measure(c, s, w, h, out var r);
+                if (used > 0) c.G.DrawRectangle(new XSolidBrush(Render.ToX(Color)), x, y, w, r == null ? Math.Max(used, h) : used);
             }
             return base.Layout(c, s, x, y, w, h, out rest);
         }
@@ -161,7 +163,6 @@ namespace QuestPDF.Elements
                 var dy = Math.Max(0, h - ch) * (V ?? 0);
                 Child.Layout(c, s, x + dx, y + dy, cw, ch, out _);
             }
-            else if (ch > 0) Child.Layout(c, s, x, y, cw, h, out _);
             return ch;
         }
     }

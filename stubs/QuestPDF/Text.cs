@@ -24,7 +24,18 @@ namespace QuestPDF.Elements
 
         static readonly Regex Tokens = new(@"\n|[^\S\n]+|\S+", RegexOptions.Compiled);
 
+        (float W, TextStyle S, int Page, int Total, List<TextLine> Lines)? last;
+
+        /// <summary>The wrapped lines (kept for the last width, style and page numbers asked for).</summary>
         List<TextLine> Lines(Ctx c, TextStyle s, float w)
+        {
+            if (last is { } l && l.W == w && l.Page == c.Page && l.Total == c.Total && l.S.Equals(s)) return l.Lines;
+            var lines = Wrap(c, s, w);
+            last = (w, s, c.Page, c.Total, lines);
+            return lines;
+        }
+
+        List<TextLine> Wrap(Ctx c, TextStyle s, float w)
         {
             var lines = new List<TextLine> { new() };
             var block = Style.Over(s);
