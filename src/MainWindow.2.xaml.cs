@@ -245,7 +245,7 @@ namespace GalvoFen
                     var label = waiter.LabelByRaw.TryGetValue((modelId, raw), out var lab) ? lab : PsetsDataService.Instance.EncodeGlobalId(modelId, raw);
                     // A blank context is stored as null, so the label still counts as answered.
                     // Blank GUID contexts below are left out entirely instead.
-                    result.Contexts[label] = string.IsNullOrWhiteSpace(ctx) ? null : ctx;
+                    result.AddLabelContext(label, ctx);
                 }
             }
             if (msg.TryGetProperty("guidResults", out var gr) && gr.ValueKind == JsonValueKind.Object)
@@ -253,7 +253,7 @@ namespace GalvoFen
                 foreach (var p in gr.EnumerateObject())
                 {
                     var ctx = p.Value.ValueKind == JsonValueKind.String ? p.Value.GetString() : null;
-                    if (!string.IsNullOrWhiteSpace(ctx)) result.GuidContexts[p.Name] = ctx;
+                    if (!string.IsNullOrWhiteSpace(ctx)) result.AddGuidContext(p.Name, ctx);
                 }
             }
             waiter.Tcs.TrySetResult(result);

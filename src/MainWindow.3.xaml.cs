@@ -90,9 +90,9 @@ namespace GalvoFen
         void ButtonTopRedo_Click(object sender, RoutedEventArgs e)
             => TopRun(c => { TabCommands.UndoOf(c)?.Redo(); }, "Redo");
         void ButtonTopUndoHist_Click(object sender, RoutedEventArgs e)
-            => TopRun(c => TabCommands.ShowHistory(ButtonTopUndoHist, c, isUndo: true), "Lịch sử hoàn tác");
+            => TopRun(c => TabCommands.ShowHistory(ButtonTopUndoHist, c, undo: true), "Lịch sử hoàn tác");
         void ButtonTopRedoHist_Click(object sender, RoutedEventArgs e)
-            => TopRun(c => TabCommands.ShowHistory(ButtonTopRedoHist, c, isUndo: false), "Lịch sử làm lại");
+            => TopRun(c => TabCommands.ShowHistory(ButtonTopRedoHist, c, undo: false), "Lịch sử làm lại");
         void ButtonTopRefresh_Click(object sender, RoutedEventArgs e)
             => TopRun(c => { var cm = TabCommands.CmdsOf(c); cm?.RunRefresh(); }, "Refresh");
         void ButtonTopDim_Click(object sender, RoutedEventArgs e)
