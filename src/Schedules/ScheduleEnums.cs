@@ -6,7 +6,7 @@ namespace GalvoFen.Schedules
         Equals, NotEquals, OneOf,
         GreaterThan, GreaterOrEqual, LessThan, LessOrEqual,
         Contains, NotContains, BeginsWith, NotBeginsWith, EndsWith, NotEndsWith,
-        HasValue, HasNoValue, IsEmpty, IsNotEmpty
+        HasValue, HasNoValue
     }
 
     /// <summary>Kiểu tham số tự thêm (lưu dạng int).</summary>

@@ -31,7 +31,7 @@ namespace GalvoFen.Schedules
         [JsonIgnore]
         public bool IsValid =>
             !string.IsNullOrWhiteSpace(Field)
-            && (Operator is ScheduleFilterOperator.IsEmpty or ScheduleFilterOperator.IsNotEmpty
+            && (Operator is ScheduleFilterOperator.HasValue or ScheduleFilterOperator.HasNoValue
                 || !string.IsNullOrWhiteSpace(Value));
 
         public ScheduleFilterRule Clone() => new ScheduleFilterRule { Field = Field, Operator = Operator, Value = Value };

@@ -205,7 +205,7 @@ public class AutoScheduleService
     /// Snaps the start onto a working day before shifting, so n counts working days from the first
     /// valid day.
     /// </summary>
-    private static DateTime AddWork(DateTime t, int n) => Cal.Shift(Cal.SnapStart(t), n);
+    private static DateTime AddWork(DateTime t, int n) => Cal.Shift(Cal.SnapStart(t), n, false);
 
     // ==================== PUBLIC API ====================
 
@@ -639,7 +639,7 @@ public class AutoScheduleService
             }
 
             // Ngày bắt đầu tầng: lùi overlapDays ngày làm việc so với kết cấu tầng trước
-            var floorStart = prevStruct != null ? Cal.Shift(prevStruct.Finish, -overlapDays) : start;
+            var floorStart = prevStruct != null ? Cal.Shift(prevStruct.Finish, -overlapDays, false) : start;
             // Clamping to the overall start keeps a large overlap from pulling the first floors
             // before the end of the underground phase.
             if (floorStart < start) floorStart = start; // Never earlier than overall start
