@@ -54,6 +54,9 @@ namespace GalvoFen
             if (tree.Count > 0) TimeLinerUC_Bridge.LastModelTree = tree;
             RestoreViewState();
             ViewModel.RefreshBaselineState();
+            // First pass of each schedule: dynamic attach links and the IFC GlobalId check.
+            TaskAttachLinkService.EnsureApplied(ViewModel);
+            IfcGuidLinkService.EnsureApplied(ViewModel);
         }
 
         private void OnUnloaded(object sender, RoutedEventArgs e)
@@ -200,6 +203,28 @@ namespace GalvoFen
             if (dlg.ShowDialog() != true) return;
             var res = ViewModel.CopyTasks(sel, dlg.Options);
             TxtStatus.Text = res == null ? "" : $"Đã tạo {res.Created} công tác.";
+        }
+
+        // ── Attach model elements to the selected task ──
+
+        private void BtnAttach_Click(object sender, RoutedEventArgs e) => AttachSelection(append: false);
+        private void BtnAttachAdd_Click(object sender, RoutedEventArgs e) => AttachSelection(append: true);
+
+        private void AttachSelection(bool append)
+        {
+            if (ViewModel.SelectedTask is not { } t || ReferenceEquals(t, ViewModel.ProjectSummaryTask)) return;
+            var ids = MainWindow.Instance?.GetCurrentSelectionGlobalIds() ?? new List<int>();
+            if (ids.Count == 0) { TxtStatus.Text = "Chọn cấu kiện trong 3D trước."; return; }
+            int n = TaskAttachLinkService.AttachStatic(ViewModel, t, ids, append);
+            TxtStatus.Text = $"\"{t.Name}\": {n} cấu kiện.";
+            ViewModel.Refresh4dNow();
+        }
+
+        private void BtnDetach_Click(object sender, RoutedEventArgs e)
+        {
+            if (ViewModel.SelectedTask is not { } t || ReferenceEquals(t, ViewModel.ProjectSummaryTask)) return;
+            TaskAttachLinkService.Clear(ViewModel, t);
+            ViewModel.Refresh4dNow();
         }
 
         private void BtnCalendar_Click(object sender, RoutedEventArgs e)
