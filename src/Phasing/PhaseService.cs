@@ -87,8 +87,11 @@ public sealed class PhaseService
         var start0 = tasks.Count > 0 ? tasks.Values.Min(t => t.Start).Date
             : project != null && project.ProjectStart > DateTime.MinValue ? project.ProjectStart.Date : DateTime.Today;
         var defId = MasterDefinitionId() ?? "";
-        return PhaseTree.Compute(Store.Phases, start0, p => Resolve(p, defId, tasks));
+        return _lastWindows = PhaseTree.Compute(Store.Phases, start0, p => Resolve(p, defId, tasks));
     }
+
+    /// <summary>The windows computed last; Statuses reads the override phases from them.</summary>
+    private List<PhaseWindow> _lastWindows = new();
 
     /// <summary>Mốc kết thúc của giai đoạn: ngày cố định, hoặc mốc công tác neo + lệch ngày.</summary>
     private static PhaseEnd Resolve(ProjectPhase p, string defId, Dictionary<string, GanttTask> tasks)
@@ -147,13 +150,13 @@ public sealed class PhaseService
             if (t.TaskType == TaskType.Summary) continue;
             var start = actual && t.HasActualStart ? t.ActualStart : t.Start;
             var finish = actual && t.HasActualFinish ? t.ActualFinish : t.Finish;
-            if (t.LinkedIfcIds is { Count: > 0 })
-                inputs.Add(new LifeTaskInput(i, t.Sim4DType, start, finish, t.LinkedIfcIds));
-            if (t.Id != null && keyed.TryGetValue(t.Id, out var keys))
-            {
-                inputs.Add(new LifeTaskInput(i, t.Sim4DType, start, finish, keys.Where(k => !k.Out).Select(k => k.Key).ToList()));
+            var ids = new List<string>(t.LinkedIfcIds ?? new List<string>());
+            keyed.TryGetValue(t.Id ?? "", out var keys);
+            if (keys != null) ids.AddRange(keys.Where(k => !k.Out).Select(k => k.Key));
+            inputs.Add(new LifeTaskInput(i, t.Sim4DType, start, finish, ids));
+            // Keys linked in the "out" role (removal, back-fill) end their life with this task.
+            if (keys != null && keys.Any(k => k.Out))
                 inputs.Add(new LifeTaskInput(i, Sim4DTaskType.Demolish, start, finish, keys.Where(k => k.Out).Select(k => k.Key).ToList()));
-            }
             i++;
         }
         return ElementLifecycleIndex.Build(inputs);
@@ -208,7 +211,8 @@ public sealed class PhaseService
             foreach (var (key, spans) in idx.Elements)
                 res[key] = PhaseRules.StatusOf(spans, w.Start, w.End);
 
-        var wins = Windows(MasterProject(out _)).ToDictionary(x => x.Id, StringComparer.Ordinal);
+        var wins = new Dictionary<string, PhaseWindow>(StringComparer.Ordinal);
+        foreach (var x in _lastWindows) wins[x.Id] = x;
         foreach (var o in Store.Overrides)
         {
             if (string.IsNullOrEmpty(o.Key)) continue;
