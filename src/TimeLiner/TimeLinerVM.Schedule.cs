@@ -51,13 +51,10 @@ public partial class TimeLinerVM
     private List<TaskDependency> InheritedDeps(GanttTask task, ScheduleCtx ctx)
     {
         if (task == null || !ctx.IndexById.TryGetValue(task.Id, out int i)) return new List<TaskDependency>();
+        // OwnDeps leaves out links from inside the ancestor's block, so a member never waits on itself.
         for (int p = ctx.Parent[i]; p >= 0; p = ctx.Parent[p])
         {
-            // A link from inside the ancestor's own block (e.g. from this task) would make the task
-            // wait on itself, so only links from outside the block are inherited.
-            var own = OwnDeps(ctx.Tasks[p], ctx)
-                .Where(d => d.PredecessorId != task.Id && !IsInsideGroup(ctx.TaskById[d.PredecessorId], ctx.Tasks[p], ctx.IndexById))
-                .ToList();
+            var own = OwnDeps(ctx.Tasks[p], ctx);
             if (own.Count > 0) return own;
         }
         return new List<TaskDependency>();
