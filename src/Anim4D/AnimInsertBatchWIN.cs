@@ -102,7 +102,7 @@ public partial class AnimInsertBatchWIN : Window
         return new Bim4dAnimInsertEntity()
         {
           Mode = 5,
-          InsertAt = 0.0,
+          InsertAt = 0,
           Speed = 1.0,
           RepeatCount = 1,
           CameraMode = 0,

@@ -52,7 +52,7 @@ public sealed class AnimLibraryItem
     public bool HasUserEdits { get; init; }
     public string Category => AnimLibraryService.CategoryOf(Rig);
     public string Group => AnimLibraryService.SplitCategory(Category).Group;
-    public string SubGroup => AnimLibraryService.SplitCategory(Category).SubGroup;
+    public string SubGroup => AnimLibraryService.SplitCategory(Category).Sub;
     public int GroupOrder => AnimLibraryService.GroupOrder(Group);
     public int SubGroupOrder => AnimLibraryService.SubGroupOrder(Group, SubGroup);
 

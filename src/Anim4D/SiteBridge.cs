@@ -83,8 +83,8 @@ public static class SiteBridge
     // ---- rải / trồng cây ---------------------------------------------------------------
 
     /// <summary>Rải một mục (lib) lên mặt đất.</summary>
-    public static async Task<(bool Ok, string? Reason)> PlaceAsync(string lib, double yaw,
-        Dictionary<string, double> pose, string name, string copyOf)
+    public static async Task<(bool Ok, string? Reason)> PlaceAsync(string lib, double yaw = 0,
+        Dictionary<string, double> pose = null, string name = null, string copyOf = null)
     {
         var wanted = new List<string> { lib };
         var missing = new List<string>();

@@ -166,12 +166,12 @@ public sealed class SiteItemRow : BaseViewModel
                                                -(P[2] + SiteLayoutVM.ProjOrigin[2]));
     public double PX
     {
-        get => Math.Round(Pf.ToPbp(SharedXY.E, SharedXY.N).E, 3) + 0.0;
+        get => Math.Round(Pf.ToPbp(SharedXY.E, SharedXY.N).X, 3) + 0.0;
         set => SetP(0, value);
     }
     public double PY
     {
-        get => Math.Round(Pf.ToPbp(SharedXY.E, SharedXY.N).N, 3) + 0.0;
+        get => Math.Round(Pf.ToPbp(SharedXY.E, SharedXY.N).Y, 3) + 0.0;
         set => SetP(1, value);
     }
     public double PYaw

@@ -314,7 +314,7 @@ namespace GalvoFen.Anim4D
         }
         /// <summary>Loại mới theo dropdown: kiểu người dùng nếu chọn kiểu, ngược lại là loại hệ;
         /// kèm tên + chiều cao hiện tại để người dùng biết sắp thêm gì.</summary>
-        public static (SiteRouteType Geo, double Width, string Name) NewRouteInfo()
+        public static (SiteRouteType Kind, double Height, string Name) NewRouteInfo()
         {
             var ty = RouteTypeOfKey(NewRouteKey(_newRouteType));
             // Without a user type, the selected key is used as the kind only when it maps to a
@@ -334,7 +334,7 @@ namespace GalvoFen.Anim4D
         }
         /// <summary>Khoá mới theo dropdown: kiểu người dùng nếu chọn kiểu, ngược lại là loại hệ;
         /// trả bề rộng + tên để hiện trong gợi ý.</summary>
-        public static (double W, string Name) NewRoadInfo()
+        public static (double Width, string Name) NewRoadInfo()
         {
             var ty = TypeOfKey(NewRoadKey(_newRoadType), "road");
             string lt = ty == null ? "exist" : ty.Value("kind") as string ?? "exist";

@@ -185,7 +185,7 @@ public sealed partial class SiteLayoutVM : BaseViewModel
         if (!ReferenceEquals(oldStage, match)) StagePreviewChanged?.Invoke();
     }
 
-    internal void EditStage(SiteStageRow r, string field, Action change, bool resort)
+    internal void EditStage(SiteStageRow r, string field, Action change, bool clearLaid)
     {
         if (Loading) return;
         // The key includes the row's hash code and the field, so repeated edits to the same field
@@ -194,11 +194,11 @@ public sealed partial class SiteLayoutVM : BaseViewModel
         {
             change();
             r.S.Normalize();
-            // Changing a date can reorder the item's stage list. When resort is true the rows must
+            // Changing a date can reorder the item's stage list. When clearLaid is true the rows must
             // be rebuilt, with the edited stage kept selected, instead of only refreshing them.
-            if (resort) r.Item.It.Normalize();
+            if (clearLaid) r.Item.It.Normalize();
         });
-        if (resort) RebuildStages(r.S);
+        if (clearLaid) RebuildStages(r.S);
         else
         {
             // Any stage edit can change the derived text of later stages, so every row refreshes,
@@ -276,7 +276,7 @@ public sealed partial class SiteLayoutVM : BaseViewModel
             st.S.DateValue = picked.Date;
             st.S.TaskName = picked.TaskName;
             st.S.TaskRef = picked.TaskRef;
-        }, resort: true);
+        }, clearLaid: true);
         BreakUndoGroup();
     }
 

@@ -18,7 +18,7 @@ public static class SiteLibSwap
     }
 
     /// <summary>Tên hiện tại có phải tự sinh từ loại không — bỏ qua hoa/thường, khoảng trắng thừa và số nhóm đắp. Tên khác kiểu thì kệ.</summary>
-    public static bool IsAutoName(string? name, string? libName, string? libId)
+    public static bool IsAutoName(string? name, string? libName, string? libId = null)
     {
         string n = (name ?? "").Trim();
         if (n.Length == 0) return true;

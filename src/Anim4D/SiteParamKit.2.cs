@@ -57,7 +57,7 @@ public static class SiteParamKit
     /// requires min &lt;= max. NaN and infinities take the default; the result is rounded, e.g.
     /// Clamp(3.14159, 0, 10, 1, 2) gives 3.14.
     /// </summary>
-    public static double Clamp(double v, double lo, double hi, double def, int digits)
+    public static double Clamp(double v, double lo, double hi, double def, int digits = 3)
         => Math.Round(double.IsFinite(v) ? Math.Clamp(v, lo, Math.Max(lo, hi)) : def, digits);
 
     /// <summary>Dòng chữ trên biển/chữ 3D: cắt khoảng trắng từng dòng, bỏ dòng trống, tối đa 4 dòng,

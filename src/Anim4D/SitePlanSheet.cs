@@ -1,3 +1,4 @@
+using System.IO;
 using System.Text.Json;
 using QuestPDF.Fluent;
 using QuestPDF.Helpers;

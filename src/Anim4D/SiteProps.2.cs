@@ -830,7 +830,7 @@ public static class SiteProps
             if (got != true) return;
             (string? path, int px, int py, string? err) = SiteDecalStore.Import(dlg.FileName);
             if (path == null) { ShowErr(err ?? "Không đọc được ảnh logo.", "Logo"); return; }
-            string name = Path.GetFileName(dlg.FileName);
+            string name = System.IO.Path.GetFileName(dlg.FileName);
             (bool ok, string? cerr) = Run(ed, left ? "g.logoL.set" : "g.logoR.set",
                 new LogoPick(path, name, px, py));
             if (!string.IsNullOrEmpty(cerr)) ShowErr(cerr!, "Logo");
