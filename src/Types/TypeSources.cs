@@ -47,6 +47,7 @@ namespace GalvoFen.Types
             yield return TerrainTypeSource.Instance;
             yield return ShoreTypeSource.Instance;
             yield return SiteTypeSource.Instance;
+            yield return LibTypeSource.Instance;
         }
 
         /// <summary>
