@@ -66,6 +66,9 @@ public sealed class EvnovikTemplate
     public double? VoidMarginDefault { get; init; }
     public bool VoidOnly { get; init; }
     public string OffsetName { get; init; } = "Dời mặt trên";
+    public string? OffsetTip { get; init; }
+    /// Nhãn của lựa chọn "không nối tầng đỉnh".
+    public string TopNone { get; init; } = "(Không nối)";
     public string ZJustDefault { get; init; } = "top";
     public bool ExtLeft { get; init; }
     /// Vai trò của tham số trong trần nổi hệ ô: a, b = khổ ô hai phương, rep = kiểu lặp theo phần tử.
@@ -84,6 +87,9 @@ public sealed class EvnovikTemplate
     public IReadOnlyList<EvnovikBuiltin> TypeBuiltins { get; init; } = System.Array.Empty<EvnovikBuiltin>();
     public IReadOnlyList<EvnovikBuiltin> InstanceBuiltins { get; init; } = System.Array.Empty<EvnovikBuiltin>();
     public IReadOnlyList<EvnovikSymbolSub> Symbols { get; init; } = System.Array.Empty<EvnovikSymbolSub>();
+
+    /// Thông số dựng sẵn theo cấu kiện có khoá này.
+    public EvnovikBuiltin? Instance(string key) => InstanceBuiltins.FirstOrDefault(b => b.Key == key);
 
     public IEnumerable<string> AllBuiltinKeys => TypeBuiltins.Concat(InstanceBuiltins).Concat(EstBuiltins).Select(b => b.Key);
 
