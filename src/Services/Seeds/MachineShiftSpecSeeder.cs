@@ -1,3 +1,4 @@
+using System.IO;
 using GalvoFen.Models;
 
 namespace GalvoFen.Services.Seeds;

@@ -171,3 +171,16 @@ namespace GalvoFen.Services.Seeds
         }
     }
 }
+
+namespace GalvoFen.Services.Seeds
+{
+    /// <summary>Finds or creates the catalogue resource of a seed line (code, name, unit, type, source document).</summary>
+    public delegate GalvoFen.Models.ResourceMaster ResolveResourceDelegate(string code, string name, string unit,
+        GalvoFen.Models.ResourceType type, string sourceDocument);
+
+    /// <summary>Catalogue resource of a V-code.</summary>
+    public delegate GalvoFen.Models.ResourceMaster ResolveByVCodeDelegate(string vcode, GalvoFen.Models.ResourceType type, string sourceDocument);
+
+    /// <summary>Renames a catalogue resource to the name a seed gives it.</summary>
+    public delegate void RenameResourceDelegate(string resourceId, string newName);
+}
