@@ -1,6 +1,5 @@
 using System.Windows;
 using System.Windows.Controls;
-using Shared.Dialogs;
 using GalvoFen.Models;
 using GalvoFen.Services;
 

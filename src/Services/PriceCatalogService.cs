@@ -179,7 +179,7 @@ public class PriceCatalogService : IPriceCatalog
     }
 
     public LocatedPrice GetPriceAtLocation(string resourceKey, ResourceType type, DateTime date,
-        string provinceCode, string? wardSlug = null, string? region = null)
+        string provinceCode, string? wardCode = null, string? region = null)
     {
         if (string.IsNullOrEmpty(resourceKey) || string.IsNullOrEmpty(provinceCode))
             return new LocatedPrice();
@@ -192,9 +192,9 @@ public class PriceCatalogService : IPriceCatalog
                             (p.ResourceId == resourceKey || (aliasId != null && p.AliasId == aliasId)) &&
                             p.EffectiveFrom <= date && (p.EffectiveTo == null || p.EffectiveTo >= date));
 
-        if (!string.IsNullOrEmpty(wardSlug))
+        if (!string.IsNullOrEmpty(wardCode))
         {
-            var w = ByLocation().Where(p => p.WardCode == wardSlug);
+            var w = ByLocation().Where(p => p.WardCode == wardCode);
             var e = PickFromQuery(w);
             if (e != null) return new LocatedPrice { Entry = e, MatchLevel = "Phường" };
         }
@@ -215,7 +215,7 @@ public class PriceCatalogService : IPriceCatalog
     }
 
     public SupplierCandidateSet GetSupplierCandidates(string resourceKey, ResourceType type,
-        DateTime date, string provinceCode, string? wardSlug = null, string? region = null)
+        DateTime date, string provinceCode, string? wardCode = null, string? region = null)
     {
         if (string.IsNullOrEmpty(resourceKey) || string.IsNullOrEmpty(provinceCode))
             return new SupplierCandidateSet();
@@ -233,9 +233,9 @@ public class PriceCatalogService : IPriceCatalog
             => new SupplierCandidateSet { Candidates = rows, MatchLevel = level,
                                           AliasId = aliasId, CanonicalUnit = canonicalUnit };
 
-        if (!string.IsNullOrEmpty(wardSlug))
+        if (!string.IsNullOrEmpty(wardCode))
         {
-            var tier = LatestTier(ByLocation().Where(p => p.WardCode == wardSlug));
+            var tier = LatestTier(ByLocation().Where(p => p.WardCode == wardCode));
             if (tier.Count > 0) return Pack(tier, "Phường");
         }
         if (!string.IsNullOrEmpty(region))

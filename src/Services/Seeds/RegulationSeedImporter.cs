@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using GalvoFen.Data;
 using GalvoFen.Models;
 
 namespace GalvoFen.Services.Seeds
