@@ -1,0 +1,44 @@
+namespace GalvoFen.Services;
+
+/// <summary>
+/// What the top-bar bell and the app menu report: a downloaded app update (UpdateService) and
+/// price packages with newer data (PriceUpdateService). Any change raises NotificationChanged.
+/// </summary>
+public static class NotificationCenterService
+{
+    private static bool _wired;
+
+    public static event Action NotificationChanged;
+
+    public static bool HasAppUpdate { get; private set; }
+    /// <summary>Version of the downloaded update, when HasAppUpdate.</summary>
+    public static string AppUpdateVersion { get; private set; } = "";
+
+    public static int PriceUpdateCount { get; private set; }
+    public static string PriceUpdateSummary { get; private set; } = "";
+
+    public static bool HasNotification => HasAppUpdate || PriceUpdateCount > 0;
+
+    /// <summary>Subscribes to the update service once; later calls do nothing.</summary>
+    public static void EnsureWired()
+    {
+        if (_wired) return;
+        _wired = true;
+        UpdateService.UpdateReady += (_, info) =>
+        {
+            HasAppUpdate = true;
+            AppUpdateVersion = info?.TargetFullRelease?.Version?.ToString() ?? "";
+            NotificationChanged?.Invoke();
+        };
+    }
+
+    public static void SetPriceUpdates(int count, string summary)
+    {
+        count = Math.Max(0, count);
+        summary ??= "";
+        if (count == PriceUpdateCount && summary == PriceUpdateSummary) return;
+        PriceUpdateCount = count;
+        PriceUpdateSummary = summary;
+        NotificationChanged?.Invoke();
+    }
+}
