@@ -90,9 +90,9 @@ namespace GalvoFen
         void ButtonTopRedo_Click(object sender, RoutedEventArgs e)
             => TopRun(c => { TabCommands.UndoOf(c)?.Redo(); }, "Redo");
         void ButtonTopUndoHist_Click(object sender, RoutedEventArgs e)
-            => TopRun(c => TabCommands.ShowHistory(ButtonTopUndoHist, c, isUndo: true), "Lịch sử hoàn tác");
+            => TopRun(c => TabCommands.ShowHistory(ButtonTopUndoHist, c, undo: true), "Lịch sử hoàn tác");
         void ButtonTopRedoHist_Click(object sender, RoutedEventArgs e)
-            => TopRun(c => TabCommands.ShowHistory(ButtonTopRedoHist, c, isUndo: false), "Lịch sử làm lại");
+            => TopRun(c => TabCommands.ShowHistory(ButtonTopRedoHist, c, undo: false), "Lịch sử làm lại");
         void ButtonTopRefresh_Click(object sender, RoutedEventArgs e)
             => TopRun(c => { var cm = TabCommands.CmdsOf(c); cm?.RunRefresh(); }, "Refresh");
         void ButtonTopDim_Click(object sender, RoutedEventArgs e)
@@ -375,8 +375,8 @@ public static MainWindow Instance { get; private set; }
 
 Microsoft.Web.WebView2.Wpf.WebView2 WebViewer => _editorPanel?.ViewerPanel?.Viewer;
 
-        readonly Dictionary<string, (string, TaskCompletionSource<(bool, string)>)> _modelOpWaiters =
-            new Dictionary<string, (string, TaskCompletionSource<(bool, string)>)>();
+        readonly Dictionary<string, (string ModelId, TaskCompletionSource<(bool, string)> Tcs)> _modelOpWaiters =
+            new Dictionary<string, (string ModelId, TaskCompletionSource<(bool, string)> Tcs)>();
         readonly Dictionary<string, GuidLookupWaiter> _guidLookupWaiters =
             new Dictionary<string, GuidLookupWaiter>(StringComparer.Ordinal);
         List<QuickAccessItem> _qat = new List<QuickAccessItem>();

@@ -64,9 +64,5 @@ public enum BidRowKind { Work, GrandTotal }
 
 public enum MatchReason { NoMatch, NormCodeExact, NameFuzzy }
 
-public enum BuildingType { Townhouse, Rowhouse, Skyscraper, Factory }
-
-public enum ConstructionOrganization { Parallel, Sequential, FlowLine }
-
 /// <summary>Kind of an OutputMessage line.</summary>
 public enum MessageType { Info, Warning, Error }

@@ -51,7 +51,7 @@ public partial class TerrainWIN
         var kpType = TypeService.Instance.Get(_shKpType);
         if (kpType is { Family: FKp })
         {
-            shore.KpSec = ShoringFamilies.SecOf(FKp, kpType.Values).designation;
+            shore.KpSec = ShoringFamilies.SecOf(FKp, kpType.Values).Sec;
             shore.KpTypeId = kpType.Id;
         }
         else shore.KpSec = CbbShKpSec.SelectedItem as string ?? "H400";
@@ -360,7 +360,7 @@ public partial class TerrainWIN
         BtnShoreDesign.IsEnabled = BtnShoreDesignNew.IsEnabled = false;
         Status("Đang mở mặt bằng để thiết kế hệ chống hố \"" + pitName + "\"...", false);
         (bool ok, string msg) r;
-        try { r = await PlanViewService.OpenShoreDesignAsync(pitId, useEmpty); }
+        try { r = await PlanViewService.EnterShoreDesignAsync(pitId, useEmpty); }
         catch (Exception e) { r = (false, "Không mở được mặt bằng: " + e.Message); }
         // The window may close while the call is awaited. Nothing is touched afterwards.
         if (_closed) return;
