@@ -786,7 +786,7 @@ private void ImportElements()
     var prevPricingDate = _project.ActiveVersion.PricingDate;
     var (added, updated, removed, firstItem) = ElementEstimate.Apply(
         win.Result, items,
-        blankFactory: () =>
+        blankRow: () =>
         {
             // Existing blank rows are reused before new ones are added. The seeded blank rows fill
             // up first, and the grid does not grow with empty rows left behind.
@@ -800,7 +800,7 @@ private void ImportElements()
             blank.PricingDate = prevPricingDate;
             return blank;
         },
-        assignNorm: AssignNormToItem);
+        assign: AssignNormToItem);
 
     _project.RecomputeTotals();
     NotifyAllTotalsChanged();

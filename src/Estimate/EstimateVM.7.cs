@@ -78,7 +78,7 @@ public partial class EstimateVM : BaseViewModel, IDisposable
 
     private static readonly List<WeakReference<EstimateVM>> _liveInstances = new();
 
-    private void AddSummaryRow(string stt, string content, string formula, double value, string symbol, SummaryRowStyle style) =>
+    private void AddCpkRow(string stt, string content, string formula, double value, string symbol, SummaryRowStyle style) =>
         ConstructionPackageRows.Add(new MucSummaryRow
         {
             Stt = stt,
@@ -89,7 +89,7 @@ public partial class EstimateVM : BaseViewModel, IDisposable
             RowStyle = style
         });
 
-    private void AddWorkpieceSummaryRow(string stt, string content, string formula, double value, string symbol, SummaryRowStyle style) =>
+    private void AddCtsRow(string stt, string content, string formula, double value, string symbol, SummaryRowStyle style) =>
         CtSummaryRows.Add(new MucSummaryRow
         {
             Stt = stt,
@@ -100,7 +100,7 @@ public partial class EstimateVM : BaseViewModel, IDisposable
             RowStyle = style
         });
 
-    private void AddEquipmentSummaryRow(string stt, string content, string formula, double value, string symbol, SummaryRowStyle style) =>
+    private void AddEqRow(string stt, string content, string formula, double value, string symbol, SummaryRowStyle style) =>
         EquipmentPackageRows.Add(new MucSummaryRow
         {
             Stt = stt,
@@ -111,9 +111,9 @@ public partial class EstimateVM : BaseViewModel, IDisposable
             RowStyle = style
         });
 
-    internal static double RoundMoney(double v) => ReportMoney.R(v);
+    internal static double RoundVND(double v) => ReportMoney.R(v);
 
-    private void AddMucDautuSummaryRow(string stt, string content, string formula, double value, string symbol, SummaryRowStyle style) =>
+    private void AddMucSummaryRow(string stt, string content, string formula, double value, string symbol, SummaryRowStyle style) =>
         MucSummaryRows.Add(new MucSummaryRow
         {
             Stt = stt,
@@ -132,17 +132,18 @@ public partial class EstimateVM : BaseViewModel, IDisposable
         v > 1e-9 ? x / v : 0.0;
 
     /// <summary>Cột ký hiệu theo % trên V: <c>0.00%</c> nếu V &gt; 0, <c>-</c> nếu V ≈ 0.</summary>
-    private void AddDtSummaryRow(string stt, string content, string formula, double value, double percentOfV, SummaryRowStyle style, double v)
+    private void AddRow(string stt, string content, string formula, double value, double percentOfV, SummaryRowStyle style)
     {
+        double v = _totalInvestmentTableTotal ?? 0;
         // P2 multiplies by 100, so 0.25 shows as 25.00% under the vi-VN or current culture format;
         // near-zero V shows "-".
         string symbol = v > 1e-9 ? $"{percentOfV:P2}" : "-";
         TotalInvestmentRows.Add(new MucSummaryRow { Stt = stt, Content = content, Formula = formula, Value = value, Symbol = symbol, RowStyle = style });
     }
 
-    private void AddUnitPriceDetailRow(string code, string content, string unit, double consumption, double unitPrice, double amount,
+    private static UnitPriceDetailRow Row(string code, string content, string unit, double consumption, double unitPrice, double amount,
         string sourceDocument, UnitPriceRowKind kind, string techTip, string priceTip) =>
-        UnitPriceDetailRows.Add(new UnitPriceDetailRow
+        new UnitPriceDetailRow
         {
             Code = code,
             Content = content,
@@ -154,7 +155,7 @@ public partial class EstimateVM : BaseViewModel, IDisposable
             RowKind = kind,
             TechnicalTooltip = techTip,
             PriceTooltip = priceTip
-        });
+        };
 
     public sealed class DirectCostMethodOption
     {
