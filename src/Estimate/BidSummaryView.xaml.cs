@@ -137,7 +137,7 @@ namespace GalvoFen.Estimate
                 project: vm.Project!,
                 reportKey: PdfReportKey.BidSummary,
                 reportDisplayName: REPORT_DISPLAY_NAME,
-                filenamePrefix: FILENAME_PREFIX,
+                fileNamePrefix: FILENAME_PREFIX,
                 dialogTitle: PDF_DIALOG_TITLE,
                 exportAction: (filePath, settings) =>
                 {
