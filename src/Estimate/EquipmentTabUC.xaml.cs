@@ -125,6 +125,15 @@ namespace GalvoFen.Estimate
             }
         }
 
+        /// <summary>Chi tiết giá của thiết bị đang chọn (giá gốc, thuế nhập khẩu, GTGT, vận chuyển...).</summary>
+        private void BtnPriceBreakdown_Click(object sender, RoutedEventArgs e)
+        {
+            if (DgItems.SelectedItem is not EquipmentSubItem item) return;
+            new EquipmentPriceBreakdownDialog(item) { Owner = Window.GetWindow(this) }.ShowDialog();
+            GetProject()?.RecomputeTotals();
+            RequestSave();
+        }
+
         // ══════════════════════════════════════════════════════════════════
         //  PDF — Chi tiết Chi phí Thiết bị (BOQ G_TB)
         // ══════════════════════════════════════════════════════════════════

@@ -159,7 +159,8 @@ public partial class EstimateUC : UserControl
     {
         DataContext = new EstimateVM(ctx, priceService, itemResourceService, normLibrary);
         _ganttProject = ganttProject;
-        _priceIndexCatalog = priceIndexCatalog;
+        // Without a catalogue from the caller, the construction price index of master.db is used.
+        _priceIndexCatalog = priceIndexCatalog ?? (App.SharedMasterDb is { } master ? new PriceIndexService(master) : null);
 
         // Hub: ưu tiên Gantt đã load từ caller (vd. tab 💰 LOAD tiến độ từ TimeLiner).
         var hub = Bim5dIntegrationHub.Instance;
@@ -465,6 +466,7 @@ public partial class EstimateUC : UserControl
                 ViewModel.Project,
                 _priceIndexCatalog,
                 ViewModel.Project.ActiveVersion?.PricingDate ?? DateTime.Today);
+            ViewModel.OnEscalationCellEdited();
             BTMessage.Show("Đã tự động điền dự phòng trượt giá theo từng năm.",
                 "Hoàn tất", MessageButtons.OK, MessageInfo.Success);
         }
