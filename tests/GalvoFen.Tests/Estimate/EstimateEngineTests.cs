@@ -1,0 +1,200 @@
+using System.IO.Compression;
+using ClosedXML.Excel;
+using GalvoFen.Models;
+using GalvoFen.Services;
+using GalvoFen.Services.Seeds;
+using Xunit;
+
+namespace GalvoFen.Tests.Estimate;
+
+/// <summary>Engine jobs on temp data.db / master.db files.</summary>
+public sealed class EstimateEngineTests : IDisposable
+{
+    private readonly string _dir = Directory.CreateTempSubdirectory("gf-est-").FullName;
+    private readonly List<IDisposable> _open = new();
+
+    public void Dispose()
+    {
+        foreach (var d in _open) d.Dispose();
+        Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
+        try { Directory.Delete(_dir, true); } catch (IOException) { }
+    }
+
+    private MasterDbContext Master(string name = "master.db")
+    {
+        var db = MasterDbContext.OpenOrCreate(Path.Combine(_dir, name));
+        _open.Add(db);
+        return db;
+    }
+
+    private static ConsultingRateTable Table(string fee, params (double T, double R)[] b)
+    {
+        var t = new ConsultingRateTable { FeeCode = fee, RegulationCode = "TT12-2021", WorkTypeKey = "*" };
+        t.SetBrackets(b.Select(x => new ConsultingRateBracket { Threshold = x.T, Rate = x.R }));
+        return t;
+    }
+
+    [Fact]
+    public void Consulting_fee_takes_its_rate_from_the_regulation_table()
+    {
+        var db = Master();
+        var svc = new ConsultingFeeService(db);
+        svc.UpsertRegulation(new ConsultingRegulation { Code = "TT12-2021", DisplayName = "TT 12/2021", IsActive = true });
+        svc.UpsertRateTable(Table("TV.07", (1_000_000, 0.03), (17_000_000, 0.01)));
+        svc.LoadIntoEngine(EstimateService.Instance);
+
+        var p = EstimateProjectTotalsTests.TwoItemProject();   // G before VAT = 9,241,800
+        p.ConsultingRegulationCode = "TT12-2021";
+        var fee = new ConsultingFeeItem { Code = "TV.07", Method = ConsultingFeeMethod.TableLookup, IsActive = true };
+        p.ConsultingFees.Add(fee);
+        EstimateService.Instance.UpdateAllRates(p);
+
+        Assert.Equal(9_241_800, fee.BasisValue, 3);
+        Assert.Equal(0.03 - (9_241_800 - 1_000_000) * 0.02 / 16_000_000, fee.Rate, 9);
+    }
+
+    [Fact]
+    public void Insurance_premium_uses_the_class_rate_and_the_large_project_floor()
+    {
+        var svc = new InsuranceFeeService(Master());
+        svc.SeedIfEmpty();
+        var row = svc.GetRates(InsuranceConstructionRegistry.RegulationCode, InstallationShare.Below50).First();
+        var cfg = new InsuranceConstructionConfig { InsuredValue = 20_000_000_000, SelectedClassCode = row.ClassCode };
+
+        var fee = svc.ComputeFee(cfg, InsuranceConstructionRegistry.RegulationCode);
+        Assert.Equal(20_000_000_000 * row.RatePerMille / 1000, fee.Premium, 3);
+
+        cfg.InsuredValue = 2_000_000_000_000;                  // ≥ 1,000 tỷ: no lower than 75 % of the table
+        var low = svc.ComputeFeeFromRate(cfg, row.RatePerMille * 0.5, "tay");
+        Assert.Equal(row.RatePerMille * 0.75, low.RatePerMille, 9);
+    }
+
+    private sealed class Prices : IPriceCatalog
+    {
+        public PriceEntry? GetPriceAt(string key, ResourceType type, DateTime date) =>
+            new() { ResourceId = key, Type = type, UnitPriceExVat = key == "XM" ? 2_000 : 500 };
+    }
+
+    [Fact]
+    public void Mix_design_explodes_into_cement_based_additive_and_reduced_water()
+    {
+        var mix = new MixDesign
+        {
+            ShortCode = "BT200", Type = MixDesignType.Concrete, Components =
+            {
+                new() { ResourceId = "XM", Name = "Xi măng PCB40", Unit = "kg", Consumption = 300 },
+                new() { ResourceId = "NUOC", Name = "Nước", Unit = "lít", Consumption = 200, IsWaterAffectedByAdditive = true },
+                new() { ResourceId = "PG", Name = "Phụ gia", Unit = "kg", DosageMode = AdditiveDosageMode.PercentOfCement,
+                        Additive = AdditiveKind.SuperPlasticizer, DosagePercent = 0.01, WaterReductionPercent = 0.1 },
+            }
+        };
+        var rows = EstimateService.Instance.ExplodeMixDesign(mix, 0.5, DateTime.Today, new Prices());
+
+        Assert.Equal(150, rows[0].Consumption, 9);             // 300 × 0.5
+        Assert.Equal(90, rows[1].Consumption, 9);              // 200 × 0.5 × (1 − 0.1)
+        Assert.Equal(1.5, rows[2].Consumption, 9);             // 150 kg cement × 1 %
+        Assert.Equal(2_000, rows[0].UnitPriceSnapshot);
+        Assert.All(rows, r => Assert.Equal("BT200", r.MixDesignCode));
+    }
+
+    [Fact]
+    public void Repository_round_trip_keeps_items_rates_and_sections()
+    {
+        var path = Path.Combine(_dir, "data.db");
+        var p = EstimateProjectTotalsTests.TwoItemProject();
+        p.BidCoefficient = 0.97;
+        p.LaborPriceLevel = LaborPriceLevel.Max;
+        p.EquipmentMgmtCostOverride = 1234;
+        p.YearlyEscalations.Add(new YearlyEscalation { Year = 2027, CapitalDisbursement = 1_000_000, EscalationRate = 0.03 });
+        p.CompensationItems.Add(new CompensationItem { Code = "BT.1", Name = "Đất", Quantity = 2, UnitPrice = 50, IsActive = true });
+        using (var ctx = EstimateDbContext.CreateNewProjectFile(path))
+            new EstimateRepository(ctx).Save(p);
+
+        using var ctx2 = EstimateDbContext.OpenProjectFile(path);
+        var q = new EstimateRepository(ctx2).Load(p.Id)!;
+        Assert.Equal(p.ActiveVersion!.Id, q.ActiveVersion!.Id);
+        Assert.Equal(2, q.ActiveVersion.Items.Count);
+        Assert.Equal(p.TotalDirectCost, q.TotalDirectCost, 3);
+        Assert.Equal(0.97, q.BidCoefficient);
+        Assert.Equal(LaborPriceLevel.Max, q.LaborPriceLevel);
+        Assert.Equal(1234, q.EquipmentMgmtCostOverride);
+        Assert.Equal(30_000, q.YearlyEscalations.Single().EscalationAmount, 3);
+        Assert.Equal(100, q.CompensationCost, 3);
+    }
+
+    [Fact]
+    public void Price_package_is_written_and_read_back_and_a_changed_one_is_refused()
+    {
+        var path = Path.Combine(_dir, "HaNoi_202601.inbprice");
+        var entries = new List<InbPriceEntry> { new() { ResourceId = "V01010", Type = ResourceType.Material, Unit = "kg", UnitPriceExVat = 1_650 } };
+        InbPriceFile.Save(path, new InbPriceManifest { ProvinceCode = "01", Period = "202601" }, entries);
+
+        var pkg = InbPriceFile.Load(path);
+        Assert.Equal("01", InbPriceFile.Peek(path).ProvinceCode);
+        Assert.Equal(1_650, pkg.Entries.Single().UnitPriceExVat);
+
+        using (var zip = ZipFile.Open(path, ZipArchiveMode.Update))
+        {
+            zip.GetEntry("entries.json")!.Delete();
+            using var w = new StreamWriter(zip.CreateEntry("entries.json").Open());
+            w.Write("[{\"ResourceId\":\"V01010\",\"UnitPriceExVat\":1}]");
+        }
+        Assert.Throws<InvalidInbPriceFormatException>(() => InbPriceFile.Load(path));
+    }
+
+    [Fact]
+    public void Exported_regulation_seed_imports_into_a_fresh_master_db()
+    {
+        var src = Master("src.db");
+        var svc = new ConsultingFeeService(src);
+        svc.SeedIfEmpty();
+        svc.UpsertRateTable(Table("TV.07", (1e9, 0.03), (1e10, 0.02)));
+        var seeds = Directory.CreateDirectory(Path.Combine(_dir, "Seeds")).FullName;
+        new RegulationSeedExcelExporter(src).ExportConsulting("TT12-2021", Path.Combine(seeds, "TT12-2021_Consulting.xlsx"));
+
+        var dst = Master("dst.db");
+        var report = new RegulationSeedImporter(dst).ImportAllFromDirectory(seeds);
+
+        Assert.Equal(0, report.TotalFilesFailed);
+        Assert.Equal(1, report.TotalCellsImported);
+        var t = new ConsultingFeeService(dst).GetRateTables("TV.07", "TT12-2021").Single();
+        Assert.Equal(new[] { 0.03, 0.02 }, t.GetBrackets().Select(b => b.Rate));
+        Assert.Contains(dst.ConsultingRegulations, r => r.Code == "TT12-2021");
+    }
+
+    [Fact]
+    public void Bid_table_workbook_holds_the_bid_prices_at_coefficient_k()
+    {
+        var p = EstimateProjectTotalsTests.TwoItemProject();
+        p.BidCoefficient = 1.1;
+        var path = Path.Combine(_dir, "bid.xlsx");
+        new BidTableReportService().ExportBidTable(p, path);
+
+        using var wb = new XLWorkbook(path);
+        var ws = wb.Worksheet(1);
+        Assert.Equal(770_000, ws.Cell(6, 6).GetDouble(), 3);    // (200k + 300k + 200k) × 1.1
+        Assert.Equal(8_800_000, ws.Cell(8, 7).GetDouble(), 3);  // TỔNG CỘNG
+    }
+
+    [Fact]
+    public void Bid_comparison_ranks_by_price_and_warns_on_dumping()
+    {
+        var inst = new BoqInstance { Name = "Gói 1" };
+        inst.LineItems.Add(new BoqLineItem { Id = "L1", Code = "1", IsResolverContext = true, Quantity = 10 });
+        inst.LineItems.Add(new BoqLineItem { Id = "L2", Code = "2", IsResolverContext = true, Quantity = 1 });
+        var pkg = new BoqBidPackage { Bidders = { new() { Id = "A", Name = "A" }, new() { Id = "B", Name = "B" }, new() { Id = "C", Name = "C" } } };
+        BoqBidSubmission Bid(string id, double u1, double u2)
+        {
+            var s = new BoqBidSubmission { BidderId = id };
+            s.LineValues.Add(new() { BoqLineItemId = "L1", Values = { ["unitPrice"] = u1.ToString(), ["amount"] = (u1 * 10).ToString() } });
+            s.LineValues.Add(new() { BoqLineItemId = "L2", Values = { ["unitPrice"] = u2.ToString(), ["amount"] = u2.ToString() } });
+            return s;
+        }
+
+        var r = new BoqBidComparisonService().BuildComparisonResult(inst, pkg, new[] { Bid("A", 100, 500), Bid("B", 110, 520), Bid("C", 40, 900) });
+
+        Assert.Equal(new[] { 1, 2, 3 }, new[] { "C", "A", "B" }.Select(id => r.Bidders.Single(b => b.BidderId == id).RankByMethod[BoqEvaluationMethod.LowestPrice]));
+        var w = Assert.Single(r.DumpingWarnings);
+        Assert.Equal(("C", "L1"), (w.BidderId, w.LineItemId));  // 40 is 60 % under the median 100
+    }
+}
