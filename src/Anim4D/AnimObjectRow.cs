@@ -158,7 +158,7 @@ namespace GalvoFen.Anim4D
         public bool IsSite => Obj.IsSite;
 
         /// <summary>Dòng site ở Site layout (null nếu không phải site hoặc đã bị xoá).</summary>
-        public GalvoFen.Simulation.SiteItem SiteRef
+        public SiteItem SiteRef
         {
             get
             {
@@ -168,7 +168,7 @@ namespace GalvoFen.Anim4D
                     // Any failure while reading the site layout service is treated as a deleted
                     // site item.
                     return System.Linq.Enumerable.FirstOrDefault(
-                        GalvoFen.Services.SiteLayoutService.Instance.Doc.Items, i => i.Id == Obj.Site);
+                        SiteLayoutService.Instance.Doc.Items, i => i.Id == Obj.Site);
                 }
                 catch
                 {

@@ -5,7 +5,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using GalvoFen.Coord;
-using GalvoFen.Tree;
 
 namespace GalvoFen.Terrain;
 
@@ -366,6 +365,16 @@ public partial class TerrainWIN
                 added.Add(r.Layer.Trim());
             }
         var list = holes.Select(HoleFileToBorehole).ToList();
+        // Hố trong file → hố khoan của dự án; lớp theo tên (đã thêm ở trên) → Id lớp.
+        TerrainBorehole HoleFileToBorehole(TerrainHoleFile.Hole h) => new TerrainBorehole
+        {
+            Id = TerrainSoils.NewHoleId(), Name = h.Name.Trim(), X = h.X, Y = h.Y, Z = h.Z,
+            Rows = h.Rows.OrderBy(r => r.Bottom).Select(r => new TerrainHoleRow
+            {
+                Layer = doc.Layers.FirstOrDefault(l => string.Equals(l.Name.Trim(), r.Layer.Trim(), StringComparison.OrdinalIgnoreCase))?.Id ?? "",
+                Bottom = r.Bottom,
+            }).ToList(),
+        };
         if (doc.Boreholes.Count > 0)
         {
             var thay = BTMessage.Confirm("Thay toàn bộ " + doc.Boreholes.Count + " hố khoan đang có bằng " + list.Count + " hố trong file?\nChọn Không: thêm vào (hố trùng tên được thay).",
@@ -450,12 +459,12 @@ public partial class TerrainWIN
         _pits.Clear();
         // Only one level of children is listed. Each child appears directly under its parent, and
         // a child whose parent is missing does not appear at all.
-        foreach (var p in doc.Pits.Where(q => !TerrainDoc.IsChild(q)))
+        foreach (var p in doc.Pits.Where(q => q.Host == null))
         {
             var row = new TerrainPitRow(p);
             row.Apply(build?.Pits.FirstOrDefault(q => q.Id == p.Id));
             _pits.Add(row);
-            foreach (var c in doc.Pits.Where(q => q.ParentId == p.Id))
+            foreach (var c in doc.Pits.Where(q => q.Host == p.Id))
             {
                 var crow = new TerrainPitRow(c, p);
                 crow.Apply(build?.Pits.FirstOrDefault(q => q.Id == c.Id));
