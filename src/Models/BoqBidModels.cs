@@ -7,7 +7,6 @@ namespace GalvoFen.Models;
 // BoQ bidding: packages, bidders, submissions, evaluation and comparison results, and the EF rows
 // of the BoQ tables whose DDL is in EstimateDbContext.MigrateBoqSchema.
 
-public enum BoqStandardCode { NRM2, CESMM4, POMI, CUSTOM }
 /// <summary>Who fills a column: fixed by the owner, fixed once issued, or open for the bidder.</summary>
 public enum BoqColumnLifecycle { Fixed, FixedAtIssue, OpenForBidder }
 public enum BoqBidPackageStatus { Draft, Issued }
