@@ -33,6 +33,9 @@ namespace GalvoFen
         private Point _dragStart;
         private object _dragItem;
         private bool _dragging;
+        /// <summary>Every browser created (weakly held), so a reveal can reach each one on screen.</summary>
+        private static readonly System.Collections.Generic.List<System.WeakReference<ProjectBrowserUC>> _live = new();
+        private static readonly Brush DangerBrush = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(0xC6, 0x28, 0x28));
 
         #region Family tree
 
