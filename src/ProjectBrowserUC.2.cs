@@ -599,8 +599,8 @@ public partial class ProjectBrowserUC : UserControl
         if (hidden < ids.Count) AddItem(menu, "Ẩn mô hình", "GeoHide", () => mw.HideGlobalIdsPublic(ids, "Ẩn mô hình " + name), enabled: true);
         if (hidden > 0) AddItem(menu, hidden < ids.Count ? $"Hiện lại mô hình ({hidden:N0} cấu kiện đang ẩn)" : "Hiện lại mô hình", "GeoUnhide", () => mw.ShowGlobalIdsPublic(ids, "Hiện lại mô hình " + name), enabled: true);
         // "Show only this model" needs at least one other model in the tree.
-        AddItem(menu, "Chỉ hiện mô hình này", "GeoView", () => mw.HideAllExceptPublic(ids, "Chỉ hiện mô hình " + name, false), enabled: ids.Count > 0 && Lk.BrowserItems.Count > 1, tip: "Ẩn tất cả các mô hình khác (Ctrl+Z để hoàn tác)");
-        AddItem(menu, "Cô lập mô hình", "GeoFilter", () => mw.IsolateGlobalIdsPublic(ids, true), enabled: ids.Count > 0, tip: "Làm mờ các mô hình khác, tô nổi mô hình này");
+        AddItem(menu, "Chỉ hiện mô hình này", "GeoView", () => mw.HideAllExceptPublic(ids, "Chỉ hiện mô hình " + name, false), enabled: ids.Count > 0 && Lk.BrowserItems.Count > 1, tooltip: "Ẩn tất cả các mô hình khác (Ctrl+Z để hoàn tác)");
+        AddItem(menu, "Cô lập mô hình", "GeoFilter", () => mw.IsolateGlobalIdsPublic(ids, true), enabled: ids.Count > 0, tooltip: "Làm mờ các mô hình khác, tô nổi mô hình này");
         AddItem(menu, "Hiện tất cả, đặt lại màu", "GeoReset", () => mw.ShowAllAndResetColorsPublic(), enabled: true);
         AddSeparator(menu);
         // Reload stays enabled without a known source path. The tooltip says the user will then be
@@ -614,7 +614,7 @@ public partial class ProjectBrowserUC : UserControl
         AddItem(menu, "Mở thư mục chứa file gốc", "GeoFolder", () => { OpenContainingFolder(src); return Task.CompletedTask; }, srcFound, src ?? "Chưa lưu đường dẫn file gốc");
         AddItem(menu, "Thông tin mô hình...", "GeoInfo", () => { ShowModelInfo(item, ids.Count, hidden); return Task.CompletedTask; }, enabled: true);
         AddSeparator(menu);
-        AddItem(menu, "Sao chép tên mô hình", "GeoCopy", () => { CopyText(name); return Task.CompletedTask; }, enabled: true, tip: "Mô hình lấy tên theo file IFC (như Revit Links) nên không đổi tên ở đây");
+        AddItem(menu, "Sao chép tên mô hình", "GeoCopy", () => { CopyText(name); return Task.CompletedTask; }, enabled: true, tooltip: "Mô hình lấy tên theo file IFC (như Revit Links) nên không đổi tên ở đây");
         AddSeparator(menu);
         AddItem(menu, "Remove mô hình khỏi dự án", "GeoDelete", () => mw.RemoveModelAsync(modelId), loaded && !busy, danger: true);
     }

@@ -65,10 +65,10 @@ namespace GalvoFen
             if (item.Group == Group.Element)
             {
                 AddItem(menu, "Chọn cùng Type trong mô hình (SA)", "GeoSelectAll",
-                    () => this.SelectSameTypeAsync(ids, "project"), true,
+                    () => SelectSameTypeAsync(ids, "project"), true,
                     "Chọn mọi cấu kiện cùng Type (Họ:Kiểu khi xuất từ Revit) với cấu kiện này, trong mô hình của nó");
                 AddItem(menu, "Chọn cùng Type đang hiện (SV)", "GeoSelectAll",
-                    () => this.SelectSameTypeAsync(ids, "view"), true,
+                    () => SelectSameTypeAsync(ids, "view"), true,
                     "Như trên nhưng bỏ các cấu kiện đang ẩn hoặc bị mặt cắt, hộp cắt cắt mất");
             }
 
@@ -115,10 +115,10 @@ namespace GalvoFen
 
             AddSeparator(menu);
             AddItem(menu, "Chọn cùng Type trong mô hình (SA)", "GeoSelectAll",
-                () => this.SelectSameTypeAsync(ids, "project"), total > 0,
+                () => SelectSameTypeAsync(ids, "project"), total > 0,
                 "Chọn mọi cấu kiện cùng Type (Họ:Kiểu khi xuất từ Revit) với các cấu kiện đang chọn");
             AddItem(menu, "Chọn cùng Type đang hiện (SV)", "GeoSelectAll",
-                () => this.SelectSameTypeAsync(ids, "view"), total > 0,
+                () => SelectSameTypeAsync(ids, "view"), total > 0,
                 "Như trên nhưng bỏ các cấu kiện đang ẩn hoặc bị mặt cắt, hộp cắt cắt mất");
         }
 
@@ -156,7 +156,7 @@ namespace GalvoFen
                 foreach (var f in level.Browers)
                     if (f.Group == Group.Family && f.Type == family.Type)
                     {
-                        ids.AddRange(this.CollectAllElementIds(f));
+                        ids.AddRange(CollectAllElementIds(f));
                         hit = true;
                     }
                 if (hit) levels++;

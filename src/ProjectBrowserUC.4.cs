@@ -19,24 +19,16 @@ namespace GalvoFen
 {
     public partial class ProjectBrowserUC : UserControl
     {
-        /// <summary>Xóa prefix A101_ khỏi số hiệu tờ đã lưu + làm mới lưới.</summary>
+        /// <summary>Bỏ tiền tố tự sinh ("Trần - " / "Kiến trúc - ") khỏi tên các mặt bằng độc lập
+        /// của loại trong Tag của mục menu, rồi báo số tên đã đổi.</summary>
         private async void StripPrefix_Click(object sender, RoutedEventArgs e)
         {
-            var list = Plans?.SelectedPlans;
-            if (list is null || list.Count == 0) return;
-            int cnt = 0;
-            foreach (var p in list)
-            {
-                var s = ProjectBrowserLogic.StripNumberPrefix(p.SheetNumber);
-                // StripNumberPrefix returns null when the number has no prefix; those sheets are
-                // left as they are and not counted.
-                if (s is not null) { p.SheetNumber = s; cnt++; }
-            }
-            // No selected sheet had a prefix: the user is warned and nothing is saved or
-            // refreshed.
-            if (cnt == 0) { BTMessage.Warn("Không có tờ nào có prefix A1xx_ để xóa.\n(Áp prefix chỉ đổi trên Revit, không lưu vào dự án nên không cần bỏ.)"); return; }
-            MultiSheetService.NotifyChanged();
-            await RefreshSheetsAsync("Đã bỏ prefix " + cnt + " tờ");
+            if ((sender as FrameworkElement)?.Tag is not string vt) return;
+            var (done, failed) = await PlanViewService.StripAutoPrefixAsync(vt);
+            // No name carried the prefix: the user is told and nothing is renamed.
+            if (done == 0 && failed == 0) { BTMessage.Warn("Không có mặt bằng nào còn tiền tố \"" + PrefixOf(vt).TrimEnd() + "\"."); return; }
+            BTMessage.Show("Đã bỏ tiền tố ở " + done + " mặt bằng" + (failed > 0 ? ", " + failed + " mặt bằng chưa đổi được." : "."),
+                failed > 0 ? MessageInfo.Warning : MessageInfo.Information);
         }
 
         // ===== Bảng thống kê (Quantity Schedule) — §9.10 ==========================
@@ -319,7 +311,7 @@ namespace GalvoFen
 
         private void QtoPlace_Click(object sender, RoutedEventArgs e)
         {
-            if (_vm.SelectedItem is { } d) PlaceTableKind(SheetScheduleBridge.DragKind(d));
+            if (_vm.SelectedItem is { } d) PlaceTableKind(SheetScheduleBridge.DragKind(d), false);
         }
 
         // ---- Right-click: chọn nhánh hit TRƯỚC khi menu mở -------

@@ -126,7 +126,7 @@ namespace GalvoFen
         {
             try
             {
-                var (ok, error) = await PlanViewService.SheetAddTableAsync(kind);
+                var (ok, error) = await PlanViewService.SheetAddTabAsync(kind);
                 string title = legend ? "Chú thích" : "Bảng thống kê";
                 // The service's own error text is shown first; the generic message is used only
                 // when the service gives none.
@@ -152,7 +152,7 @@ namespace GalvoFen
         {
             try
             {
-                var (ok, error) = await PlanViewService.SchedEditAsync(kind, create);
+                var (ok, error) = await PlanViewService.CreateLegendOrTableAsync(create, kind);
                 if (!ok) BTMessage.Show(error ?? "Chưa mở được hộp soạn.", MessageInfo.Information, MessageButtons.OK, "Chú thích, bảng thống kê", null);
             }
             catch (Exception ex)
