@@ -87,7 +87,7 @@ namespace GalvoFen
 
         public ProjectBrowserVM()
         {
-            PerspView = View(PerspectiveService.Views, o => o is PerspectiveDef p && Hit(p.Name));
+            PerspView = View(Plan.PerspectiveService.Views, o => o is PerspectiveDef p && Hit(p.Name));
             SitePlanView = View(PlanViewService.Plans, o => o is PlanViewDef p && p.IsTop && NotDoc(p));
             StrPlanView = View(PlanViewService.Plans, o => o is PlanViewDef p && !p.IsTop && NotDoc(p));
             ArchPlanView = View(PlanViewService.ArchPlans, o => o is PlanViewDef p && NotDoc(p));

@@ -44,7 +44,7 @@ namespace GalvoFen
         public IReadOnlyList<(string, System.Action)> History(bool undo)
         {
             List<(string, System.Action)> list = new();
-            Services.Bim3dUndoHistoryEntry[] rows = undo ? S.BuildUndoHistoryEntries() : S.BuildRedoHistoryEntries();
+            IReadOnlyList<Services.Bim3dUndoHistoryEntry> rows = undo ? S.BuildUndoHistoryEntries() : S.BuildRedoHistoryEntries();
             foreach (Services.Bim3dUndoHistoryEntry e in rows)
             {
                 // A per-iteration copy, so each lambda captures its own entry for JumpHistory.
