@@ -128,7 +128,7 @@ public static class SiteBridge
     }
 
     /// <summary>Đổi thông số của phiên đang mở. reseed: gieo lại vị trí.</summary>
-    public static async Task PlantUpdateAsync(Dictionary<string, object?> opts, bool reseed)
+    public static async Task PlantUpdateAsync(Dictionary<string, object?> opts, bool reseed = false)
     {
         var libs = opts.TryGetValue("libs", out var l) && l is IEnumerable<string> ls ? ls.ToList() : new List<string>();
         // Passing null means missing ids are not collected here; with no libs an empty object is
@@ -186,7 +186,7 @@ public static class SiteBridge
     }
 
     /// <summary>Nhận {ok, reason?} hoặc giá trị logic trơn.</summary>
-    private static (bool Ok, string? Reason) ParseOk(string? r, string whenNull)
+    internal static (bool Ok, string? Reason) ParseOk(string? r, string whenNull)
     {
         // Null means the module was not loaded or the script failed, so the caller's fallback text
         // becomes the reason.

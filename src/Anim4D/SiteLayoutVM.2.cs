@@ -377,7 +377,7 @@ namespace GalvoFen.Anim4D
             }
         }
 
-        public Dictionary<string, object> LineOptions(bool withKind)
+        public Dictionary<string, object> LineOptions(bool withKind = false)
         {
             var options = new Dictionary<string, object>
             {
@@ -741,7 +741,7 @@ namespace GalvoFen.Anim4D
             }
         }
 
-        public Dictionary<string, object> SheetOptions(DateTime? day)
+        public Dictionary<string, object> SheetOptions(DateTime? day = null)
         {
             Dictionary<string, object> options = BaseSheetOptions();
             options["title"] = string.IsNullOrWhiteSpace(_ss.Title) ? "TỔNG MẶT BẰNG THI CÔNG" : _ss.Title;

@@ -8,7 +8,7 @@ namespace GalvoFen.Anim4D;
 public sealed partial class SiteLayoutVM
 {
     // ---- trồng nhiều cây ----
-    public Dictionary<string, object> PlantOptions(string? kind)
+    public Dictionary<string, object> PlantOptions(string? kind = null)
     {
         var o = new Dictionary<string, object>
         {

@@ -172,7 +172,7 @@ namespace GalvoFen.Anim4D
         }
 
         // status line at the bottom; orange for warnings
-        private void SetStatus(string text, bool warn)
+        private void SetStatus(string text, bool warn = false)
         {
             // After the window has closed, status updates are dropped instead of touching its
             // controls.

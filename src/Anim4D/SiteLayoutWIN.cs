@@ -469,9 +469,9 @@ namespace GalvoFen.Anim4D
             _vm.SheetBusy = true;
             try
             {
-                ija("Đang dựng bản vẽ mặt bằng...");
+                IssueText("Đang dựng bản vẽ mặt bằng...");
                 var (info, err) = await SitePlanSheet.ExportAsync(
-                    _vm.SheetOptions(), path, ija);
+                    _vm.SheetOptions(), path, IssueText);
                 if (_closed) return;
                 if (err != null || info == null)
                 {
