@@ -241,10 +241,11 @@ namespace GalvoFen.Anim4D
             var res = new List<(SiteRouteDecal, bool, SiteDecalPiece)>();
             if (r?.Decals == null || r.Decals.Count == 0) return res;
             var lay = r.Layout();
-            // Điểm cắt bắt buộc: góc, đầu đoạn rào (cổng, khoảng hở).
-            var corners = lay.Posts.Where(p => p.Kind is "corner" or "gate" or "end").Select(p => p.T).ToList();
-            double pieceLen = r.Kind.Vertical ? Math.Max(r.SheetWidth, r.DecalPiece ?? r.SheetWidth * 10.0) : Math.Max(0.5, r.S);
-            double sheet = r.Kind.Vertical ? Math.Max(0.05, r.SheetWidth) : 0;
+            // Tôn đứng: cắt bắt buộc ở góc, cổng, đầu tuyến, còn lại theo khổ in bám mép tấm; rào khác: cắt ở mọi trụ.
+            bool vert = r.Kind.Vertical;
+            var hard = lay.Posts.Where(p => !vert || p.Kind is "corner" or "gate" or "end").Select(p => p.T).ToList();
+            double sheet = Math.Max(0.05, r.SheetWidth);
+            double pieceLen = Math.Max(sheet, r.DecalPiece ?? sheet * 10.0);
             foreach (var d in r.Decals)
             {
                 double w = d.ImgW(r), h = d.BandH(r);
@@ -256,10 +257,10 @@ namespace GalvoFen.Anim4D
                     {
                         copy++;
                         double e = Math.Min(b, s + w);
-                        // Cắt theo góc và theo khổ in; khổ in bám mép tấm tôn đứng.
-                        var cuts = corners.Where(c => c > s + 1e-6 && c < e - 1e-6).ToList();
-                        for (double c = s + pieceLen; c < e - 1e-6; c += pieceLen)
-                            cuts.Add(sheet > 0 ? Math.Round((c - a) / sheet) * sheet + a : c);
+                        var cuts = hard.Where(c => c > s + 1e-6 && c < e - 1e-6).ToList();
+                        if (vert)
+                            for (double c = s + pieceLen; c < e - 1e-6; c += pieceLen)
+                                cuts.Add(Math.Round((c - a) / sheet) * sheet + a);
                         cuts = cuts.Where(c => c > s + 1e-6 && c < e - 1e-6).Distinct().OrderBy(c => c).ToList();
                         double p0 = s;
                         foreach (var c in cuts.Append(e))

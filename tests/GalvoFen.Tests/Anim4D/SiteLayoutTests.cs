@@ -52,6 +52,20 @@ public class SiteLayoutTests
     }
 
     [Fact]
+    public void DecalPrint_cuts_pieces_at_posts_and_repeats_to_the_route_end()
+    {
+        var d = new SiteRouteDecal { File = "a.png", Px = 1000, Py = 500, Repeat = true, Face = "both" };
+        var r = new SiteRoute { Type = "ton", H = 2.4, S = 2.5, Pts = Line(0, 10), Decals = new() { d } };
+        r.Normalize();
+        var outer = SiteDecalPrint.AllPieces(r).Where(x => !x.Item2).Select(x => x.Item3).ToList();
+        Assert.Equal(6, outer.Count);
+        Assert.Equal((0.0, 2.5, 0, 532), (outer[0].T0, outer[0].T1, outer[0].PxFrom, outer[0].PxTo));
+        Assert.Equal(10, outer.Sum(p => p.W), 9);
+        Assert.Equal(new[] { 1, 1, 2, 2, 2, 3 }, outer.Select(p => p.Copy));
+        Assert.Equal(12, SiteDecalPrint.AllPieces(r).Count);
+    }
+
+    [Fact]
     public void RoadQty_area_and_layer_volumes_follow_the_road_base()
     {
         var r = SiteRoad.Create(SiteRoadTypes.Get("concrete"), "Đường 1", Line(0, 20));
