@@ -65,13 +65,12 @@ namespace GalvoFen.Anim4D
 
         public SiteLayoutDoc Clone() => Parse(ToJson());
 
-        /// <summary>Bản gửi viewer: như bản lưu, đường theo dạng vẽ của SiteRoad.</summary>
+        /// <summary>Bản gửi viewer: như bản lưu, tuyến và đường theo dạng vẽ của chúng.</summary>
         public string ToViewerJson()
         {
             var node = JsonNode.Parse(ToJson())!.AsObject();
-            var roads = new JsonArray();
-            foreach (var r in Roads) roads.Add(r.ToViewerJson());
-            node["roads"] = roads;
+            node["routes"] = new JsonArray(Routes.Select(r => (JsonNode)r.ToViewerJson()).ToArray());
+            node["roads"] = new JsonArray(Roads.Select(r => (JsonNode)r.ToViewerJson()).ToArray());
             return node.ToJsonString();
         }
 

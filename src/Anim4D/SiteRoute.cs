@@ -4,6 +4,7 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text.Json;
+using System.Text.Json.Nodes;
 using System.Text.Json.Serialization;
 using GalvoFen.Services;
 
@@ -122,6 +123,21 @@ namespace GalvoFen.Anim4D
             double b = Kind.PanelBottom + t.H / 2, top = H - t.H / 2;
             return Enumerable.Range(0, n).Select(i =>
                 t with { At = Math.Round(n == 1 ? (b + top) / 2 : b + (top - b) * i / (n - 1), 3) }).ToList();
+        }
+
+        /// <summary>Bản gửi viewer: dữ liệu tuyến + spec vẽ của loại (tiện ích, tôn đứng hoặc rào), lưới,
+        /// địa chỉ ảnh decal và hiệu lực theo ngày (OA date, toDay = hết ngày To).</summary>
+        public JsonObject ToViewerJson()
+        {
+            var k = Kind;
+            var o = JsonSerializer.SerializeToNode(this, SiteLayoutDoc.JsonOpts)!.AsObject();
+            o["spec"] = k.IsUtil ? k.SpecUtil(this) : k.Vertical ? k.SpecVertical(this) : k.Spec(Color);
+            if (NetEff is { } net) o["net"] = net.Spec(this);
+            if (o["decals"] is JsonArray ds)
+                foreach (var d in ds.OfType<JsonObject>()) d["url"] = SiteDecalStore.ViewerUrl(d["file"]?.GetValue<string>());
+            if (FromDate is DateTime fd) o["fromDay"] = fd.ToOADate();
+            if (ToDate is DateTime td) o["toDay"] = td.AddDays(1).ToOADate();
+            return o;
         }
 
         /// <summary>Trụ, nhịp, cổng theo hình học hiện tại.</summary>
@@ -315,8 +331,27 @@ namespace GalvoFen.Anim4D
 
         public static (string? Id, int W, int H, string? Error) Import(string path)
         {
-            try { return ImportBytes(File.ReadAllBytes(path), Path.GetExtension(path)); }
+            try
+            {
+                var ext = Path.GetExtension(path).ToLowerInvariant();
+                var bytes = File.ReadAllBytes(path);
+                // WebP, BMP... đổi sang PNG qua bộ giải mã ảnh của Windows.
+                if (ext is not (".png" or ".jpg" or ".jpeg")) { bytes = ToPng(bytes); ext = ".png"; }
+                return ImportBytes(bytes, ext);
+            }
             catch (Exception ex) { return (null, 0, 0, ex.Message); }
+        }
+
+        private static byte[] ToPng(byte[] bytes)
+        {
+            using var src = new MemoryStream(bytes);
+            var frame = System.Windows.Media.Imaging.BitmapDecoder.Create(src, System.Windows.Media.Imaging.BitmapCreateOptions.None,
+                System.Windows.Media.Imaging.BitmapCacheOption.OnLoad).Frames[0];
+            var enc = new System.Windows.Media.Imaging.PngBitmapEncoder();
+            enc.Frames.Add(frame);
+            using var dst = new MemoryStream();
+            enc.Save(dst);
+            return dst.ToArray();
         }
 
         public static (string? Id, int W, int H, string? Error) ImportBytes(byte[] bytes, string ext)
