@@ -58,9 +58,15 @@ namespace GalvoFen.Anim4D
         public void RaiseRoute()
         {
             RefreshBands();
-            Decals.Clear();
-            if (_selectedRoute?.R.Decals is { } ds)
+            // Cùng tuyến, cùng các ảnh: chỉ báo lại từng dòng (không thay dòng đang sửa); khác thì dựng lại.
+            var ds = _selectedRoute?.R.Decals ?? new List<SiteRouteDecal>();
+            if (Decals.Count == ds.Count && Decals.All(x => ReferenceEquals(x.Route, _selectedRoute)) && Decals.Select(x => x.D).SequenceEqual(ds))
+                foreach (var d in Decals) d.Raise();
+            else
+            {
+                Decals.Clear();
                 for (int i = 0; i < ds.Count; i++) Decals.Add(new SiteDecalRow(this, _selectedRoute, ds[i], i));
+            }
             foreach (var n in new[] { nameof(HasRoutes), nameof(RoutesSummary), nameof(RouteQtyText), nameof(RouteIsVertical),
                                       nameof(CanAddBand), nameof(RouteNotTyped) })
                 OnPropertyChanged(n);
