@@ -136,7 +136,7 @@ public static class EvnovikTemplates
                 RibbonGroup = "Kết cấu", RibbonOrder = 10, RibbonIcon = "M2,12 H14 V15 H2 Z M6,4 H10 V12 H6 Z", ZJustDefault = "top",
                 NameCode = "MO", MarkPrefix = "M", EstimateKind = "footing", InstanceBuiltins = Point, EstBuiltins = Concrete, Symbols = Cut },
         new() { Id = "column", Name = "Cột", Word = "cột", Placement = "point", Stretch = true, Json = PointPlanes, CategoryName = "Cột", CategoryKey = "column",
-                RibbonGroup = "Kết cấu", RibbonOrder = 20, RibbonIcon = "M5,1 H11 V15 H5 Z", ZJustDefault = "bottom", HeightParam = "H",
+                RibbonGroup = "Kết cấu", RibbonOrder = 20, RibbonIcon = "M5,1 H11 V15 H5 Z", ZJustDefault = "bottom", HeightParam = "h",
                 NameCode = "CO", MarkPrefix = "C", EstimateKind = "column", InstanceBuiltins = Line, EstBuiltins = Concrete, Symbols = Cut },
         new() { Id = "beam", Name = "Dầm", Word = "dầm", Placement = "line", Json = LinePlanes, CategoryName = "Dầm", CategoryKey = "beam",
                 RibbonGroup = "Kết cấu", RibbonOrder = 30, RibbonIcon = "M1,6 H15 V10 H1 Z", Slope = true, NameCode = "DA", MarkPrefix = "D", EstimateKind = "beam",
