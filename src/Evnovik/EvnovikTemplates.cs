@@ -102,10 +102,12 @@ public static class EvnovikTemplates
 {
     static EvnovikBuiltin B(string key, string name, string group = "Ràng buộc", string data = "text") => new() { Key = key, Name = name, Group = group, Data = data };
 
-    static readonly EvnovikBuiltin[] Point = { B("baseLevel", "Tầng tham chiếu"), B("baseOffset", "Dời mặt trên", data: "length"), new() { Key = EvnovikFamily.MaterialKey, Name = "Vật liệu kết cấu", Group = "Vật liệu", ByChoice = true } };
+    /// Vật liệu kết cấu: chọn được theo loại hoặc theo cấu kiện.
+    static readonly EvnovikBuiltin Mat = new() { Key = EvnovikFamily.MaterialKey, Name = "Vật liệu kết cấu", Group = "Vật liệu", ByChoice = true };
+    static readonly EvnovikBuiltin[] Point = { B("baseLevel", "Tầng tham chiếu"), B("baseOffset", "Dời mặt trên", data: "length"), Mat };
     static readonly EvnovikBuiltin[] Line = { B("baseLevel", "Tầng tham chiếu"), B("baseOffset", "Dời chân", data: "length"), B("topLevel", "Tầng đỉnh"),
-        B("topOffset", "Dời đỉnh", data: "length"), B("yJust", "Canh ngang"), B("zJust", "Canh đứng"), B(EvnovikFamily.MaterialKey, "Vật liệu kết cấu", "Vật liệu") };
-    static readonly EvnovikBuiltin[] Sketch = { B("baseLevel", "Tầng"), B("baseOffset", "Dời mặt trên", data: "length"), B(EvnovikFamily.MaterialKey, "Vật liệu kết cấu", "Vật liệu") };
+        B("topOffset", "Dời đỉnh", data: "length"), B("yJust", "Canh ngang"), B("zJust", "Canh đứng"), Mat };
+    static readonly EvnovikBuiltin[] Sketch = { B("baseLevel", "Tầng"), B("baseOffset", "Dời mặt trên", data: "length"), Mat };
 
     static EvnovikBuiltin Choice(string key, string name, string forMat, params (string, string)[] opts) =>
         new() { Key = key, Name = name, Group = "Dự toán", For = forMat, Options = opts.ToList() };

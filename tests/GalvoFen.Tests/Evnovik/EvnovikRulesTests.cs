@@ -69,4 +69,20 @@ public class EvnovikRulesTests
         Assert.Equal(after, doc.Json);
         Assert.NotNull(doc.SetParam("nope", "default", "1"));
     }
+    [Fact]
+    public void Migrate_V1Family_RenamesBuiltinClashAndStampsFormat()
+    {
+        var old = "{\"format\":\"innofamily/1\",\"template\":{\"id\":\"beam\",\"version\":1}," +
+                  "\"params\":[{\"key\":\"baseOffset\",\"name\":\"X\",\"data\":\"length\"},{\"key\":\"h\",\"formula\":\"baseOffset*2\"}]," +
+                  "\"dims\":[{\"id\":\"d1\",\"from\":\"A\",\"to\":\"B\",\"value\":\"baseOffset\"}]}";
+        var up = EvnovikMigrate.Upgrade(old, out int from, out var info);
+        Assert.Equal(1, from);
+        Assert.Equal(EvnovikMigrate.Current, EvnovikMigrate.FormatOf(up));
+        Assert.Equal("baseOffset2", info.Renames["baseOffset"]);
+        var root = System.Text.Json.Nodes.JsonNode.Parse(up)!;
+        Assert.Equal("baseOffset2*2", (string?)root["params"]![1]!["formula"]);
+        Assert.Equal("baseOffset2", (string?)root["dims"]![0]!["value"]);
+        Assert.Equal("instance", (string?)root["builtin"]![EvnovikFamily.MaterialKey]!["by"]);
+        Assert.Equal(up, EvnovikMigrate.Upgrade(up));
+    }
 }
