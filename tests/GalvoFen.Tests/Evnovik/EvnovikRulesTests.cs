@@ -1,3 +1,4 @@
+using System.IO;
 using GalvoFen.Evnovik;
 using GalvoFen.Marks;
 using GalvoFen.Types;
@@ -84,5 +85,21 @@ public class EvnovikRulesTests
         Assert.Equal("baseOffset2", (string?)root["dims"]![0]!["value"]);
         Assert.Equal("instance", (string?)root["builtin"]![EvnovikFamily.MaterialKey]!["by"]);
         Assert.Equal(up, EvnovikMigrate.Upgrade(up));
+    }
+    [Fact]
+    public void EvnovikFile_SavedByEditorReadsBack()
+    {
+        var dir = Directory.CreateTempSubdirectory("evnovik");
+        EvnovikNaming.StorePath = Path.Combine(dir.FullName, "naming.json");
+        var doc = FamilyEditDoc.NewFromTemplate("beam", "INB-DA-File");
+        Assert.Null(doc.SetAuthor("Tester"));
+        var path = Path.Combine(dir.FullName, "dam.evnovik");
+        Assert.Null(doc.Save(path));
+        var pkg = EvnovikFile.Read(path);
+        Assert.Equal("INB-DA-File", pkg.Name);
+        Assert.Equal("beam", pkg.TemplateId);
+        Assert.Matches("^[0-9a-f]{32}$", pkg.Id);
+        Assert.Equal(EvnovikMigrate.Current, EvnovikMigrate.FormatOf(pkg.Json));
+        Assert.Throws<EvnovikException>(() => EvnovikFile.Read(new byte[] { 1, 2, 3 }));
     }
 }
