@@ -153,8 +153,8 @@ public static partial class ElementEdit
             if (Math.Abs(b[i]) < 1e-12) continue;
             var p = P[i]; var q = P[(i + 1) % P.Count];
             double c = Dist(p.X, p.Y, q.X, q.Y), th = 4 * Math.Atan(b[i]), r = c / (2 * Math.Sin(th / 2));
-            // Viên phân: r²/2 (θ − sin θ), dấu theo chiều cung (bulge > 0: cung lồi về bên phải của hướng đi).
-            a -= Math.Sign(b[i]) * 0.5 * r * r * (Math.Abs(th) - Math.Sin(Math.Abs(th)));
+            // Viên phân r²/2 (θ − sin θ): bulge > 0 lồi về bên phải hướng đi nên cộng diện tích (vòng ngược chiều kim đồng hồ).
+            a += Math.Sign(b[i]) * 0.5 * r * r * (Math.Abs(th) - Math.Sin(Math.Abs(th)));
         }
         return a;
     }

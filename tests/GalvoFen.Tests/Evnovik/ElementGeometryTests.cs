@@ -38,4 +38,15 @@ public class ElementGeometryTests
         Assert.Equal(0.5, arc.HeightAt(0, -1), 6);
         Assert.Null(ElementEdit.CheckSlope(s));
     }
+    [Fact]
+    public void CheckSketch_OutlineAndHoleRules()
+    {
+        var sq = new List<(double X, double Y)> { (0, 0), (2, 0), (2, 2), (0, 2) };
+        Assert.Null(ElementEdit.CheckSketch(new[] { sq }, "sàn"));
+        Assert.Contains("quá nhỏ", ElementEdit.CheckSketch(new[] { new List<(double X, double Y)> { (0, 0), (1, 0), (2, 0) } }, "sàn"));
+        Assert.Contains("tự cắt", ElementEdit.CheckSketch(new[] { new List<(double X, double Y)> { (0, 0), (4, 0), (1, 3), (3, -1) } }, "sàn"));
+        var hole = new List<(double X, double Y)> { (3, 3), (4, 3), (4, 4), (3, 4) };
+        Assert.Contains("nằm ngoài", ElementEdit.CheckSketch(new[] { sq, hole }, "sàn"));
+        Assert.Contains("Cung gần kín", ElementEdit.CheckSketchB(new[] { sq }, new[] { new double[] { 60, 0, 0, 0 } }, "sàn"));
+    }
 }
