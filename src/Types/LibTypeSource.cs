@@ -52,8 +52,22 @@ public sealed class LibTypeSource : TypeSource
         Show = v => LibIndex.NameOf(v as string),
     };
 
-    public override IReadOnlyList<FamilyDef> Families =>
-        LibIndex.All.Values.Where(p => !p.Broken).GroupBy(p => p.FamilyId).OrderBy(g => g.Min(p => p.GroupOrder)).Select(g =>
+    IReadOnlyDictionary<string, LibIndex.Pack>? _famsOf;
+    IReadOnlyList<FamilyDef> _fams = Array.Empty<FamilyDef>();
+
+    /// Họ dựng lại khi danh mục thư viện dựng lại (LibIndex.Invalidate).
+    public override IReadOnlyList<FamilyDef> Families
+    {
+        get
+        {
+            var all = LibIndex.All;
+            if (!ReferenceEquals(all, _famsOf)) { _fams = Build(all); _famsOf = all; }
+            return _fams;
+        }
+    }
+
+    static List<FamilyDef> Build(IReadOnlyDictionary<string, LibIndex.Pack> all) =>
+        all.Values.Where(p => !p.Broken).GroupBy(p => p.FamilyId).OrderBy(g => g.Min(p => p.GroupOrder)).Select(g =>
         {
             var first = g.First();
             var packs = g.OrderBy(p => p.SubOrder).ThenBy(p => p.Name, NaturalNameComparer.Instance).ToList();
