@@ -148,6 +148,7 @@ public partial class FamilyEditWIN : Window
             var defType = _doc.DefaultType;
             items = types.Select(n => new FamilyEditTypeItem(n, n == defType)
             {
+                Doc = _doc,
                 Thumb = _thumbByName.TryGetValue(n, out var t) ? t : null,
             }).ToList();
             LstTypes.ItemsSource = items;
