@@ -303,25 +303,11 @@ public static partial class ElementEdit
     /// Số cấu kiện đã đặt cùng lời báo (lệnh của mặt bằng).
     public sealed record Placed(int Count, string Report);
 
-    /// Đặt loại mặc định của thư viện đầu tiên của mẫu tại mọi giao điểm lưới (bỏ qua chỗ đã có).
+    /// Đặt theo lưới từ mặt bằng (ô, nhịp hoặc giao trục tuỳ mẫu): hộp Đặt theo lưới.
     public static Placed PlaceAllIntersections(string tplId)
     {
-        var f = EvnovikLibrary.Instance.OfTemplate(tplId).FirstOrDefault();
-        if (f == null) return new(0, "Chưa có thư viện mẫu này trong dự án.");
-        var b = BuildingService.Instance.Doc;
-        var lv = b.Levels.OrderBy(l => l.Elev).FirstOrDefault();
-        if (lv == null) return new(0, "Dự án chưa có tầng.");
-        var doc = ElementService.Instance.Doc; var work = doc.Clone();
-        var ids = new List<string>();
-        foreach (var c in Crossings(b))
-        {
-            if (doc.All.Any(e => e.Fam == f.FamilyId && Dist(e.X, e.Y, c.X, c.Y) < Tol)) continue;
-            var e = NewEl(f, null, c.X, c.Y, 0, new Segment(lv.Id, 0, "", 0), new List<string> { c.A, c.B });
-            work.Set(e); ids.Add(e.Id);
-        }
-        if (ids.Count == 0) return new(0, "Không có giao điểm lưới trống để đặt " + WordOf(f.FamilyId) + ".");
-        var err = CommitStep(doc, work, "Đặt " + N(ids.Count) + " " + WordOf(f.FamilyId) + " tại giao điểm lưới");
-        return err != null ? new(0, err) : new(ids.Count, "Đã đặt " + N(ids.Count) + " " + WordOf(f.FamilyId) + " tại giao điểm lưới. Ctrl+Z để hoàn tác.");
+        var (n, report) = ElementGridPlaceWIN.Show(Owner(), tplId);
+        return new(n, report);
     }
 
     static Window? Owner() => Application.Current?.MainWindow;
