@@ -34,4 +34,20 @@ public class BuildingNamingTests
         Assert.False(string.IsNullOrWhiteSpace(d.Levels[1].Name));
         Assert.Empty(d.Grids);
     }
+    [Fact]
+    public void SpanText_ParsesRepeatsVnNumbersAndLimits()
+    {
+        Assert.Equal(new[] { 4.0, 6.0, 8.0, 8.0, 8.0 }, BuildingText.ParseSpans("4000 6000; 3x8000", out var err));
+        Assert.Null(err);
+        Assert.Null(BuildingText.ParseSpans("3x0", out err));
+        Assert.Equal("3x0", err);
+        Assert.Null(BuildingText.ParseSpans("201x1000", out err));
+        Assert.Null(BuildingText.ParseSpans("200x1000 200x1000", out err));
+        Assert.Equal("quá nhiều nhịp", err);
+        Assert.Equal(3000.5, BuildingText.ParseNum("3.000,5"));
+        Assert.Equal(6000, BuildingText.ParseNum("6.000"));
+        Assert.Equal(2.5, BuildingText.ParseMm("2 500"));
+        Assert.Equal(new[] { 0.0, 4.0, 10.0 }, BuildingText.Positions(new() { 4, 6 }));
+        Assert.Equal("A''", BuildingText.UniqueName("A", new() { "a", "A'" }));
+    }
 }
