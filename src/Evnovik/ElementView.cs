@@ -27,8 +27,10 @@ public sealed class ElementView
         ElementService.Instance.ViewChanged += ids => { _ = Instance.PushAsync(); };
     }
 
-    /// Tin của phần cấu kiện.
-    public static bool Handles(string type) => type.StartsWith("element", System.StringComparison.Ordinal);
+    static readonly HashSet<string> Types = new(System.StringComparer.Ordinal) { "elementHello", "elementSel", "elementCtx", "elementPlaceEnd", "elementEdit" };
+
+    /// Tin của cấu kiện công trình (không gồm "elementSelected" của mô hình IFC).
+    public static bool Handles(string? type) => type != null && Types.Contains(type);
 
     List<string> _sel = new(), _keys = new(), _mainKeys = new();
     public IReadOnlyCollection<string> Selected => _sel;
