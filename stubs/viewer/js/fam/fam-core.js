@@ -182,9 +182,21 @@
         fromPlane: s.from, toPlane: s.to, from: pos[s.from], to: pos[s.to], loops: loops, inPlan: !(s.show && s.show.plan === false),
         circle: !!(s.profile && s.profile.circle) });
     }
+    var lines = [];
+    arr(f.lines).forEach(function (l) {
+      if (l.when) { var on; try { on = !!evalIn(f, l.when, env); } catch (e) { on = true; } if (!on) return; }
+      var front = l.view === 'front', pts = [];
+      try {
+        arr(l.path).forEach(function (n) {
+          var q = point(f, env, pos, n);
+          pts.push(front ? [q[0], 0, q[1]] : [q[0], q[1], 0]);
+        });
+      } catch (e) { issues.push({ level: 'warn', code: 'NK01', message: 'Nét ' + l.id + ': ' + e.message }); return; }
+      lines.push({ id: l.id, name: str(l.name), view: front ? 'front' : 'plan', sub: str(l.sub), closed: !!l.closed, pts: pts });
+    });
     if (solids.length === 0 && !issues.some(function (x) { return x.level === 'error'; }))
       issues.push({ level: 'error', code: 'HH03', message: 'Không dựng được khối nào.' });
-    return { f: f, env: env, pos: pos, solids: solids, issues: issues, ok: !issues.some(function (x) { return x.level === 'error'; }) };
+    return { f: f, env: env, pos: pos, solids: solids, lines: lines, issues: issues, ok: !issues.some(function (x) { return x.level === 'error'; }) };
   }
 
   root.__famPrepare = function (key, json, tplJson) {
@@ -195,7 +207,7 @@
     var planes = arr(tpl.planes).concat(arr(doc.planes)), axisOf = {}, warns = [], i;
     for (i = 0; i < planes.length; i++) axisOf[planes[i].id] = planes[i].axis;
     var f = { lenK: lenK, params: arr(doc.params).filter(function (p) { return p && p.key; }), planes: planes, axisOf: axisOf,
-      dims: arr(doc.dims), solids: arr(doc.solids), rules: arr(doc.rules) };
+      dims: arr(doc.dims), solids: arr(doc.solids), rules: arr(doc.rules), lines: arr(doc.lines) };
     var seen = {};
     for (i = 0; i < f.params.length; i++) {
       if (seen[f.params[i].key]) return out(err('TS04', 'Tham số "' + f.params[i].key + '" trùng khoá.'));
@@ -229,7 +241,7 @@
   root.__famShape = function (key, input, inst, L) {
     var r = build(key, JSON.parse(input || '{}'), inst ? JSON.parse(inst) : null, L);
     if (r.error) return out(r);
-    return out({ ok: r.ok, pos: r.pos, solids: r.solids, lines: [], issues: r.issues });
+    return out({ ok: r.ok, pos: r.pos, solids: r.solids, lines: r.lines, issues: r.issues });
   };
 
   // Section of the main solid across its extrusion axis, and the plan outline of every solid.
