@@ -70,8 +70,8 @@ public sealed class BuildingService
     /// Dự án vừa mở: đọc lại rồi đẩy sang 3D View.
     public void OnProjectOpened()
     {
-        // Thư viện của dự án (nguồn loại, phía 3D View) nối một lần, trước khi dự án đầu tiên dùng tới.
-        EvnovikLibrary.Init();
+        // Thư viện của dự án (nguồn loại, phía 3D View) và việc cấu kiện đi theo lưới nối một lần.
+        ElementEdit.EnsureHooked();
         _loaded = false;
         EnsureProject();
         try { Changed?.Invoke(); } catch (Exception) { }

@@ -52,12 +52,33 @@ public static partial class ElementEdit
     internal static string WordOf(string fam) => EvnovikLibrary.Instance.Get(fam)?.Template?.Word ?? "cấu kiện";
 
     static bool _hooked;
-    /// Đăng ký nguồn loại của thư viện và phía 3D View một lần.
-    static void EnsureHooked()
+    /// Nối một lần: nguồn loại của thư viện, phía 3D View, và lưới trục đổi thì cấu kiện neo trục đi theo.
+    internal static void EnsureHooked()
     {
         if (_hooked) return;
         _hooked = true;
         EvnovikLibrary.Init();
+        BuildingService.Instance.Changed += FollowGrids;
+    }
+
+    /// Lưới trục vừa đổi: đầu cấu kiện neo giao trục dời theo giao điểm mới (ghi cùng lần đổi lưới, không thêm bước hoàn tác).
+    static void FollowGrids()
+    {
+        try
+        {
+            var gm = BuildingService.Instance.Doc.Grids.GroupBy(g => g.Id).ToDictionary(g => g.Key, g => g.First(), StringComparer.Ordinal);
+            var doc = ElementService.Instance.Doc;
+            ElementDoc? work = null;
+            foreach (var e in doc.All)
+            {
+                BimElement? n = e.IsLine ? SyncLine(gm, e)
+                    : CrossIn(gm, e.Grid) is { } p && Dist(p.X, p.Y, e.X, e.Y) > 1e-7 ? e with { X = p.X, Y = p.Y } : null;
+                if (n == null) continue;
+                (work ??= doc.Clone()).Set(n);
+            }
+            if (work != null) ElementService.Instance.Commit(work, out _);
+        }
+        catch (Exception) { }
     }
 
     /// Thư viện và loại phải còn trong dự án.
