@@ -34,6 +34,7 @@ public sealed class FamilyEditStep(string key, int no, string title, bool done, 
     public bool Done { get; } = done;
     public string Tip { get; } = tip;
     public bool Next { get; set; }
+    public override string ToString() => (Done ? "✓ " : Next ? "➜ " : "   ") + No + ". " + Title;
 }
 
 /// Một loại trong danh sách loại; ảnh thu nhỏ dựng lúc rảnh.
@@ -45,6 +46,7 @@ public sealed class FamilyEditTypeItem(string name, bool isDefault) : INotifyPro
     ImageSource? _thumb;
     public ImageSource? Thumb { get => _thumb; set { _thumb = value; PropertyChanged?.Invoke(this, new(nameof(Thumb))); } }
     public event PropertyChangedEventHandler? PropertyChanged;
+    public override string ToString() => IsDefault ? Name + " (mặc định)" : Name;
 
     public void Render(string view)
     {
