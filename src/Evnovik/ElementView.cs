@@ -27,7 +27,7 @@ public sealed class ElementView
         ElementService.Instance.ViewChanged += ids => { _ = Instance.PushAsync(); };
     }
 
-    static readonly HashSet<string> Types = new(System.StringComparer.Ordinal) { "elementHello", "elementSel", "elementCtx", "elementPlaceEnd", "elementEdit" };
+    static readonly HashSet<string> Types = new(System.StringComparer.Ordinal) { "elementHello", "elementSel", "elementCtx", "elementPlaceEnd", "elementEdit", "elementJoinMenu" };
 
     /// Tin của cấu kiện công trình (không gồm "elementSelected" của mô hình IFC).
     public static bool Handles(string? type) => type != null && Types.Contains(type);
@@ -97,6 +97,11 @@ public sealed class ElementView
                 break;
             case "elementPlaceEnd": Placing = false; break;
             case "elementEdit": Report(Apply(msg)); break;
+            // Chuột phải "Nối giao" trong 3D View hoặc mặt bằng: menu Nối giao tại con trỏ.
+            case "elementJoinMenu":
+                SelectionSource = src;
+                System.Windows.Application.Current?.Dispatcher.BeginInvoke(() => _ = ElementJoinUi.OpenAtCursorAsync());
+                break;
         }
     }
 
