@@ -380,9 +380,9 @@ namespace GalvoFen
             // Chụp ảnh cặp sau khi camera đã dẫn tới → đúng góc nhìn cặp xung đột
             if (_vm.AutoCapture && !item.HasScreenshot)
             {
-                // skipIfHas is false because HasScreenshot was already checked just above. The
+                // HasScreenshot was already checked just above; an automatic capture keeps the saved viewpoint and undo history. The
                 // task is stored so the next FocusItemAsync and manual captures wait for it.
-                _captureTask = _vm.CaptureScreenshotForItemAsync(item, skipIfHas: false);
+                _captureTask = _vm.CaptureScreenshotForItemAsync(item, saveViewpoint: false);
                 await _captureTask;
             }
         }
@@ -516,7 +516,7 @@ namespace GalvoFen
                 // different pair under this item.
                 if (item != _focusedItem) return;     // đã chuyển cặp trong lúc chờ
             }
-            _captureTask = _vm.CaptureScreenshotForItemAsync(item, skipIfHas: true);
+            _captureTask = _vm.CaptureScreenshotForItemAsync(item, saveViewpoint: true);
             await _captureTask;
         }
 

@@ -43,7 +43,7 @@ namespace GalvoFen.Clash
         {
             // ToDictionary throws if two loaded models share a ModelId.
             Dictionary<string, string> byId = PsetsDataService.Instance.GetLoadedModels()
-                .ToDictionary(m => m.ModelId, m => m.ModelName);
+                .ToDictionary(m => m.ModelId, m => m.DisplayName);
             string nameA = byId.TryGetValue(modelIdA, out string na) ? na : modelIdA;
             string nameB = byId.TryGetValue(modelIdB, out string nb) ? nb : modelIdB;
             // Decided by the raw IDs, so two models with the same name but different IDs still

@@ -613,7 +613,7 @@ public class ClashPanelVM : BaseViewModel
             Undo3D.Push($"Clash: nhóm \"{group.ModelPairLabel}\" {oldStatus} → {newStatus}",
                 undo: () => SetGroupStatusCore(groupId, fallback, oldStatus),
                 redo: () => SetGroupStatusCore(groupId, fallback, newStatus),
-                viewerState: ResultsTag(SelectedTest?.Id ?? group.TestId));
+                tag: ResultsTag(SelectedTest?.Id ?? group.TestId));
         }
         _groupStatusSnap[group.Id] = newStatus;
     }
@@ -637,7 +637,7 @@ public class ClashPanelVM : BaseViewModel
             Undo3D.Push($"Clash: áp \"{newStatus}\" cho {before.Count} cặp - nhóm \"{group.ModelPairLabel}\"",
                 undo: () => SetItemStatusesCore(before),
                 redo: () => SetItemStatusesCore(after),
-                viewerState: ResultsTag(SelectedTest?.Id ?? group.TestId));
+                tag: ResultsTag(SelectedTest?.Id ?? group.TestId));
         }
     }
 
@@ -655,7 +655,7 @@ public class ClashPanelVM : BaseViewModel
             Undo3D.Push(DescribeReviewChange(old, now),
                 undo: () => SetItemReviewCore(itemId, old),
                 redo: () => SetItemReviewCore(itemId, now),
-                viewerState: ResultsTag(SelectedTest?.Id));
+                tag: ResultsTag(SelectedTest?.Id));
         }
         _itemReviewSnap[item.Id] = now;
     }
@@ -683,7 +683,7 @@ public class ClashPanelVM : BaseViewModel
                 return false;
             }
             // Nén ảnh trước khi lưu: tối đa 1280px, chất lượng 85.
-            item.Screenshot = ClashImageUtil.CompressForStorage(shot, maxWidth: 1280, quality: 85);
+            item.Screenshot = ClashImageUtil.CompressForStorage(shot, maxEdge: 1280, jpegQuality: 85);
             if (saveViewpoint && viewpoint != null) item.ViewpointJson = viewpoint;
             Repo?.UpdateItemCapture(item);
             MarkProjectDirty();
@@ -696,7 +696,7 @@ public class ClashPanelVM : BaseViewModel
                 Undo3D.Push(oldShot == null ? "Clash: chụp ảnh cặp xung đột" : "Clash: chụp lại ảnh cặp xung đột",
                     undo: () => SetItemCaptureCore(itemId, oldShot, oldViewpoint),
                     redo: () => SetItemCaptureCore(itemId, newShot, newViewpoint),
-                    viewerState: ResultsTag(SelectedTest?.Id));
+                    tag: ResultsTag(SelectedTest?.Id));
             }
             var kb = (item.Screenshot?.Length ?? 0) / 1024;
             StatusText = saveViewpoint ? $"Đã cập nhật ảnh xung đột + lưu góc nhìn ({kb} KB)." : $"Đã tự chụp ảnh xung đột ({kb} KB).";
@@ -724,7 +724,7 @@ public class ClashPanelVM : BaseViewModel
         Undo3D.Push("Clash: xoá ảnh cặp xung đột",
             undo: () => SetItemCaptureCore(itemId, oldShot, oldViewpoint),
             redo: () => SetItemCaptureCore(itemId, null, null),
-            viewerState: ResultsTag(SelectedTest?.Id));
+            tag: ResultsTag(SelectedTest?.Id));
     }
 
     /// <summary>Tra GUID IFC + ID/tên cấu kiện cho mỗi xung đột của <paramref name="groups"/> - 1 round trip tới viewer.

@@ -718,7 +718,7 @@ namespace GalvoFen.Find
             var mw = MainWindow.Instance;
             if (mw == null) return;
             mw.SetSelectedElementsFromGlobalIds(ids);
-            await mw.IsolateGlobalIdsPublic(ids, allowCleanFastPath: false);
+            await mw.IsolateGlobalIdsPublic(ids);
         }
 
         private static async Task HideAsync(List<int> ids)
@@ -732,7 +732,7 @@ namespace GalvoFen.Find
         {
             var mw = MainWindow.Instance;
             if (mw == null) return;
-            await mw.HideAllExceptPublic(ids, "Find: chỉ hiện kết quả tìm", allowCleanFastPath: true);
+            await mw.HideAllExceptPublic(ids, "Find: chỉ hiện kết quả tìm");
         }
 
         private async Task ShowAllAsync()

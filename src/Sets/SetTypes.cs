@@ -27,6 +27,12 @@ public class CameraView
     public double Tz { get; set; }
     public double Fov { get; set; }
     public string? Env { get; set; }
+    /// <summary>Giai đoạn và bộ lọc giai đoạn đang bật lúc lưu góc nhìn (null: không theo giai đoạn).</summary>
+    public string? PhaseId { get; set; }
+    public string? PhaseFilterId { get; set; }
+
+    /// <summary>Bản sao nông: undo đổi qua lại giữa hai đối tượng thay vì sửa tại chỗ.</summary>
+    public CameraView Clone() => (CameraView)MemberwiseClone();
 
     /// <summary>Số hữu hạn, góc mở dương và vị trí khác điểm nhìn.</summary>
     [JsonIgnore]

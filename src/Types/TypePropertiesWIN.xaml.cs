@@ -388,7 +388,7 @@ public partial class TypePropertiesWIN : Window
     // ---------- hàng của từng thông số ----------
 
     /// <summary>Hàng hiển thị một thông số sửa được, theo kiểu của thông số.</summary>
-    static ViewPropRow MakeRow(ParamDef def, IReadOnlyDictionary<string, object?> v)
+    internal static ViewPropRow MakeRow(ParamDef def, IReadOnlyDictionary<string, object?> v, string group = "")
     {
         // A key missing from the values falls back to the parameter's default, so new parameters
         // still show a value for older types.
@@ -399,7 +399,7 @@ public partial class TypePropertiesWIN : Window
         {
             return new ViewPropRow
             {
-                Group = "", Key = def.Key, Name = def.Name, Kind = "btn",
+                Group = group, Key = def.Key, Name = def.Name, Kind = "btn",
                 Tip = def.Tip.Length > 0 ? def.Tip + ". Bấm để sửa" : "Bấm để sửa",
                 Text = def.Text(val),
             };
@@ -408,10 +408,10 @@ public partial class TypePropertiesWIN : Window
         switch (def.Kind)
         {
             case ParamKind.Bool:
-                return ViewPropRow.Bool("", def.Key, def.Name,
+                return ViewPropRow.Bool(group, def.Key, def.Name,
                     val is bool b && b, def.Tip);
             case ParamKind.Choice:
-                return ViewPropRow.Combo("", def.Key, def.Name,
+                return ViewPropRow.Combo(group, def.Key, def.Name,
                     def.Options.Select(o => new ViewPropOpt { Value = o.Key, Label = o.Text }), val as string ?? "", def.Tip);
         }
         if (def.Kind == ParamKind.Text && def.IsColor)
@@ -419,7 +419,7 @@ public partial class TypePropertiesWIN : Window
             // Màu để trống là mặc định; ô màu hiện màu tự động tính từ các thông số khác.
             return new ViewPropRow
             {
-                Group = "", Key = def.Key, Name = def.Name, Kind = "color",
+                Group = group, Key = def.Key, Name = def.Name, Kind = "color",
                 Tip = def.Tip, AllowEmpty = true,
                 Hint = "Mặc định",
                 AutoHex = def.AutoColor?.Invoke(v) ?? "",
@@ -429,10 +429,10 @@ public partial class TypePropertiesWIN : Window
         // Choice lists are only offered for text parameters. A Choices function on another kind is
         // ignored.
         if (def.Kind == ParamKind.Text && def.Choices != null)
-            return ViewPropRow.Combo("", def.Key, def.Name, ChoiceOpts(def, val as string), val as string ?? "", def.Tip);
+            return ViewPropRow.Combo(group, def.Key, def.Name, ChoiceOpts(def, val as string), val as string ?? "", def.Tip);
         return new ViewPropRow
         {
-            Group = "", Key = def.Key, Name = def.Name,
+            Group = group, Key = def.Key, Name = def.Name,
             Kind = def.Kind == ParamKind.Text ? "str" : "num",
             Unit = def.Unit,
             Tip = def.Tip,
