@@ -1335,7 +1335,7 @@ namespace GalvoFen.Sets
             try
             {
                 if (vm.SimDate != date) vm.SimDate = date;
-                AnimationService.Instance.OnSimClock(date, Math.Max(0, rate), playing, drive: true, source: vm);
+                AnimationService.Instance.OnSimClock(date, Math.Max(0, rate), playing, force: true, vm: vm);
             }
             catch (Exception) { }
         }
