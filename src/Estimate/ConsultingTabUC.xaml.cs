@@ -66,10 +66,10 @@ namespace GalvoFen.Estimate
                 Window.GetWindow(this),
                 vm.Project,
                 PdfReportKey.ConsultingDetail,
-                title:           "Chi phí Tư vấn (G_TV) chi tiết",
-                defaultFileName: "ChiPhiTuVan",
-                saveDialogTitle: "Lưu báo cáo PDF - Chi phí Tư vấn chi tiết",
-                action: (filePath, settings) =>
+                reportDisplayName: "Chi phí Tư vấn (G_TV) chi tiết",
+                filenamePrefix:  "ChiPhiTuVan",
+                dialogTitle:     "Lưu báo cáo PDF - Chi phí Tư vấn chi tiết",
+                exportAction: (filePath, settings) =>
                 {
                     // The callback receives the path and settings chosen in the save dialog and
                     // writes the consulting detail report to that path.

@@ -115,7 +115,7 @@ namespace GalvoFen.Estimate
                 vm.Project,
                 PdfReportKey.ContingencyDetail,
                 "Chi phí dự phòng (G_DP) chi tiết",
-                defaultFileNameBase: "ChiPhiDuPhong",
+                filenamePrefix: "ChiPhiDuPhong",
                 dialogTitle: "Lưu báo cáo PDF - Chi phí dự phòng chi tiết",
                 exportAction: (filePath, settings) =>
                 {

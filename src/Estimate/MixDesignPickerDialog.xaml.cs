@@ -6,7 +6,6 @@ using System.Windows;
 using System.Windows.Controls;
 using GalvoFen.Models;
 using GalvoFen.Services;
-using GalvoFen.UI.Common;
 
 namespace GalvoFen.Estimate
 {

@@ -83,7 +83,7 @@ public partial class NewResourceDialog : Window
 
         // Merge registry categories + categories already known to the service.
         var registryCats = ResourceCategoryRegistry.GetCategoriesForType(type)
-            .Select(c => c.Category).ToList();
+            .Select(c => c.Code).ToList();
         // Registry entries and categories already in use are merged case-insensitively, so "Thép"
         // and "thép" appear once, keeping whichever spelling comes first.
         var existingCats = _service.GetAllCategories(type).ToList();

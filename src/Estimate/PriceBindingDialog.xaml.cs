@@ -201,9 +201,9 @@ public partial class PriceBindingDialog : Window
         foreach (var row in _rows)
         {
             var candidates = nation
-                ? _match.GetCandidatesNationwide(row.Snap, _item.PricingDate, limit: 15)
+                ? _match.GetCandidatesNationwide(row.Snap, _item.PricingDate, top: 15)
                 : _match.GetCandidates(row.Snap, prov.Code, ward,
-                                       _item.PricingDate, limit: 15);
+                                       _item.PricingDate, top: 15);
 
             // Giữ lựa chọn cũ của row (nếu vẫn xuất hiện trong list hoặc là "đã gán" từ file cũ)
             var cur = row.SelectedCandidate;

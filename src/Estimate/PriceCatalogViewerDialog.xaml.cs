@@ -118,7 +118,7 @@ public partial class PriceCatalogViewerDialog : Window
         catch (Exception ex)
         {
             BTMessage.ShowError("Lỗi tra cứu: " + ex.Message,
-                exception: ex, title: "Lỗi");
+                ex: ex, title: "Lỗi");
         }
     }
 

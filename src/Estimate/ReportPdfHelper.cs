@@ -53,7 +53,7 @@ namespace GalvoFen.Estimate
             EstimateProject project,
             PdfReportKey reportKey,
             string reportDisplayName,
-            string fileNamePrefix,
+            string filenamePrefix,
             string dialogTitle,
             Action<string, PdfExportSettings> exportAction)
         {
@@ -75,7 +75,7 @@ namespace GalvoFen.Estimate
             {
                 Filter = "PDF files (*.pdf)|*.pdf",
                 Title = dialogTitle,
-                FileName = $"{fileNamePrefix}_{Sanitize(project.Name)}_{DateTime.Now:yyyyMMdd_HHmm}.pdf",
+                FileName = $"{filenamePrefix}_{Sanitize(project.Name)}_{DateTime.Now:yyyyMMdd_HHmm}.pdf",
                 InitialDirectory = EnsureReportDir()
             };
 

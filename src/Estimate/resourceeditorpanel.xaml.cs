@@ -439,7 +439,7 @@ public partial class ResourceEditorPanel : UserControl
         if (_resourceMasterService == null || _itemResourceService == null) return;
 
         // Mở dialog chọn hao phí từ master
-        var dlg = new ResourceBrowserDialog(_resourceMasterService, allowSelection: true)
+        var dlg = new ResourceBrowserDialog(_resourceMasterService, pickerMode: true)
         {
             Owner = Window.GetWindow(this)
         };
@@ -457,8 +457,8 @@ public partial class ResourceEditorPanel : UserControl
             ? PricingLocation.From(project) : default;
 
         // Add hao phí với consumption=0 (clean, không Norm)
-        var snapshot = _itemResourceService.AddResource(_currentItem, picked, consumption: 0,
-            picLoc: picLoc);
+        var snapshot = _itemResourceService.AddResource(_currentItem, picked, initialConsumption: 0,
+            loc: picLoc);
         // A null snapshot means the resource is already on this line, so it is not added a second
         // time.
         if (snapshot == null)

@@ -182,5 +182,5 @@ namespace GalvoFen.Services.Seeds
     public delegate GalvoFen.Models.ResourceMaster ResolveByVCodeDelegate(string vcode, GalvoFen.Models.ResourceType type, string sourceDocument);
 
     /// <summary>Renames a catalogue resource to the name a seed gives it.</summary>
-    public delegate void RenameResourceDelegate(string resourceId, string newName);
+    public delegate void RenameResourceDelegate(GalvoFen.Models.ResourceMaster resource, string newName);
 }
