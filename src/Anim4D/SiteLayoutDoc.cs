@@ -220,7 +220,8 @@ namespace GalvoFen.Anim4D
             if (Use is not ("exist" or "demo")) Use = null;
             Light?.Normalize();
             if (Light is { IsEmpty: true }) Light = null;
-            Param?.Normalize();
+            // Vật dựng theo tham số: mẫu (Lib) là dấu của tham số; tính lại cũng là đăng ký tham số cho viewer.
+            if (Param != null) Lib = SiteParamKit.LibIdOf(Param);
             if (Stages != null)
             {
                 Stages.RemoveAll(s => s == null);

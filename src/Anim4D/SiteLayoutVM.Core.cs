@@ -468,8 +468,6 @@ namespace GalvoFen.Anim4D
             Edit("props-param:" + key + ":" + row.Id, () =>
             {
                 change(row.It.Param);
-                row.It.Param.Normalize();
-                row.It.Lib = SiteParamKit.LibIdOf(row.It.Param);
                 row.It.Normalize();
             });
             BreakUndoGroup();
