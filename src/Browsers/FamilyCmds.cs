@@ -79,7 +79,7 @@ public sealed class SiteFamilyCmds : FamilyCmds
     // empty list rather than throwing, and callers report "no objects".
     try { doc = SiteLayoutService.Instance.Doc; } catch { return new(); }
     return SiteHost.Of(doc).Where(h => h.Family?.Id == f.Id
-        && (typeId is null || h.GetTypeId(f.Id) == typeId)).ToList();
+        && (typeId is null || h.TypeId == typeId)).ToList();
   }
 
   public override async Task SelectAllAsync(FamilyDef f, string? typeId, string name, FamilyUi ui)
