@@ -4,6 +4,7 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text.Json;
+using System.Text.Json.Nodes;
 using System.Text.Json.Serialization;
 using GalvoFen.Services;
 
@@ -124,6 +125,21 @@ namespace GalvoFen.Anim4D
                 t with { At = Math.Round(n == 1 ? (b + top) / 2 : b + (top - b) * i / (n - 1), 3) }).ToList();
         }
 
+        /// <summary>Bản gửi viewer: dữ liệu tuyến + spec vẽ của loại (tiện ích, tôn đứng hoặc rào), lưới,
+        /// địa chỉ ảnh decal và hiệu lực theo ngày (OA date, toDay = hết ngày To).</summary>
+        public JsonObject ToViewerJson()
+        {
+            var k = Kind;
+            var o = JsonSerializer.SerializeToNode(this, SiteLayoutDoc.JsonOpts)!.AsObject();
+            o["spec"] = k.IsUtil ? k.SpecUtil(this) : k.Vertical ? k.SpecVertical(this) : k.Spec(Color);
+            if (NetEff is { } net) o["net"] = net.Spec(this);
+            if (o["decals"] is JsonArray ds)
+                foreach (var d in ds.OfType<JsonObject>()) d["url"] = SiteDecalStore.ViewerUrl(d["file"]?.GetValue<string>());
+            if (FromDate is DateTime fd) o["fromDay"] = fd.ToOADate();
+            if (ToDate is DateTime td) o["toDay"] = td.AddDays(1).ToOADate();
+            return o;
+        }
+
         /// <summary>Trụ, nhịp, cổng theo hình học hiện tại.</summary>
         public SiteRouteLayout Layout() => SiteRouteLayout.Compute(Pts, Closed, S, Gates ?? new List<SiteRouteGate>());
 
@@ -241,10 +257,11 @@ namespace GalvoFen.Anim4D
             var res = new List<(SiteRouteDecal, bool, SiteDecalPiece)>();
             if (r?.Decals == null || r.Decals.Count == 0) return res;
             var lay = r.Layout();
-            // Điểm cắt bắt buộc: góc, đầu đoạn rào (cổng, khoảng hở).
-            var corners = lay.Posts.Where(p => p.Kind is "corner" or "gate" or "end").Select(p => p.T).ToList();
-            double pieceLen = r.Kind.Vertical ? Math.Max(r.SheetWidth, r.DecalPiece ?? r.SheetWidth * 10.0) : Math.Max(0.5, r.S);
-            double sheet = r.Kind.Vertical ? Math.Max(0.05, r.SheetWidth) : 0;
+            // Tôn đứng: cắt bắt buộc ở góc, cổng, đầu tuyến, còn lại theo khổ in bám mép tấm; rào khác: cắt ở mọi trụ.
+            bool vert = r.Kind.Vertical;
+            var hard = lay.Posts.Where(p => !vert || p.Kind is "corner" or "gate" or "end").Select(p => p.T).ToList();
+            double sheet = Math.Max(0.05, r.SheetWidth);
+            double pieceLen = Math.Max(sheet, r.DecalPiece ?? sheet * 10.0);
             foreach (var d in r.Decals)
             {
                 double w = d.ImgW(r), h = d.BandH(r);
@@ -256,10 +273,10 @@ namespace GalvoFen.Anim4D
                     {
                         copy++;
                         double e = Math.Min(b, s + w);
-                        // Cắt theo góc và theo khổ in; khổ in bám mép tấm tôn đứng.
-                        var cuts = corners.Where(c => c > s + 1e-6 && c < e - 1e-6).ToList();
-                        for (double c = s + pieceLen; c < e - 1e-6; c += pieceLen)
-                            cuts.Add(sheet > 0 ? Math.Round((c - a) / sheet) * sheet + a : c);
+                        var cuts = hard.Where(c => c > s + 1e-6 && c < e - 1e-6).ToList();
+                        if (vert)
+                            for (double c = s + pieceLen; c < e - 1e-6; c += pieceLen)
+                                cuts.Add(Math.Round((c - a) / sheet) * sheet + a);
                         cuts = cuts.Where(c => c > s + 1e-6 && c < e - 1e-6).Distinct().OrderBy(c => c).ToList();
                         double p0 = s;
                         foreach (var c in cuts.Append(e))
@@ -314,8 +331,27 @@ namespace GalvoFen.Anim4D
 
         public static (string? Id, int W, int H, string? Error) Import(string path)
         {
-            try { return ImportBytes(File.ReadAllBytes(path), Path.GetExtension(path)); }
+            try
+            {
+                var ext = Path.GetExtension(path).ToLowerInvariant();
+                var bytes = File.ReadAllBytes(path);
+                // WebP, BMP... đổi sang PNG qua bộ giải mã ảnh của Windows.
+                if (ext is not (".png" or ".jpg" or ".jpeg")) { bytes = ToPng(bytes); ext = ".png"; }
+                return ImportBytes(bytes, ext);
+            }
             catch (Exception ex) { return (null, 0, 0, ex.Message); }
+        }
+
+        private static byte[] ToPng(byte[] bytes)
+        {
+            using var src = new MemoryStream(bytes);
+            var frame = System.Windows.Media.Imaging.BitmapDecoder.Create(src, System.Windows.Media.Imaging.BitmapCreateOptions.None,
+                System.Windows.Media.Imaging.BitmapCacheOption.OnLoad).Frames[0];
+            var enc = new System.Windows.Media.Imaging.PngBitmapEncoder();
+            enc.Frames.Add(frame);
+            using var dst = new MemoryStream();
+            enc.Save(dst);
+            return dst.ToArray();
         }
 
         public static (string? Id, int W, int H, string? Error) ImportBytes(byte[] bytes, string ext)

@@ -67,8 +67,8 @@ namespace GalvoFen.Estimate
                 vm.Project,
                 PdfReportKey.ConsultingDetail,
                 reportDisplayName: "Chi phí Tư vấn (G_TV) chi tiết",
-                fileNamePrefix: "ChiPhiTuVan",
-                dialogTitle: "Lưu báo cáo PDF - Chi phí Tư vấn chi tiết",
+                filenamePrefix:  "ChiPhiTuVan",
+                dialogTitle:     "Lưu báo cáo PDF - Chi phí Tư vấn chi tiết",
                 exportAction: (filePath, settings) =>
                 {
                     // The callback receives the path and settings chosen in the save dialog and

@@ -15,20 +15,15 @@ using GalvoFen.ViewModels;
 namespace GalvoFen.Estimate
 {
     /// <summary>
-    /// Core of the estimate view model: construction, the collections the tabs bind, the work-item
-    /// sync (totals, save, undo of removals), norm assignment and the consulting/QLDA/other-cost
-    /// recalculation that every tab relies on.
+    /// Core of the estimate tab's view model: construction, the collections the tabs and report
+    /// views bind to, item hooks, norm assignment, the consulting-rate pass and the regulation lists.
     /// </summary>
     public partial class EstimateVM
     {
-        private string _statusMessage = "";
-        private HashSet<string> _visibleConsultingCodes = new();
         private readonly List<IEstimateUndoCommand> _undoStack = new();
         private readonly List<IEstimateUndoCommand> _redoStack = new();
-        private bool _updatingConsultingRates;
-        private ICommand _browseNormCommand, _openOtherCostMatrixCommand, _openConsultingMatrixCommand,
-            _openProjectMgmtMatrixCommand, _addVersionCommand, _openEquipmentDialogCommand, _refreshTotalsCommand,
-            _deleteItemCommand;
+        private HashSet<string> _visibleConsultingCodes = new(StringComparer.OrdinalIgnoreCase);
+        private string _statusMessage = "";
 
         public EstimateVM(EstimateDbContext ctx, PriceCatalogService priceService,
             ItemResourceService itemResourceService, NormLibraryService normLibrary)
@@ -39,57 +34,65 @@ namespace GalvoFen.Estimate
             _normLibrary = normLibrary;
             _estimateService = EstimateService.Instance;
             _repository = ctx != null ? new EstimateRepository(ctx) : null;
-            try { _ownerProjectContext = EstimateContext.Instance?.ProjectContext; } catch (Exception) { }
+            _ownerProjectContext = EstimateContext.Instance?.ProjectContext;
             RegisterLiveInstance(this);
             InitConstructionModule();
-            DirectCostMethodOptions.Add(new DirectCostMethodOption { Method = DirectCostMethod.MarketPrice, Display = "Theo giá thị trường" });
-            DirectCostMethodOptions.Add(new DirectCostMethodOption { Method = DirectCostMethod.Compensation, Display = "Bù chênh lệch giá (CL_VL, CL_NC, CL_M)" });
+            OpenOtherCostMatrixCommand = new RelayCommand(_ => OpenMatrix("G_K"));
+            OpenConsultingMatrixCommand = new RelayCommand(_ => OpenMatrix("G_TV"));
+            OpenProjectMgmtMatrixCommand = new RelayCommand(_ => OpenMatrix("G_QLDA"));
+            BrowseNormCommand = new RelayCommand(p => BrowseNorm(p as EstimateItem));
+            AddVersionCommand = new RelayCommand(_ => AddVersion());
+            OpenEquipmentDialogCommand = new RelayCommand(p => OpenEquipmentDialog(p is EquipmentCategory c ? c : EquipmentCategory.Purchase));
+            DirectCostMethodOptions.Add(new DirectCostMethodOption { Method = DirectCostMethod.MarketPrice, Display = "Trực tiếp theo giá thị trường" });
+            DirectCostMethodOptions.Add(new DirectCostMethodOption { Method = DirectCostMethod.Compensation, Display = "Bù chênh lệch (đơn giá gốc + CL)" });
             InitializeWorkTypeCollections();
+            LoadConstructionTablesIntoEngine();
 
-            // The first project of the estimate DB is opened; an empty DB gets a default project.
             var first = ListProjects().FirstOrDefault();
             if (!string.IsNullOrEmpty(first.Id)) LoadProject(first.Id);
             if (_project == null)
             {
-                Project = CreateDefaultProject();
-                if (_repository != null) Save();
+                NewProject();
+                Save();
             }
         }
 
-        // ── Collections bound by the tabs and report views ──
-        public ObservableCollection<MucSummaryRow> BidSummaryRows { get; } = new();
-        public ObservableCollection<BidTableRow> BidTableRows { get; } = new();
-        public ObservableCollection<MucSummaryRow> ConstructionPackageRows { get; } = new();
-        public ObservableCollection<MucSummaryRow> CtSummaryRows { get; } = new();
-        public ObservableCollection<MucSummaryRow> EquipmentPackageRows { get; } = new();
-        public ObservableCollection<MucSummaryRow> MucSummaryRows { get; } = new();
-        public ObservableCollection<MucSummaryRow> TotalInvestmentRows { get; } = new();
-        public ObservableCollection<UnitPriceDetailRow> UnitPriceDetailRows { get; } = new();
-        public ObservableCollection<MaterialBreakdownRow> MaterialBreakdownRows { get; } = new();
-        public ObservableCollection<PriceCompareRow> MaterialSummaryRows { get; } = new();
-        public ObservableCollection<PriceCompareRow> LaborSummaryRows { get; } = new();
-        public ObservableCollection<PriceCompareRow> MachineSummaryRows { get; } = new();
+        // ── Commands the tab binds ───────────────────────────────────────────
+        public ICommand OpenOtherCostMatrixCommand { get; }
+        public ICommand OpenConsultingMatrixCommand { get; }
+        public ICommand OpenProjectMgmtMatrixCommand { get; }
+        /// <summary>Norm lookup for the item passed (or the first blank row).</summary>
+        public ICommand BrowseNormCommand { get; }
+        public ICommand AddVersionCommand { get; }
+        /// <summary>Equipment lines of one <see cref="EquipmentCategory"/> (parameter).</summary>
+        public ICommand OpenEquipmentDialogCommand { get; }
 
+        // ── Regulation lists and options ─────────────────────────────────────
+        public ObservableCollection<ConsultingRegulation> ConsultingRegulations { get; } = new();
+        public ObservableCollection<ProjectMgmtRegulation> ProjectMgmtRegulations { get; } = new();
         public ObservableCollection<GeneralCostRegulation> GeneralCostRegulations { get; } = new();
+        public ObservableCollection<ContingencyRegulation> ContingencyRegulations { get; } = new();
+        public ObservableCollection<OtherCostRegulation> OtherCostRegulations { get; } = new();
         public ObservableCollection<GeneralCostBasisOption> GeneralCostBasisOptions { get; } = new();
         public ObservableCollection<GeneralCostSubCase> GeneralCostSubCaseOptions { get; } = new();
         public ObservableCollection<DirectCostMethodOption> DirectCostMethodOptions { get; } = new();
-        public ObservableCollection<ContingencyRegulation> ContingencyRegulations { get; } = new();
-        public ObservableCollection<OtherCostRegulation> OtherCostRegulations { get; } = new();
-        public ObservableCollection<ConsultingRegulation> ConsultingRegulations { get; } = new();
-        public ObservableCollection<ProjectMgmtRegulation> ProjectMgmtRegulations { get; } = new();
+
+        // ── Work type (group → sub-type, level) ──────────────────────────────
         public ObservableCollection<WorkGroup> WorkGroups { get; } = new();
         public ObservableCollection<WorkSubType> WorkSubTypes { get; } = new();
         public ObservableCollection<WorkLevel> WorkLevels { get; } = new();
+        public bool HasWorkGroup => _selectedWorkGroup != null;
 
-        // ── Work type (group → sub-type, level) ──
         public WorkGroup SelectedWorkGroup
         {
             get => _selectedWorkGroup;
-            set { if (SetProperty(ref _selectedWorkGroup, value)) { OnPropertyChanged(nameof(HasWorkGroup)); OnWorkGroupChanged(); } }
+            set
+            {
+                if (!SetProperty(ref _selectedWorkGroup, value)) return;
+                OnPropertyChanged(nameof(HasWorkGroup));
+                OnWorkGroupChanged();
+            }
         }
-
-        public bool HasWorkGroup => _selectedWorkGroup != null;
 
         public WorkSubType SelectedWorkSubType
         {
@@ -103,198 +106,186 @@ namespace GalvoFen.Estimate
             set { if (SetProperty(ref _selectedWorkLevel, value)) OnWorkLevelChanged(); }
         }
 
-        // ── Equipment totals (G_TB) ──
+        // ── Report rows ──────────────────────────────────────────────────────
+        public ObservableCollection<MucSummaryRow> MucSummaryRows { get; } = new();
+        public ObservableCollection<MucSummaryRow> CtSummaryRows { get; } = new();
+        public ObservableCollection<MucSummaryRow> BidSummaryRows { get; } = new();
+        public ObservableCollection<BidTableRow> BidTableRows { get; } = new();
+        public ObservableCollection<MucSummaryRow> ConstructionPackageRows { get; } = new();
+        public ObservableCollection<MucSummaryRow> EquipmentPackageRows { get; } = new();
+        public ObservableCollection<MucSummaryRow> TotalInvestmentRows { get; } = new();
+        public ObservableCollection<UnitPriceDetailRow> UnitPriceDetailRows { get; } = new();
+        public ObservableCollection<MaterialBreakdownRow> MaterialBreakdownRows { get; } = new();
+        public ObservableCollection<PriceCompareRow> MaterialSummaryRows { get; } = new();
+        public ObservableCollection<PriceCompareRow> LaborSummaryRows { get; } = new();
+        public ObservableCollection<PriceCompareRow> MachineSummaryRows { get; } = new();
+
+        private static void AddSummaryRow(ObservableCollection<MucSummaryRow> rows, string stt, string content, string formula,
+            double value, string symbol, SummaryRowStyle style) =>
+            rows.Add(new MucSummaryRow { Stt = stt, Content = content, Formula = formula, Value = value, Symbol = symbol, RowStyle = style });
+
+        private void AddMucSummaryRow(string stt, string content, string formula, double value, string symbol, SummaryRowStyle style) =>
+            AddSummaryRow(MucSummaryRows, stt, content, formula, value, symbol, style);
+        private void AddCtsRow(string stt, string content, string formula, double value, string symbol, SummaryRowStyle style) =>
+            AddSummaryRow(CtSummaryRows, stt, content, formula, value, symbol, style);
+        private void AddCpkRow(string stt, string content, string formula, double value, string symbol, SummaryRowStyle style) =>
+            AddSummaryRow(ConstructionPackageRows, stt, content, formula, value, symbol, style);
+        private void AddEqRow(string stt, string content, string formula, double value, string symbol, SummaryRowStyle style) =>
+            AddSummaryRow(EquipmentPackageRows, stt, content, formula, value, symbol, style);
+
+        /// <summary>TMĐT row whose last column is its share of V.</summary>
+        private void AddRow(string stt, string content, string formula, double value, double share, SummaryRowStyle style) =>
+            AddSummaryRow(TotalInvestmentRows, stt, content, formula, value, $"{share:P2}", style);
+
+        private static UnitPriceDetailRow Row(string code, string content, string unit, double consumption, double unitPrice,
+            double amount, string sourceDocument, UnitPriceRowKind kind, string techTip, string priceTip) => new()
+        {
+            Code = code, Content = content, Unit = unit, Consumption = consumption, UnitPrice = unitPrice, Amount = amount,
+            SourceDocument = sourceDocument, RowKind = kind, TechnicalTooltip = techTip, PriceTooltip = priceTip
+        };
+
+        private static double RoundVND(double v) => ReportMoney.R(v);
+
+        // ── G_TB figures of the project ──────────────────────────────────────
+        public double EquipmentCost => _project?.EquipmentCost ?? 0;
         public double EquipmentFabricationTotal => _project?.EquipmentFabricationTotal ?? 0;
+        public double EquipmentInstallationTotal => _project?.EquipmentInstallationTotal ?? 0;
         public double EquipmentMgmtCost => _project?.EquipmentMgmtCost ?? 0;
         public double EquipmentLicensingCost => _project?.EquipmentLicensingCost ?? 0;
         public double EquipmentTrainingCost => _project?.EquipmentTrainingCost ?? 0;
-        public double EquipmentInstallationTotal => _project?.EquipmentInstallationTotal ?? 0;
         public double EquipmentTestRunCost => _project?.EquipmentTestRunCost ?? 0;
         public double EquipmentTransportCost => _project?.EquipmentTransportCost ?? 0;
         public double EquipmentMiscCost => _project?.EquipmentMiscCost ?? 0;
-        public double EquipmentCost => _project?.EquipmentCost ?? 0;
 
-        // ── Commands with no other way in ──
-        public ICommand BrowseNormCommand => _browseNormCommand ??= new RelayCommand(p => BrowseNorm(p as EstimateItem));
-        public ICommand OpenOtherCostMatrixCommand => _openOtherCostMatrixCommand ??= new RelayCommand(_ => OpenOtherCostMatrix());
-        public ICommand OpenConsultingMatrixCommand => _openConsultingMatrixCommand ??= new RelayCommand(_ => OpenConsultingMatrix());
-        public ICommand OpenProjectMgmtMatrixCommand => _openProjectMgmtMatrixCommand ??= new RelayCommand(_ => OpenProjectMgmtMatrix());
-        public ICommand AddVersionCommand => _addVersionCommand ??= new RelayCommand(_ => AddVersion(), _ => _project != null);
-        public ICommand RefreshTotalsCommand => _refreshTotalsCommand ??= new RelayCommand(_ => RefreshTotals());
-        public ICommand DeleteItemCommand => _deleteItemCommand ??= new RelayCommand(_ => DeleteSelectedItem(), _ => HasSelectedItem);
-
-        /// <summary>G_MS / G_LĐ detail dialog; parameter: "Fabrication" or "Installation".</summary>
-        public ICommand OpenEquipmentDialogCommand => _openEquipmentDialogCommand ??= new RelayCommand(p =>
-        {
-            if (Enum.TryParse(p?.ToString(), out EquipmentCategory category)) OpenEquipmentDialog(category);
-        });
-
-        /// <summary>New project with one version "Dự toán gốc", the default consulting fees and other costs and
-        /// the latest regulation codes of master.db.</summary>
+        // ── Project creation ─────────────────────────────────────────────────
+        /// <summary>New project with its first version, the default consulting fees and other costs.</summary>
         private EstimateProject CreateDefaultProject()
         {
-            var project = new EstimateProject
-            {
-                Name = "Dự toán mới",
-                LaborRegion = "II",
-                ProjectMgmtRegulationCode = TryGetLatestProjectMgmtRegulationCode(),
-                OtherCostRegulationCode = TryGetLatestOtherCostRegulationCode(),
-            };
-            var version = new EstimateVersion
-            {
-                ProjectId = project.Id,
-                VersionName = "Dự toán gốc",
-                Stage = EstimateStage.DetailedDesign,
-                PricingDate = DateTime.Today,
-            };
-            version.RootVersionId = version.Id;
-            project.Versions.Add(version);
-            project.ActiveVersion = version;
-            foreach (var fee in ConsultingFeeRegistry.CreateDefault()) project.ConsultingFees.Add(fee);
-            SeedDefaultOtherCostItems(project);
-            return project;
+            var p = new EstimateProject { Name = "Dự toán mới" };
+            var v = new EstimateVersion { ProjectId = p.Id, VersionName = "Dự toán gốc", Stage = EstimateStage.DetailedDesign, PricingDate = DateTime.Today };
+            v.RootVersionId = v.Id;
+            p.Versions.Add(v);
+            p.ActiveVersion = v;
+            foreach (var fee in ConsultingFeeRegistry.CreateDefault()) p.ConsultingFees.Add(fee);
+            SeedDefaultOtherCostItems(p);
+            return p;
         }
 
-        // ── Work-item sync ──
+        // ── Item hooks ───────────────────────────────────────────────────────
+        /// <summary>Listens to the active version's item list and to each item.</summary>
+        private void AttachItemSync()
+        {
+            var v = _project?.ActiveVersion;
+            if (_syncedVersion != null) _syncedVersion.Items.CollectionChanged -= OnItemsChanged;
+            _syncedVersion = v;
+            _itemSyncAttachedToVersion = v != null;
+            if (v == null) return;
+            v.Items.CollectionChanged += OnItemsChanged;
+            foreach (var it in v.Items) HookItem(it);
+        }
 
-        /// <summary>Follows the edits of one work item (idempotent).</summary>
+        private void OnItemsChanged(object sender, NotifyCollectionChangedEventArgs e)
+        {
+            if (e.NewItems != null) foreach (EstimateItem it in e.NewItems) HookItem(it);
+            if (e.OldItems != null) foreach (EstimateItem it in e.OldItems) it.PropertyChanged -= OnItemChanged;
+            OnItemCostsChanged();
+        }
+
+        /// <summary>Hooks the item once (totals, rates and autosave follow its edits).</summary>
         private void HookItem(EstimateItem item)
         {
             if (item == null) return;
-            item.PropertyChanged -= OnItemPropertyChanged;
-            item.PropertyChanged += OnItemPropertyChanged;
+            item.PropertyChanged -= OnItemChanged;
+            item.PropertyChanged += OnItemChanged;
         }
 
-        private void OnItemPropertyChanged(object sender, PropertyChangedEventArgs e)
+        private static readonly HashSet<string> CostProperties = new()
+        {
+            nameof(EstimateItem.Quantity), nameof(EstimateItem.MaterialCost), nameof(EstimateItem.LaborCost),
+            nameof(EstimateItem.MachineCost), nameof(EstimateItem.DirectCost), nameof(EstimateItem.MaterialFactor),
+            nameof(EstimateItem.LaborFactor), nameof(EstimateItem.MachineFactor)
+        };
+
+        private void OnItemChanged(object sender, PropertyChangedEventArgs e)
         {
             if (sender is not EstimateItem item) return;
-            switch (e.PropertyName)
-            {
-                case nameof(EstimateItem.NormCode):
-                case nameof(EstimateItem.Name):
-                    NotifyPossibleRowFilled(item);
-                    RequestSave();
-                    break;
-                case nameof(EstimateItem.Quantity):
-                case nameof(EstimateItem.MaterialFactor):
-                case nameof(EstimateItem.LaborFactor):
-                case nameof(EstimateItem.MachineFactor):
-                case "UnitPrice":
-                    _project?.RecomputeTotals();
-                    DebounceUpdateConsultingRates();
-                    RequestSave();
-                    break;
-                case nameof(EstimateItem.Unit):
-                case nameof(EstimateItem.Notes):
-                case nameof(EstimateItem.FactorNote):
-                case nameof(EstimateItem.LinkedTaskId):
-                case nameof(EstimateItem.PricingDate):
-                    RequestSave();
-                    break;
-            }
+            if (e.PropertyName is nameof(EstimateItem.NormCode) or nameof(EstimateItem.Name)) NotifyPossibleRowFilled(item);
+            if (e.PropertyName == nameof(EstimateItem.IsSelected)) return;
+            if (e.PropertyName == null || CostProperties.Contains(e.PropertyName)) OnItemCostsChanged();
+            else RequestSave();
         }
 
-        /// <summary>Hooks the items of the active version and follows rows added and removed.</summary>
-        private void AttachItemSync()
+        private void OnItemCostsChanged()
         {
-            var version = _project?.ActiveVersion;
-            if (!ReferenceEquals(_syncedVersion, version))
-            {
-                if (_syncedVersion != null) _syncedVersion.Items.CollectionChanged -= OnItemsCollectionChanged;
-                _syncedVersion = version;
-                _itemSyncAttachedToVersion = false;
-            }
-            if (version == null) return;
-            foreach (var item in version.Items) HookItem(item);
-            if (_itemSyncAttachedToVersion) return;
-            version.Items.CollectionChanged += OnItemsCollectionChanged;
-            _itemSyncAttachedToVersion = true;
-        }
-
-        private void OnItemsCollectionChanged(object sender, NotifyCollectionChangedEventArgs e)
-        {
-            if (e.NewItems != null)
-                foreach (EstimateItem item in e.NewItems) HookItem(item);
-            if (e.OldItems != null)
-            {
-                foreach (EstimateItem item in e.OldItems) item.PropertyChanged -= OnItemPropertyChanged;
-                // A single row removed by the user is undoable; undo/redo itself pushes nothing.
-                if (e.Action == NotifyCollectionChangedAction.Remove && e.OldItems.Count == 1 && sender is ObservableCollection<EstimateItem> list
-                    && e.OldItems[0] is EstimateItem removed && !IsBlankRow(removed))
-                    PushUndoCommand(new RemoveItemUndoCommand(this, list, removed, e.OldStartingIndex));
-            }
-            if (e.Action == NotifyCollectionChangedAction.Add) return;   // a new row holds no cost yet
             _project?.RecomputeTotals();
             DebounceUpdateConsultingRates();
             RequestSave();
         }
 
-        private void DeleteSelectedItem()
-        {
-            var items = _project?.ActiveVersion?.Items;
-            var item = SelectedItem;
-            if (items == null || item == null) return;
-            int index = items.IndexOf(item);
-            if (index < 0) return;
-            items.Remove(item);
-            SelectAfterRemoval(items, index);
-            StatusMessage = $"Đã xoá công tác \"{item.Name}\" (Ctrl+Z để hoàn tác).";
-        }
-
-        // ── Norms ──
-
-        /// <summary>
-        /// Applies a norm to a work item: its resources are copied from the norm and priced at the
-        /// item's pricing date (local prices when the project asks for them), the totals are
-        /// recomputed and the change can be undone. A name the user set on a row without a norm is kept.
-        /// </summary>
+        /// <summary>Copies the norm's resources (priced at the item's date and the project location) into the item.</summary>
         public void AssignNormToItem(EstimateItem item, NormItem norm)
         {
             if (item == null || norm == null) return;
-            var before = ItemNormSnapshot.Capture(item);
-            var date = item.PricingDate != default ? item.PricingDate
-                : _project?.ActiveVersion?.PricingDate ?? DateTime.Today;
-            PricingLocation location = _project != null && _project.AutoApplyLocalPrice
-                ? PricingLocation.From(_project) : default;
-            _estimateService.AssignNorm(item, norm, date, _priceService, location);
-            if (string.IsNullOrWhiteSpace(before.NormCode) && !string.IsNullOrWhiteSpace(before.Name))
-                item.Name = before.Name;
+            var loc = _project?.AutoApplyLocalPrice == true ? PricingLocation.From(_project) : default;
+            var date = item.PricingDate == default ? _project?.ActiveVersion?.PricingDate ?? DateTime.Today : item.PricingDate;
+            _estimateService.AssignNorm(item, norm, date, _priceService, loc);
             item.NotifyComputedChanged();
-            PushUndoCommand(new AssignNormUndoCommand(this, item, before, ItemNormSnapshot.Capture(item),
-                $"Gán định mức {norm.Code}"));
-            _project?.RecomputeTotals();
-            DebounceUpdateConsultingRates();
-            RequestSave();
+            NotifyPossibleRowFilled(item);
+            OnItemCostsChanged();
+            StatusMessage = $"Đã gán định mức {norm.Code} cho công tác.";
         }
 
-        /// <summary>Opens the norm library; the chosen norm goes to <paramref name="target"/> or to a free row.</summary>
+        /// <summary>Norm lookup; the pick goes to the given row, else the first blank row (one is appended when none).</summary>
         private void BrowseNorm(EstimateItem target)
         {
-            var dlg = new NormBrowserDialog(_normLibrary) { Owner = ActiveWindow };
-            if (dlg.ShowDialog() != true || dlg.SelectedNorm == null) return;
             var items = _project?.ActiveVersion?.Items;
             if (items == null) return;
-            if (target == null || !items.Contains(target))
+            var dlg = new NormBrowserDialog(_normLibrary) { Owner = ActiveWindow };
+            if (dlg.ShowDialog() != true || dlg.SelectedNorm == null) return;
+            if (target == null)
             {
                 target = items.FirstOrDefault(IsBlankRow);
                 if (target == null)
                 {
-                    target = new EstimateItem();
+                    target = new EstimateItem { PricingDate = _project.ActiveVersion.PricingDate };
                     HookItem(target);
                     items.Add(target);
                 }
-                target.PricingDate = _project.ActiveVersion.PricingDate;
-                if (target.Quantity <= 0) target.Quantity = 1;
             }
             AssignNormToItem(target, dlg.SelectedNorm);
             SelectedItem = target;
-            NotifyPossibleRowFilled(target);
-            NotifyAllTotalsChanged();
-            StatusMessage = $"Đã gán định mức {dlg.SelectedNorm.Code} - {dlg.SelectedNorm.Name}.";
         }
 
-        // ── Regulations ──
+        // ── Consulting / QLDA / other costs pass ─────────────────────────────
+        /// <summary>
+        /// Recomputes the general cost, QLDA, consulting fees (with the BIM ceiling) and other
+        /// costs from the regulation tables, then the totals.
+        /// </summary>
+        private void UpdateConsultingRates()
+        {
+            if (_project == null) return;
+            using (_project.BeginBulkUpdate())
+            {
+                _estimateService.UpdateAllRates(_project);
+                EstimateService.ApplyBimCeiling(_project);
+            }
+            _project.RecomputeTotals();
+            NotifyAllTotalsChanged();
+        }
 
+        private void DebounceUpdateConsultingRates()
+        {
+            if (_consultingDebounce == null)
+            {
+                _consultingDebounce = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(300) };
+                _consultingDebounce.Tick += (_, _) => { _consultingDebounce.Stop(); UpdateConsultingRates(); };
+            }
+            _consultingDebounce.Stop();
+            _consultingDebounce.Start();
+        }
+
+        // ── Regulation lists ─────────────────────────────────────────────────
+        /// <summary>Consulting regulations of master.db (seeded when empty), their tables in the engine, and the project's pick.</summary>
         private void LoadConsultingRegulations()
         {
             _loadingRegulation = true;
@@ -306,19 +297,17 @@ namespace GalvoFen.Estimate
                 {
                     var svc = new ConsultingFeeService(master);
                     svc.SeedIfEmpty();
-                    foreach (var r in svc.GetRegulations()) ConsultingRegulations.Add(r);
+                    foreach (var r in svc.GetRegulations(true)) ConsultingRegulations.Add(r);
                     svc.LoadIntoEngine(_estimateService);
                 }
                 if (_project == null) return;
-                var selected = ConsultingRegulations.FirstOrDefault(r => r.Code == _project.ConsultingRegulationCode)
-                    ?? ConsultingRegulations.Where(r => r.IsActive).OrderBy(r => r.EffectiveDate).ThenBy(r => r.SortOrder).LastOrDefault()
-                    ?? ConsultingRegulations.LastOrDefault();
-                _selectedConsultingRegulation = selected;
-                if (selected != null) _project.ConsultingRegulationCode = selected.Code;
+                _selectedConsultingRegulation = ConsultingRegulations.FirstOrDefault(r => r.Code == _project.ConsultingRegulationCode)
+                                                ?? ConsultingRegulations.LastOrDefault();
+                if (_selectedConsultingRegulation != null) _project.ConsultingRegulationCode = _selectedConsultingRegulation.Code;
                 OnPropertyChanged(nameof(SelectedConsultingRegulation));
-                if (_consultingFeesView != null) RefreshVisibleConsultingFees();
+                RefreshVisibleConsultingFees();
             }
-            catch (Exception) { /* tolerant startup: the built-in tables stay in the engine */ }
+            catch (Exception ex) { StatusMessage = "Không nạp được văn bản tư vấn: " + ex.Message; }
             finally { _loadingRegulation = false; }
         }
 
@@ -333,93 +322,61 @@ namespace GalvoFen.Estimate
                 {
                     var svc = new ProjectMgmtFeeService(master);
                     svc.SeedIfEmpty();
-                    foreach (var r in svc.GetRegulations()) ProjectMgmtRegulations.Add(r);
+                    foreach (var r in svc.GetRegulations(true)) ProjectMgmtRegulations.Add(r);
                     svc.LoadIntoEngine(_estimateService);
                 }
                 if (_project == null) return;
-                var selected = ProjectMgmtRegulations.FirstOrDefault(r => r.Code == _project.ProjectMgmtRegulationCode)
-                    ?? ProjectMgmtRegulations.Where(r => r.IsActive).OrderBy(r => r.EffectiveDate).ThenBy(r => r.SortOrder).LastOrDefault()
-                    ?? ProjectMgmtRegulations.LastOrDefault();
-                _selectedProjectMgmtRegulation = selected;
-                if (selected != null) _project.ProjectMgmtRegulationCode = selected.Code;
+                _selectedProjectMgmtRegulation = ProjectMgmtRegulations.FirstOrDefault(r => r.Code == _project.ProjectMgmtRegulationCode)
+                                                 ?? ProjectMgmtRegulations.LastOrDefault();
+                if (_selectedProjectMgmtRegulation != null) _project.ProjectMgmtRegulationCode = _selectedProjectMgmtRegulation.Code;
                 OnPropertyChanged(nameof(SelectedProjectMgmtRegulation));
             }
-            catch (Exception) { }
+            catch (Exception ex) { StatusMessage = "Không nạp được văn bản QLDA: " + ex.Message; }
             finally { _loadingProjectMgmtRegulation = false; }
         }
 
-        // ── Recalculation ──
-
-        /// <summary>
-        /// Recomputes every rate that depends on the totals (general cost, QLDA, consulting fees with
-        /// the BIM ceiling, other costs), then the totals and the report tables.
-        /// </summary>
-        private void UpdateConsultingRates()
+        /// <summary>General-cost tables are read once per tab (they change through the matrix dialog).</summary>
+        private void LoadConstructionTablesIntoEngine()
         {
-            if (_project?.ActiveVersion == null || _updatingConsultingRates) return;
-            _updatingConsultingRates = true;
+            var master = App.SharedMasterDb;
+            if (master == null) return;
             try
             {
-                using (_project.BeginBulkUpdate())
-                {
-                    _estimateService.UpdateAllRates(_project);
-                    EstimateService.ApplyBimCeiling(_project);
-                }
-                _project.RecomputeTotals();
-                NotifyAllTotalsChanged();
-                RefreshConstructionGuide();
+                var svc = new ConstructionCostFeeService(master);
+                svc.SeedIfEmpty();
+                svc.LoadIntoEngine(_estimateService);
             }
-            finally { _updatingConsultingRates = false; }
-            Bim5dIntegrationHub.Instance.NotifyCostsRecomputed();
+            catch (Exception ex) { StatusMessage = "Không nạp được bảng Chi phí chung: " + ex.Message; }
         }
 
-        /// <summary>Coalesces bursts of edits into one recalculation 300 ms after the last one.</summary>
-        private void DebounceUpdateConsultingRates()
+        /// <summary>Rate-matrix editor of G_TV, G_QLDA or G_K; the engine and rates are reloaded after it.</summary>
+        private void OpenMatrix(string kind)
         {
-            if (_updatingConsultingRates) return;
-            if (_consultingDebounce == null)
+            var master = App.SharedMasterDb;
+            if (master == null)
             {
-                _consultingDebounce = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(300) };
-                _consultingDebounce.Tick += (_, _) => { _consultingDebounce.Stop(); UpdateConsultingRates(); };
+                StatusMessage = "Chưa mở được master.db - không thể mở ma trận tỉ lệ.";
+                return;
             }
-            _consultingDebounce.Stop();
-            _consultingDebounce.Start();
-        }
-
-        // ── Rate matrix editors ──
-
-        private string ProjectWorkGroupCode() =>
-            _project == null ? "" : WorkTypeRegistry.DecodeCode(_project.WorkType).Item1 ?? "";
-
-        private void OpenOtherCostMatrix()
-        {
-            var master = App.SharedMasterDb;
-            if (master is null) { StatusMessage = "Chưa mở được master.db - không thể mở ma trận Chi phí khác."; return; }
-            var svc = new OtherCostFeeService(master);
-            new OtherCostMatrixDialog(svc, ProjectWorkGroupCode()) { Owner = ActiveWindow }.ShowDialog();
-            LoadOtherCostRegulations();
+            var group = _project != null ? WorkTypeRegistry.DecodeCode(_project.WorkType).Group ?? "" : "";
+            switch (kind)
+            {
+                case "G_TV":
+                    new ConsultingMatrixDialog(new ConsultingFeeService(master), group) { Owner = ActiveWindow }.ShowDialog();
+                    LoadConsultingRegulations();
+                    break;
+                case "G_QLDA":
+                    new ProjectMgmtMatrixDialog(new ProjectMgmtFeeService(master), group) { Owner = ActiveWindow }.ShowDialog();
+                    LoadProjectMgmtRegulations();
+                    break;
+                default:
+                    new OtherCostMatrixDialog(new OtherCostFeeService(master), group) { Owner = ActiveWindow }.ShowDialog();
+                    LoadOtherCostRegulations();
+                    break;
+            }
             UpdateConsultingRates();
-            StatusMessage = "Đã cập nhật ma trận tỉ lệ Chi phí khác (G_K).";
-        }
-
-        private void OpenConsultingMatrix()
-        {
-            var master = App.SharedMasterDb;
-            if (master is null) { StatusMessage = "Chưa mở được master.db - không thể mở ma trận Chi phí tư vấn."; return; }
-            new ConsultingMatrixDialog(new ConsultingFeeService(master), ProjectWorkGroupCode()) { Owner = ActiveWindow }.ShowDialog();
-            LoadConsultingRegulations();
-            UpdateConsultingRates();
-            StatusMessage = "Đã cập nhật ma trận tỉ lệ Chi phí tư vấn (G_TV).";
-        }
-
-        private void OpenProjectMgmtMatrix()
-        {
-            var master = App.SharedMasterDb;
-            if (master is null) { StatusMessage = "Chưa mở được master.db - không thể mở ma trận Chi phí QLDA."; return; }
-            new ProjectMgmtMatrixDialog(new ProjectMgmtFeeService(master), ProjectWorkGroupCode()) { Owner = ActiveWindow }.ShowDialog();
-            LoadProjectMgmtRegulations();
-            UpdateConsultingRates();
-            StatusMessage = "Đã cập nhật ma trận tỉ lệ Chi phí QLDA (G_QLDA).";
+            RequestSave();
+            StatusMessage = $"Đã cập nhật ma trận tỉ lệ {kind}.";
         }
     }
 }
