@@ -52,12 +52,33 @@ public static partial class ElementEdit
     internal static string WordOf(string fam) => EvnovikLibrary.Instance.Get(fam)?.Template?.Word ?? "cấu kiện";
 
     static bool _hooked;
-    /// Đăng ký nguồn loại của thư viện và phía 3D View một lần.
-    static void EnsureHooked()
+    /// Nối một lần: nguồn loại của thư viện, phía 3D View, và lưới trục đổi thì cấu kiện neo trục đi theo.
+    internal static void EnsureHooked()
     {
         if (_hooked) return;
         _hooked = true;
         EvnovikLibrary.Init();
+        BuildingService.Instance.Changed += FollowGrids;
+    }
+
+    /// Lưới trục vừa đổi: đầu cấu kiện neo giao trục dời theo giao điểm mới (ghi cùng lần đổi lưới, không thêm bước hoàn tác).
+    static void FollowGrids()
+    {
+        try
+        {
+            var gm = BuildingService.Instance.Doc.Grids.GroupBy(g => g.Id).ToDictionary(g => g.Key, g => g.First(), StringComparer.Ordinal);
+            var doc = ElementService.Instance.Doc;
+            ElementDoc? work = null;
+            foreach (var e in doc.All)
+            {
+                BimElement? n = e.IsLine ? SyncLine(gm, e)
+                    : CrossIn(gm, e.Grid) is { } p && Dist(p.X, p.Y, e.X, e.Y) > 1e-7 ? e with { X = p.X, Y = p.Y } : null;
+                if (n == null) continue;
+                (work ??= doc.Clone()).Set(n);
+            }
+            if (work != null) ElementService.Instance.Commit(work, out _);
+        }
+        catch (Exception) { }
     }
 
     /// Thư viện và loại phải còn trong dự án.
@@ -153,8 +174,8 @@ public static partial class ElementEdit
             if (Math.Abs(b[i]) < 1e-12) continue;
             var p = P[i]; var q = P[(i + 1) % P.Count];
             double c = Dist(p.X, p.Y, q.X, q.Y), th = 4 * Math.Atan(b[i]), r = c / (2 * Math.Sin(th / 2));
-            // Viên phân: r²/2 (θ − sin θ), dấu theo chiều cung (bulge > 0: cung lồi về bên phải của hướng đi).
-            a -= Math.Sign(b[i]) * 0.5 * r * r * (Math.Abs(th) - Math.Sin(Math.Abs(th)));
+            // Viên phân r²/2 (θ − sin θ): bulge > 0 lồi về bên phải hướng đi nên cộng diện tích (vòng ngược chiều kim đồng hồ).
+            a += Math.Sign(b[i]) * 0.5 * r * r * (Math.Abs(th) - Math.Sin(Math.Abs(th)));
         }
         return a;
     }
@@ -303,25 +324,11 @@ public static partial class ElementEdit
     /// Số cấu kiện đã đặt cùng lời báo (lệnh của mặt bằng).
     public sealed record Placed(int Count, string Report);
 
-    /// Đặt loại mặc định của thư viện đầu tiên của mẫu tại mọi giao điểm lưới (bỏ qua chỗ đã có).
+    /// Đặt theo lưới từ mặt bằng (ô, nhịp hoặc giao trục tuỳ mẫu): hộp Đặt theo lưới.
     public static Placed PlaceAllIntersections(string tplId)
     {
-        var f = EvnovikLibrary.Instance.OfTemplate(tplId).FirstOrDefault();
-        if (f == null) return new(0, "Chưa có thư viện mẫu này trong dự án.");
-        var b = BuildingService.Instance.Doc;
-        var lv = b.Levels.OrderBy(l => l.Elev).FirstOrDefault();
-        if (lv == null) return new(0, "Dự án chưa có tầng.");
-        var doc = ElementService.Instance.Doc; var work = doc.Clone();
-        var ids = new List<string>();
-        foreach (var c in Crossings(b))
-        {
-            if (doc.All.Any(e => e.Fam == f.FamilyId && Dist(e.X, e.Y, c.X, c.Y) < Tol)) continue;
-            var e = NewEl(f, null, c.X, c.Y, 0, new Segment(lv.Id, 0, "", 0), new List<string> { c.A, c.B });
-            work.Set(e); ids.Add(e.Id);
-        }
-        if (ids.Count == 0) return new(0, "Không có giao điểm lưới trống để đặt " + WordOf(f.FamilyId) + ".");
-        var err = CommitStep(doc, work, "Đặt " + N(ids.Count) + " " + WordOf(f.FamilyId) + " tại giao điểm lưới");
-        return err != null ? new(0, err) : new(ids.Count, "Đã đặt " + N(ids.Count) + " " + WordOf(f.FamilyId) + " tại giao điểm lưới. Ctrl+Z để hoàn tác.");
+        var (n, report) = ElementGridPlaceWIN.Show(Owner(), tplId);
+        return new(n, report);
     }
 
     static Window? Owner() => Application.Current?.MainWindow;
