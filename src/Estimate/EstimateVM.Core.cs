@@ -188,6 +188,10 @@ namespace GalvoFen.Estimate
         {
             if (e.NewItems != null) foreach (EstimateItem it in e.NewItems) HookItem(it);
             if (e.OldItems != null) foreach (EstimateItem it in e.OldItems) it.PropertyChanged -= OnItemChanged;
+            // One row removed by the user can be undone (undo/redo itself pushes nothing).
+            if (e.Action == NotifyCollectionChangedAction.Remove && e.OldItems?.Count == 1 && e.OldItems[0] is EstimateItem gone
+                && !IsBlankRow(gone) && sender is ObservableCollection<EstimateItem> list)
+                PushUndoCommand(new RemoveItemUndoCommand(this, list, gone, e.OldStartingIndex));
             OnItemCostsChanged();
         }
 
@@ -228,8 +232,12 @@ namespace GalvoFen.Estimate
             if (item == null || norm == null) return;
             var loc = _project?.AutoApplyLocalPrice == true ? PricingLocation.From(_project) : default;
             var date = item.PricingDate == default ? _project?.ActiveVersion?.PricingDate ?? DateTime.Today : item.PricingDate;
+            var before = ItemNormSnapshot.Capture(item);
             _estimateService.AssignNorm(item, norm, date, _priceService, loc);
+            // A name given to a row before it had a norm (quick create's display name) is kept.
+            if (string.IsNullOrWhiteSpace(before.NormCode) && !string.IsNullOrWhiteSpace(before.Name)) item.Name = before.Name;
             item.NotifyComputedChanged();
+            PushUndoCommand(new AssignNormUndoCommand(this, item, before, ItemNormSnapshot.Capture(item), $"Gán định mức {norm.Code}"));
             NotifyPossibleRowFilled(item);
             OnItemCostsChanged();
             StatusMessage = $"Đã gán định mức {norm.Code} cho công tác.";
@@ -263,18 +271,28 @@ namespace GalvoFen.Estimate
         /// </summary>
         private void UpdateConsultingRates()
         {
-            if (_project == null) return;
-            using (_project.BeginBulkUpdate())
+            if (_project == null || _updatingRates) return;
+            // The totals it recomputes raise the equipment figures, whose change handler asks for
+            // this pass again; the flag keeps that echo from restarting it every 300 ms.
+            _updatingRates = true;
+            try
             {
-                _estimateService.UpdateAllRates(_project);
-                EstimateService.ApplyBimCeiling(_project);
+                using (_project.BeginBulkUpdate())
+                {
+                    _estimateService.UpdateAllRates(_project);
+                    EstimateService.ApplyBimCeiling(_project);
+                }
+                _project.RecomputeTotals();
+                NotifyAllTotalsChanged();
             }
-            _project.RecomputeTotals();
-            NotifyAllTotalsChanged();
+            finally { _updatingRates = false; }
         }
+
+        private bool _updatingRates;
 
         private void DebounceUpdateConsultingRates()
         {
+            if (_updatingRates) return;
             if (_consultingDebounce == null)
             {
                 _consultingDebounce = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(300) };
