@@ -194,6 +194,7 @@ public static partial class PlanViewService
         if (refsSig != _sheetRefsSig)
         {
             _sheetRefsSig = refsSig;
+            _sheetRefs = refs;
             // Schedule tabs are UI objects, so off the UI thread the refresh is queued to the
             // dispatcher; with no application dispatcher it runs inline.
             Dispatcher? dl = Application.Current?.Dispatcher;

@@ -128,7 +128,7 @@ namespace GalvoFen.Plan
                 bool ok2 = await core.PrintToPdfAsync(dlg.FileName, ps);
                 if (ok2)
                 {
-                    if (BTMessage.Confirm("Đã xuất PDF:\n" + dlg.FileName + "\n\nMở file?", "Bản vẽ", iconKind: MessageInfo.Information))
+                    if (BTMessage.Confirm("Đã xuất PDF:\n" + dlg.FileName + "\n\nMở file?", "Bản vẽ", type: MessageInfo.Information))
                     {
                         try { Process.Start(new ProcessStartInfo(dlg.FileName) { UseShellExecute = true }); } catch { }
                     }

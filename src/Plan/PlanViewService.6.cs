@@ -39,7 +39,7 @@ public static partial class PlanViewService
             }
             // A key with no known prefix that is not found anywhere leaves def null and opens
             // nothing.
-            if (def != null) await OpenAsync(def, focusWindow: false, showViewer: false);
+            if (def != null) await OpenAsync(def, false, false);
         }
         catch (Exception ex) { Trace($"Mở khung nhìn {key} lỗi: {ex.Message}"); }
     }

@@ -70,7 +70,7 @@ namespace GalvoFen.Plan
             if (def == null) def = DefaultPlan();
             try { System.Windows.Application.Current?.MainWindow?.Activate(); } catch { }
             var r = await OpenAsync(def, false, false);
-            if (!r.ok) return (false, r.reason);
+            if (!r.ok) return (false, r.why);
             // OpenAsync can succeed while the tab is missing or already closed, so the tab is
             // looked up again before waiting on it.
             if (!_tabs.TryGetValue(def.Key, out var tab) || tab.IsClosed)
@@ -132,7 +132,7 @@ namespace GalvoFen.Plan
             string js = "window.bim4d && window.bim4d.planMode && window.bim4d.planMode.schedEdit ? "
                       + "window.bim4d.planMode.schedEdit(" + JsonSerializer.Serialize(creq) + ") : null";
             var v = Result(await CallAsync(js, 20000));
-            var (ok, reason) = SchedResult(v, "Chưa mở được hộp soạn chú thích, bảng thống kê.");
+            var (ok, reason, _) = SchedResult(v, "Chưa mở được hộp soạn chú thích, bảng thống kê.");
             // wpf is true only when the result is an object whose "wpf" property is literally
             // true; any other shape means the editor was not shown on the WPF side.
             bool wpf = v.HasValue && v.Value.ValueKind == System.Text.Json.JsonValueKind.Object

@@ -67,7 +67,7 @@ public static partial class PlanViewService
                 PerspectiveService.EnsureWatching();
                 var def = PerspectiveService.Find(id);
                 if (def == null) { BTMessage.Show("Không tìm thấy phối cảnh của khung nhìn này (có thể đã xoá ở Browser).", MessageInfo.Information, MessageButtons.OK, "Phối cảnh"); return; }
-                var (ok, msg) = await PerspectiveService.OpenAsync(def, editBusy: false);
+                var (ok, msg) = await PerspectiveService.OpenAsync(def, false);
                 if (!ok && !string.IsNullOrEmpty(msg)) BTMessage.Show(msg, MessageInfo.Information, MessageButtons.OK, "Phối cảnh");
             }
             catch (Exception ex) { Trace("Mở phối cảnh " + id + " lỗi: " + ex.Message); }
@@ -153,7 +153,7 @@ public static partial class PlanViewService
                         var d = PerspectiveService.Find(JStr(r, "id"));
                         if (d == null) break;
                         if (r.TryGetProperty("crop", out var crop) && crop.ValueKind == JsonValueKind.Object)
-                            PerspectiveService.SetCrop(d, crop.GetRawText(), edit: false);
+                            PerspectiveService.SetCrop(d, crop.GetRawText(), false);
                         break;
                     }
                     case "sheetPerspLock":

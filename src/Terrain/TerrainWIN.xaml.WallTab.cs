@@ -194,6 +194,8 @@ namespace GalvoFen.Terrain {
             // Unsubscribes on close so the static service event does not keep the closed window
             // alive.
             Closed += (_, _) => PlanViewService.WallSketchChanged -= OnWallSketchChanged;
+            PlanViewService.ShoreDesignChanged += OnShoreDesignChanged;
+            Closed += (_, _) => PlanViewService.ShoreDesignChanged -= OnShoreDesignChanged;
         }
 
         TerrainWallRow SelectedWall => GridWalls.SelectedItem as TerrainWallRow;
