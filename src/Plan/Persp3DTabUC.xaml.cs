@@ -824,7 +824,7 @@ namespace GalvoFen.Plan
             // With crop on, the click turns it off and keeps the region flag; otherwise crop is
             // turned on, and when no crop info exists yet the region is shown too so the new frame
             // can be adjusted.
-            PerspectiveService.SetCropFlags(Def, crop: !(crop && cropOn), region: crop ? (bool?)null : true, viewAspect: ViewAspect);
+            PerspectiveService.SetCropFlags(Def, !(crop && cropOn), crop ? (bool?)null : true, ViewAspect);
             FocusView();
         }
 
@@ -832,7 +832,7 @@ namespace GalvoFen.Plan
         {
             // Without crop information there is no region to show or hide.
             if (!PerspectiveService.CropInfo(Def, out _, out var region, out _, out _)) return;
-            PerspectiveService.SetCropFlags(Def, region: !region, viewAspect: ViewAspect);
+            PerspectiveService.SetCropFlags(Def, null, !region, ViewAspect);
             FocusView();
         }
 

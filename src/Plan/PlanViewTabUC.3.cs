@@ -164,7 +164,7 @@ public partial class PlanViewTabUC : UserControl, IEditorTabHeaderProvider, ILiv
         {
             // The phase bar is built on demand in sleeping mode so a tab that has never been shown
             // can still receive a selection.
-            if (CbPhase.ItemsSource == null) SyncPhaseBar(sleeping: true);
+            if (CbPhase.ItemsSource == null) SyncPhaseBar(reload: true);
             // Setting an equal value is skipped so no redundant selection-changed work fires. Null
             // and "" count as the same.
             if ((CbPhase.SelectedValue as string ?? "") == (id ?? "")) return;
@@ -176,7 +176,7 @@ public partial class PlanViewTabUC : UserControl, IEditorTabHeaderProvider, ILiv
     {
         try
         {
-            if (CbPhaseFilter.ItemsSource == null) SyncPhaseBar(sleeping: true);
+            if (CbPhaseFilter.ItemsSource == null) SyncPhaseBar(reload: true);
             CbPhaseFilter.SelectedValue = id;
         }
         catch (Exception) { }
@@ -258,7 +258,7 @@ public partial class PlanViewTabUC : UserControl, IEditorTabHeaderProvider, ILiv
 
     private string _dimKind = "ali";
 
-    private readonly List<(string type, string sym)> _frTypes = new();
+    private readonly List<(string id, string name)> _frTypes = new();
     private List<string> _hu = new(), _hr = new();
     #region Khởi tạo
 

@@ -91,8 +91,8 @@ public partial class PlanViewTabUC : UserControl, IEditorTabHeaderProvider, ILiv
     /// </summary>
     private static readonly CultureInfo Vn = CultureInfo.GetCultureInfo("vi-VN");
 
-    /// <summary>Các kiểu kích thước: khoá, nhãn, gợi ý, phím tắt, họ biểu tượng, nhóm (0 kích thước, 1 ghi cao độ, toạ độ).</summary>
-    private static readonly (string Key, string Txt, string Tip, string Shortcut, string Family, int Mode)[] DimKinds =
+    /// <summary>Các kiểu kích thước: kiểu, nhãn ngắn, nhãn menu, phím tắt, biểu tượng, nhóm (0 kích thước, 1 ghi cao độ, toạ độ).</summary>
+    private static readonly (string kind, string Txt, string label, string key, string tag, int group)[] DimKinds =
     {
         ("ali", "Aligned", "Thẳng, xiên (Aligned)", "DI", "PlanGeoDimAli", 0),
         ("lin", "Linear", "Ngang, dọc (Linear)", "DL", "PlanGeoDimLin", 0),

@@ -7,7 +7,7 @@ public partial class ViewLoadingCard : UserControl
 {
     public ViewLoadingCard() => InitializeComponent();
 
-    public void Set(string title, string step, double? frac)
+    public void Set(string title, string step, double? frac = null)
     {
         TxtTitle.Text = title;
         TxtStep.Text = step;
