@@ -23,7 +23,9 @@ public static partial class PlanViewService
     }
 
     // ----- danh mục view -----
-    private static readonly Dictionary<string, PlanViewTabUC> _tabs = new(StringComparer.Ordinal);
+    private static Dictionary<string, PlanViewTabUC> _tabs => TabList.All;
+    /// <summary>Tab đang mở theo key; để riêng để lập danh mục view (RootOf, tên) không phải nạp kiểu giao diện.</summary>
+    private static class TabList { internal static readonly Dictionary<string, PlanViewTabUC> All = new(StringComparer.Ordinal); }
     public static ObservableCollection<PlanViewDef> Plans { get; } = new();
     public static ObservableCollection<PlanViewDef> ArchPlans { get; } = new();
     public static ObservableCollection<PlanViewDef> CeilPlans { get; } = new();
@@ -53,13 +55,14 @@ public static partial class PlanViewService
     // ----- nhật ký -----
     private static readonly string TraceFile = Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "GalvoFen", "plan.log");
+    private static readonly object TraceLock = new();
 
     /// <summary>Ghi một dòng nhật ký của mặt bằng (Debug và %LocalAppData%\GalvoFen\plan.log); không bao giờ ném.</summary>
     internal static void Trace(string s)
     {
         var line = $"[{DateTime.Now:HH:mm:ss.fff}] {s}";
         System.Diagnostics.Debug.WriteLine("[Plan] " + line);
-        try { lock (_calls) File.AppendAllText(TraceFile, line + Environment.NewLine); } catch { }
+        try { lock (TraceLock) { Directory.CreateDirectory(Path.GetDirectoryName(TraceFile)!); File.AppendAllText(TraceFile, line + Environment.NewLine); } } catch { }
     }
 
     private static string Caller()
