@@ -1285,7 +1285,7 @@ public static class LiveViewService
             if (uc is Persp3DTabUC)
             {
                 var core = h.Core;
-                if (core != null) { try { SceneEnv.EnvWIN.Open(core, false); } catch { /* bỏ qua */ } }
+                if (core != null) { try { SceneEnv.EnvWIN.Open(core, false, false); } catch { /* bỏ qua */ } }
             }
             // The same clamp as TargetSpares: at most two spares are kept.
             int want = System.Math.Clamp(ViewerCapacity.Config.SpareFrames, 0, 2);

@@ -84,7 +84,7 @@ namespace GalvoFen.Plan
                     // If the 4D schedule cannot start, the export is abandoned rather than
                     // producing a PDF at the wrong date; phase is cleared first so the finally
                     // block does not try to end it.
-                    if (!await phase.BeginAsync(allowStop: true))
+                    if (!await phase.BeginAsync(true))
                     {
                         BTMessage.Show(phase.Problem ?? "Không đặt được ngày tiến độ của bản vẽ.", MessageInfo.Information, MessageButtons.OK, "Bản vẽ");
                         phase = null;

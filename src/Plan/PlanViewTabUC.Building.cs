@@ -191,7 +191,7 @@ public partial class PlanViewTabUC : UserControl, IEditorTabHeaderProvider, ILiv
 
 		if (sketchPlace)
 		{
-			var selected = ev.Selected.Select(i => GalvoFen.Evnovik.ElementService.Instance.Doc.Get(i)).Where(e => e != null && e.TemplateId == tplId).Select(e => e!).ToList();
+			var selected = ev.Selected.Select(i => GalvoFen.Evnovik.ElementService.Instance.Doc.Get(i)).Where(e => e != null && e.Tpl == tplId).Select(e => e!).ToList();
 			// Both counts must be 1, so an extra selected element of another template also
 			// disables the single-element commands, not just a second element of this one.
 			var one = selected.Count == 1 && ev.Selected.Count == 1;
@@ -213,7 +213,7 @@ public partial class PlanViewTabUC : UserControl, IEditorTabHeaderProvider, ILiv
 		if (sketchPlace && tpl.SketchSlope && !tpl.Roof)
 		{
 			// Đường dốc và Sửa điểm cho cấu kiện vẽ biên dạng có dốc
-			var selected = ev.Selected.Select(i => GalvoFen.Evnovik.ElementService.Instance.Doc.Get(i)).Where(e => e != null && e.TemplateId == tplId).Select(e => e!).ToList();
+			var selected = ev.Selected.Select(i => GalvoFen.Evnovik.ElementService.Instance.Doc.Get(i)).Where(e => e != null && e.Tpl == tplId).Select(e => e!).ToList();
 			var one = selected.Count == 1 && ev.Selected.Count == 1;
 			var ids = selected.Select(e => e.Id).ToList();
 			var isGridCeil = one && ElementEdit.IsGridCeilingEl(selected[0]);
