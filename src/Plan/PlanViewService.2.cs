@@ -139,7 +139,7 @@ public static partial class PlanViewService
             {
                 var core = sender as CoreWebView2 ?? Core;
                 var (schKey, schCat, schPath) = SchedOpenArgs(el);
-                Application.Current?.Dispatcher.BeginInvoke(new Action(() => Schedules.ScheduleViewService.Open(schKey, schCat, schPath, core)));
+                Application.Current?.Dispatcher.BeginInvoke(SchedEditOpener(core!, schKey!, schCat!, schPath!));
                 return;
             }
             if (type == "planLiveFocus") { Application.Current?.Dispatcher.BeginInvoke(new Action(Plan.LiveViewService.FocusPrimary)); return; }
@@ -323,7 +323,7 @@ public static partial class PlanViewService
                 {
                     var hc = h.Core;
                     var (sk, sc, sp) = SchedOpenArgs(r);
-                    var appSO = Application.Current; if (appSO != null) appSO.Dispatcher.BeginInvoke(new Action(() => Schedules.ScheduleViewService.Open(sk, sc, sp, hc))); return;
+                    var appSO = Application.Current; if (appSO != null) appSO.Dispatcher.BeginInvoke(SchedEditOpener(hc, sk!, sc!, sp!)); return;
                 }
                 case "planTile":   // bàn phím: tắt/xếp khung
                 {

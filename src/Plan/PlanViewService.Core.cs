@@ -211,6 +211,9 @@ public static partial class PlanViewService
             if (!(old.TryGetValue(k, out var a) && m.TryGetValue(k, out var b) && a == b)) RetitleTab(k);
     }
 
+    /// <summary>Báo cây view dựng lại (loại sử dụng của view vừa đổi).</summary>
+    internal static void RebuildViews() => ApplySheetRefs();
+
     /// <summary>Số tờ đặt view đổi: gán lại SheetRef cho view và báo cây (cả bảng thống kê view) dựng lại.</summary>
     private static void RefreshSchedTabs() => ApplySheetRefs();
 
