@@ -161,7 +161,8 @@ public static partial class PlanViewService
             if (JsonStr(e, "base") is { Length: > 0 } b) bases[def.Key] = b;
         }
         string sig = string.Join("|", secs.Concat(elevs).Select(p => p.Key + "=" + p.Name + (p.Elev ? "e" : "")));
-        if (sig == _sectionsSig) return;
+        // Danh sách mặt đứng vừa xoá (ResetElevations) thì áp lại dù chữ ký trùng.
+        if (sig == _sectionsSig && _elevSig != "\u0001") return;
         _sectionsSig = sig;
         void apply()
         {

@@ -121,6 +121,7 @@ public partial class PlanViewTabUC : UserControl, IEditorTabHeaderProvider, ILiv
         _sizeSettle.Stop();
         try { if (MainVM.Instance != null) MainVM.Instance.EditorTabs.CollectionChanged -= OnTabsChanged; } catch { }
         UnhookWindow();
+        _unhookPlacing?.Invoke();
         ReleaseViewPhase();
         PlanViewService.Forget(this);
         _ = _overlay.HideAsync(false);
@@ -523,12 +524,14 @@ public partial class PlanViewTabUC : UserControl, IEditorTabHeaderProvider, ILiv
         try
         {
             var ev = ElementView.Instance;
-            void on() { if (!IsClosed) Dispatcher.BeginInvoke(new Action(RefreshPlacing)); }
+            Action on = () => { if (!IsClosed) Dispatcher.BeginInvoke(new Action(RefreshPlacing)); };
             ev.SelectionChanged += on;
             ev.MainCtxChanged += on;
+            _unhookPlacing = () => { ev.SelectionChanged -= on; ev.MainCtxChanged -= on; };
         }
         catch (Exception) { }
     }
+    private Action? _unhookPlacing;
 
     /// <summary>Nút của lệnh tạo vừa chạy được tô khi còn đang đặt cấu kiện.</summary>
     private void RefreshPlacing()
