@@ -19,13 +19,14 @@ public static class NotificationCenterService
 
     public static bool HasNotification => HasAppUpdate || PriceUpdateCount > 0;
 
-    /// <summary>Subscribes to the update service once; later calls do nothing.</summary>
+    /// <summary>Subscribes to the update service once (a downloaded update also shows its toast); later calls do nothing.</summary>
     public static void EnsureWired()
     {
         if (_wired) return;
         _wired = true;
-        UpdateService.UpdateReady += (_, info) =>
+        UpdateService.UpdateReady += (mgr, info) =>
         {
+            UpdateReadyToast.ShowFor(mgr, info);
             HasAppUpdate = true;
             AppUpdateVersion = info?.TargetFullRelease?.Version?.ToString() ?? "";
             NotificationChanged?.Invoke();
