@@ -65,13 +65,12 @@ namespace GalvoFen.Anim4D
 
         public SiteLayoutDoc Clone() => Parse(ToJson());
 
-        /// <summary>Bản gửi viewer: như bản lưu, đường theo dạng vẽ của SiteRoad.</summary>
+        /// <summary>Bản gửi viewer: như bản lưu, tuyến và đường theo dạng vẽ của chúng.</summary>
         public string ToViewerJson()
         {
             var node = JsonNode.Parse(ToJson())!.AsObject();
-            var roads = new JsonArray();
-            foreach (var r in Roads) roads.Add(r.ToViewerJson());
-            node["roads"] = roads;
+            node["routes"] = new JsonArray(Routes.Select(r => (JsonNode)r.ToViewerJson()).ToArray());
+            node["roads"] = new JsonArray(Roads.Select(r => (JsonNode)r.ToViewerJson()).ToArray());
             return node.ToJsonString();
         }
 
@@ -221,7 +220,8 @@ namespace GalvoFen.Anim4D
             if (Use is not ("exist" or "demo")) Use = null;
             Light?.Normalize();
             if (Light is { IsEmpty: true }) Light = null;
-            Param?.Normalize();
+            // Vật dựng theo tham số: mẫu (Lib) là dấu của tham số; tính lại cũng là đăng ký tham số cho viewer.
+            if (Param != null) Lib = SiteParamKit.LibIdOf(Param);
             if (Stages != null)
             {
                 Stages.RemoveAll(s => s == null);

@@ -1,6 +1,5 @@
 using System.Windows;
 using System.Windows.Controls;
-using Shared.Dialogs;
 using GalvoFen.Models;
 using GalvoFen.Services;
 
@@ -116,7 +115,7 @@ namespace GalvoFen.Estimate
                 vm.Project,
                 PdfReportKey.ContingencyDetail,
                 "Chi phí dự phòng (G_DP) chi tiết",
-                defaultFileNameBase: "ChiPhiDuPhong",
+                filenamePrefix: "ChiPhiDuPhong",
                 dialogTitle: "Lưu báo cáo PDF - Chi phí dự phòng chi tiết",
                 exportAction: (filePath, settings) =>
                 {

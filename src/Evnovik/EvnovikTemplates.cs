@@ -102,10 +102,12 @@ public static class EvnovikTemplates
 {
     static EvnovikBuiltin B(string key, string name, string group = "Ràng buộc", string data = "text") => new() { Key = key, Name = name, Group = group, Data = data };
 
-    static readonly EvnovikBuiltin[] Point = { B("baseLevel", "Tầng tham chiếu"), B("baseOffset", "Dời mặt trên", data: "length"), new() { Key = EvnovikFamily.MaterialKey, Name = "Vật liệu kết cấu", Group = "Vật liệu", ByChoice = true } };
+    /// Vật liệu kết cấu: chọn được theo loại hoặc theo cấu kiện.
+    static readonly EvnovikBuiltin Mat = new() { Key = EvnovikFamily.MaterialKey, Name = "Vật liệu kết cấu", Group = "Vật liệu", ByChoice = true };
+    static readonly EvnovikBuiltin[] Point = { B("baseLevel", "Tầng tham chiếu"), B("baseOffset", "Dời mặt trên", data: "length"), Mat };
     static readonly EvnovikBuiltin[] Line = { B("baseLevel", "Tầng tham chiếu"), B("baseOffset", "Dời chân", data: "length"), B("topLevel", "Tầng đỉnh"),
-        B("topOffset", "Dời đỉnh", data: "length"), B("yJust", "Canh ngang"), B("zJust", "Canh đứng"), B(EvnovikFamily.MaterialKey, "Vật liệu kết cấu", "Vật liệu") };
-    static readonly EvnovikBuiltin[] Sketch = { B("baseLevel", "Tầng"), B("baseOffset", "Dời mặt trên", data: "length"), B(EvnovikFamily.MaterialKey, "Vật liệu kết cấu", "Vật liệu") };
+        B("topOffset", "Dời đỉnh", data: "length"), B("yJust", "Canh ngang"), B("zJust", "Canh đứng"), Mat };
+    static readonly EvnovikBuiltin[] Sketch = { B("baseLevel", "Tầng"), B("baseOffset", "Dời mặt trên", data: "length"), Mat };
 
     static EvnovikBuiltin Choice(string key, string name, string forMat, params (string, string)[] opts) =>
         new() { Key = key, Name = name, Group = "Dự toán", For = forMat, Options = opts.ToList() };
@@ -136,33 +138,33 @@ public static class EvnovikTemplates
                 RibbonGroup = "Kết cấu", RibbonOrder = 10, RibbonIcon = "M2,12 H14 V15 H2 Z M6,4 H10 V12 H6 Z", ZJustDefault = "top",
                 NameCode = "MO", MarkPrefix = "M", EstimateKind = "footing", InstanceBuiltins = Point, EstBuiltins = Concrete, Symbols = Cut },
         new() { Id = "column", Name = "Cột", Word = "cột", Placement = "point", Stretch = true, Json = PointPlanes, CategoryName = "Cột", CategoryKey = "column",
-                RibbonGroup = "Kết cấu", RibbonOrder = 20, RibbonIcon = "M5,1 H11 V15 H5 Z", ZJustDefault = "bottom", HeightParam = "H",
+                RibbonGroup = "Kết cấu", RibbonOrder = 20, RibbonIcon = "M5,1 H11 V15 H5 Z", ZJustDefault = "bottom", HeightParam = "h",
                 NameCode = "CO", MarkPrefix = "C", EstimateKind = "column", InstanceBuiltins = Line, EstBuiltins = Concrete, Symbols = Cut },
         new() { Id = "beam", Name = "Dầm", Word = "dầm", Placement = "line", Json = LinePlanes, CategoryName = "Dầm", CategoryKey = "beam",
                 RibbonGroup = "Kết cấu", RibbonOrder = 30, RibbonIcon = "M1,6 H15 V10 H1 Z", Slope = true, NameCode = "DA", MarkPrefix = "D", EstimateKind = "beam",
                 InstanceBuiltins = Line, EstBuiltins = Concrete, Symbols = Cut },
         new() { Id = "wall", Name = "Tường", Word = "tường", Placement = "line", Json = LinePlanes, Layers = true, WallLayers = true, HeightParam = "H",
-                CategoryName = "Tường", CategoryKey = "wall", RibbonGroup = "Kiến trúc", RibbonOrder = 40, RibbonIcon = "M1,4 H15 V12 H1 Z",
+                CategoryName = "Tường", CategoryKey = "wall", RibbonGroup = "Kiến trúc", Group = "Kiến trúc công trình", RibbonOrder = 40, RibbonIcon = "M1,4 H15 V12 H1 Z",
                 ZJustDefault = "bottom", LoadBearingMode = "choice", JoinMat = "masonry", NameCode = "TU", MarkPrefix = "T", EstimateKind = "wall",
                 InstanceBuiltins = Line, EstBuiltins = Concrete, Symbols = Cut },
         new() { Id = "floor", Name = "Sàn", Word = "sàn", Placement = "sketch", Json = SketchPlanes, Layers = true, SketchSlope = true, LayerCoreName = "Bản sàn",
                 CategoryName = "Sàn", CategoryKey = "floor", RibbonGroup = "Kết cấu", RibbonOrder = 50, RibbonIcon = "M1,7 H15 V10 H1 Z",
                 VoidMarginParam = "voidMargin", NameCode = "SA", MarkPrefix = "S", EstimateKind = "floor", InstanceBuiltins = Sketch, EstBuiltins = Concrete, Symbols = Cut },
         new() { Id = "ceiling", Name = "Trần", Word = "trần", Placement = "sketch", BodyUp = true, Json = SketchPlanes, Layers = true, LayerCoreName = "Tấm trần", LayerRefs = new[] { "bottom", "core" },
-                OffsetName = "Cao độ trần", CategoryName = "Trần", CategoryKey = "ceiling", RibbonGroup = "Kiến trúc", RibbonOrder = 60,
+                OffsetName = "Cao độ trần", CategoryName = "Trần", CategoryKey = "ceiling", RibbonGroup = "Kiến trúc", Group = "Kiến trúc công trình", RibbonOrder = 60,
                 RibbonIcon = "M1,4 H15 V6 H1 Z", JoinMat = "other",
                 GridRoles = new Dictionary<string, string> { ["a"] = "OA", ["b"] = "OB", ["rep"] = "OLap" }, NameCode = "TR", MarkPrefix = "TR", InstanceBuiltins = Sketch, Symbols = Cut },
         new() { Id = "roof", Name = "Mái", Word = "mái", Placement = "sketch", BodyUp = true, Roof = true, Json = SketchPlanes, Layers = true, LayerCoreName = "Bản mái", LayerRefs = new[] { "bottom", "core", "top" },
-                RoofSlopeParam = "roofSlope", RoofOverParam = "roofOver", CategoryName = "Mái", CategoryKey = "roof", RibbonGroup = "Kiến trúc", RibbonOrder = 70,
+                RoofSlopeParam = "roofSlope", RoofOverParam = "roofOver", CategoryName = "Mái", CategoryKey = "roof", RibbonGroup = "Kiến trúc", Group = "Kiến trúc công trình", RibbonOrder = 70,
                 RibbonIcon = "M1,12 L8,3 L15,12 Z", NameCode = "MA", MarkPrefix = "MA", EstimateKind = "floor", InstanceBuiltins = Sketch, EstBuiltins = Concrete, Symbols = Cut },
         new() { Id = "door", Name = "Cửa đi", Word = "cửa đi", Placement = "hosted", Json = PointPlanes, HostParam = "t", CategoryName = "Cửa đi", CategoryKey = "door",
-                RibbonGroup = "Kiến trúc", RibbonOrder = 80, RibbonIcon = "M4,1 H12 V15 H4 Z", RibbonSmall = true, JoinMat = "other", NameCode = "CD", MarkPrefix = "D",
+                RibbonGroup = "Kiến trúc", Group = "Kiến trúc công trình", RibbonOrder = 80, RibbonIcon = "M4,1 H12 V15 H4 Z", RibbonSmall = true, JoinMat = "other", NameCode = "CD", MarkPrefix = "D",
                 InstanceBuiltins = Point, Symbols = Cut },
         new() { Id = "window", Name = "Cửa sổ", Word = "cửa sổ", Placement = "hosted", Json = PointPlanes, HostParam = "t", CategoryName = "Cửa sổ", CategoryKey = "window",
-                RibbonGroup = "Kiến trúc", RibbonOrder = 90, RibbonIcon = "M2,3 H14 V13 H2 Z M8,3 V13 M2,8 H14", RibbonSmall = true, JoinMat = "other", NameCode = "CS", MarkPrefix = "W",
+                RibbonGroup = "Kiến trúc", Group = "Kiến trúc công trình", RibbonOrder = 90, RibbonIcon = "M2,3 H14 V13 H2 Z M8,3 V13 M2,8 H14", RibbonSmall = true, JoinMat = "other", NameCode = "CS", MarkPrefix = "W",
                 InstanceBuiltins = Point, Symbols = Cut },
         new() { Id = "opening", Name = "Lỗ mở", Word = "lỗ mở", Placement = "hosted", Json = PointPlanes, HostParam = "t", VoidOnly = true, VoidMarginParam = "voidMargin",
-                CategoryName = "Lỗ mở", CategoryKey = "opening", RibbonGroup = "Kiến trúc", RibbonOrder = 100, RibbonIcon = "M3,3 H13 V13 H3 Z", RibbonSmall = true,
+                CategoryName = "Lỗ mở", CategoryKey = "opening", RibbonGroup = "Kiến trúc", Group = "Kiến trúc công trình", RibbonOrder = 100, RibbonIcon = "M3,3 H13 V13 H3 Z", RibbonSmall = true,
                 JoinMat = "other", NameCode = "LM", InstanceBuiltins = Point },
     };
 

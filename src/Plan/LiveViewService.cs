@@ -780,6 +780,9 @@ public static class LiveViewService
     }
 
     /// <summary>Khi editor đang chia nhiều view và không ai mượn khung 3D, đưa tab 3D View lên.</summary>
+    /// <summary>Mở view theo key (ô tìm kiếm của khung riêng); còn chỗ thì view mở ở khung riêng.</summary>
+    internal static void Open(string key, string name) => PlanViewService.Activate(key, name);
+
     internal static void FocusPrimary()
     {
         try
@@ -1282,7 +1285,7 @@ public static class LiveViewService
             if (uc is Persp3DTabUC)
             {
                 var core = h.Core;
-                if (core != null) { try { SceneEnv.EnvWIN.Open(core, false); } catch { /* bỏ qua */ } }
+                if (core != null) { try { SceneEnv.EnvWIN.Open(core, false, false); } catch { /* bỏ qua */ } }
             }
             // The same clamp as TargetSpares: at most two spares are kept.
             int want = System.Math.Clamp(ViewerCapacity.Config.SpareFrames, 0, 2);
