@@ -84,6 +84,9 @@ namespace GalvoFen
                 return;
             }
 
+            // Splash after the gate: it stays on top of everything.
+            BootSplashService.Show();
+
             // 2) master.db dùng chung, seed quy định từ Resources/Seeds khi còn rỗng.
             try
             {
@@ -124,8 +127,7 @@ namespace GalvoFen
                 }
             }
 
-            // 5) Splash, then the main window.
-            BootSplashService.Report(5, "Đang khởi động…");
+            // 5) The main window takes over from the splash when it has loaded.
             var main = new MainWindow();
             MainWindow = main;
             ShutdownMode = ShutdownMode.OnMainWindowClose;

@@ -122,7 +122,7 @@ public static class AnimLibraryService
                 });
             }
         }
-        catch (Exception ex) { AppLog.Log(nameof(AnimLibraryService), ex.Message, "warn"); }
+        catch (Exception ex) { App.WriteErrorLog(nameof(AnimLibraryService), ex); }
         return list.OrderBy(i => i.Name, StringComparer.CurrentCultureIgnoreCase).ToList();
     }
 

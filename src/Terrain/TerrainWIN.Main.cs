@@ -1,3 +1,4 @@
+using GalvoFen.Anim4D;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;

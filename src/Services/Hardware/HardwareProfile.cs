@@ -45,6 +45,9 @@ public sealed class HardwareProfile
         .OrderBy(g => g.IsIntegrated).ThenByDescending(g => g.DedicatedMB).FirstOrDefault();
 
     /// <summary>Measured multi-thread score (2000 = full marks); unmeasured, an estimate from the thread count.</summary>
+    /// <summary>Máy có cả GPU tích hợp lẫn GPU rời (laptop hybrid).</summary>
+    public bool IsHybrid => Gpus.Any(g => !g.IsSoftware && g.IsIntegrated) && Gpus.Any(g => !g.IsSoftware && !g.IsIntegrated);
+
     public int CpuPoints => (int)Math.Round(CpuMultiScore is { } m
         ? Math.Clamp(m / 2000.0, 0, 1) * 35
         : Math.Clamp(LogicalCores / 16.0, 0, 1) * 28);
