@@ -18,6 +18,8 @@ public sealed class SchedDrawing : FrameworkElement
     public bool Card { get; set; }
     public double Pad { get; set; } = 1;
     public double MaxScale { get; set; } = 9;
+    /// <summary>Nền của vùng vẽ (mặc định trong suốt, vẫn bắt chuột trên cả vùng).</summary>
+    public Brush Background { get; set; } = Brushes.Transparent;
 
     static readonly Dictionary<string, Brush> Brushes0 = new(StringComparer.OrdinalIgnoreCase);
     static readonly Dictionary<string, ImageSource?> Images = new(StringComparer.Ordinal);
@@ -102,9 +104,9 @@ public sealed class SchedDrawing : FrameworkElement
     protected override void OnRender(DrawingContext dc)
     {
         var W = ActualWidth; var H = ActualHeight;
-        // A transparent fill over the full area makes the whole element hit-testable even where
-        // nothing else is drawn.
-        dc.DrawRectangle(Brushes.Transparent, null, new Rect(0, 0, Math.Max(0, W), Math.Max(0, H)));
+        // A fill over the full area (transparent by default) makes the whole element hit-testable
+        // even where nothing else is drawn.
+        dc.DrawRectangle(Background, null, new Rect(0, 0, Math.Max(0, W), Math.Max(0, H)));
         if (!_has || W < 4 || H < 4) return;
         var mw = D(_m, "w"); var mh = D(_m, "h");
         // The negated comparison also rejects NaN sizes, which a plain "<= 0" test would let
