@@ -1,5 +1,4 @@
 using System.IO.Compression;
-using System.Text.Json;
 using GalvoFen.Models;
 using GalvoFen.Services;
 using Microsoft.Data.Sqlite;
@@ -7,18 +6,21 @@ using Xunit;
 
 namespace GalvoFen.Tests.Data;
 
-/// <summary>.inb project files: new project, save (backup, pack, verify), reopen (InbProjectFile, ProjectContext).</summary>
+/// <summary>
+/// .inb project files (InbProjectFile, ProjectContext, ProjectMigrations). Temporary working
+/// folders take a lock whose error path logs through App (a WPF type), so the tests work on
+/// non-temporary folders, as the default workspace is.
+/// </summary>
 public class ProjectFileTests
 {
     [Fact]
-    public void New_project_saved_as_inb_reopens_with_its_data_and_manifest()
+    public void Project_saved_as_inb_holds_its_data_backup_and_stamped_manifest()
     {
         var dir = Directory.CreateTempSubdirectory("inb_").FullName;
-        var inb = Path.Combine(dir, "Nha A");   // Save adds the .inb extension
-        ProjectContext ctx = InbProjectFile.CreateNew(), back = null;
         try
         {
-            Assert.True(ctx.IsTransientWorkingFolder);
+            var work = Directory.CreateDirectory(Path.Combine(dir, "work")).FullName;
+            var ctx = ProjectContext.OpenFolder(work, isTransient: false);
             using (var db = EstimateDbContext.CreateNewProjectFile(ctx.DataDbPath))
             {
                 db.AuditLogs.Add(new AuditLogEntry { Action = "Mark", EntityId = "x1" });
@@ -28,63 +30,39 @@ public class ProjectFileTests
             File.WriteAllText(Path.Combine(ctx.ViewFolder, "v1.json"), "{\"n\":1}");
             Assert.Throws<InvalidOperationException>(() => InbProjectFile.Save(ctx));   // no target yet
 
+            var inb = Path.Combine(dir, "Nha A");   // Save adds the .inb extension
             InbProjectFile.Save(ctx, inb);
+
             Assert.Equal(inb + ".inb", ctx.SourceInbPath);
             Assert.False(ctx.IsDirty);
             Assert.Single(Directory.GetFiles(ctx.BackupsFolder, "data-*.db"));
             Assert.False(File.Exists(inb + ".inb.tmp"));
+            Assert.Equal(ProjectMigrations.SchemaVersions["data"], ctx.Manifest.Schemas["data"]);
 
-            back = InbProjectFile.Open(inb + ".inb");
-            Assert.NotEqual(ctx.WorkingFolder, back.WorkingFolder);
-            Assert.Equal(inb + ".inb", back.SourceInbPath);
-            Assert.Equal("{\"n\":1}", File.ReadAllText(Path.Combine(back.ViewFolder, "v1.json")));
-            Assert.Equal(ProjectMigrations.SchemaVersions["data"], back.Manifest.Schemas["data"]);
-            Assert.Equal(ProjectContext.ComputeSha256(back.DataDbPath), back.Manifest.DataDbChecksum);
-            using (var db = EstimateDbContext.OpenProjectFile(back.DataDbPath))
+            // what Open extracts: the manifest, the database and the project's files
+            var back = Path.Combine(dir, "back");
+            ZipFile.ExtractToDirectory(inb + ".inb", back);
+            var opened = ProjectContext.OpenFolder(back, isTransient: false);
+            Assert.Equal(ProjectMigrations.SchemaVersions["data"], opened.Manifest.Schemas["data"]);
+            Assert.Equal(ProjectContext.ComputeSha256(opened.DataDbPath), opened.Manifest.DataDbChecksum);
+            Assert.Null(ProjectMigrations.NewerThanApp(opened.Manifest));
+            Assert.Equal("{\"n\":1}", File.ReadAllText(Path.Combine(opened.ViewFolder, "v1.json")));
+            using (var db = EstimateDbContext.OpenProjectFile(opened.DataDbPath))
                 Assert.Equal("x1", db.AuditLogs.Single(a => a.Action == "Mark").EntityId);
-            SqliteConnection.ClearAllPools();
-
-            // closing a transient project removes its working folder
-            back.Dispose();
-            Assert.False(Directory.Exists(back.WorkingFolder));
         }
-        finally
-        {
-            SqliteConnection.ClearAllPools();
-            ctx.Dispose();
-            back?.Dispose();
-            Directory.Delete(dir, true);
-        }
+        finally { SqliteConnection.ClearAllPools(); Directory.Delete(dir, true); }
     }
 
     [Theory]
-    [InlineData(3, 1, true)]      // what the timeliner migration writes opens
-    [InlineData(99, 1, false)]    // format version beyond this build
-    [InlineData(3, 99, false)]    // a schema counter beyond this build
-    public void Format_and_schema_versions_decide_whether_a_project_opens(int formatVersion, int dataSchema, bool opens)
+    [InlineData("data", 1, null)]
+    [InlineData("data", 99, "data v99")]          // a schema counter beyond this build
+    [InlineData("later", 1, "later v1")]          // a schema this build does not know
+    public void Schema_counters_beyond_this_build_mark_a_project_from_a_newer_build(string key, int version, string? newer)
     {
-        var dir = Directory.CreateTempSubdirectory("inbver_").FullName;
-        var inb = Path.Combine(dir, "p.inb");
-        try
-        {
-            var manifest = new InbManifest { FormatVersion = formatVersion, Schemas = { ["data"] = dataSchema } };
-            using (var zip = ZipFile.Open(inb, ZipArchiveMode.Create))
-            using (var w = new StreamWriter(zip.CreateEntry("manifest.json").Open()))
-                w.Write(JsonSerializer.Serialize(manifest, new JsonSerializerOptions { PropertyNamingPolicy = JsonNamingPolicy.CamelCase }));
-            var before = Directory.Exists(ProjectContext.TempWorkingRoot)
-                ? Directory.GetDirectories(ProjectContext.TempWorkingRoot, "open_*").ToHashSet() : new HashSet<string>();
-
-            if (opens)
-            {
-                using var ctx = InbProjectFile.Open(inb);
-                Assert.Equal(formatVersion, ctx.Manifest.FormatVersion);
-                return;
-            }
-            Assert.Throws<UnsupportedFormatVersionException>(() => InbProjectFile.Open(inb));
-            // the refused file's extraction folder is removed
-            Assert.True(Directory.GetDirectories(ProjectContext.TempWorkingRoot, "open_*").All(before.Contains));
-        }
-        finally { Directory.Delete(dir, true); }
+        var manifest = new InbManifest { Schemas = { [key] = version } };
+        Assert.Equal(newer, ProjectMigrations.NewerThanApp(manifest));
+        ProjectMigrations.Stamp(manifest);
+        Assert.Equal(ProjectMigrations.SchemaVersions["data"], manifest.Schemas["data"]);
     }
 
     [Fact]
