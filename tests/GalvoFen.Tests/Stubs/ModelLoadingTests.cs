@@ -58,7 +58,8 @@ public class ModelLoadingTests
     {
         var dir = Directory.CreateTempSubdirectory("append_").FullName;
         var name = "Nha_" + Guid.NewGuid().ToString("N")[..8];
-        var ctx = ProjectContext.CreateTransient();
+        // A plain working folder: a transient one takes the instance lock, which logs through the WPF App.
+        var ctx = ProjectContext.OpenFolder(Directory.CreateDirectory(Path.Combine(dir, "work")).FullName, isTransient: false);
         ProjectContext.SetCurrent(ctx);
         try
         {
