@@ -1007,6 +1007,10 @@ namespace GalvoFen.Services
             }
         }
 
+        // Kept in its own method so that reading the app's shared master DB (a WPF Application
+        // member) is only resolved when the catalogue fallback below runs.
+        private static MasterDbContext? SharedMaster() => App.SharedMasterDb;
+
         private void LoadOtherCostItems(EstimateProject p)
         {
             var dbItems = _ctx.OtherCostItems
@@ -1041,7 +1045,7 @@ namespace GalvoFen.Services
                     // definitions, the hardcoded registry defaults are used instead.
                     try
                     {
-                        var master = App.SharedMasterDb;
+                        var master = SharedMaster();
                         if (master != null)
                         {
                             var svc = new OtherCostFeeService(master);

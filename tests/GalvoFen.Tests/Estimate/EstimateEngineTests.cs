@@ -107,6 +107,7 @@ public sealed class EstimateEngineTests : IDisposable
         p.EquipmentMgmtCostOverride = 1234;
         p.YearlyEscalations.Add(new YearlyEscalation { Year = 2027, CapitalDisbursement = 1_000_000, EscalationRate = 0.03 });
         p.CompensationItems.Add(new CompensationItem { Code = "BT.1", Name = "Đất", Quantity = 2, UnitPrice = 50, IsActive = true });
+        p.OtherCostItems.Add(new OtherCostItem { Code = "OC.1", Name = "Rà phá bom mìn", Method = OtherCostMethod.Direct, DirectAmount = 700, IsActive = true });
         using (var ctx = EstimateDbContext.CreateNewProjectFile(path))
             new EstimateRepository(ctx).Save(p);
 
@@ -120,6 +121,7 @@ public sealed class EstimateEngineTests : IDisposable
         Assert.Equal(1234, q.EquipmentMgmtCostOverride);
         Assert.Equal(30_000, q.YearlyEscalations.Single().EscalationAmount, 3);
         Assert.Equal(100, q.CompensationCost, 3);
+        Assert.Equal(OtherCostMethod.Direct, q.OtherCostItems.Single().Method);
     }
 
     [Fact]
@@ -174,6 +176,27 @@ public sealed class EstimateEngineTests : IDisposable
         var ws = wb.Worksheet(1);
         Assert.Equal(770_000, ws.Cell(6, 6).GetDouble(), 3);    // (200k + 300k + 200k) × 1.1
         Assert.Equal(8_800_000, ws.Cell(8, 7).GetDouble(), 3);  // TỔNG CỘNG
+    }
+
+    [Fact]
+    public void Bid_summary_pdf_carries_the_title_and_the_bid_price()
+    {
+        var p = EstimateProjectTotalsTests.TwoItemProject();
+        var r = BidCalc.Compute(p);
+        var rows = BidCalc.Lines(p, r).Select(l => new MucSummaryRow
+        {
+            Stt = l.Stt, Content = l.Content, Formula = l.Formula, Value = l.Value ?? 0, Symbol = l.Symbol,
+            RowStyle = l.Kind == ConstructionLineKind.GrandTotal ? SummaryRowStyle.GrandTotal
+                     : l.Kind == ConstructionLineKind.Total ? SummaryRowStyle.Total : SummaryRowStyle.Item
+        }).ToList();
+        var path = Path.Combine(_dir, "bid.pdf");
+        new EstimateReportPdfService().ExportBidSummary(p, path, rows, p.BidCoefficient);
+
+        using var pdf = UglyToad.PdfPig.PdfDocument.Open(path);
+        var text = new string(string.Concat(pdf.GetPages().Select(pg => pg.Text)).Normalize(System.Text.NormalizationForm.FormC)
+            .Where(c => !char.IsWhiteSpace(c)).ToArray());
+        Assert.Contains("TỔNGHỢPGIÁDỰTHẦU", text);
+        Assert.Contains(r.GrandTotal.ToString("N0"), text);   // 9,981,144 at k = 1
     }
 
     [Fact]
