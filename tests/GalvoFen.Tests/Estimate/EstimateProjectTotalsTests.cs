@@ -70,6 +70,19 @@ public class EstimateProjectTotalsTests
         Assert.Equal(g * 1.08 + p.TempWorksCost, p.ConstructionCost, 3);
     }
 
+    [Fact]
+    public void Recompute_announces_only_totals_that_changed()
+    {
+        var p = TwoItemProject();
+        var raised = new List<string?>();
+        p.PropertyChanged += (_, e) => raised.Add(e.PropertyName);
+        p.RecomputeTotals();                        // nothing changed: the tab's rate pass must not be retriggered
+        Assert.Empty(raised);
+        p.VatRate = 0.1;
+        Assert.Contains(nameof(EstimateProject.ConstructionCost), raised);
+        Assert.DoesNotContain(nameof(EstimateProject.EquipmentCost), raised);
+    }
+
     [Theory]
     [InlineData(InterpolationMode.Linear, 15, 0.04)]
     [InlineData(InterpolationMode.StepDown, 15, 0.03)]
