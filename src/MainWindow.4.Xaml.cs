@@ -356,7 +356,7 @@ public partial class MainWindow
         }
         var ctx = Services.EstimateContext.Instance;
         var estUC = new GalvoFen.Estimate.EstimateUC();
-        estUC.Initialize(ctx.Db, ctx.PriceService, ctx.ItemResourceService, ctx.NormLibrary, null, null);
+        estUC.Initialize(ctx.Db, ctx.PriceService, ctx.ItemResourceService, ctx.NormLibrary, null, ctx.PriceIndexService);
         estUC.Loaded += (_, _) =>
         {
             var p = TryGetEstimateProjectFromEstimateUC(estUC);
