@@ -98,6 +98,27 @@ public sealed class EstimateEngineTests : IDisposable
     }
 
     [Fact]
+    public void Machine_shift_rate_from_the_spec_catalogue()
+    {
+        var db = Master();
+        var catalog = new MachineShiftSpecCatalog(db);
+        catalog.ReplaceRegulation("TT13/2021", new[]
+        {
+            new MachineShiftSpecEntity { Code = "TT13.M101", FullName = "Máy đào 1,25 m3", G = 500_000_000, Nca = 250, Dkh = 14, Dsc = 6, Gk = 5,
+                FuelsJson = MachineShiftSpecEntity.SerializeFuels(new() { new MachineFuel { Type = "diesel", Qty = 40 } }) }
+        });
+        var svc = new MachineShiftRateService(catalog, new LaborPricingCatalog(db));
+        var input = new MachineShiftRateService.MachineRateInput { Region = "II", Level = LaborPriceLevel.Avg, FuelUnitPrice = _ => 20_000 };
+
+        var r = svc.Compute("TT13.M101", input);            // empty labour tables: operators cost 0 (with a warning)
+        Assert.Equal(252_000, r.Ckh);                         // (G − 10 % G) × 14 % / 250
+        Assert.Equal(1_296_000, r.Ccm);                       // + 120,000 repair + 824,000 fuel (× 1.03) + 100,000 other
+        Assert.Equal(226_000, r.WaitingRate);                 // ½ depreciation + other
+        input.Saltwater = true;
+        Assert.Equal(1_314_600, svc.Compute("TT13.M101", input).Ccm);
+    }
+
+    [Fact]
     public void Repository_round_trip_keeps_items_rates_and_sections()
     {
         var path = Path.Combine(_dir, "data.db");
