@@ -119,6 +119,41 @@ public sealed class EstimateEngineTests : IDisposable
     }
 
     [Fact]
+    public void Norm_library_imports_the_tt12_sheet_and_project_norms_override_it()
+    {
+        var xlsx = Path.Combine(_dir, "norms.xlsx");
+        using (var wb = new XLWorkbook())
+        {
+            var ws = wb.AddWorksheet("DM");
+            ws.Cell(1, 1).Value = "Mã hiệu";
+            ws.Cell(2, 1).Value = "AF.11213"; ws.Cell(2, 2).Value = "Bê tông móng"; ws.Cell(2, 3).Value = "m3";
+            ws.Cell(3, 2).Value = "Vật liệu";
+            ws.Cell(4, 2).Value = "Vữa bê tông"; ws.Cell(4, 3).Value = "m3"; ws.Cell(4, 4).Value = 1.025;
+            ws.Cell(5, 2).Value = "Vật liệu khác"; ws.Cell(5, 3).Value = "%"; ws.Cell(5, 4).Value = 1;
+            ws.Cell(6, 2).Value = "Nhân công"; ws.Cell(7, 2).Value = "Nhân công 3,0/7"; ws.Cell(7, 3).Value = "công"; ws.Cell(7, 4).Value = 1.64;
+            wb.SaveAs(xlsx);
+        }
+        var db = Master();
+        var lib = new NormLibraryService(Path.Combine(_dir, "master.db"));
+        lib.AttachProject(db);
+        var import = new NormImportService(lib);
+        var res = import.ImportFromExcel(xlsx, NormImportProfile.TT12Default());
+        import.CommitImport(res.Norms);
+
+        var norm = lib.Resolve("AF.11213")!;
+        Assert.Equal(3, norm.Resources.Count);
+        Assert.Equal(ResourceType.Labor, norm.Resources[2].Type);
+        Assert.True(norm.Resources[1].IsPercentOfGroup);
+        Assert.Equal(DeleteNormResult.NotFound, lib.DeleteNorm("AF.11213"));   // state norms stay
+
+        lib.AddOverride(new NormItem { Code = "AF.11213", Name = "Bê tông móng (DN)", Unit = "m3" });
+        Assert.Equal("Bê tông móng (DN)", lib.Resolve("AF.11213")!.Name);
+        Assert.Equal(DeleteNormResult.Deleted, lib.DeleteNorm("AF.11213"));
+        Assert.Equal("Bê tông móng", lib.Resolve("AF.11213")!.Name);
+        Assert.Equal(1, new NormLibraryService(Path.Combine(_dir, "master.db")).MasterCount);   // stored in master.db
+    }
+
+    [Fact]
     public void Repository_round_trip_keeps_items_rates_and_sections()
     {
         var path = Path.Combine(_dir, "data.db");
