@@ -152,6 +152,21 @@ public class EstimateContext : IDisposable
         NormLibrary = new NormLibraryService(masterDbPath);
         ItemResourceService = new GalvoFen.Services.Estimates.ItemResourceService(PriceService, ResourceMasterService);
 
+        // Process-wide catalogues the estimate engine reads through their Instance properties
+        // (labour price levels, machine shift specs and rates) and the engine's mix designs.
+        // Each is published once here; a failure leaves that one unset and the engine falls back
+        // to the prices it already has.
+        try
+        {
+            LaborPricingCatalog.Instance ??= new LaborPricingCatalog(MasterDb);
+            MachineShiftSpecCatalog.Instance ??= new MachineShiftSpecCatalog(MasterDb);
+            MachineShiftRateService.Instance ??= new MachineShiftRateService(
+                MachineShiftSpecCatalog.Instance, LaborPricingCatalog.Instance);
+        }
+        catch (Exception ex) { System.Diagnostics.Debug.WriteLine($"[Estimate] Rate catalogues: {ex.Message}"); }
+        try { new MixDesignService(MasterDb).LoadIntoEngine(EstimateService.Instance); }
+        catch (Exception ex) { System.Diagnostics.Debug.WriteLine($"[Estimate] Mix designs: {ex.Message}"); }
+
         // LoadTestData has an empty body, so an empty norm library stays empty.
         if (NormLibrary.MasterCount == 0)
             LoadTestData();
