@@ -221,6 +221,25 @@ public sealed class EstimateEngineTests : IDisposable
     }
 
     [Fact]
+    public void Shipped_seed_workbooks_import_without_failures()
+    {
+        // Next to the test assembly when copied with the program's output, else in the source tree.
+        var seeds = Path.Combine(AppContext.BaseDirectory, "Resources", "Seeds");
+        for (var d = new DirectoryInfo(AppContext.BaseDirectory); !Directory.Exists(seeds) && d != null; d = d.Parent)
+            seeds = Path.Combine(d.FullName, "src", "Resources", "Seeds");
+        Assert.True(Directory.Exists(seeds), seeds);
+        var scanned = RegulationSeedManifest.Scan(seeds);
+        Assert.Equal(Directory.GetFiles(seeds, "*.xlsx").Length, scanned.Count);   // every file name parses
+
+        var db = Master();
+        var report = new RegulationSeedImporter(db).ImportAllFromDirectory(seeds);
+
+        Assert.Equal(0, report.TotalFilesFailed);
+        Assert.Equal(scanned.Count, report.TotalFilesProcessed);
+        Assert.Contains(db.ConsultingRegulations, r => r.Code == "TT12-2021");
+    }
+
+    [Fact]
     public void Bid_table_workbook_holds_the_bid_prices_at_coefficient_k()
     {
         var p = EstimateProjectTotalsTests.TwoItemProject();
