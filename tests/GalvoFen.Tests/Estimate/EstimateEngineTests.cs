@@ -98,6 +98,62 @@ public sealed class EstimateEngineTests : IDisposable
     }
 
     [Fact]
+    public void Machine_shift_rate_from_the_spec_catalogue()
+    {
+        var db = Master();
+        var catalog = new MachineShiftSpecCatalog(db);
+        catalog.ReplaceRegulation("TT13/2021", new[]
+        {
+            new MachineShiftSpecEntity { Code = "TT13.M101", FullName = "Máy đào 1,25 m3", G = 500_000_000, Nca = 250, Dkh = 14, Dsc = 6, Gk = 5,
+                FuelsJson = MachineShiftSpecEntity.SerializeFuels(new() { new MachineFuel { Type = "diesel", Qty = 40 } }) }
+        });
+        var svc = new MachineShiftRateService(catalog, new LaborPricingCatalog(db));
+        var input = new MachineShiftRateService.MachineRateInput { Region = "II", Level = LaborPriceLevel.Avg, FuelUnitPrice = _ => 20_000 };
+
+        var r = svc.Compute("TT13.M101", input);            // empty labour tables: operators cost 0 (with a warning)
+        Assert.Equal(252_000, r.Ckh);                         // (G − 10 % G) × 14 % / 250
+        Assert.Equal(1_296_000, r.Ccm);                       // + 120,000 repair + 824,000 fuel (× 1.03) + 100,000 other
+        Assert.Equal(226_000, r.WaitingRate);                 // ½ depreciation + other
+        input.Saltwater = true;
+        Assert.Equal(1_314_600, svc.Compute("TT13.M101", input).Ccm);
+    }
+
+    [Fact]
+    public void Norm_library_imports_the_tt12_sheet_and_project_norms_override_it()
+    {
+        var xlsx = Path.Combine(_dir, "norms.xlsx");
+        using (var wb = new XLWorkbook())
+        {
+            var ws = wb.AddWorksheet("DM");
+            ws.Cell(1, 1).Value = "Mã hiệu";
+            ws.Cell(2, 1).Value = "AF.11213"; ws.Cell(2, 2).Value = "Bê tông móng"; ws.Cell(2, 3).Value = "m3";
+            ws.Cell(3, 2).Value = "Vật liệu";
+            ws.Cell(4, 2).Value = "Vữa bê tông"; ws.Cell(4, 3).Value = "m3"; ws.Cell(4, 4).Value = 1.025;
+            ws.Cell(5, 2).Value = "Vật liệu khác"; ws.Cell(5, 3).Value = "%"; ws.Cell(5, 4).Value = 1;
+            ws.Cell(6, 2).Value = "Nhân công"; ws.Cell(7, 2).Value = "Nhân công 3,0/7"; ws.Cell(7, 3).Value = "công"; ws.Cell(7, 4).Value = 1.64;
+            wb.SaveAs(xlsx);
+        }
+        var db = Master();
+        var lib = new NormLibraryService(Path.Combine(_dir, "master.db"));
+        lib.AttachProject(db);
+        var import = new NormImportService(lib);
+        var res = import.ImportFromExcel(xlsx, NormImportProfile.TT12Default());
+        import.CommitImport(res.Norms);
+
+        var norm = lib.Resolve("AF.11213")!;
+        Assert.Equal(3, norm.Resources.Count);
+        Assert.Equal(ResourceType.Labor, norm.Resources[2].Type);
+        Assert.True(norm.Resources[1].IsPercentOfGroup);
+        Assert.Equal(DeleteNormResult.NotFound, lib.DeleteNorm("AF.11213"));   // state norms stay
+
+        lib.AddOverride(new NormItem { Code = "AF.11213", Name = "Bê tông móng (DN)", Unit = "m3" });
+        Assert.Equal("Bê tông móng (DN)", lib.Resolve("AF.11213")!.Name);
+        Assert.Equal(DeleteNormResult.Deleted, lib.DeleteNorm("AF.11213"));
+        Assert.Equal("Bê tông móng", lib.Resolve("AF.11213")!.Name);
+        Assert.Equal(1, new NormLibraryService(Path.Combine(_dir, "master.db")).MasterCount);   // stored in master.db
+    }
+
+    [Fact]
     public void Price_package_is_written_and_read_back_and_a_changed_one_is_refused()
     {
         var path = Path.Combine(_dir, "HaNoi_202601.inbprice");
@@ -138,6 +194,25 @@ public sealed class EstimateEngineTests : IDisposable
     }
 
     [Fact]
+    public void Shipped_seed_workbooks_import_without_failures()
+    {
+        // Next to the test assembly when copied with the program's output, else in the source tree.
+        var seeds = Path.Combine(AppContext.BaseDirectory, "Resources", "Seeds");
+        for (var d = new DirectoryInfo(AppContext.BaseDirectory); !Directory.Exists(seeds) && d != null; d = d.Parent)
+            seeds = Path.Combine(d.FullName, "src", "Resources", "Seeds");
+        Assert.True(Directory.Exists(seeds), seeds);
+        var scanned = RegulationSeedManifest.Scan(seeds);
+        Assert.Equal(Directory.GetFiles(seeds, "*.xlsx").Length, scanned.Count);   // every file name parses
+
+        var db = Master();
+        var report = new RegulationSeedImporter(db).ImportAllFromDirectory(seeds);
+
+        Assert.Equal(0, report.TotalFilesFailed);
+        Assert.Equal(scanned.Count, report.TotalFilesProcessed);
+        Assert.Contains(db.ConsultingRegulations, r => r.Code == "TT12-2021");
+    }
+
+    [Fact]
     public void Bid_table_workbook_holds_the_bid_prices_at_coefficient_k()
     {
         var p = EstimateProjectTotalsTests.TwoItemProject();
@@ -149,6 +224,27 @@ public sealed class EstimateEngineTests : IDisposable
         var ws = wb.Worksheet(1);
         Assert.Equal(770_000, ws.Cell(6, 6).GetDouble(), 3);    // (200k + 300k + 200k) × 1.1
         Assert.Equal(8_800_000, ws.Cell(8, 7).GetDouble(), 3);  // TỔNG CỘNG
+    }
+
+    [Fact]
+    public void Bid_summary_pdf_carries_the_title_and_the_bid_price()
+    {
+        var p = EstimateProjectTotalsTests.TwoItemProject();
+        var r = BidCalc.Compute(p);
+        var rows = BidCalc.Lines(p, r).Select(l => new MucSummaryRow
+        {
+            Stt = l.Stt, Content = l.Content, Formula = l.Formula, Value = l.Value ?? 0, Symbol = l.Symbol,
+            RowStyle = l.Kind == ConstructionLineKind.GrandTotal ? SummaryRowStyle.GrandTotal
+                     : l.Kind == ConstructionLineKind.Total ? SummaryRowStyle.Total : SummaryRowStyle.Item
+        }).ToList();
+        var path = Path.Combine(_dir, "bid.pdf");
+        new EstimateReportPdfService().ExportBidSummary(p, path, rows, p.BidCoefficient);
+
+        using var pdf = UglyToad.PdfPig.PdfDocument.Open(path);
+        var text = new string(string.Concat(pdf.GetPages().Select(pg => pg.Text)).Normalize(System.Text.NormalizationForm.FormC)
+            .Where(c => !char.IsWhiteSpace(c)).ToArray());
+        Assert.Contains("TỔNGHỢPGIÁDỰTHẦU", text);
+        Assert.Contains(r.GrandTotal.ToString("N0"), text);   // 9,981,144 at k = 1
     }
 
     [Fact]
