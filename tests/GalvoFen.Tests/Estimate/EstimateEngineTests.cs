@@ -154,6 +154,33 @@ public sealed class EstimateEngineTests : IDisposable
     }
 
     [Fact]
+    public void Repository_round_trip_keeps_items_rates_and_sections()
+    {
+        var path = Path.Combine(_dir, "data.db");
+        var p = EstimateProjectTotalsTests.TwoItemProject();
+        p.BidCoefficient = 0.97;
+        p.LaborPriceLevel = LaborPriceLevel.Max;
+        p.EquipmentMgmtCostOverride = 1234;
+        p.YearlyEscalations.Add(new YearlyEscalation { Year = 2027, CapitalDisbursement = 1_000_000, EscalationRate = 0.03 });
+        p.CompensationItems.Add(new CompensationItem { Code = "BT.1", Name = "Đất", Quantity = 2, UnitPrice = 50, IsActive = true });
+        p.OtherCostItems.Add(new OtherCostItem { Code = "OC.1", Name = "Rà phá bom mìn", Method = OtherCostMethod.Direct, DirectAmount = 700, IsActive = true });
+        using (var ctx = EstimateDbContext.CreateNewProjectFile(path))
+            new EstimateRepository(ctx).Save(p);
+
+        using var ctx2 = EstimateDbContext.OpenProjectFile(path);
+        var q = new EstimateRepository(ctx2).Load(p.Id)!;
+        Assert.Equal(p.ActiveVersion!.Id, q.ActiveVersion!.Id);
+        Assert.Equal(2, q.ActiveVersion.Items.Count);
+        Assert.Equal(p.TotalDirectCost, q.TotalDirectCost, 3);
+        Assert.Equal(0.97, q.BidCoefficient);
+        Assert.Equal(LaborPriceLevel.Max, q.LaborPriceLevel);
+        Assert.Equal(1234, q.EquipmentMgmtCostOverride);
+        Assert.Equal(30_000, q.YearlyEscalations.Single().EscalationAmount, 3);
+        Assert.Equal(100, q.CompensationCost, 3);
+        Assert.Equal(OtherCostMethod.Direct, q.OtherCostItems.Single().Method);
+    }
+
+    [Fact]
     public void Price_package_is_written_and_read_back_and_a_changed_one_is_refused()
     {
         var path = Path.Combine(_dir, "HaNoi_202601.inbprice");
