@@ -1,0 +1,105 @@
+using GalvoFen.Models;
+using GalvoFen.Services;
+using Xunit;
+
+namespace GalvoFen.Tests.Estimate;
+
+/// <summary>
+/// Line-level cost rules that do not go through the engine singleton: the TT09/2024 BIM ceiling,
+/// other-cost methods, the equipment price breakdown and price-index escalation.
+/// </summary>
+public sealed class EstimateRulesTests : IDisposable
+{
+    private readonly string _dir = Directory.CreateTempSubdirectory("gf-rules-").FullName;
+    private readonly List<IDisposable> _open = new();
+
+    public void Dispose()
+    {
+        foreach (var d in _open) d.Dispose();
+        Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
+        try { Directory.Delete(_dir, true); } catch (IOException) { }
+    }
+
+    private static ConsultingFeeItem Fee(string code, double basis, double rate) =>
+        new() { Code = code, Method = ConsultingFeeMethod.PercentRate, BasisValue = basis, Rate = rate, IsActive = true };
+
+    [Fact]
+    public void Bim_fee_is_capped_at_half_the_design_fees()
+    {
+        var p = new EstimateProject();
+        p.ConsultingFees.Add(Fee("TV.07", 1_000_000_000, 0.02));      // 20,000,000
+        p.ConsultingFees.Add(Fee("TV.08", 1_000_000_000, 0.02));      // 20,000,000
+        var bim = new ConsultingFeeItem { Code = "TV.30", Method = ConsultingFeeMethod.SubEstimate, IsActive = true };
+        bim.SubItems.Add(new ConsultingSubItem { WorkName = "Mô hình BIM", Quantity = 1, UnitPrice = 50_000_000 });
+        p.ConsultingFees.Add(bim);
+
+        Assert.True(EstimateService.ApplyBimCeiling(p));
+        Assert.Equal(0.4, bim.AdjustmentFactor, 6);                   // 50 % × 40,000,000 / 50,000,000
+        Assert.Equal(20_000_000, bim.Amount, 3);
+        Assert.False(EstimateService.ApplyBimCeiling(p));             // already within the cap
+
+        foreach (var f in p.ConsultingFees.Where(f => f.Code != "TV.30")) f.IsActive = false;
+        Assert.True(EstimateService.ApplyBimCeiling(p));              // no design fee: no BIM
+        Assert.Equal(0, bim.Amount);
+    }
+
+    [Fact]
+    public void Other_cost_amount_follows_its_method_override_and_vat()
+    {
+        var item = new OtherCostItem { Code = "K.01", Method = OtherCostMethod.PercentRate, BasisValue = 2_000_000_000, Rate = 0.005, VatRate = 0.1, IsActive = true };
+        Assert.Equal(10_000_000, item.AmountBeforeVat, 3);
+        Assert.Equal(11_000_000, item.Amount, 3);
+
+        item.Method = OtherCostMethod.Direct;
+        item.DirectAmount = 3_000_000;
+        Assert.Equal(3_300_000, item.Amount, 3);
+
+        item.ManualOverride = 1_000_000;                               // override beats the method
+        Assert.Equal(1_000_000, item.AmountBeforeVat, 3);
+        item.IsActive = false;                                         // inactive beats the override
+        Assert.Equal(0, item.Amount);
+    }
+
+    [Fact]
+    public void Imported_equipment_unit_price_adds_duty_vat_on_duty_and_per_unit_costs()
+    {
+        var e = new EquipmentSubItem { Quantity = 2, UsePriceBreakdown = true };
+        e.BasePrice = 1_000;
+        e.ImportDutyRate = 0.05;
+        e.VatRate = 0.08;
+        e.OtherImportFeePerUnit = 10;
+        e.InlandTransportPerUnit = 20;
+        e.StoragePerUnit = 5;
+        e.PreservationPerUnit = 1;
+
+        Assert.True(e.IsImported);
+        Assert.Equal(84, e.VatAmount, 6);                              // 8 % × (1,000 + 50)
+        Assert.Equal(144, e.TaxTotal, 6);
+        Assert.Equal(1_170, e.UnitPrice, 6);
+        Assert.Equal(2_340, e.MaterialAmount, 6);
+
+        e.UsePriceBreakdown = false;
+        e.BasePrice = 2_000;                                           // manual price is kept
+        Assert.Equal(1_170, e.UnitPrice, 6);
+    }
+
+    [Fact]
+    public void Price_index_escalation_is_target_over_base_minus_one()
+    {
+        var db = MasterDbContext.OpenOrCreate(Path.Combine(_dir, "master.db"));
+        _open.Add(db);
+        var svc = new PriceIndexService(db);
+        PriceIndexEntry Q(int year, int quarter, double value) => new()
+        {
+            ProvinceCode = "79", WorkType = "DD", Category = PriceIndexCategory.Combined, IndexValue = value,
+            PeriodStart = new DateTime(year, quarter * 3 - 2, 1),
+            PeriodEnd = new DateTime(year, quarter * 3, 1).AddMonths(1).AddDays(-1),
+        };
+        svc.AddIndex(Q(2025, 1, 120));
+        svc.AddIndex(Q(2026, 2, 138));
+
+        Assert.Equal(0.15, svc.GetEscalationRate("79", "DD", new DateTime(2025, 2, 10), new DateTime(2026, 5, 31)), 9);
+        Assert.Equal(0, svc.GetEscalationRate("79", "DD", new DateTime(2024, 2, 10), new DateTime(2026, 5, 31)));   // no base index
+        Assert.Equal(0, svc.GetEscalationRate("01", "DD", new DateTime(2025, 2, 10), new DateTime(2026, 5, 31)));   // other province
+    }
+}
