@@ -54,6 +54,27 @@ public sealed class EstimateEngineTests : IDisposable
     }
 
     [Fact]
+    public void Project_management_fee_is_basis_times_table_rate_times_the_bim_uplift()
+    {
+        var db = Master();
+        var svc = new ProjectMgmtFeeService(db);
+        svc.UpsertRegulation(new ProjectMgmtRegulation { Code = "TEST-QLDA", DisplayName = "QLDA (thử)", IsActive = true });
+        var t = new ProjectMgmtRateTable { RegulationCode = "TEST-QLDA", WorkTypeKey = "*", InterpolationMode = "StepUp" };
+        t.SetBrackets(new[] { new ConsultingRateBracket { Threshold = 1_000_000, Rate = 0.03 }, new ConsultingRateBracket { Threshold = 100_000_000, Rate = 0.02 } });
+        svc.UpsertRateTable(t);
+        Assert.Equal(1, svc.LoadIntoEngine(EstimateService.Instance));
+
+        var p = EstimateProjectTotalsTests.TwoItemProject();   // G before VAT = 9,241,800, no equipment
+        p.ProjectMgmtRegulationCode = "TEST-QLDA";
+        p.ProjectMgmtApplyBim = true;
+        p.ProjectMgmtBimUpliftRate = 0.1;
+        EstimateService.Instance.UpdateAllRates(p);
+
+        Assert.Equal(9_241_800, p.ProjectMgmtBasis, 3);
+        Assert.Equal(9_241_800 * 0.03 * 1.1, p.ProjectMgmtCost, 3);   // StepUp keeps the lower threshold's rate
+    }
+
+    [Fact]
     public void Insurance_premium_uses_the_class_rate_and_the_large_project_floor()
     {
         var svc = new InsuranceFeeService(Master());
