@@ -75,6 +75,28 @@ public sealed class EstimateEngineTests : IDisposable
     }
 
     [Fact]
+    public void General_cost_rate_on_labour_basis_comes_from_the_table_times_the_regional_factor()
+    {
+        var db = Master();
+        var svc = new ConstructionCostFeeService(db);
+        svc.UpsertRegulation(new GeneralCostRegulation { Code = "TEST-GC", DisplayName = "Chi phí chung (thử)", IsActive = true });
+        var t = new GeneralCostRateTable { RegulationCode = "TEST-GC", WorkTypeKey = "*", Basis = GeneralCostBasis.LaborCost.ToDbString() };
+        t.SetBrackets(new[] { new ConsultingRateBracket { Threshold = 1_000_000, Rate = 0.07 }, new ConsultingRateBracket { Threshold = 10_000_000, Rate = 0.05 } });
+        svc.UpsertRateTable(t);
+        svc.LoadIntoEngine(EstimateService.Instance);
+
+        var p = EstimateProjectTotalsTests.TwoItemProject();   // NC = 3,000,000
+        p.GeneralCostRegulationCode = "TEST-GC";
+        p.GeneralCostBasis = GeneralCostBasis.LaborCost;
+        p.GeneralCostRegionalFactor = 1.1;
+        EstimateService.Instance.UpdateAllRates(p);
+
+        double rate = (0.07 - 2_000_000 * 0.02 / 9_000_000) * 1.1;   // linear between the brackets
+        Assert.Equal(rate, p.GeneralCostRate, 9);
+        Assert.Equal(3_000_000 * rate, p.GeneralCost, 3);
+    }
+
+    [Fact]
     public void Insurance_premium_uses_the_class_rate_and_the_large_project_floor()
     {
         var svc = new InsuranceFeeService(Master());
