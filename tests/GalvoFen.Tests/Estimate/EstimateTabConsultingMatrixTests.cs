@@ -53,7 +53,7 @@ public sealed class EstimateTabConsultingMatrixTests : IDisposable
         Assert.Equal(2, vm.Brackets.Count);
         Assert.True(vm.DefinitionStatuses["TV.07"]);
 
-        // Reopened on the same group without a level, the group-level cell is found from the level.
+        // Reopened: the bare group has no cell of its own; choosing level II loads the saved one.
         var again = new ConsultingMatrixVM(svc, "GT");
         again.SelectedDefinition = again.Definitions.First(d => d.Code == "TV.07");
         Assert.Empty(again.Brackets);                                  // bare "GT" has no cell
