@@ -279,7 +279,9 @@ namespace GalvoFen.Models
                 if (_manualOverride.HasValue) return _manualOverride.Value;
                 return Method switch
                 {
-                    OtherCostMethod.PercentRate => _basisValue * _rate,
+                    // A table-lookup row is a percent row whose rate the engine takes from the
+                    // regulation's table (EstimateService.UpdateOtherCosts).
+                    OtherCostMethod.PercentRate or OtherCostMethod.TableLookup => _basisValue * _rate,
                     OtherCostMethod.SubEstimate => SubEstimateTotal,
                     OtherCostMethod.Direct => _directAmount,
                     _ => 0

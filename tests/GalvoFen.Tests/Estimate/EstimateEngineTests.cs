@@ -97,6 +97,28 @@ public sealed class EstimateEngineTests : IDisposable
     }
 
     [Fact]
+    public void Table_lookup_other_cost_takes_its_rate_on_the_construction_plus_equipment_basis()
+    {
+        var db = Master();
+        var svc = new OtherCostFeeService(db);
+        svc.UpsertRegulation(new OtherCostRegulation { Code = "TEST-K", DisplayName = "Chi phí khác (thử)", IsActive = true });
+        var t = new OtherCostRateTable { RegulationCode = "TEST-K", WorkTypeKey = "*", OtherCostCode = "K.TEST", InterpolationMode = "StepDown" };
+        t.SetBrackets(new[] { new ConsultingRateBracket { Threshold = 1_000_000, Rate = 0.004 }, new ConsultingRateBracket { Threshold = 100_000_000, Rate = 0.002 } });
+        svc.UpsertRateTable(t);
+        Assert.Equal(1, svc.LoadIntoEngine(EstimateService.Instance));
+
+        var p = EstimateProjectTotalsTests.TwoItemProject();   // G before VAT = 9,241,800
+        p.OtherCostRegulationCode = "TEST-K";
+        var item = new OtherCostItem { Code = "K.TEST", Name = "Thẩm tra (thử)", Method = OtherCostMethod.TableLookup, BasisType = "G_XD+TB", IsActive = true };
+        p.OtherCostItems.Add(item);
+        EstimateService.Instance.UpdateAllRates(p);
+
+        Assert.Equal(9_241_800, item.BasisValue, 3);
+        Assert.Equal(0.002, item.Rate, 9);                      // StepDown takes the higher threshold's rate
+        Assert.Equal(9_241_800 * 0.002, item.AmountBeforeVat, 3);
+    }
+
+    [Fact]
     public void Insurance_premium_uses_the_class_rate_and_the_large_project_floor()
     {
         var svc = new InsuranceFeeService(Master());
