@@ -243,7 +243,8 @@ namespace GalvoFen.Models
         {
             get => Method switch
             {
-                OtherCostMethod.PercentRate => "Tỉ lệ %",
+                // A table-lookup row shows as a percent row (its rate comes from the table).
+                OtherCostMethod.PercentRate or OtherCostMethod.TableLookup => "Tỉ lệ %",
                 OtherCostMethod.SubEstimate => "Dự toán riêng",
                 OtherCostMethod.Direct => "Nhập trực tiếp",
                 _ => "Nhập trực tiếp"
@@ -254,7 +255,8 @@ namespace GalvoFen.Models
                 // nothing.
                 var newMethod = value switch
                 {
-                    "Tỉ lệ %" => OtherCostMethod.PercentRate,
+                    // Writing back "Tỉ lệ %" keeps a table-lookup row as it is.
+                    "Tỉ lệ %" => Method == OtherCostMethod.TableLookup ? Method : OtherCostMethod.PercentRate,
                     "Dự toán riêng" => OtherCostMethod.SubEstimate,
                     "Nhập trực tiếp" => OtherCostMethod.Direct,
                     _ => Method

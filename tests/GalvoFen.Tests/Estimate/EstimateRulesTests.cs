@@ -54,6 +54,12 @@ public sealed class EstimateRulesTests : IDisposable
         item.DirectAmount = 3_000_000;
         Assert.Equal(3_300_000, item.Amount, 3);
 
+        item.Method = OtherCostMethod.TableLookup;                     // rate from the regulation table
+        Assert.Equal("Tỉ lệ %", item.MethodName);
+        item.MethodName = "Tỉ lệ %";                                   // written back by the grid: unchanged
+        Assert.Equal(OtherCostMethod.TableLookup, item.Method);
+        Assert.Equal(10_000_000, item.AmountBeforeVat, 3);
+
         item.ManualOverride = 1_000_000;                               // override beats the method
         Assert.Equal(1_000_000, item.AmountBeforeVat, 3);
         item.IsActive = false;                                         // inactive beats the override
