@@ -7,10 +7,18 @@ public enum EstimateStage { ThietKeKyThuat, DetailedDesign, Adjustment }
 /// <summary>Contract form of the estimate (stored by name).</summary>
 public enum ContractType { TraBienPhap }
 
-public enum ConsultingFeeMethod { PercentRate, TableLookup, SubEstimate, PercentOfOtherFee }
+/// <summary>
+/// Stored by name. TableLookup is the engine's name for a percent fee: EstimateService takes the
+/// rate of every PercentRate fee from its regulation table (a fee with no table keeps its rate).
+/// </summary>
+public enum ConsultingFeeMethod { PercentRate = 0, TableLookup = PercentRate, SubEstimate = 2, PercentOfOtherFee = 3 }
 
-/// <summary>Stored as int: Direct = 0 (always rate-locked on load), SubEstimate = 2 (catalogue default).</summary>
-public enum OtherCostMethod { Direct, PercentRate, SubEstimate, TableLookup }
+/// <summary>
+/// Stored as int: Direct = 0 (always rate-locked on load), SubEstimate = 2 (catalogue default).
+/// TableLookup is the engine's name for a percent row, whose (locked) rate comes from the
+/// regulation table (OtherCostDefinition.ToItem).
+/// </summary>
+public enum OtherCostMethod { Direct = 0, PercentRate = 1, TableLookup = PercentRate, SubEstimate = 2 }
 
 public enum EquipmentCategory { Purchase, Fabrication, Installation, Other }
 

@@ -243,8 +243,7 @@ namespace GalvoFen.Models
         {
             get => Method switch
             {
-                // A table-lookup row shows as a percent row (its rate comes from the table).
-                OtherCostMethod.PercentRate or OtherCostMethod.TableLookup => "Tỉ lệ %",
+                OtherCostMethod.PercentRate => "Tỉ lệ %",
                 OtherCostMethod.SubEstimate => "Dự toán riêng",
                 OtherCostMethod.Direct => "Nhập trực tiếp",
                 _ => "Nhập trực tiếp"
@@ -255,8 +254,7 @@ namespace GalvoFen.Models
                 // nothing.
                 var newMethod = value switch
                 {
-                    // Writing back "Tỉ lệ %" keeps a table-lookup row as it is.
-                    "Tỉ lệ %" => Method == OtherCostMethod.TableLookup ? Method : OtherCostMethod.PercentRate,
+                    "Tỉ lệ %" => OtherCostMethod.PercentRate,
                     "Dự toán riêng" => OtherCostMethod.SubEstimate,
                     "Nhập trực tiếp" => OtherCostMethod.Direct,
                     _ => Method
@@ -281,9 +279,7 @@ namespace GalvoFen.Models
                 if (_manualOverride.HasValue) return _manualOverride.Value;
                 return Method switch
                 {
-                    // A table-lookup row is a percent row whose rate the engine takes from the
-                    // regulation's table (EstimateService.UpdateOtherCosts).
-                    OtherCostMethod.PercentRate or OtherCostMethod.TableLookup => _basisValue * _rate,
+                    OtherCostMethod.PercentRate => _basisValue * _rate,
                     OtherCostMethod.SubEstimate => SubEstimateTotal,
                     OtherCostMethod.Direct => _directAmount,
                     _ => 0

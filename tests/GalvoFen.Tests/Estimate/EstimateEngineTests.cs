@@ -45,7 +45,8 @@ public sealed class EstimateEngineTests : IDisposable
 
         var p = EstimateProjectTotalsTests.TwoItemProject();   // G before VAT = 9,241,800
         p.ConsultingRegulationCode = "TT12-2021";
-        var fee = new ConsultingFeeItem { Code = "TV.07", Method = ConsultingFeeMethod.TableLookup, IsActive = true };
+        // A catalogue fee is a percent fee (ConsultingFeeRegistry); its rate comes from the table.
+        var fee = new ConsultingFeeItem { Code = "TV.07", Method = ConsultingFeeMethod.PercentRate, IsActive = true };
         p.ConsultingFees.Add(fee);
         EstimateService.Instance.UpdateAllRates(p);
 
