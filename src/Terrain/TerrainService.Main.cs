@@ -294,6 +294,11 @@ namespace GalvoFen.Terrain
                             Str(m, "backMode"), Str(m, "hist")));
                     break;
                 }
+                case "terrainPitMarksFill":
+                    // Marks the page gave pits without one in the mark book ({marks: {pitId: mark}}).
+                    if (Read<Dictionary<string, string>>(m, "marks") is { } marks)
+                        Marks.MarkService.Instance.FillMissing(marks.ToDictionary(kv => "pit:" + kv.Key, kv => kv.Value));
+                    break;
             }
         }
 
