@@ -84,9 +84,6 @@ namespace GalvoFen
                 return;
             }
 
-            // Splash after the gate: it stays on top of everything.
-            BootSplashService.Show();
-
             // 2) master.db dùng chung, seed quy định từ Resources/Seeds khi còn rỗng.
             try
             {
@@ -102,6 +99,9 @@ namespace GalvoFen
                 Shutdown();
                 return;
             }
+
+            // Splash after the gate and the master DB (their messages must not sit under it): it stays on top.
+            BootSplashService.Show();
 
             // 3) Start-up work that nothing else starts.
             WebView2Warmup.Start();
@@ -132,6 +132,10 @@ namespace GalvoFen
             MainWindow = main;
             ShutdownMode = ShutdownMode.OnMainWindowClose;
             main.Show();
+            // A model file given on the command line (file association) is appended once the start screen closes.
+            foreach (var model in e.Args.Where(a => File.Exists(a) &&
+                         (a.EndsWith(".ifc", StringComparison.OrdinalIgnoreCase) || a.EndsWith(".frag", StringComparison.OrdinalIgnoreCase))))
+                main.QueueAppendModelFile(model);
 
             // 6) Machine check in the background; its toast appears when done.
             if (!HardwareCheckService.Instance.Current.Benchmarked)
