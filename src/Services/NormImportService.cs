@@ -84,11 +84,13 @@ public class NormImportService
                 r.Warnings.Add($"Dòng {row}: hao phí '{name}' không có số lượng.");
                 continue;
             }
+            // A "%" row (e.g. "Vật liệu khác 2 %") keeps the percent as its consumption, as the
+            // grid shows it, and the fraction of its group's cost as GroupPercent.
             bool pct = unit == "%";
             cur.Resources.Add(new NormResource
             {
-                Type = section, Name = name, Unit = unit, Consumption = pct ? 0 : amount,
-                IsPercentOfGroup = pct, GroupPercent = pct ? amount : 0
+                Type = section, Name = name, Unit = unit, Consumption = amount,
+                IsPercentOfGroup = pct, GroupPercent = pct ? amount / 100.0 : 0
             });
         }
         return r;

@@ -107,9 +107,9 @@ namespace GalvoFen.Services
                     Consumption = r.Consumption, LaborGrade = r.LaborGrade ?? "" });
             }
             if (v.OtherMaterialPercent > 0)
-                res.Add(new NormResource { Type = ResourceType.Material, Name = "Vật liệu khác", Unit = "%", IsPercentOfGroup = true, GroupPercent = v.OtherMaterialPercent });
+                res.Add(new NormResource { Type = ResourceType.Material, Name = "Vật liệu khác", Unit = "%", IsPercentOfGroup = true, Consumption = v.OtherMaterialPercent, GroupPercent = v.OtherMaterialPercent / 100.0 });
             if (v.OtherMachinePercent > 0)
-                res.Add(new NormResource { Type = ResourceType.Machine, Name = "Máy khác", Unit = "%", IsPercentOfGroup = true, GroupPercent = v.OtherMachinePercent });
+                res.Add(new NormResource { Type = ResourceType.Machine, Name = "Máy khác", Unit = "%", IsPercentOfGroup = true, Consumption = v.OtherMachinePercent, GroupPercent = v.OtherMachinePercent / 100.0 });
             return new NormItem
             {
                 Code = code, Name = name, Unit = t.Unit, Scope = NormScope.Project, Chapter = t.Chapter, ChapterName = t.ChapterName,

@@ -210,6 +210,8 @@ public sealed class EstimateEngineTests : IDisposable
         Assert.Equal(3, norm.Resources.Count);
         Assert.Equal(ResourceType.Labor, norm.Resources[2].Type);
         Assert.True(norm.Resources[1].IsPercentOfGroup);
+        Assert.Equal(1, norm.Resources[1].Consumption);                       // "1 %" as the sheet shows it
+        Assert.Equal(0.01, norm.Resources[1].GroupPercent, 9);
         Assert.Equal(DeleteNormResult.NotFound, lib.DeleteNorm("AF.11213"));   // state norms stay
 
         lib.AddOverride(new NormItem { Code = "AF.11213", Name = "Bê tông móng (DN)", Unit = "m3" });

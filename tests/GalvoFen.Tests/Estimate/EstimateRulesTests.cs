@@ -108,4 +108,61 @@ public sealed class EstimateRulesTests : IDisposable
         Assert.Equal(0, svc.GetEscalationRate("79", "DD", new DateTime(2024, 2, 10), new DateTime(2026, 5, 31)));   // no base index
         Assert.Equal(0, svc.GetEscalationRate("01", "DD", new DateTime(2025, 2, 10), new DateTime(2026, 5, 31)));   // other province
     }
+
+    /// <summary>Price list by resource; prices from 2027 on are 10 % higher.</summary>
+    private sealed class ListPrices : IPriceCatalog
+    {
+        private readonly Dictionary<string, (double Price, string Unit)> _p = new()
+        {
+            ["VL.XM"] = (1_500, "kg"), ["NC.35"] = (400_000, "công"), ["M.TRON"] = (800_000, "ca"),
+        };
+        public PriceEntry? GetPriceAt(string resourceKey, ResourceType type, DateTime date) =>
+            _p.TryGetValue(resourceKey, out var v)
+                ? new PriceEntry { ResourceId = resourceKey, Type = type, Unit = v.Unit, UnitPriceExVat = v.Price * (date.Year >= 2027 ? 1.1 : 1) }
+                : null;
+    }
+
+    private static NormItem MortarNorm() => new()
+    {
+        Code = "AK.21124", Name = "Trát tường", Unit = "m2",
+        Resources =
+        {
+            new NormResource { Type = ResourceType.Material, ResourceId = "VL.XM", Name = "Xi măng PCB40", Unit = "kg", Consumption = 300 },
+            new NormResource { Type = ResourceType.Material, ResourceId = "VL.CAT", Name = "Cát vàng", Unit = "m3", Consumption = 0.1 },
+            new NormResource { Type = ResourceType.Material, Name = "Vật liệu khác", Unit = "%", Consumption = 2, IsPercentOfGroup = true, GroupPercent = 0.02 },
+            new NormResource { Type = ResourceType.Labor, ResourceId = "NC.35", Name = "Nhân công 3,5/7", Unit = "công", Consumption = 1.5 },
+            new NormResource { Type = ResourceType.Machine, ResourceId = "M.TRON", Name = "Máy trộn vữa 80l", Unit = "giờ", Consumption = 4 },
+        },
+    };
+
+    [Fact]
+    public void Assigned_norm_prices_its_lines_with_grade_unit_conversion_and_the_percent_row()
+    {
+        var item = new EstimateItem { Id = "1", Quantity = 10 };
+        EstimateService.Instance.AssignNorm(item, MortarNorm(), new DateTime(2026, 6, 1), new ListPrices());
+
+        var r = item.Resources;
+        Assert.Equal(450_000, r[0].Amount, 3);                          // 300 kg × 1,500
+        Assert.Equal(0, r[1].UnitPriceSnapshot);                         // no price for the sand
+        Assert.Equal(450_000, r[2].GroupBaseAmount, 3);                  // 2 % of the priced materials
+        Assert.Equal(9_000, r[2].Amount, 3);
+        Assert.Equal("3,5/7", r[3].LaborGrade);                          // grade read from the name
+        Assert.Equal(100_000, r[4].UnitPriceSnapshot, 3);                // 800,000 a shift / 8 h, used by the hour
+        Assert.Equal("Trát tường", item.Name);
+
+        var p = new EstimateProject();
+        var v = new EstimateVersion();
+        v.Items.Add(item);
+        p.Versions.Add(v);
+        p.ActiveVersion = v;
+        var missing = EstimateService.FindMissingPrices(p);
+        var m = Assert.Single(missing.Items);                            // the % row is not a missing price
+        Assert.Equal("VL.CAT", m.ResourceId);
+
+        EstimateService.Instance.RePriceItem(item, new DateTime(2027, 2, 1), new ListPrices());
+        Assert.Equal(new DateTime(2027, 2, 1), item.PricingDate);
+        Assert.Equal(495_000, r[0].Amount, 3);
+        Assert.Equal(9_900, r[2].Amount, 3);                             // base re-stamped
+        Assert.Equal(110_000, r[4].UnitPriceSnapshot, 3);
+    }
 }

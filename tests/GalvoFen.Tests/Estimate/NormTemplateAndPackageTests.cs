@@ -73,7 +73,8 @@ public sealed class NormTemplateAndPackageTests : IDisposable
         Assert.Equal(1.025, norm.Resources[0].Consumption);                                // variant's mortar factor
         Assert.DoesNotContain(norm.Resources, r => r.Name == "Vữa bê tông");
         Assert.True(norm.Resources[3].IsPercentOfGroup);
-        Assert.Equal(1, norm.Resources[3].GroupPercent);
+        Assert.Equal(1, norm.Resources[3].Consumption);                                     // shown as 1 %
+        Assert.Equal(0.01, norm.Resources[3].GroupPercent, 9);                             // of the material cost
 
         var lib = Library();
         Assert.True(svc.SaveToLibrary(lib, norm));
