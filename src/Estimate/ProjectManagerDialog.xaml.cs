@@ -1118,11 +1118,12 @@ namespace GalvoFen.Estimate
                 var consultingSvc = new ConsultingFeeService(masterDb);
                 var pmSvc = new ProjectMgmtFeeService(masterDb);
                 var otherSvc = new OtherCostFeeService(masterDb);
-                // Only the three fee engines are reloaded here. The construction engine is not
-                // reloaded in this method.
                 consultingSvc.LoadIntoEngine(est);
                 pmSvc.LoadIntoEngine(est);
                 otherSvc.LoadIntoEngine(est);
+                new ConstructionCostFeeService(masterDb).LoadIntoEngine(est);
+                // Labour, machine shift and mix catalogues move to the new master DB too.
+                EstimateContext.PublishEngineCatalogs(masterDb);
             }
             catch { /* fall back to EstimateService defaults */ }
 

@@ -70,6 +70,28 @@ public class EstimateContext : IDisposable
     private EstimateContext() { }
 
     /// <summary>
+    /// Publishes the process-wide catalogues the estimate engine reads through their Instance
+    /// properties (labour price levels, machine shift specs and rates) on <paramref name="master"/>
+    /// and loads its mix designs into the engine. Called on every initialize and after a master
+    /// DB reset, so they never read a disposed database; a failure leaves the engine with the
+    /// prices it already has.
+    /// </summary>
+    public static void PublishEngineCatalogs(MasterDbContext master)
+    {
+        if (master == null) return;
+        try
+        {
+            LaborPricingCatalog.Instance = new LaborPricingCatalog(master);
+            MachineShiftSpecCatalog.Instance = new MachineShiftSpecCatalog(master);
+            MachineShiftRateService.Instance = new MachineShiftRateService(
+                MachineShiftSpecCatalog.Instance, LaborPricingCatalog.Instance);
+        }
+        catch (Exception ex) { System.Diagnostics.Debug.WriteLine($"[Estimate] Rate catalogues: {ex.Message}"); }
+        try { new MixDesignService(master).LoadIntoEngine(EstimateService.Instance); }
+        catch (Exception ex) { System.Diagnostics.Debug.WriteLine($"[Estimate] Mix designs: {ex.Message}"); }
+    }
+
+    /// <summary>
     /// Khởi tạo context với project cho sẵn.
     /// DatabasePath được lấy từ projectCtx.DataDbPath.
     /// </summary>
@@ -152,20 +174,7 @@ public class EstimateContext : IDisposable
         NormLibrary = new NormLibraryService(masterDbPath);
         ItemResourceService = new GalvoFen.Services.Estimates.ItemResourceService(PriceService, ResourceMasterService);
 
-        // Process-wide catalogues the estimate engine reads through their Instance properties
-        // (labour price levels, machine shift specs and rates) and the engine's mix designs.
-        // Each is published once here; a failure leaves that one unset and the engine falls back
-        // to the prices it already has.
-        try
-        {
-            LaborPricingCatalog.Instance ??= new LaborPricingCatalog(MasterDb);
-            MachineShiftSpecCatalog.Instance ??= new MachineShiftSpecCatalog(MasterDb);
-            MachineShiftRateService.Instance ??= new MachineShiftRateService(
-                MachineShiftSpecCatalog.Instance, LaborPricingCatalog.Instance);
-        }
-        catch (Exception ex) { System.Diagnostics.Debug.WriteLine($"[Estimate] Rate catalogues: {ex.Message}"); }
-        try { new MixDesignService(MasterDb).LoadIntoEngine(EstimateService.Instance); }
-        catch (Exception ex) { System.Diagnostics.Debug.WriteLine($"[Estimate] Mix designs: {ex.Message}"); }
+        PublishEngineCatalogs(MasterDb);
 
         // LoadTestData has an empty body, so an empty norm library stays empty.
         if (NormLibrary.MasterCount == 0)

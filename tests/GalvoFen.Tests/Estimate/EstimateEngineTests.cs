@@ -164,6 +164,32 @@ public sealed class EstimateEngineTests : IDisposable
     }
 
     [Fact]
+    public void Estimate_context_publishes_the_rate_catalogues_and_mix_designs_on_the_master_db()
+    {
+        var db = Master();
+        new MixDesignService(db).Upsert(new MixDesign { ShortCode = "CTX-M75", Name = "Vữa XM M75", Type = MixDesignType.Mortar, IsActive = true,
+            Components = { new() { ResourceId = "XM", Name = "Xi măng PCB40", Unit = "kg", Consumption = 247 } } });
+        var (labor, specs, rates) = (LaborPricingCatalog.Instance, MachineShiftSpecCatalog.Instance, MachineShiftRateService.Instance);
+        try
+        {
+            EstimateContext.PublishEngineCatalogs(db);
+
+            Assert.NotNull(LaborPricingCatalog.Instance);
+            Assert.NotSame(labor, LaborPricingCatalog.Instance);
+            Assert.NotNull(MachineShiftRateService.Instance);
+            MachineShiftSpecCatalog.Instance!.ReplaceRegulation("TT13/2021", new[] { new MachineShiftSpecEntity { Code = "CTX.M1", Name = "Máy trộn", G = 1, Nca = 1 } });
+            Assert.Contains("TT13/2021", new MachineShiftSpecCatalog(db).DistinctRegulations());   // same master DB
+            Assert.Equal(247, EstimateService.Instance.FindMixDesign("ctx-m75")!.Components.Single().Consumption);
+        }
+        finally
+        {
+            LaborPricingCatalog.Instance = labor;
+            MachineShiftSpecCatalog.Instance = specs;
+            MachineShiftRateService.Instance = rates;
+        }
+    }
+
+    [Fact]
     public void Machine_shift_rate_from_the_spec_catalogue()
     {
         var db = Master();
