@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 
 namespace GalvoFen.Models;
@@ -47,6 +48,20 @@ public static class ProvinceRegistry
 
     /// <summary>Province name, or the code itself when unknown.</summary>
     public static string DisplayName(string? code) => GetByCode(code)?.Name ?? code ?? "";
+
+    /// <summary>
+    /// Provinces merged on 1/7/2025 (Nghị quyết 202/2025/QH15), by their former name, to the code
+    /// of the province they are now part of; price files and lists may still carry the old names.
+    /// </summary>
+    public static IReadOnlyDictionary<string, string> FormerProvinces { get; } = new Dictionary<string, string>
+    {
+        ["Hà Giang"] = "08", ["Yên Bái"] = "15", ["Bắc Kạn"] = "19", ["Vĩnh Phúc"] = "25", ["Hòa Bình"] = "25",
+        ["Bắc Giang"] = "24", ["Thái Bình"] = "33", ["Hải Dương"] = "31", ["Hà Nam"] = "37", ["Nam Định"] = "37",
+        ["Quảng Bình"] = "44", ["Quảng Nam"] = "48", ["Kon Tum"] = "51", ["Bình Định"] = "52", ["Ninh Thuận"] = "56",
+        ["Đắk Nông"] = "68", ["Bình Thuận"] = "68", ["Phú Yên"] = "66", ["Bình Dương"] = "79", ["Bà Rịa-Vũng Tàu"] = "79",
+        ["Bình Phước"] = "75", ["Long An"] = "80", ["Sóc Trăng"] = "92", ["Hậu Giang"] = "92", ["Bến Tre"] = "86",
+        ["Trà Vinh"] = "86", ["Tiền Giang"] = "82", ["Bạc Liêu"] = "96", ["Kiên Giang"] = "91",
+    };
 
     public static LaborRegion? GetLaborRegion(string? code) =>
         LaborRegions.FirstOrDefault(r => string.Equals(r.Code, code?.Trim(), StringComparison.OrdinalIgnoreCase));

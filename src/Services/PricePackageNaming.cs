@@ -61,7 +61,10 @@ public static class PricePackageNaming
         return ProvinceRegistry.All.FirstOrDefault(p => string.Equals(FileSlug(p), t, StringComparison.OrdinalIgnoreCase))
             ?? ProvinceRegistry.All.FirstOrDefault(p => string.Equals(p.Code, t, StringComparison.OrdinalIgnoreCase))
             ?? ProvinceRegistry.All.FirstOrDefault(p =>
-                Compact(FileSlug(p)) == Compact(t) || Compact(p.Name) == Compact(t));
+                Compact(FileSlug(p)) == Compact(t) || Compact(p.Name) == Compact(t))
+            // A province merged in 2025 ("daknong") resolves to the one it is now part of.
+            ?? ProvinceRegistry.GetByCode(ProvinceRegistry.FormerProvinces
+                .FirstOrDefault(kv => Compact(kv.Key) == Compact(t)).Value);
     }
 
     // ---------- Kỳ (tháng) ----------

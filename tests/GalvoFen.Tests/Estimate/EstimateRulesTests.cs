@@ -165,4 +165,21 @@ public sealed class EstimateRulesTests : IDisposable
         Assert.Equal(9_900, r[2].Amount, 3);                             // base re-stamped
         Assert.Equal(110_000, r[4].UnitPriceSnapshot, 3);
     }
+
+    [Fact]
+    public void Price_package_names_round_trip_and_former_provinces_resolve_to_their_merged_one()
+    {
+        var name = PricePackageNaming.PackageFileName("96", new DateTime(2026, 5, 17), revision: 2);
+        Assert.Equal("CaMau_202605_v2.inbprice", name);
+        Assert.True(PricePackageNaming.TryParseFileName(name, out var prov, out var period, out var rev));
+        Assert.Equal(("96", new DateTime(2026, 5, 1), 2), (prov!.Code, period!.Value, rev));
+
+        Assert.Equal("HoChiMinh", PricePackageNaming.FileSlug("79"));
+        Assert.True(PricePackageNaming.TryParseFileName("daknong_202604_BangGiaVLXD.xlsx", out prov, out period, out _));
+        Assert.Equal("Lâm Đồng", prov!.Name);                          // Đắk Nông merged into Lâm Đồng
+        Assert.Equal("79", PricePackageNaming.FindBySlug("BaRiaVungTau")!.Code);
+        Assert.Equal(34, ProvinceRegistry.All.Length);
+        Assert.All(ProvinceRegistry.FormerProvinces.Values, c => Assert.NotNull(ProvinceRegistry.GetByCode(c)));
+        Assert.Null(PricePackageNaming.FindBySlug("Atlantis"));
+    }
 }
