@@ -94,4 +94,27 @@ public class EstimateProjectTotalsTests
         var t = new BracketLookup("t", new[] { (10.0, 0.05), (20.0, 0.03), (40.0, 0.02) }, mode);
         Assert.Equal(expected, t.Lookup(value), 9);
     }
+
+    [Fact]
+    public void Report_totals_agree_with_the_tab_totals_to_the_rounding()
+    {
+        var p = TwoItemProject();
+        p.GeneralCostRegulationCode = "TT36-2026";            // temporary works outside G, after VAT
+        p.CompensationItems.Add(new CompensationItem { Code = "BT.1", Name = "Đất", Quantity = 3, UnitPrice = 123_456.7, IsActive = true });
+        p.ConsultingFees.Add(new ConsultingFeeItem { Code = "TV.07", Method = ConsultingFeeMethod.PercentRate, BasisValue = 9_241_800, Rate = 0.0321, VatRate = 0.08, IsActive = true });
+        p.OtherCostItems.Add(new OtherCostItem { Code = "OC.1", Name = "Rà phá bom mìn", Method = OtherCostMethod.Direct, DirectAmount = 700_000.4, VatRate = 0.08, IsActive = true });
+        p.ProjectMgmtCost = 250_000.6;
+        p.YearlyEscalations.Add(new YearlyEscalation { Year = 2027, CapitalDisbursement = 5_000_000, EscalationRate = 0.031 });
+        p.YearlyEscalations.Add(new YearlyEscalation { Year = 2028, CapitalDisbursement = 4_000_000, EscalationRate = 0.062 });
+        p.RecomputeTotals();
+
+        var t = ReportTotals.From(p);
+        Assert.Equal(p.ConstructionCost, t.Construction, 0);             // each report figure is the tab's, rounded
+        Assert.True(p.TotalConsultingCost > 0 && p.TotalCompensationCost > 0 && p.TempWorksCost > 0);
+        Assert.Equal(p.TotalConsultingCost, t.Consulting, 0);
+        Assert.Equal(p.PriceContingency, t.PriceContingency, 0);
+        Assert.InRange(Math.Abs(t.TotalInvestment - p.TotalInvestmentCost), 0, 10);
+        Assert.InRange(Math.Abs(t.ConstructionEstimate - p.ConstructionEstimateCost), 0, 10);
+        Assert.True(p.TotalInvestmentCost > p.ConstructionEstimateCost);   // compensation is outside G_XDCT
+    }
 }
