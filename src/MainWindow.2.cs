@@ -194,7 +194,8 @@ namespace GalvoFen
         {
             try
             {
-                var state = new LayoutState();
+                // The open schedule tabs share this file (MainVM keeps them); a fresh state would drop them.
+                var state = new LayoutState { OpenScheduleDefinitionIds = LayoutStateService.LoadOpenScheduleIds() };
 
                 if (WindowState == WindowState.Maximized)
                 {

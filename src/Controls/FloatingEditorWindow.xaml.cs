@@ -152,6 +152,8 @@ public class FloatingEditorWindow : Window
         UIElement editorLayer = content;
         if (vm != null)
         {
+            // Torn-off content keeps the main window's bindings (ribbon commands bind to MainVM).
+            DataContext = vm;
             var dock = new DockingManager();
             dock.EditorArea.Content = content;
             if (content is IEditorTabHeaderProvider provider
