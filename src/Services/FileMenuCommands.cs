@@ -21,9 +21,10 @@ namespace GalvoFen.Services
             var path = PickProjectFile(Owner);
             if (!string.IsNullOrEmpty(path) && ConfirmCloseCurrentProject()) OpenProjectFile(path);
         });
-        public static ICommand SaveCommand { get; } = new RelayCommand(() => Save());
-        public static ICommand SaveAsCommand { get; } = new RelayCommand(() => SaveAs());
-        public static ICommand SaveACopyCommand { get; } = new RelayCommand(SaveACopy);
+        // The 3D view is captured first, so the project thumbnail shows the model and not a blank viewer.
+        public static ICommand SaveCommand { get; } = new RelayCommand(async () => { await ProjectFileService.Instance.PrepareThumbnailAsync(); Save(); });
+        public static ICommand SaveAsCommand { get; } = new RelayCommand(async () => { await ProjectFileService.Instance.PrepareThumbnailAsync(); SaveAs(); });
+        public static ICommand SaveACopyCommand { get; } = new RelayCommand(async () => { await ProjectFileService.Instance.PrepareThumbnailAsync(); SaveACopy(); });
         /// <summary>Closing leaves a fresh blank project open, as at start-up: the window always holds one.</summary>
         public static ICommand CloseCommand { get; } = new RelayCommand(() =>
         {
