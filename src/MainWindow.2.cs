@@ -373,6 +373,7 @@ namespace GalvoFen
                 ShowStartScreen(isStartup: true);
             }
             catch (Exception) { }
+            finally { _startupHandoffDone.TrySetResult(true); }
         }
 
         public void ShowStartScreen(bool isStartup = false)
@@ -401,6 +402,7 @@ namespace GalvoFen
             // Chờ StartScreen đóng rồi mới nhập file.
             Dispatcher.InvokeAsync(async () =>
             {
+                await _startupHandoffDone.Task; // a file given at start waits for the start screen to come and go
                 while (_startWindowOpen) await Task.Delay(200);
                 await AppendIfcFromStartScreenAsync(path);
             }, System.Windows.Threading.DispatcherPriority.ApplicationIdle);

@@ -18,9 +18,14 @@ namespace GalvoFen
     {
         private bool _bimRefreshQueued;
 
-        /// <summary>Sends a command to the viewer; dropped while the page is not there.</summary>
+        /// <summary>
+        /// Sends a command to the viewer. Before the page has first loaded it waits for it (at most
+        /// InitialViewerWaitTimeout), so start-up restores and appends reach the page; later it is
+        /// dropped while the page is not there.
+        /// </summary>
         private async Task SendToViewer(string cmd, object? data)
         {
+            await WaitForInitialViewerAsync();
             await TrySendToViewerAsync(cmd, data);
         }
 

@@ -68,6 +68,8 @@ namespace GalvoFen
         private System.Windows.Threading.DispatcherTimer _bellShakeTimer;
         private bool _openedFromCommandLine;
         private bool _startWindowOpen;
+        /// <summary>Set once the start-up handoff is over (the start screen shown and closed, or skipped).</summary>
+        private readonly TaskCompletionSource<bool> _startupHandoffDone = new(TaskCreationOptions.RunContinuationsAsynchronously);
         private int _clashFocusReqSeq;
         private string _lastConvertError;
         private bool _lastConvertCancelled;
