@@ -70,6 +70,9 @@ namespace GalvoFen
             return wiped;
         }
 
+        // Velopack's install/update hooks run first, before any window (UpdateService checks and applies updates).
+        public App() => Velopack.VelopackApp.Build().Run();
+
         protected override void OnStartup(StartupEventArgs e)
         {
             base.OnStartup(e);
