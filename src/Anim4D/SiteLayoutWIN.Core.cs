@@ -71,7 +71,7 @@ public partial class SiteLayoutWIN
         TabItem? t = tab switch
         {
             "route" => TabRoute, "road" => TabRoad, "ad" => TabAd, "pp" => TabPp,
-            "plant" => TabPlant, "plan" => TabPlan, "item" or "items" => TabItems, _ => null,
+            "plant" => TabPlant, "plan" => TabPlan, "item" or "items" or "stages" => TabItems, _ => null,
         };
         if (t != null) TabRight.SelectedItem = t;
     }
