@@ -245,7 +245,7 @@ public partial class SiteLayoutWIN : Window
                 DateTime? day = st.Day == "date" ? StageDate(st) : st.Day == "phase" ? PhaseEnd(st.PhaseId) : (DateTime?)null;
                 // Không có ngày công tác hoặc chưa chọn phase: vẽ theo hiện giờ.
                 string mode = st.Day == "date" && day == null ? "now" : (st.Day == "phase" && string.IsNullOrEmpty(st.PhaseId) ? "now" : st.Day);
-                IssueText($"Tờ {i + 1}/{stages.Count} \"{st.Name}\": đặt vùng 3D theo giai đoạn...");
+                SetPlanStatus($"Tờ {i + 1}/{stages.Count} \"{st.Name}\": đặt vùng 3D theo giai đoạn...");
                 if (mode == "phase") await s4d.ApplyPhaseAsync(st.PhaseId);
                 else await s4d.ApplyAsync(mode, day);
                 if (_closed) return;
@@ -255,7 +255,7 @@ public partial class SiteLayoutWIN : Window
                     notes.Add($"\"{st.Name}\": không tìm thấy cao độ tầng {st.CutLevel}, vẽ từ trên mái");
                 var (png, info, err) = await SitePlanSheet.RenderAsync(
                     _vm.StageSheetOptions(st, i + 1, stages.Count, (mode == "date" || mode == "phase") ? day : null),
-                    t => IssueText($"Tờ {i + 1}/{stages.Count} \"{st.Name}\": {t.TrimEnd('.').ToLower(SiteLayoutVM.Vn)}..."));
+                    t => SetPlanStatus($"Tờ {i + 1}/{stages.Count} \"{st.Name}\": {t.TrimEnd('.').ToLower(SiteLayoutVM.Vn)}..."));
                 if (_closed) return;
                 if (err != null || png == null)
                 { _vm.SheetStatus = "Tờ \"" + st.Name + "\" không dựng được: " + (err ?? "lỗi không rõ"); SetStatus(_vm.SheetStatus, true); return; }

@@ -55,9 +55,6 @@ public partial class SiteLayoutWIN
 
     private static (bool Ok, string? Reason) OkOf(string? r, string whenNull) => SiteBridge.ParseOk(r, whenNull);
 
-    /// <summary>Chữ tiến trình khi dựng bản vẽ.</summary>
-    private void IssueText(string t) { if (!_closed) { _vm.SheetStatus = t; SetStatus(t, false); } }
-
     private static string StageRefreshText(int changed, int failed)
         => (changed > 0 ? $"Đã cập nhật ngày {changed} mốc theo tiến độ" : "Ngày các mốc vẫn khớp tiến độ")
            + (failed > 0 ? $"; {failed} mốc không còn công tác liên kết trong tiến độ, giữ ngày cũ." : ".");

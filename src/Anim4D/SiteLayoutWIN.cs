@@ -469,9 +469,9 @@ namespace GalvoFen.Anim4D
             _vm.SheetBusy = true;
             try
             {
-                IssueText("Đang dựng bản vẽ mặt bằng...");
+                SetSheet("Đang dựng bản vẽ mặt bằng...");
                 var (info, err) = await SitePlanSheet.ExportAsync(
-                    _vm.SheetOptions(), path, IssueText);
+                    _vm.SheetOptions(), path, SetSheet);
                 if (_closed) return;
                 if (err != null || info == null)
                 {
