@@ -19,8 +19,9 @@ public partial class SiteLayoutWIN
 {
     // ---------------- JSON từ vùng 3D ----------------
 
+    /// <summary>Chuỗi trong tin nhắn; thiếu hoặc rỗng → null ("" = vẽ mới, như SiteLayoutService).</summary>
     private static string? Str(JsonElement m, string k)
-        => m.ValueKind == JsonValueKind.Object && m.TryGetProperty(k, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString() : null;
+        => m.ValueKind == JsonValueKind.Object && m.TryGetProperty(k, out var v) && v.ValueKind == JsonValueKind.String && v.GetString() is { Length: > 0 } s ? s : null;
 
     /// <summary>Số trong tin nhắn; thiếu hoặc không phải số → 0.</summary>
     private static double Num(JsonElement m, string k)
