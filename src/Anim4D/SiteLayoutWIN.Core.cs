@@ -19,8 +19,9 @@ public partial class SiteLayoutWIN
 {
     // ---------------- JSON từ vùng 3D ----------------
 
+    /// <summary>Chuỗi trong tin nhắn; thiếu hoặc rỗng → null ("" = vẽ mới, như SiteLayoutService).</summary>
     private static string? Str(JsonElement m, string k)
-        => m.ValueKind == JsonValueKind.Object && m.TryGetProperty(k, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString() : null;
+        => m.ValueKind == JsonValueKind.Object && m.TryGetProperty(k, out var v) && v.ValueKind == JsonValueKind.String && v.GetString() is { Length: > 0 } s ? s : null;
 
     /// <summary>Số trong tin nhắn; thiếu hoặc không phải số → 0.</summary>
     private static double Num(JsonElement m, string k)
@@ -55,9 +56,6 @@ public partial class SiteLayoutWIN
 
     private static (bool Ok, string? Reason) OkOf(string? r, string whenNull) => SiteBridge.ParseOk(r, whenNull);
 
-    /// <summary>Chữ tiến trình khi dựng bản vẽ.</summary>
-    private void IssueText(string t) { if (!_closed) { _vm.SheetStatus = t; SetStatus(t, false); } }
-
     private static string StageRefreshText(int changed, int failed)
         => (changed > 0 ? $"Đã cập nhật ngày {changed} mốc theo tiến độ" : "Ngày các mốc vẫn khớp tiến độ")
            + (failed > 0 ? $"; {failed} mốc không còn công tác liên kết trong tiến độ, giữ ngày cũ." : ".");
@@ -71,7 +69,7 @@ public partial class SiteLayoutWIN
         TabItem? t = tab switch
         {
             "route" => TabRoute, "road" => TabRoad, "ad" => TabAd, "pp" => TabPp,
-            "plant" => TabPlant, "plan" => TabPlan, "item" or "items" => TabItems, _ => null,
+            "plant" => TabPlant, "plan" => TabPlan, "item" or "items" or "stages" => TabItems, _ => null,
         };
         if (t != null) TabRight.SelectedItem = t;
     }
