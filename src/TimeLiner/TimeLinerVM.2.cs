@@ -161,6 +161,8 @@ namespace GalvoFen.TimeLiner
             set
             {
                 SetProperty(ref _isSimPlaying, value);
+                // An armed 4D video recording starts on Play and saves on Pause or at the end.
+                Sets.CameraAnimationService.Instance.OnSimPlayingChanged(_isSimPlaying);
                 // Starting playback only marks the first tick and starts the timer; the rest runs
                 // only when playback stops.
                 if (_isSimPlaying)
