@@ -49,6 +49,10 @@ namespace GalvoFen
             ViewModel.SimReset += OnSimReset;
             ViewModel.EvmChanged -= RefreshEvm;
             ViewModel.EvmChanged += RefreshEvm;
+            ViewModel.ZoomFitRequested -= OnZoomFit;
+            ViewModel.ZoomFitRequested += OnZoomFit;
+            ViewModel.ScrollToTodayRequested -= OnScrollToToday;
+            ViewModel.ScrollToTodayRequested += OnScrollToToday;
             // Auto 4D counts elements per level from the model open in the viewer.
             var tree = PsetsDataService.Instance.GetLevelMapForSchedule();
             if (tree.Count > 0) TimeLinerUC_Bridge.LastModelTree = tree;
@@ -65,7 +69,21 @@ namespace GalvoFen
             ViewModel.Sim4dUpdated -= OnSim4dUpdated;
             ViewModel.SimReset -= OnSimReset;
             ViewModel.EvmChanged -= RefreshEvm;
+            ViewModel.ZoomFitRequested -= OnZoomFit;
+            ViewModel.ScrollToTodayRequested -= OnScrollToToday;
         }
+
+        /// <summary>Fits the project span into the visible Gantt width.</summary>
+        private void OnZoomFit()
+        {
+            double days = (ViewModel.Project.ProjectEnd - ViewModel.Project.ProjectStart).TotalDays + 1;
+            if (GanttScroll.ViewportWidth > 0) ViewModel.DayWidth = GanttScroll.ViewportWidth / days;
+            GanttScroll.ScrollToHorizontalOffset(0);
+        }
+
+        /// <summary>Puts the Today line a quarter of the viewport from the left.</summary>
+        private void OnScrollToToday() =>
+            GanttScroll.ScrollToHorizontalOffset(Math.Max(0, ViewModel.DateToX(DateTime.Today) - GanttScroll.ViewportWidth / 4));
 
         // ── View state ──
 
