@@ -179,6 +179,8 @@ namespace GalvoFen.Anim4D
                 if (Bands.Count > SiteRouteBand.Max) Bands.RemoveRange(SiteRouteBand.Max, Bands.Count - SiteRouteBand.Max);
                 foreach (var b in Bands) b.Normalize();
                 if (Bands.Count == 0) Bands = null;
+                // Đoạn cuối nhận phần còn lại để tổng các đoạn đúng bằng cao tấm.
+                else SiteRouteBand.FitHeights(Bands, Math.Max(0, H - k.PanelBottom));
             }
             if (Gates != null)
             {
