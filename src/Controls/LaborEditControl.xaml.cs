@@ -116,7 +116,7 @@ namespace GalvoFen.Controls
 
             // Chuyển focus đi để ComboBox chức danh (Editable) đang gõ dở nhận LostFocus
             // và ghi text hiện tại vào Working trước khi lưu.
-            (System.Windows.Input.Keyboard.FocusedElement as UIElement)?.MoveFocus(new TraversalRequest(System.Windows.Input.FocusNavigationDirection.Next));
+            (System.Windows.Input.Keyboard.FocusedElement as UIElement)?.MoveFocus(new System.Windows.Input.TraversalRequest(System.Windows.Input.FocusNavigationDirection.Next));
 
             // Working rows are handed to the task as they are, not copied, so editing them after
             // saving also changes the task.
