@@ -48,7 +48,12 @@ namespace GalvoFen.Services
                     WindowStartupLocation = WindowStartupLocation.CenterScreen, ShowInTaskbar = true, Topmost = true,
                     Background = new SolidColorBrush(Color.FromRgb(0x0F, 0x48, 0x7E)), Content = panel, Title = "GalvoFen",
                 };
-                _win.Closed += (_, _) => { _dismissed.TrySetResult(true); Dispatcher.CurrentDispatcher.BeginInvokeShutdown(DispatcherPriority.Background); };
+                _win.Closed += (_, _) =>
+                {
+                    _ui = null;   // a later Show starts a new splash
+                    _dismissed.TrySetResult(true);
+                    Dispatcher.CurrentDispatcher.BeginInvokeShutdown(DispatcherPriority.Background);
+                };
                 _ui = Dispatcher.CurrentDispatcher;
                 _win.Show();
                 ready.Set();
