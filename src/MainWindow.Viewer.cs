@@ -165,8 +165,8 @@ namespace GalvoFen
         }
 
         /// <summary>
-        /// The current project changed: project-bound panels reload once the burst of changes is over
-        /// (clash tests, browser tree from the loaded models, project browser).
+        /// The current project changed: once the burst of changes is over, the model data shown from
+        /// the old project goes (selection, properties) and the model tree is rebuilt from what is loaded.
         /// </summary>
         private void RequestBIMRefresh()
         {
@@ -177,8 +177,10 @@ namespace GalvoFen
                 _bimRefreshQueued = false;
                 try
                 {
-                    _vm.clashVM.ReloadForProjectChange();
-                    _vm.qtoVM.Refresh();
+                    _selectedGroups.Clear();
+                    _vm.SelectionCount = 0;
+                    _vm.SelectionName = "";
+                    _vm.propertyVM.Clear();
                     await RefreshBrowserAfterModelChangeAsync();
                 }
                 catch (Exception ex) { App.WriteErrorLog("MainWindow.RequestBIMRefresh", ex); }

@@ -53,7 +53,10 @@ namespace GalvoFen
         public ICollectionView QtoView { get; }
         public ICollectionView SheetView { get; }
         public ICollectionView FamilyView { get; }
-        public ICollectionView LinkView { get; }
+        private ICollectionView? _linkView;
+        /// <summary>Built on first use: the model tree belongs to MainVM, which is still being built when this VM is.</summary>
+        public ICollectionView LinkView => _linkView ??=
+            View(Link.BrowserItems, o => o is BrowserItem m && (!FilterActive || ProjectBrowserLogic.AcceptModel(Q, m)));
 
         /// <summary>Views classified as documentation views (they show under their own root instead of their kind).</summary>
         private readonly ObservableCollection<PlanViewDef> _docViews = new();
@@ -104,7 +107,6 @@ namespace GalvoFen
                 o => o is QuantityScheduleDefinition d && !d.Id.StartsWith(BuiltInQtoPrefix, StringComparison.Ordinal) && Hit(d.Name));
             SheetView = View(PlanViewService.Sheets, o => o is PlanViewDef p && Hit(p.Name, p.Display));
             FamilyView = View(FamilyRoots, o => o is FamNode n && n.IsShown);
-            LinkView = View(Link.BrowserItems, o => o is BrowserItem m && (!FilterActive || ProjectBrowserLogic.AcceptModel(Q, m)));
         }
 
         private ICollectionView View(IList source, Predicate<object> filter)
