@@ -27,6 +27,9 @@ namespace GalvoFen
         /// <summary>True when the page took the command (bim4d.receive exists and ran).</summary>
         private async Task<bool> TrySendToViewerAsync(string cmd, object? data)
         {
+            // WebView2 is only reachable on the UI thread; calls from elsewhere hop over first.
+            if (!Dispatcher.CheckAccess())
+                return await Dispatcher.InvokeAsync(() => TrySendToViewerAsync(cmd, data)).Task.Unwrap();
             var core = WebViewer?.CoreWebView2;
             if (core == null) return false;
             // Commands that reset visibility on the page make the hidden-state record stale.
