@@ -28,6 +28,7 @@ namespace GalvoFen
         private bool _hooked;
         private bool _familiesQueued;
         private BrowserVM? _ownLink;
+        private ObservableCollection<QuantityScheduleDefinition>? _qtoCopy;
 
         public event Action? FilterApplied;
         /// <summary>The tree's make-up changed (a group emptied or filled, a table set turned on or off).</summary>
@@ -103,7 +104,9 @@ namespace GalvoFen
             SiteTableView = View(SiteSchedUser.Tables, o => o is SiteTableInfo t && Hit(t.Name));
             ShoreTableView = View(SiteSchedUser.ShoreTables, o => o is SiteTableInfo t && Hit(t.Name));
             DigTableView = View(SiteSchedUser.DigTables, o => o is SiteTableInfo t && Hit(t.Name));
-            QtoView = View(ScheduleService.Instance.Definitions as IList ?? new List<QuantityScheduleDefinition>(),
+            // A list the service keeps is viewed directly; any other sequence is copied at each Refresh.
+            var defs = ScheduleService.Instance.Definitions;
+            QtoView = View(defs as IList ?? (_qtoCopy = new ObservableCollection<QuantityScheduleDefinition>(defs)),
                 o => o is QuantityScheduleDefinition d && !d.Id.StartsWith(BuiltInQtoPrefix, StringComparison.Ordinal) && Hit(d.Name));
             SheetView = View(PlanViewService.Sheets, o => o is PlanViewDef p && Hit(p.Name, p.Display));
             FamilyView = View(FamilyRoots, o => o is FamNode n && n.IsShown);
@@ -166,6 +169,11 @@ namespace GalvoFen
                 _docViews.Clear();
                 foreach (var d in docs) _docViews.Add(d);
                 OnPropertyChanged(nameof(DocViewCount));
+            }
+            if (_qtoCopy != null && !_qtoCopy.SequenceEqual(ScheduleService.Instance.Definitions))
+            {
+                _qtoCopy.Clear();
+                foreach (var d in ScheduleService.Instance.Definitions) _qtoCopy.Add(d);
             }
             foreach (var v in _views) v.Refresh();
             OrgChanged?.Invoke();
