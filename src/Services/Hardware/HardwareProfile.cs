@@ -44,6 +44,9 @@ public sealed class HardwareProfile
     public GpuAdapterInfo? BestGpu => Gpus.Where(g => !g.IsSoftware)
         .OrderBy(g => g.IsIntegrated).ThenByDescending(g => g.DedicatedMB).FirstOrDefault();
 
+    /// <summary>Both an integrated and a discrete card: the viewer must be told to use the discrete one.</summary>
+    public bool IsHybrid => Gpus.Any(g => g.IsIntegrated && !g.IsSoftware) && Gpus.Any(g => !g.IsIntegrated && !g.IsSoftware);
+
     /// <summary>Measured multi-thread score (2000 = full marks); unmeasured, an estimate from the thread count.</summary>
     public int CpuPoints => (int)Math.Round(CpuMultiScore is { } m
         ? Math.Clamp(m / 2000.0, 0, 1) * 35
