@@ -310,6 +310,21 @@ namespace GalvoFen
             PlanCreateWIN.ShowFor(Window.GetWindow(this), arch);
         }
 
+        /// <summary>Nhân bản view đang chọn theo chế độ trong Tag của mục menu ("dup", "detail", "dep");
+        /// cây lia tới view mới khi không lọc.</summary>
+        private async void DupView_Click(object sender, RoutedEventArgs e)
+        {
+            if (_vm.SelectedPlan is not PlanViewDef p || p.IsSheet || (sender as FrameworkElement)?.Tag is not string mode) return;
+            try
+            {
+                var (made, error) = await PlanViewService.DuplicateViewAsync(p, mode);
+                if (made == null) { BTMessage.Show(error ?? "Không nhân bản được view.", MessageInfo.Information, MessageButtons.OK, "Nhân bản view", null); return; }
+                _revealKey = _vm.FilterActive ? null : made.Key;
+                _vm.Refresh();
+            }
+            catch (Exception ex) { BTMessage.ShowError("Không nhân bản được view.\n\n" + ex.Message, ex); }
+        }
+
         private async void RenameView_Click(object sender, RoutedEventArgs e)
         {
             if (_vm.SelectedPlan is not PlanViewDef p || p.IsSheet) return;
