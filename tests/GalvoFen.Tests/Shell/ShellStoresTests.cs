@@ -3,6 +3,10 @@ using Xunit;
 
 namespace GalvoFen.Tests.Shell;
 
+/// <summary>Tests that point the user profile folders elsewhere run alone, so no other test sees the change.</summary>
+[CollectionDefinition("UserProfileEnv", DisableParallelization = true)]
+public class UserProfileEnvCollection { }
+
 /// <summary>Quick-access toolbar and start-screen stores, each in a temporary user profile folder.</summary>
 [Collection("UserProfileEnv")]
 public class ShellStoresTests : IDisposable
