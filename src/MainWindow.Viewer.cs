@@ -32,6 +32,9 @@ namespace GalvoFen
         /// <summary>True when the page took the command (bim4d.receive exists and ran).</summary>
         private async Task<bool> TrySendToViewerAsync(string cmd, object? data)
         {
+            // WebView2 is only reachable on the UI thread; calls from elsewhere hop over first.
+            if (!Dispatcher.CheckAccess())
+                return await Dispatcher.InvokeAsync(() => TrySendToViewerAsync(cmd, data)).Task.Unwrap();
             var core = WebViewer?.CoreWebView2;
             if (core == null) return false;
             // Commands that reset visibility on the page make the hidden-state record stale.
@@ -170,8 +173,8 @@ namespace GalvoFen
         }
 
         /// <summary>
-        /// The current project changed: project-bound panels reload once the burst of changes is over
-        /// (clash tests, browser tree from the loaded models, project browser).
+        /// The current project changed: once the burst of changes is over, the model data shown from
+        /// the old project goes (selection, properties) and the model tree is rebuilt from what is loaded.
         /// </summary>
         private void RequestBIMRefresh()
         {
@@ -182,8 +185,10 @@ namespace GalvoFen
                 _bimRefreshQueued = false;
                 try
                 {
-                    _vm.clashVM.ReloadForProjectChange();
-                    _vm.qtoVM.Refresh();
+                    _selectedGroups.Clear();
+                    _vm.SelectionCount = 0;
+                    _vm.SelectionName = "";
+                    _vm.propertyVM.Clear();
                     await RefreshBrowserAfterModelChangeAsync();
                 }
                 catch (Exception ex) { App.WriteErrorLog("MainWindow.RequestBIMRefresh", ex); }

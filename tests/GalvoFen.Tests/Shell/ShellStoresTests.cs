@@ -3,6 +3,10 @@ using Xunit;
 
 namespace GalvoFen.Tests.Shell;
 
+/// <summary>Tests that point the user profile folders elsewhere run alone, so no other test sees the change.</summary>
+[CollectionDefinition("UserProfileEnv", DisableParallelization = true)]
+public class UserProfileEnvCollection { }
+
 /// <summary>Quick-access toolbar and start-screen stores, each in a temporary user profile folder.</summary>
 [Collection("UserProfileEnv")]
 public class ShellStoresTests : IDisposable
@@ -13,7 +17,7 @@ public class ShellStoresTests : IDisposable
 
     public ShellStoresTests()
     {
-        // GetFolderPath gives "" for a folder that does not exist, so both are created first.
+        // The folders must exist: GetFolderPath gives "" for a missing one.
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateDirectory(Path.Combine(_root, "config")).FullName);
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateDirectory(Path.Combine(_root, "data")).FullName);
     }
