@@ -478,7 +478,7 @@ public partial class ResourceEditorPanel : UserControl
                 DgResources.SelectedItem = snapshot;
                 DgResources.UpdateLayout();
                 DgResources.ScrollIntoView(snapshot);
-                // Cột 5 = HaoPhi (0-indexed: STT=0, Code=1, Name=2, Unit=3, FinalPrice=4, HaoPhi=5)
+                // Cột 5 = HaoPhi (0-indexed: STT=0, Code=1, Name=2, Unit=3, UnitPriceDisplay=4, HaoPhi=5)
                 DgResources.CurrentCell = new DataGridCellInfo(snapshot, DgResources.Columns[5]);
                 DgResources.Focus();
                 DgResources.BeginEdit();

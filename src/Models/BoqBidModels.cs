@@ -37,7 +37,7 @@ public sealed class BoqBidPackage
     public DateTime CreatedAtUtc { get; set; } = DateTime.UtcNow;
     public DateTime UpdatedAtUtc { get; set; } = DateTime.UtcNow;
     public string Notes { get; set; } = "";
-    public List<BoqBidder> Bidders { get; set; } = new();
+    public System.Collections.ObjectModel.ObservableCollection<BoqBidder> Bidders { get; set; } = new();
     public override string ToString() => Name;
 }
 

@@ -281,6 +281,8 @@ public class EstimateItem : INotifyPropertyChanged
         _ => 0
     };
     public double AdjustedDirectCost => AdjustedMaterialCost + AdjustedLaborCost + AdjustedMachineCost;
+    /// <summary>Unit price shown in the items grid: Σ per-unit resource amount × its type's factor.</summary>
+    public double UnitPrice => Resources.Sum(r => r.Amount * FactorFor(r.Type));
 
     private void NotifyAdjustedChanged()
     {
@@ -288,6 +290,7 @@ public class EstimateItem : INotifyPropertyChanged
         OnPropertyChanged(nameof(AdjustedLaborCost));
         OnPropertyChanged(nameof(AdjustedMachineCost));
         OnPropertyChanged(nameof(AdjustedDirectCost));
+        OnPropertyChanged(nameof(UnitPrice));
     }
 
     // ─── Bước 5: IFC ↔ Dev link ──────────────────────────────────────────────
