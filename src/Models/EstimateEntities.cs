@@ -35,6 +35,7 @@ public class EstimateProjectEntity
     public string? AnnouncedPricesJson { get; set; }
     public string? AliasSupplierChoicesJson { get; set; }
     public double BidCoefficient { get; set; } = 1.0;
+    public string? PdfExportSettingsJson { get; set; }
     // G_TB
     public double EquipmentMgmtRate { get; set; }
     public double? EquipmentMgmtCostOverride { get; set; }

@@ -1407,6 +1407,7 @@ namespace GalvoFen.Services
             var columns = new[]
             {
                 ("Projects", "BidCoefficient", "REAL NOT NULL DEFAULT 1"),
+                ("Projects", "PdfExportSettingsJson", "TEXT"),
             };
 
             foreach (var (table, column, typeDef) in columns)

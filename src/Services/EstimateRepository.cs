@@ -1324,12 +1324,14 @@ namespace GalvoFen.Services
         private static void MapBidFieldsToEntity(EstimateProject p, EstimateProjectEntity e)
         {
             e.BidCoefficient = p.BidCoefficient;
+            e.PdfExportSettingsJson = p.PdfExportSettingsJson;
         }
 
         private static void MapBidFieldsToModel(EstimateProjectEntity e, EstimateProject p)
         {
             // A bid coefficient of zero or less reads as 1.0, so unset rows do not zero the bid.
             p.BidCoefficient = e.BidCoefficient <= 0 ? 1.0 : e.BidCoefficient;
+            p.PdfExportSettingsJson = e.PdfExportSettingsJson;
         }
     }
 }

@@ -253,6 +253,7 @@ public sealed class EstimateEngineTests : IDisposable
         var path = Path.Combine(_dir, "data.db");
         var p = EstimateProjectTotalsTests.TwoItemProject();
         p.BidCoefficient = 0.97;
+        p.PdfExportSettingsJson = "{\"summary\":{}}";
         p.LaborPriceLevel = LaborPriceLevel.Max;
         p.EquipmentMgmtCostOverride = 1234;
         p.YearlyEscalations.Add(new YearlyEscalation { Year = 2027, CapitalDisbursement = 1_000_000, EscalationRate = 0.03 });
@@ -267,6 +268,7 @@ public sealed class EstimateEngineTests : IDisposable
         Assert.Equal(2, q.ActiveVersion.Items.Count);
         Assert.Equal(p.TotalDirectCost, q.TotalDirectCost, 3);
         Assert.Equal(0.97, q.BidCoefficient);
+        Assert.Equal(p.PdfExportSettingsJson, q.PdfExportSettingsJson);
         Assert.Equal(LaborPriceLevel.Max, q.LaborPriceLevel);
         Assert.Equal(1234, q.EquipmentMgmtCostOverride);
         Assert.Equal(30_000, q.YearlyEscalations.Single().EscalationAmount, 3);
