@@ -6,8 +6,10 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using GalvoFen.Evnovik;
+using GalvoFen.Find;
 using GalvoFen.Models;
 using GalvoFen.Services;
+using GalvoFen.Sets;
 using GalvoFen.Terrain;
 using GalvoFen.TimeLiner;
 
@@ -193,7 +195,7 @@ namespace GalvoFen
 
         private void BtnCopy_Click(object sender, RoutedEventArgs e)
         {
-            var sel = ViewModel.ResolveCopySources(SelectedTasks(), true);
+            var sel = ViewModel.ResolveCopySources(SelectedTasks(), false);
             if (sel.Count == 0) return;
             _clipboard = sel;
             TxtStatus.Text = $"Đã sao chép {sel.Count} công tác.";
@@ -238,11 +240,49 @@ namespace GalvoFen
             ViewModel.Refresh4dNow();
         }
 
+        // Dynamic attach: the link is kept and re-evaluated when the model, the query or the set changes.
+
+        private async void BtnAttachFind_Click(object sender, RoutedEventArgs e)
+        {
+            if (ViewModel.SelectedTask is not { } t || ReferenceEquals(t, ViewModel.ProjectSummaryTask)) return;
+            var q = FindVM.Current?.BuildQuery();
+            if (q == null || q.IsEmpty) { TxtStatus.Text = "Panel Find chưa có điều kiện nào."; return; }
+            var res = await FindEngine.EvaluateAsync(q);
+            if (res.Error != null || res.NoModel) { TxtStatus.Text = res.Error ?? "Chưa có mô hình."; return; }
+            AttachDynamic(t, TaskAttachLinkService.ModeFind, res.Ids, "", q.ToJson(), q.SuggestName());
+        }
+
+        private void CbAttachSet_DropDownOpened(object sender, EventArgs e) => CbAttachSet.ItemsSource = SetVM.GetQuerySets();
+
+        private async void BtnAttachSet_Click(object sender, RoutedEventArgs e)
+        {
+            if (ViewModel.SelectedTask is not { } t || ReferenceEquals(t, ViewModel.ProjectSummaryTask)) return;
+            if (CbAttachSet.SelectedItem is not SetItem set) { TxtStatus.Text = "Chọn Set trước."; return; }
+            var ids = await SetVM.ResolveSetIdsAsync(set);
+            if (ids == null) { TxtStatus.Text = "Không đọc được cấu kiện của Set."; return; }
+            AttachDynamic(t, TaskAttachLinkService.ModeSet, ids, set.Id, null, set.Name ?? "");
+        }
+
+        private void AttachDynamic(GanttTask t, string kind, List<int> ids, string setId, string? queryJson, string label)
+        {
+            int n = TaskAttachLinkService.AttachDynamic(ViewModel, t, kind, ids, setId, queryJson, label);
+            TxtStatus.Text = $"\"{t.Name}\": {n} cấu kiện ({label}).";
+            ViewModel.Refresh4dNow();
+        }
+
         private void BtnDetach_Click(object sender, RoutedEventArgs e)
         {
             if (ViewModel.SelectedTask is not { } t || ReferenceEquals(t, ViewModel.ProjectSummaryTask)) return;
             TaskAttachLinkService.Clear(ViewModel, t);
             ViewModel.Refresh4dNow();
+        }
+
+        /// <summary>Build effects (anim.fx) of the tasks selected in the grid.</summary>
+        private void BtnEffects_Click(object sender, RoutedEventArgs e)
+        {
+            var tasks = SelectedTasks().Where(t => !t.IsSummary).ToList();
+            if (tasks.Count == 0) { TxtStatus.Text = "Chọn công tác trong bảng trước."; return; }
+            if (Anim4D.TaskEffectWIN.ShowFor(Window.GetWindow(this), ViewModel, tasks)) TxtStatus.Text = "Đã lưu hiệu ứng dựng của công tác.";
         }
 
         private void BtnCalendar_Click(object sender, RoutedEventArgs e)

@@ -206,7 +206,7 @@ namespace GalvoFen.Anim4D
 
         public void OnSimClock(DateTime simDate, double speedDaysPerSec, bool playing, bool force = false, TimeLinerVM vm = null)
         {
-            if (vm != null) EnsureInsertsSent(vm);
+            if (vm != null) { EnsureInsertsSent(vm); EnsureFxSent(vm); }
             // While the showcase holds any insert, the scene clock is always sent as paused,
             // whatever the schedule playback state is.
             if (AnimShowcaseController.Instance.IsHoldingAny) playing = false;

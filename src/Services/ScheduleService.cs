@@ -39,6 +39,7 @@ public sealed class ScheduleService
         try
         {
             foreach (var d in new Bim3dRepository(db).LoadAllSchedules()) _definitions.Add(d);
+            ScheduleOptsStore.Apply(db, _definitions);
         }
         catch (Exception ex) { App.WriteErrorLog("ScheduleService.Reload", ex); }
     }
@@ -64,7 +65,11 @@ public sealed class ScheduleService
         var i = IndexOf(id);
         if (i >= 0) _definitions.RemoveAt(i);
         var db = Db;
-        if (db != null) new Bim3dRepository(db).DeleteSchedule(id);
+        if (db != null)
+        {
+            new Bim3dRepository(db).DeleteSchedule(id);
+            ScheduleOptsStore.Delete(db, id);
+        }
         ProjectContext.Current?.MarkDirty();
     }
 
@@ -80,6 +85,7 @@ public sealed class ScheduleService
         var db = Db;
         if (db == null) return;
         new Bim3dRepository(db).SaveSchedule(def);
+        ScheduleOptsStore.Save(db, def);
         ProjectContext.Current?.MarkDirty();
     }
 }

@@ -177,6 +177,7 @@ namespace GalvoFen.TimeLiner
                 AnimShowcaseController.Instance.Cancel(this);
                 _lastSent4D = DateTime.MinValue;
                 Compute4dState();
+                AnimationService.Instance.OnSimClock(_simDate, _simSpeed, false, vm: this);
                 SimPaused?.Invoke();
             }
         }
@@ -292,6 +293,8 @@ namespace GalvoFen.TimeLiner
             if (hasId) _liveInstances[DefinitionId] = this;
             if (!hasId || TimeLinerService.Instance.IsPrimary(DefinitionId))
                 Bim5dIntegrationHub.Instance.SetGanttProject(Project);
+            // Scene inserts of this schedule: Gantt markers (AnimGanttMarks) and the viewer's insert list.
+            AnimationService.Instance.LoadInserts(this);
         }
 
         private void NotifyHubGanttChanged()

@@ -392,6 +392,8 @@ namespace GalvoFen.TimeLiner
                 SimDate = Project.ProjectEnd;
                 IsSimPlaying = false;
             }
+            // Scene inserts (Scale/Match/Loop) and build effects follow the same clock.
+            AnimationService.Instance.OnSimClock(SimDate, _simSpeed, IsSimPlaying, vm: this);
         }
 
         // ════════ Apply per-task appearance by lifecycle + animation director ════════
@@ -458,6 +460,7 @@ namespace GalvoFen.TimeLiner
             SimReset?.Invoke();
             SimDate = Project.ProjectStart;
             _isResetting = false;
+            AnimationService.Instance.OnSimClock(_simDate, _simSpeed, false, vm: this);
         }
 
         private void OpenAutoSchedule()

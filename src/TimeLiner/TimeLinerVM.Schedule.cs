@@ -91,8 +91,10 @@ public partial class TimeLinerVM
 
     /// <summary>
     /// Fills the 4D state at the sim date from each element's lifecycle spans and the appearance
-    /// profile of each span's task type: hidden elements go to FutureIds, coloured ones to the
-    /// active (during), completed (after) or tinted (before) lists.
+    /// profile of each span's task type: hidden elements go to FutureIds, the others are shown
+    /// (ActiveIds while a span is under way, else CompletedIds, also when a later span is still
+    /// before its phase and its look keeps the element); coloured ones go to the active (during),
+    /// completed (after) or tinted (before) lists.
     /// </summary>
     private void Fill4dStateByLifecycle(Bim4dState state, AppearanceProfileSet profiles, HashSet<string>? hiddenTaskIds)
     {
@@ -128,7 +130,7 @@ public partial class TimeLinerVM
             }
             if (hide) { state.FutureIds.Add(id); continue; }
             if (during) state.ActiveIds.Add(id);
-            else if (after) state.CompletedIds.Add(id);
+            else state.CompletedIds.Add(id);
             if (color == null) continue;
             if (during) state.ActiveElements.Add(color);
             else if (after) state.CompletedElements.Add(color);
