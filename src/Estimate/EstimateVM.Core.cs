@@ -267,7 +267,9 @@ namespace GalvoFen.Estimate
         // ── Consulting / QLDA / other costs pass ─────────────────────────────
         /// <summary>
         /// Recomputes the general cost, QLDA, consulting fees (with the BIM ceiling) and other
-        /// costs from the regulation tables, then the totals.
+        /// costs from the regulation tables on live totals, each step reading what the one before
+        /// changed; the pass repeats until the TMĐT settles, since fees on a G_TMĐT basis and
+        /// the other costs feed back into it.
         /// </summary>
         private void UpdateConsultingRates()
         {
@@ -277,12 +279,14 @@ namespace GalvoFen.Estimate
             _updatingRates = true;
             try
             {
-                using (_project.BeginBulkUpdate())
+                for (int pass = 0; pass < 12; pass++)
                 {
+                    double before = _project.TotalInvestmentCost;
                     _estimateService.UpdateAllRates(_project);
                     EstimateService.ApplyBimCeiling(_project);
+                    _project.RecomputeTotals();
+                    if (Math.Abs(_project.TotalInvestmentCost - before) < 0.5) break;
                 }
-                _project.RecomputeTotals();
                 NotifyAllTotalsChanged();
             }
             finally { _updatingRates = false; }
