@@ -161,6 +161,22 @@ namespace GalvoFen.Estimate
                     RequestSave();
                     break;
 
+                case nameof(EstimateProject.GeneralCostRate):
+                case nameof(EstimateProject.UndefinedWorkRate):
+                case nameof(EstimateProject.TempWorksRate):
+                case nameof(EstimateProject.TaxableProfitRate):
+                case nameof(EstimateProject.VatRate):
+                case nameof(EstimateProject.ProjectMgmtAutoHeavyEquipmentFactor):
+                case nameof(EstimateProject.ProjectMgmtApplyBim):
+                case nameof(EstimateProject.ProjectMgmtBimUpliftRate):
+                case nameof(EstimateProject.QuantityContingencyRate):
+                    // Rate inputs the tabs bind straight to the project: recalculate the rates and
+                    // save. The rate pass's own write of C is not an edit.
+                    if (_updatingRates) break;
+                    DebounceUpdateConsultingRates();
+                    RequestSave();
+                    break;
+
                 case nameof(EstimateProject.WorkTypeDisplayName):
                 case nameof(EstimateProject.WorkType):
                     // Đổi loại công trình → cập nhật lại tỷ lệ chi phí tư vấn.
