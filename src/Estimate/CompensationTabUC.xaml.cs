@@ -67,6 +67,15 @@ namespace GalvoFen.Estimate
             RefreshChildButtonsState();
         }
 
+        private void RequestSave() => (DataContext as EstimateVM)?.RequestSave();
+
+        private void DgItems_CellEditEnding(object sender, DataGridCellEditEndingEventArgs e)
+        {
+            // Cancelled edits do not request a save; only committed cell edits do.
+            if (e.EditAction != DataGridEditAction.Commit) return;
+            RequestSave();
+        }
+
         // G_BT: nút "+ Đầu mục X" disabled khi MÃ cha tương ứng chưa tồn tại trong project.
         // User phải bấm "Thêm 5 nhóm mẫu" trước khi có thể thêm đầu mục con.
         private void RefreshChildButtonsState()
@@ -100,6 +109,7 @@ namespace GalvoFen.Estimate
                                               Unit = "m²", Quantity = 0, UnitPrice = 0, IsParent = false, ParentCode = "", IsActive = true };
             project.CompensationItems.Add(item);
             DgItems.SelectedItem = item; DgItems.ScrollIntoView(item); DgItems.Focus();
+            RequestSave();
         }
 
         private void BtnDuplicate_Click(object sender, RoutedEventArgs e)
@@ -121,6 +131,7 @@ namespace GalvoFen.Estimate
             // end.
             InsertChildAfterGroup(project, dup, parentForChild);
             DgItems.SelectedItem = dup; DgItems.ScrollIntoView(dup);
+            RequestSave();
         }
 
         private void BtnDelete_Click(object sender, RoutedEventArgs e)
@@ -145,6 +156,7 @@ namespace GalvoFen.Estimate
                 if (BTMessage.Show($"Xóa khoản \"{victim.Name}\"?", "Xác nhận", MessageButtons.YesNo, MessageInfo.Question) != MessageResult.Yes) return;
                 project.CompensationItems.Remove(victim);
             }
+            RequestSave();
         }
 
         // ===================== OPT-IN: thêm 5 template nhóm MẸ =====================
@@ -169,6 +181,7 @@ namespace GalvoFen.Estimate
             // The CollectionChanged hook would also refresh the buttons. This call covers the case
             // where the hook has not been attached yet.
             RefreshChildButtonsState(); // G_BT: enable nút "+ ..." ngay khi user vừa thêm MÃ CHA
+            if (added > 0) RequestSave();
             if (DataContext is EstimateVM vm) vm.StatusMessage = added > 0
                 ? $"Đã thêm {added} nhóm MẸ. Bấm các nút '+ ...' bên dưới để thêm đầu mục con."
                 : $"5 nhóm MẸ chuẩn đã có sẵn - bấm các nút '+ ...' để thêm con.";
@@ -206,6 +219,7 @@ namespace GalvoFen.Estimate
             InsertChildAfterGroup(project, child, parentCode);
             DgItems.SelectedItem = child;
             DgItems.ScrollIntoView(child);
+            RequestSave();
             if (DataContext is EstimateVM vm2) vm2.StatusMessage = "Đã thêm đầu mục con " + child.Code + " - nhập khối lượng × đơn giá.";
         }
 

@@ -18,6 +18,16 @@ namespace GalvoFen.Estimate
         private EstimateProject? GetProject()
             => (DataContext as EstimateVM)?.Project;
 
+        private void RequestSave()
+            => (DataContext as EstimateVM)?.RequestSave();
+
+        private void DgItems_CellEditEnding(object sender, DataGridCellEditEndingEventArgs e)
+        {
+            // Cancelled edits do not request a save; only committed cell edits do.
+            if (e.EditAction != DataGridEditAction.Commit) return;
+            RequestSave();
+        }
+
         private void BtnAdd_Click(object sender, RoutedEventArgs e)
         {
             var project = GetProject();
@@ -38,6 +48,7 @@ namespace GalvoFen.Estimate
             project.OtherCostItems.Add(item);
             DgItems.SelectedItem = item;
             DgItems.ScrollIntoView(item);
+            RequestSave();
         }
 
         private void BtnDuplicate_Click(object sender, RoutedEventArgs e)
@@ -87,6 +98,7 @@ namespace GalvoFen.Estimate
             project.OtherCostItems.Add(copy);
             DgItems.SelectedItem = copy;
             DgItems.ScrollIntoView(copy);
+            RequestSave();
         }
 
         private void BtnDelete_Click(object sender, RoutedEventArgs e)
@@ -106,7 +118,10 @@ namespace GalvoFen.Estimate
 
             // Removal happens only on an explicit Yes; any other answer leaves the list unchanged.
             if (BTMessage.Show($"Xóa khoản \"{item.Name}\"?", "Xác nhận", MessageButtons.YesNo, MessageInfo.Question) == MessageResult.Yes)
+            {
                 project.OtherCostItems.Remove(item);
+                RequestSave();
+            }
         }
 
         private void BtnSubEstimate_Click(object sender, RoutedEventArgs e)
@@ -128,6 +143,7 @@ namespace GalvoFen.Estimate
                 Owner = Window.GetWindow(this)
             };
             dlg.ShowDialog();
+            RequestSave();
 
             // The summary is shown after the dialog closes however it was closed, reading the
             // item's current SubItems count and AmountBeforeVat.
@@ -207,6 +223,7 @@ namespace GalvoFen.Estimate
                     item.InsuranceConfigJson = System.Text.Json.JsonSerializer.Serialize(dlg.Config);
                 }
                 catch { /* serialize fail không fatal */ }
+                RequestSave();
 
                 if (vm != null)
                     vm.StatusMessage = $"Bảo hiểm công trình: {dlg.ResultRatePerMille:N3}‰ → " +
