@@ -415,9 +415,10 @@ namespace GalvoFen.Estimate
             }
             var dlg = new ExcelPriceImportDialog(ctx.PriceService, ctx.ResourceMasterService, ctx.AliasMapService)
             { Owner = this };
-            // The dialog result alone is not enough; Imported must also be true before the
-            // database is treated as changed.
-            if (dlg.ShowDialog() != true || !dlg.Imported) return;
+            // Imported, not the dialog result, tells that the database changed: closing with the
+            // window's X leaves the result unset.
+            dlg.ShowDialog();
+            if (!dlg.Imported) return;
 
             // Import đã ghi DB — cập nhật bảng trạng thái + focus tỉnh vừa nhập
             RefreshList();

@@ -893,10 +893,10 @@ namespace GalvoFen.Estimate
             {
                 Owner = this
             };
-            var ok = dialog.ShowDialog();
-            // Wards and the V-code warning are handled only when the dialog reports that data was
-            // really imported, not just when it was closed with OK.
-            if (ok == true && dialog.Imported)
+            dialog.ShowDialog();
+            // Wards and the V-code warning follow whenever the dialog really imported data, however
+            // it was closed (its Close button or the window's X).
+            if (dialog.Imported)
             {
                 // Làm mới dropdown Phường/Xã của tỉnh đang chọn trên form chi tiết — dialog vừa nạp
                 // dữ liệu mới vào DB (danh sách phường của tỉnh có thể đã đổi, hoặc vừa có tỉnh mới).
