@@ -102,20 +102,16 @@ public static class MixDesignMapper
     };
 }
 
-/// <summary>Typical dosage (fraction of cement) and water reduction of the concrete additives.</summary>
+/// <summary>
+/// Default dosage (fraction of cement) and water reduction of the concrete additives. Only a figure
+/// that a regulation or standard gives, named beside it, belongs here; none is held, so an additive
+/// takes the dosage and water reduction its mix design states (0 when it states none).
+/// </summary>
 public static class AdditiveDosageRegistry
 {
     public sealed record Spec(double DefaultDosage, double DefaultWaterReduction);
 
-    private static readonly Dictionary<(AdditiveKind, AdditiveContext), Spec> Specs = new()
-    {
-        [(AdditiveKind.WaterReducing, AdditiveContext.Normal)] = new(0.003, 0.08),
-        [(AdditiveKind.WaterReducing, AdditiveContext.Special)] = new(0.005, 0.10),
-        [(AdditiveKind.SuperPlasticizer, AdditiveContext.Normal)] = new(0.008, 0.15),
-        [(AdditiveKind.SuperPlasticizer, AdditiveContext.Special)] = new(0.012, 0.20),
-        [(AdditiveKind.Polycarboxylate, AdditiveContext.Normal)] = new(0.006, 0.25),
-        [(AdditiveKind.Polycarboxylate, AdditiveContext.Special)] = new(0.010, 0.30),
-    };
+    private static readonly Dictionary<(AdditiveKind, AdditiveContext), Spec> Specs = new();
 
     public static Spec? Get(AdditiveKind kind, AdditiveContext context) =>
         Specs.TryGetValue((kind, context), out var s) ? s : null;

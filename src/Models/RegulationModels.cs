@@ -173,6 +173,9 @@ public sealed class GeneralCostSubCase
 /// <summary>Work groups whose general cost has a labour-based special case (Bảng 3.2).</summary>
 public static class GeneralCostSubCaseRegistry
 {
+    // Source: TT 60/2025/TT-BXD, Bảng 3.2 (sửa đổi tiết 1.2.2), which applies the labour basis to
+    // duy tu sửa chữa đường bộ/đường sắt, công trình nông nghiệp thủ công and lắp đặt thiết bị
+    // công nghệ (as the TT60-2025 seed of ConstructionCostFeeService describes it).
     private static readonly Dictionary<string, string> Special = new(StringComparer.OrdinalIgnoreCase)
     {
         ["GT"] = "Duy tu sửa chữa đường bộ, đường sắt (Bảng 3.2)",

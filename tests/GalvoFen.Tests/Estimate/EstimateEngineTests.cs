@@ -141,26 +141,38 @@ public sealed class EstimateEngineTests : IDisposable
             new() { ResourceId = key, Type = type, UnitPriceExVat = key == "XM" ? 2_000 : 500 };
     }
 
+    /// <summary>Cement 300 kg, water 200 l and a superplasticizer at the given dosage and water reduction.</summary>
+    private static MixDesign Bt200(double dosage, double waterReduction) => new()
+    {
+        ShortCode = "BT200", Type = MixDesignType.Concrete, Components =
+        {
+            new() { ResourceId = "XM", Name = "Xi măng PCB40", Unit = "kg", Consumption = 300 },
+            new() { ResourceId = "NUOC", Name = "Nước", Unit = "lít", Consumption = 200, IsWaterAffectedByAdditive = true },
+            new() { ResourceId = "PG", Name = "Phụ gia", Unit = "kg", DosageMode = AdditiveDosageMode.PercentOfCement,
+                    Additive = AdditiveKind.SuperPlasticizer, DosagePercent = dosage, WaterReductionPercent = waterReduction },
+        }
+    };
+
     [Fact]
     public void Mix_design_explodes_into_cement_based_additive_and_reduced_water()
     {
-        var mix = new MixDesign
-        {
-            ShortCode = "BT200", Type = MixDesignType.Concrete, Components =
-            {
-                new() { ResourceId = "XM", Name = "Xi măng PCB40", Unit = "kg", Consumption = 300 },
-                new() { ResourceId = "NUOC", Name = "Nước", Unit = "lít", Consumption = 200, IsWaterAffectedByAdditive = true },
-                new() { ResourceId = "PG", Name = "Phụ gia", Unit = "kg", DosageMode = AdditiveDosageMode.PercentOfCement,
-                        Additive = AdditiveKind.SuperPlasticizer, DosagePercent = 0.01, WaterReductionPercent = 0.1 },
-            }
-        };
-        var rows = EstimateService.Instance.ExplodeMixDesign(mix, 0.5, DateTime.Today, new Prices());
+        var rows = EstimateService.Instance.ExplodeMixDesign(Bt200(0.01, 0.1), 0.5, DateTime.Today, new Prices());
 
         Assert.Equal(150, rows[0].Consumption, 9);             // 300 × 0.5
         Assert.Equal(90, rows[1].Consumption, 9);              // 200 × 0.5 × (1 − 0.1)
         Assert.Equal(1.5, rows[2].Consumption, 9);             // 150 kg cement × 1 %
         Assert.Equal(2_000, rows[0].UnitPriceSnapshot);
         Assert.All(rows, r => Assert.Equal("BT200", r.MixDesignCode));
+    }
+
+    [Fact]
+    public void Mix_design_additive_without_a_stated_dosage_adds_nothing_and_leaves_water_whole()
+    {
+        // No regulation gives a default dosage or water reduction, so none is made up.
+        var rows = EstimateService.Instance.ExplodeMixDesign(Bt200(0, 0), 1, DateTime.Today, new Prices());
+
+        Assert.Equal(200, rows[1].Consumption, 9);
+        Assert.Equal(0, rows[2].Consumption, 9);
     }
 
     [Fact]
