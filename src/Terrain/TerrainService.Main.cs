@@ -136,7 +136,7 @@ namespace GalvoFen.Terrain
         {
             var u = Bim3dUndoService.Instance;
             if (u.IsApplying) return;
-            if (c is ShoreUndoCmd s && (s.Before.Count == 0 || s.Same(s.Before, s.After))) return;
+            if (c is ShoreUndoCmd s && (s.Before.Count == 0 || SameSnap(s.Before, s.After))) return;
             if (c is TerrainObjUndoCmd o && SameSnap(o.Before, o.After)) return;
             u.Push(c);
         }
@@ -289,7 +289,8 @@ namespace GalvoFen.Terrain
                     if (m.TryGetProperty("convert", out var cv) && cv.ValueKind == JsonValueKind.True)
                         _ = ConvertShoreToManualAsync(id, Str(m, "hist")).ContinueWith(t => Report(t.Result),
                             TaskScheduler.FromCurrentSynchronizationContext());
-                    else
+                    // Only a message that carries "man" writes manual shoring; a state message {pit, name, state} does not.
+                    else if (m.TryGetProperty("man", out _))
                         Report(ApplyPlanShoreManual(id, Read<TerrainShoreManual>(m, "man"), Read<TerrainShoreLock>(m, "back"),
                             Str(m, "backMode"), Str(m, "hist")));
                     break;

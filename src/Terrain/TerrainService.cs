@@ -680,8 +680,6 @@ namespace GalvoFen.Terrain
         /// </summary>
         public bool NoCat { get; set; }
         public Dictionary<string, int> Stats { get; set; } = new();
-        /// <summary>Số cấu kiện bị bỏ vì lý do <paramref name="why"/> (pile | kind | above | nogeo).</summary>
-        public int Untagged(string why) => Stats.TryGetValue(why, out var n) ? n : 0;
         /// <summary>
         /// Skipped uses counts keyed by text, the same form as Stats.
         /// </summary>

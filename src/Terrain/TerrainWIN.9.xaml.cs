@@ -202,10 +202,10 @@ namespace GalvoFen.Terrain
             s.Append(", ").Append(r.Parts.Count).Append(" mảnh đáy, đáy thấp nhất Z = ")
              .Append(CoordText.F(r.Bottom, 3)).Append(" m.");
             var bits = new List<string>();
-            if (r.Untagged("pile") > 0) bits.Add(r.Untagged("pile") + " cọc, cấu kiện mảnh cắm sâu");
-            if (r.Untagged("kind") > 0) bits.Add(r.Untagged("kind") + " cấu kiện loại không lấy");
-            if (r.Untagged("above") > 0) bits.Add(r.Untagged("above") + " cấu kiện có đáy trên mặt đất");
-            if (r.Untagged("nogeo") > 0) bits.Add(r.Untagged("nogeo") + " cấu kiện không đọc được hình");
+            if (SkippedCount("pile", r) > 0) bits.Add(SkippedCount("pile", r) + " cọc, cấu kiện mảnh cắm sâu");
+            if (SkippedCount("kind", r) > 0) bits.Add(SkippedCount("kind", r) + " cấu kiện loại không lấy");
+            if (SkippedCount("above", r) > 0) bits.Add(SkippedCount("above", r) + " cấu kiện có đáy trên mặt đất");
+            if (SkippedCount("nogeo", r) > 0) bits.Add(SkippedCount("nogeo", r) + " cấu kiện không đọc được hình");
             if (bits.Count > 0) s.Append(" Bỏ ").Append(string.Join(", ", bits)).Append('.');
             if (r.NoCat) s.Append(" Không đọc được loại cấu kiện nên đã lấy tất cả (trừ cọc).");
             return s.ToString();
