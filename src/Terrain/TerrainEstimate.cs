@@ -9,8 +9,9 @@ using GalvoFen.Services;
 namespace GalvoFen.Terrain;
 
 /// <summary>
-/// Khối lượng địa hình → dòng dự toán: đào hố theo cấp đất, đắp trả, san nền (đào theo cấp, đắp),
-/// lắp dựng hệ chống, ép cừ. Khoá dòng (ghi vào QuantitySource) là "terrain|việc|id[|cấp]".
+/// Khối lượng địa hình → dòng dự toán: đào hố theo cấp đất, đắp trả (cả lấp theo đợt đào), san nền
+/// (đào theo cấp, đắp), mặt phủ, lắp dựng hệ chống, ép cừ, tường vây, tường cọc. Khoá dòng (ghi vào
+/// QuantitySource) là "terrain|việc|id[|cấp]".
 /// </summary>
 public static class TerrainEstimate
 {
@@ -80,8 +81,17 @@ public static class TerrainEstimate
                 Add(KeyPrefix + "fill|" + pv.Id, "Đắp đất", "Đắp trả hố " + pv.Name, "K" + K(bf.K), bf.Net, "m³", o.BackfillTemplate,
                     Want(("k", K(bf.K)), ("compact", K(bf.K))),
                     "Địa hình: đắp trả hố \"" + pv.Name + "\", độ chặt K" + K(bf.K), pit?.FillTaskRef, pit?.FillTaskName);
+            foreach (var st in pv.Dig?.Stages ?? new())
+            {
+                if (st.Fill is not { Net: > 0 } sf) continue;
+                var ds = pit?.Dig?.Stages.FirstOrDefault(x => x.Id == st.Id);
+                Add(KeyPrefix + "fill|" + pv.Id + "|" + st.Id, "Đắp đất", "Lấp hố " + pv.Name + " sau đợt " + st.Name, "K" + K(sf.K), sf.Net, "m³", o.BackfillTemplate,
+                    Want(("k", K(sf.K)), ("compact", K(sf.K))),
+                    "Địa hình: lấp hố \"" + pv.Name + "\" sau đợt \"" + st.Name + "\", độ chặt K" + K(sf.K), ds?.FillTaskRef, ds?.FillTaskName);
+            }
+            if (pv.Dw is { N: > 0 } dw) AddDw(pv.Id, pv.Name, dw, pit?.SheetTaskRef, pit?.SheetTaskName);
+            if (pv.Pw is { N: > 0 } pw) AddPw(pv.Id, pv.Name, pw, pit?.SheetTaskRef, pit?.SheetTaskName);
         }
-
         foreach (var gv in vol.Grades.Where(g => g.Ok))
         {
             var area = doc.Areas.FirstOrDefault(a => a.Id == gv.Id);
@@ -96,6 +106,24 @@ public static class TerrainEstimate
             Add(KeyPrefix + "gfill|" + gv.Id, "San nền", "Đắp san nền " + gv.Name, "K" + K(gv.K), gv.Fill, "m³", o.GradeFillTemplate,
                 Want(("k", K(gv.K)), ("compact", K(gv.K))),
                 "Địa hình: đắp san nền \"" + gv.Name + "\", độ chặt K" + K(gv.K), area?.TaskRef, area?.TaskName);
+        }
+
+        foreach (var wv in vol.Walls.Where(w => w.Ok))
+        {
+            var w = doc.Walls.FirstOrDefault(x => x.Id == wv.Id);
+            string name = w?.Name ?? wv.Name ?? "";
+            if (wv.Dw is { N: > 0 } dw) AddDw(wv.Id, name, dw, w?.SheetTaskRef, w?.SheetTaskName);
+            if (wv.Pw is { N: > 0 } pw) AddPw(wv.Id, name, pw, w?.SheetTaskRef, w?.SheetTaskName);
+        }
+        foreach (var cv in vol.Covers.Where(c => c.Ok))
+        {
+            var area = doc.Areas.FirstOrDefault(a => a.Id == cv.Id);
+            string kind = TerrainSoils.AreaKinds.TryGetValue(cv.Kind, out var kn) ? kn : cv.Kind;
+            bool grass = cv.Kind == "grass";
+            Add(KeyPrefix + "cover|" + cv.Id, "Mặt phủ", kind + " " + cv.Name, cv.Kind, grass ? cv.Area : cv.Volume, grass ? "m²" : "m³",
+                cv.Kind == "concrete" ? "BT_NEN_BOM" : grass ? "TRONG_CO" : "RAI_DA_SOI", Want(("kind", cv.Kind)),
+                "Địa hình: " + kind.ToLowerInvariant() + " \"" + cv.Name + "\"" + (grass ? "" : ", dày " + cv.Thick.ToString(CultureInfo.InvariantCulture) + " m"),
+                area?.TaskRef, area?.TaskName);
         }
 
         foreach (var pi in build?.Pits ?? new())
@@ -120,6 +148,33 @@ public static class TerrainEstimate
                 s.SumLen, "m", o.SheetMethod == "ep" ? "EP_CU_LARSEN" : "DONG_CU_LARSEN",
                 Want(("type", s.Type ?? ""), ("mode", o.SheetMode)),
                 "Tường chắn: \"" + name + "\", " + s.N + " cây cừ " + (s.Name ?? s.Type) + (o.SheetMode == "rent" ? ", cừ thuê" : ", cừ mua"), taskRef, taskName);
+
+        // Tường vây, cọc khoan nhồi: bê tông theo cách đổ, dung dịch giữ thành, cốt thép "kg/m³|phần D > 18".
+        void AddCast(string id, string name, string what, double v, string? taskRef, string? taskName)
+        {
+            Add(KeyPrefix + "conc|" + id, "Tường chắn", "Bê tông " + what + " " + name, o.DwConcrete, v, "m³",
+                o.DwConcrete == "tremie" ? "BT_TUONG_VAY_ONG" : "BT_TUONG_VAY_BOM", Want(("pour", o.DwConcrete)),
+                "Tường chắn: \"" + name + "\", bê tông " + what + (o.DwConcrete == "tremie" ? ", ống đổ" : ", bơm"), taskRef, taskName);
+            Add(KeyPrefix + "slurry|" + id, "Tường chắn", "Dung dịch giữ thành " + what + " " + name, o.DwSlurry, v, "m³",
+                o.DwSlurry == "polyme" ? "DUNG_DICH_POLYME" : "DUNG_DICH_BENTONITE", Want(("slurry", o.DwSlurry)),
+                "Tường chắn: \"" + name + "\", dung dịch " + o.DwSlurry, taskRef, taskName);
+            var sp = o.DwSteel.Split('|');
+            double kg = double.TryParse(sp[0], NumberStyles.Float, CultureInfo.InvariantCulture, out var k1) ? k1 : 150;
+            double big = sp.Length > 1 && double.TryParse(sp[1], NumberStyles.Float, CultureInfo.InvariantCulture, out var k2) ? Math.Clamp(k2, 0, 1) : 0.75;
+            foreach (var (dia, share) in new[] { ("gt18", big), ("le18", 1 - big) })
+                Add(KeyPrefix + "steel|" + id + "|" + dia, "Tường chắn", "Cốt thép " + what + " " + name, dia == "gt18" ? "D > 18" : "D ≤ 18",
+                    v * kg / 1000 * share, "tấn", "CT_COT_THEP_TUONG", Want(("diameter", dia)),
+                    "Tường chắn: \"" + name + "\", thép " + kg.ToString(CultureInfo.InvariantCulture) + " kg/m³", taskRef, taskName);
+        }
+        void AddDw(string id, string name, TerrainDiaphragmInfo dw, string? taskRef, string? taskName)
+            => AddCast(id, name, "tường vây", dw.V, taskRef, taskName);
+        void AddPw(string id, string name, TerrainPileWallInfo pw, string? taskRef, string? taskName)
+        {
+            if (pw.Kind == "bored") { AddCast(id, name, "cọc khoan nhồi", pw.VPile, taskRef, taskName); return; }
+            Add(KeyPrefix + "pile|" + id, "Tường chắn", (o.SheetMethod == "ep" ? "Ép cọc " : "Đóng cọc ") + name, pw.Name ?? "",
+                pw.SumLen, "m", o.SheetMethod == "ep" ? "EP_COC_LY_TAM" : "DONG_COC_LY_TAM", Want(("d", pw.D.ToString(CultureInfo.InvariantCulture))),
+                "Tường chắn: \"" + name + "\", " + pw.N + " cọc " + (pw.Name ?? pw.KindName ?? ""), taskRef, taskName);
+        }
 
         if (missing.Count > 0) warn.Add("Thiếu mẫu công tác: " + string.Join(", ", missing) + ".");
         if (lines.Any(l => l.Norm == null)) warn.Add("Có dòng chưa dựng được công tác từ mẫu (rê chuột lên dòng để xem lý do).");

@@ -156,6 +156,33 @@ public class TerrainTests
         Assert.Same(items[2], lines[3].Existing);
     }
 
+    [Fact]
+    public void Estimate_DWallFollowsOptions_StagedFillAndCoversGetLines()
+    {
+        var doc = new TerrainDoc();
+        doc.Pits.Add(new TerrainPit { Id = "p1", Name = "H1", Dig = new TerrainDig { Stages = { new TerrainDigStage { Id = "s1", FillTaskRef = "def|t4|span" } } } });
+        var vol = new TerrainVolumeResult
+        {
+            Ok = true,
+            Pits = { new() { Ok = true, Id = "p1", Name = "H1", Dw = new TerrainDiaphragmInfo { N = 4, V = 100 },
+                Dig = new TerrainDigVolume { Stages = { new() { Id = "s1", Name = "Đợt 1", Fill = new TerrainDigFill { Net = 12, K = 0.9 } } } } } },
+            Covers = { new() { Ok = true, Id = "a1", Name = "Sân", Kind = "concrete", Area = 50, Thick = 0.2, Volume = 10 } },
+        };
+        List<TerrainEstLine> Lines(string pour, List<string> warn)
+            => TerrainEstimate.Build(doc, vol, new TerrainEstOptions { DwConcrete = pour, DwSteel = "200|0.5" }, new NormTemplateService(null), warn, null);
+        var warn = new List<string>();
+        var pump = Lines("pump", warn);
+        var tremie = Lines("tremie", new List<string>());
+        Assert.Equal("BT_TUONG_VAY_BOM", pump.Single(l => l.Key == "terrain|conc|p1").TemplateId);
+        Assert.Equal("BT_TUONG_VAY_ONG", tremie.Single(l => l.Key == "terrain|conc|p1").TemplateId);
+        Assert.Equal(100, pump.Single(l => l.Key == "terrain|slurry|p1").Quantity);
+        Assert.Equal(new[] { 10.0, 10 }, pump.Where(l => l.Key.StartsWith("terrain|steel|p1|")).Select(l => l.Quantity));   // 100 m³ × 200 kg, half D > 18
+        var fill = pump.Single(l => l.Key == "terrain|fill|p1|s1");
+        Assert.Equal((12.0, "t4"), (fill.Quantity, fill.TaskId));
+        Assert.Equal(10, pump.Single(l => l.Key == "terrain|cover|a1").Quantity);
+        Assert.Contains(warn, w => w.Contains("BT_TUONG_VAY_BOM"));
+    }
+
     [Theory]
     [InlineData("100m³", 100)]
     [InlineData("m³", 1)]
