@@ -245,6 +245,7 @@ public partial class TerrainWIN : Window {
     BtnDigStepBack.ToolTip = n > 1 ? "Về bước " + (n - 1) + ": " + DigStepShort[n - 2] : null;
     BtnDigStepNext.ToolTip = n < 6 ? "Sang bước " + (n + 1) + ": " + DigStepShort[n] : null;
     ScrollDig.ScrollToTop();
+    if (n == 5) { LoadDigVolsAsync(); }
   }
 
   private void DigStep_Click(object sender, RoutedEventArgs e) {

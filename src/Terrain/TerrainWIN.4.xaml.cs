@@ -219,6 +219,7 @@ public partial class TerrainWIN : WpfWindow
         foreach (var row in _digPits)
             row.Apply(r.Pits.FirstOrDefault(p => p.Id == row.Pit.Id));
         UpdateDigInfo();
+        if (!r.ViewOnly) LoadDigVolsAsync();
         ApplyWallBuild(r);
         // Status messages only report builds this window asked for; _awaitBuild is set by Commit
         // and cleared by Status.
@@ -314,7 +315,7 @@ public partial class TerrainWIN : WpfWindow
         if (ReferenceEquals(Tabs.SelectedItem, TabVol) && _volDirty) CalcVolumesAsync();
         // Dig gates are reloaded every time the tab is opened, unlike volumes which use the dirty
         // flag.
-        if (ReferenceEquals(Tabs.SelectedItem, TabDig)) LoadDigGatesAsync();
+        if (ReferenceEquals(Tabs.SelectedItem, TabDig)) { LoadDigGatesAsync(); LoadDigVolsAsync(); }
     }
 
     private void ViewOption_Click(object sender, RoutedEventArgs e) => ApplyView();

@@ -57,6 +57,22 @@ namespace GalvoFen.Terrain
             // The returned task is not awaited, so filling finishes at once and the gate list is
             // refreshed later when the 3D view answers.
             LoadDigGatesAsync();
+            LoadDigVolsAsync();
+        }
+
+        /// <summary>
+        /// Bảng khối lượng bước 5: khối lượng từng đợt đào của hố đang chọn, theo volumes() của 3D View.
+        /// Chỉ tính khi bước 5 của tab Đào đất đang mở.
+        /// </summary>
+        private async void LoadDigVolsAsync()
+        {
+            var row = SelectedDig;
+            _digVols.Clear();
+            if (row?.Pit.Dig?.On != true || _digStep != 5 || !ReferenceEquals(Tabs.SelectedItem, TabDig)) return;
+            var res = await TerrainBridge.VolumesAsync();
+            if (_closed || !ReferenceEquals(SelectedDig, row)) return;
+            _digVols.Clear();
+            foreach (var st in res?.Pits.FirstOrDefault(p => p.Id == row.Pit.Id)?.Dig?.Stages ?? new()) _digVols.Add(st);
         }
 
         // ===== Cổng: cho CHỌN từ danh sách, không gõ toạ độ =====
