@@ -781,7 +781,7 @@ public static class LiveViewService
 
     /// <summary>Khi editor đang chia nhiều view và không ai mượn khung 3D, đưa tab 3D View lên.</summary>
     /// <summary>Mở view theo key (ô tìm kiếm của khung riêng); còn chỗ thì view mở ở khung riêng.</summary>
-    internal static void Open(string key, string name) => PlanViewService.Activate(key, name);
+    internal static void Open(string key, string name) => PlanViewService.OpenLinkTab(key, name);
 
     internal static void FocusPrimary()
     {

@@ -33,8 +33,17 @@ public static partial class PlanViewService
     public static ObservableCollection<PlanViewDef> Elevations { get; } = new();
     public static ObservableCollection<PlanViewDef> Callouts { get; } = new();
     public static ObservableCollection<PlanViewDef> Children { get; } = new();
-    /// <summary>Danh mục tờ; thay cả danh sách khi trang báo danh mục mới.</summary>
-    public static List<PlanViewDef> Sheets { get; private set; } = new();
+    /// <summary>Danh mục tờ: một danh sách, thay nội dung tại chỗ khi trang báo danh mục mới rồi báo cây dựng lại.</summary>
+    public static List<PlanViewDef> Sheets
+    {
+        get => _sheets;
+        private set
+        {
+            if (!ReferenceEquals(value, _sheets)) { _sheets.Clear(); _sheets.AddRange(value); }
+            try { ViewsRebuilt?.Invoke(); } catch { }
+        }
+    }
+    private static readonly List<PlanViewDef> _sheets = new();
 
     private static string _plansSig = "\u0001", _sheetsSig = "\u0001", _sectionsSig = "\u0001", _elevSig = "\u0001";
     private static string _calloutsSig = "\u0001", _childrenSig = "\u0001", _sheetRefsSig = "\u0001";
@@ -212,9 +221,6 @@ public static partial class PlanViewService
             if (!(old.TryGetValue(k, out var a) && m.TryGetValue(k, out var b) && a == b)) RetitleTab(k);
     }
 
-    /// <summary>Báo cây view dựng lại (loại sử dụng của view vừa đổi).</summary>
-    internal static void RebuildViews() => ApplySheetRefs();
-
     /// <summary>Số tờ đặt view đổi: gán lại SheetRef cho view và báo cây (cả bảng thống kê view) dựng lại.</summary>
     private static void RefreshSchedTabs() => ApplySheetRefs();
 
@@ -256,7 +262,7 @@ public static partial class PlanViewService
     private static Task CaptureLeavingAsync() => _holder == null ? Task.CompletedTask : CaptureThumbAsync();
 
     /// <summary>Mở view tìm thấy từ ô tìm kiếm của trang: tờ theo danh mục tờ, còn lại tra cây view.</summary>
-    private static async void OpenLinkTab(string key, string name)
+    internal static async void OpenLinkTab(string key, string name)
     {
         try
         {
