@@ -608,14 +608,25 @@ public partial class PlanViewTabUC : UserControl, IEditorTabHeaderProvider, ILiv
     private static ElementEdit.Result StartRedrawSketch(string tplId, IReadOnlyList<string> ids)
     {
         if (ids.Count != 1) return ElementEdit.Result.Fail("Chọn đúng 1 cấu kiện vẽ phác.");
-        _ = ElementView.Instance.StartRedoAsync();
-        return ElementEdit.Result.None();
+        return PageStart(ElementView.Instance.StartRedoAsync());
     }
 
     private static ElementEdit.Result StartSketchVoid(string tplId, IReadOnlyList<string> ids)
     {
         if (ids.Count != 1) return ElementEdit.Result.Fail("Chọn đúng 1 cấu kiện vẽ phác.");
-        _ = ElementView.Instance.StartHoleAsync();
+        return PageStart(ElementView.Instance.StartHoleAsync());
+    }
+
+    /// <summary>Lời từ chối của trang 3D: có ngay thì lệnh hỏng; đến sau thì thay lời hướng dẫn vẽ trên tab
+    /// của khung đang giữ lựa chọn (hoặc tab đang mượn 3D View).</summary>
+    private static ElementEdit.Result PageStart(Task<string?> start)
+    {
+        if (start.IsCompleted) return start.IsCompletedSuccessfully && start.Result is { } err ? ElementEdit.Result.Fail(err) : ElementEdit.Result.None();
+        var tab = ElementView.Instance.SelectionSource?.Tab as PlanViewTabUC ?? PlanViewService.Holder;
+        _ = start.ContinueWith(t =>
+        {
+            if (t.IsCompletedSuccessfully && t.Result is { } err && tab is { IsClosed: false }) tab.Send("info", err, false);
+        }, TaskScheduler.FromCurrentSynchronizationContext());
         return ElementEdit.Result.None();
     }
 

@@ -17,6 +17,8 @@ public sealed class VgRow
     public string Name { get; private init; } = "";
     public string N { get; private init; } = "";
     public string On { get; private init; } = "";
+    /// <summary>Ô đánh dấu của dòng: "on" bật, "off" tắt, "part" (bật một phần) lưng chừng.</summary>
+    public bool? Checked => On == "on" ? true : On == "off" ? false : null;
     public bool IsGroup { get; private init; }
     public string GKey { get; private init; } = "";
     /// <summary>Khi bảng không bật hết, dòng hiện xám.</summary>

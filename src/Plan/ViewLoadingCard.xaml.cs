@@ -7,9 +7,10 @@ public partial class ViewLoadingCard : UserControl
 {
     public ViewLoadingCard() => InitializeComponent();
 
-    public void Set(string title, string step, double? frac = null)
+    /// <summary>Tên khung null: giữ tên đang hiện (tiến trình chỉ đổi bước).</summary>
+    public void Set(string? title, string step, double? frac = null)
     {
-        TxtTitle.Text = title;
+        if (title != null) TxtTitle.Text = title;
         TxtStep.Text = step;
         Bar.IsIndeterminate = frac == null;
         if (frac is double f) Bar.Value = Math.Clamp(f, 0, 1);
