@@ -10,6 +10,7 @@ namespace GalvoFen.Find
     /// <summary>Cách ghép điều kiện / nhóm điều kiện.</summary>
     public enum FindLogic { And, Or }
 
-    /// <summary>Phạm vi tìm: mọi mô hình, một mô hình, hay trong lựa chọn hiện tại.</summary>
-    public enum FindScopeKind { AllModels, Model, Ids }
+    /// <summary>Phạm vi tìm: mọi mô hình, một mô hình, hay trong lựa chọn hiện tại. All và AllModels là
+    /// một giá trị dưới hai tên (bộ tìm kiếm đã lưu có thể ghi tên nào cũng được).</summary>
+    public enum FindScopeKind { AllModels, Model, Ids, All = AllModels }
 }

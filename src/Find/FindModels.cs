@@ -88,7 +88,7 @@ namespace GalvoFen.Find
         /// <summary>Bỏ dấu khi so sánh (Nhôm ≈ Nhom).</summary>
         public bool IgnoreDiacritics { get; set; } = true;
 
-        public FindScopeKind Scope { get; set; } = FindScopeKind.AllModels;
+        public FindScopeKind Scope { get; set; } = FindScopeKind.All;
         public string? ScopeModelId { get; set; }
         public string? ScopeLabel { get; set; }
         public List<int>? ScopeIds { get; set; }

@@ -37,6 +37,7 @@ public class FindQueryTests
         Assert.Single(q.Conditions);
         Assert.Empty(q.ActiveConditions);          // Contains without a value is not complete
         Assert.Equal(FindScopeKind.AllModels, q.Scope);
+        Assert.Equal(FindScopeKind.AllModels, FindQuery.FromJson("{\"scope\":\"All\"}")!.Scope);   // a saved search's older scope name
     }
 
     [Fact]
