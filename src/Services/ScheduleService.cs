@@ -5,14 +5,16 @@ namespace GalvoFen.Services;
 
 /// <summary>
 /// The quantity schedules of the open project, kept in memory as the browser lists them and
-/// stored in data.db through Bim3dRepository. The list reloads when the project database changes.
+/// stored in data.db through Bim3dRepository. The list reloads when the project changes, not when a
+/// save reopens its database, so open schedule tabs keep the instances they edit.
 /// </summary>
 public sealed class ScheduleService
 {
     public static ScheduleService Instance { get; } = new();
 
     private readonly ObservableCollection<QuantityScheduleDefinition> _definitions = new();
-    private EstimateDbContext? _loadedFrom;
+    private ProjectContext? _loadedFor;
+    private bool _loadedWithDb;
 
     private ScheduleService() { }
 
@@ -24,7 +26,7 @@ public sealed class ScheduleService
     {
         get
         {
-            if (!ReferenceEquals(_loadedFrom, Db)) Reload();
+            if (!ReferenceEquals(_loadedFor, ProjectContext.Current) || (!_loadedWithDb && Db != null)) Reload();
             return _definitions;
         }
     }
@@ -33,7 +35,8 @@ public sealed class ScheduleService
     public void Reload()
     {
         var db = Db;
-        _loadedFrom = db;
+        _loadedFor = ProjectContext.Current;
+        _loadedWithDb = db != null;
         _definitions.Clear();
         if (db == null) return;
         try
