@@ -1127,6 +1127,19 @@ namespace GalvoFen.Estimate
             }
             catch { /* fall back to EstimateService defaults */ }
 
+            // The price, resource, alias and norm services of EstimateContext still stand on the
+            // disposed master DB: reopen the context on its project, as a save does.
+            try
+            {
+                var estimateCtx = EstimateContext.Instance;
+                if (estimateCtx.ProjectContext is { } project)
+                {
+                    estimateCtx.Dispose();
+                    estimateCtx.Initialize(project);
+                }
+            }
+            catch (Exception ex) { App.WriteErrorLog("ProjectManagerDialog.ResetMasterDb/EstimateContext", ex); }
+
             // Trình bày report chi tiết kiểu "Finish install"
             var dlg = new SeedImportResultDialog(report, wipedTables) { Owner = this };
             dlg.ShowDialog();
