@@ -108,6 +108,7 @@ namespace GalvoFen
 
             // 3) Start-up work that nothing else starts.
             WebView2Warmup.Start();
+            InbSystemContent.SyncInBackground();
             _ = UpdateService.CheckForUpdatesInBackgroundAsync();
             try { ProjectContext.CleanupStaleWorkingFolders(); }
             catch (Exception ex) { WriteErrorLog("App.CleanupStaleWorkingFolders", ex); }
@@ -143,6 +144,14 @@ namespace GalvoFen
             // 6) Machine check in the background; its toast appears when done.
             if (!HardwareCheckService.Instance.Current.Benchmarked)
                 _ = RunHardwareCheckAsync();
+        }
+
+        /// <summary>Closes the open project, so a temporary working folder is deleted at exit.</summary>
+        protected override void OnExit(ExitEventArgs e)
+        {
+            try { ProjectFileService.Instance.CloseCurrentProject(); }
+            catch (Exception ex) { WriteErrorLog("App.OnExit", ex); }
+            base.OnExit(e);
         }
 
         static async Task RunHardwareCheckAsync()

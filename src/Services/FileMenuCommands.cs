@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Windows;
 using System.Windows.Input;
+using System.Windows.Threading;
 using GalvoFen.Commands;
 
 namespace GalvoFen.Services
@@ -98,7 +99,16 @@ namespace GalvoFen.Services
             var name = string.IsNullOrEmpty(ctx.SourceInbPath) ? "Dự án chưa đặt tên" : Path.GetFileNameWithoutExtension(ctx.SourceInbPath);
             var r = BTMessage.Show(Owner, "Lưu thay đổi của \"" + name + "\" trước khi đóng?", "GalvoFen",
                 MessageButtons.YesNoCancel, MessageInfo.Question);
-            if (r == MessageResult.Yes) return Save();
+            if (r == MessageResult.Yes)
+            {
+                // As the Save command does, the 3D view is captured first; the callers of the prompt
+                // go on synchronously, so the dispatcher runs here until the capture is done.
+                var frame = new DispatcherFrame();
+                ProjectFileService.Instance.PrepareThumbnailAsync()
+                    .ContinueWith(_ => frame.Continue = false, TaskScheduler.Default);
+                Dispatcher.PushFrame(frame);
+                return Save();
+            }
             return r == MessageResult.No;
         }
 
