@@ -329,7 +329,7 @@ namespace GalvoFen.Services
             if (project != null)
             {
                 thdr.ProjectName = project.Name;
-                thdr.ProjectDescription = project.Description;
+                thdr.ProjectDescription = project.Description ?? "";
                 thdr.ProjectStart = project.ProjectStart;
                 thdr.ProjectEnd = project.ProjectEnd;
                 thdr.WorkWeekStartDow = (int)project.WorkWeekStart;
@@ -374,7 +374,7 @@ namespace GalvoFen.Services
                 return; // def 레이블만 갱신 모드
 
             existingHeader.ProjectName = project.Name;
-            existingHeader.ProjectDescription = project.Description;
+            existingHeader.ProjectDescription = project.Description ?? "";
             existingHeader.ProjectStart = project.ProjectStart;
             existingHeader.ProjectEnd = project.ProjectEnd;
             existingHeader.WorkWeekStartDow = (int)project.WorkWeekStart;

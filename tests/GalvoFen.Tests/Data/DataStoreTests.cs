@@ -104,4 +104,18 @@ public class DataStoreTests
         }
         finally { SqliteConnection.ClearAllPools(); Directory.Delete(dir, true); }
     }
+
+    [Fact]
+    public void Old_timeliner_json_without_a_description_is_stored()
+    {
+        var dir = Directory.CreateTempSubdirectory("b4dold_").FullName;
+        try
+        {
+            var def = new TimeLinerDefinition { Id = "old", Name = "Tiến độ dự án", ProjectJson = "{\"tasks\":[]}" };
+            using var db = EstimateDbContext.CreateNewProjectFile(Path.Combine(dir, "data.db"));
+            new Bim4dRepository(db).SaveDefinition(def);   // the migrator's save
+            Assert.Equal("", db.Bim4dTimeLiners.Single().ProjectDescription);
+        }
+        finally { SqliteConnection.ClearAllPools(); Directory.Delete(dir, true); }
+    }
 }
