@@ -133,8 +133,6 @@ namespace GalvoFen
             return ProjectBrowserLogic.AcceptLinkChild(Q, model, owner, child);
         }
 
-        public void RequestNewSchedule() => NewScheduleRequested?.Invoke();
-
         /// <summary>Subscribes (once) to the services whose records the tree shows.</summary>
         public void EnsureHooked()
         {

@@ -11,11 +11,8 @@ public static class NotificationCenterService
     public static event Action NotificationChanged;
 
     public static bool HasAppUpdate { get; private set; }
-    /// <summary>Version of the downloaded update, when HasAppUpdate.</summary>
-    public static string AppUpdateVersion { get; private set; } = "";
 
     public static int PriceUpdateCount { get; private set; }
-    public static string PriceUpdateSummary { get; private set; } = "";
 
     public static bool HasNotification => HasAppUpdate || PriceUpdateCount > 0;
 
@@ -28,7 +25,6 @@ public static class NotificationCenterService
         {
             UpdateReadyToast.ShowFor(mgr, info);
             HasAppUpdate = true;
-            AppUpdateVersion = info?.TargetFullRelease?.Version?.ToString() ?? "";
             NotificationChanged?.Invoke();
         };
     }
@@ -36,10 +32,8 @@ public static class NotificationCenterService
     public static void SetPriceUpdates(int count, string summary)
     {
         count = Math.Max(0, count);
-        summary ??= "";
-        if (count == PriceUpdateCount && summary == PriceUpdateSummary) return;
+        if (count == PriceUpdateCount) return;
         PriceUpdateCount = count;
-        PriceUpdateSummary = summary;
         NotificationChanged?.Invoke();
     }
 }

@@ -200,8 +200,6 @@ namespace QuestPDF.Fluent
     {
         readonly Picture node;
         internal ImageDescriptor(Picture p) => node = p;
-        public ImageDescriptor FitWidth() { node.Fit = Fit.Width; return this; }
-        public ImageDescriptor FitHeight() { node.Fit = Fit.Height; return this; }
         public ImageDescriptor FitArea() { node.Fit = Fit.Area; return this; }
     }
 

@@ -304,7 +304,7 @@ namespace QuestPDF.Elements
         }
     }
 
-    internal enum Fit { Width, Area, Height }
+    internal enum Fit { Width, Area }
 
     /// <summary>A raster image (Png, Jpeg) or an SVG drawing, scaled to its box keeping its aspect.</summary>
     internal sealed class Picture : Node
@@ -320,7 +320,6 @@ namespace QuestPDF.Elements
             var k = Fit switch
             {
                 Fit.Area => Math.Min(w / iw, (h >= Inf ? float.MaxValue : h) / ih),
-                Fit.Height => h / ih,
                 _ => w / iw,
             };
             return (iw * k, ih * k);

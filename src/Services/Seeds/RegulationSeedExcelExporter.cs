@@ -122,42 +122,6 @@ namespace GalvoFen.Services.Seeds
             wb.SaveAs(outputPath);
         }
 
-        /// <summary>
-        /// General cost (chi phí chung) of one regulation: one sheet per lookup basis, named by the
-        /// basis ("TotalDirect", "LaborCost") as the reader parses it; a basis without rows gets
-        /// the empty frame, so the workbook always carries both.
-        /// </summary>
-        public void ExportConstruction(string regulationCode, string outputPath)
-        {
-            var reg = _db.GeneralCostRegulations.FirstOrDefault(r => r.Code == regulationCode)
-                ?? throw new InvalidOperationException($"Không tìm thấy GeneralCostRegulation '{regulationCode}'.");
-            var tables = _db.GeneralCostRateTables.Where(t => t.RegulationCode == regulationCode).ToList();
-
-            using var wb = new XLWorkbook();
-            WriteMetaSheet(wb, reg.Code, reg.DisplayName, reg.EffectiveDate, reg.SortOrder, reg.IsActive, reg.Notes);
-            foreach (GeneralCostBasis basis in Enum.GetValues(typeof(GeneralCostBasis)))
-            {
-                var sheetName = basis.ToDbString();
-                var rows = tables.Where(t => string.Equals(t.Basis, sheetName, StringComparison.OrdinalIgnoreCase)).ToList();
-                var title = $"Chi phí chung (G_XD) - cơ sở {sheetName} - {reg.DisplayName}";
-                if (rows.Count == 0)
-                {
-                    WriteEmptyMatrixSheet(wb, sheetName, title, $"{reg.Code} ({sheetName})");
-                    continue;
-                }
-                WriteMatrixSheet(wb, sheetName, title,
-                    rows.Select(c => new RowForExport
-                    {
-                        WorkType = c.WorkTypeKey,
-                        InterpolationMode = c.InterpolationMode,
-                        SourceDocument = c.SourceDocument,
-                        Brackets = c.GetBrackets().Select(b => (b.Threshold, b.Rate)).ToList()
-                    }).ToList());
-            }
-            WriteGuideSheet(wb, $"Ma trận Chi phí chung (G_XD) - {reg.DisplayName}");
-            wb.SaveAs(outputPath);
-        }
-
         // ── Sheet writers ────────────────────────────────────────────────
 
         private static void WriteMetaSheet(IXLWorkbook wb,

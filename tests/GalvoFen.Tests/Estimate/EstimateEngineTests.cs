@@ -317,30 +317,6 @@ public sealed class EstimateEngineTests : IDisposable
     }
 
     [Fact]
-    public void Exported_general_cost_seed_keeps_each_basis_on_its_own_sheet()
-    {
-        var src = Master("src.db");
-        var svc = new ConstructionCostFeeService(src);
-        svc.UpsertRegulation(new GeneralCostRegulation { Code = "TEST-GC", DisplayName = "Chi phí chung (thử)", IsActive = true, SortOrder = 3 });
-        var t = new GeneralCostRateTable { RegulationCode = "TEST-GC", WorkTypeKey = "DD", Basis = GeneralCostBasis.LaborCost.ToDbString(), InterpolationMode = "StepDown" };
-        t.SetBrackets(new[] { new ConsultingRateBracket { Threshold = 1e9, Rate = 0.6 }, new ConsultingRateBracket { Threshold = 1e10, Rate = 0.55 } });
-        svc.UpsertRateTable(t);
-        var seeds = Directory.CreateDirectory(Path.Combine(_dir, "Seeds")).FullName;
-        new RegulationSeedExcelExporter(src).ExportConstruction("TEST-GC", Path.Combine(seeds, "TEST-GC_Construction.xlsx"));
-
-        var dst = Master("dst.db");
-        var report = new RegulationSeedImporter(dst).ImportAllFromDirectory(seeds);
-
-        Assert.Equal(0, report.TotalFilesFailed);
-        Assert.Equal(1, report.TotalCellsImported);                  // the empty TotalDirect frame adds nothing
-        var back = new ConstructionCostFeeService(dst).GetRateTables("TEST-GC", GeneralCostBasis.LaborCost).Single();
-        Assert.Equal("DD", back.WorkTypeKey);
-        Assert.Equal("StepDown", back.InterpolationMode);
-        Assert.Equal(new[] { 0.6, 0.55 }, back.GetBrackets().Select(b => b.Rate));
-        Assert.Empty(new ConstructionCostFeeService(dst).GetRateTables("TEST-GC", GeneralCostBasis.TotalDirect));
-    }
-
-    [Fact]
     public void Shipped_seed_workbooks_import_without_failures()
     {
         // Next to the test assembly when copied with the program's output, else in the source tree.
