@@ -268,6 +268,7 @@ namespace GalvoFen
                 case "modelReloaded":
                 case "modelUnloadFailed":
                 case "modelReloadFailed":
+                case "modelLoadFailed":
                 {
                     var modelId2 = ReadString(msg, "modelId") ?? "";
                     var requestId = ReadString(msg, "requestId");
@@ -279,11 +280,12 @@ namespace GalvoFen
                     var ok3 = type == "modelUnloaded" || type == "modelReloaded";
                     if (total3 >= 0)
                     {
-                        // Both failure types, unload included, show "Reload lỗi".
+                        // A failed load names its file; the other failures, unload included, show "Reload lỗi".
                         var statMsg = type switch
                         {
                             "modelUnloaded" => "đã gỡ: " + IfcStorageService.GetModelDisplayName(modelId2),
                             "modelReloaded" => "vừa Reload: " + (ReadString(msg, "fileName") ?? modelId2),
+                            "modelLoadFailed" => "không tải được: " + (ReadString(msg, "fileName") ?? modelId2),
                             _ => "Reload lỗi"
                         };
                         _editorPanel?.ViewerPanel?.NotifyModelsChanged(total3, totalCount3, statMsg);

@@ -2,7 +2,8 @@
 // Usage: node ifc2frag.mjs <model.ifc|.ifczip> <out.frag>
 // Reads the IFC (STEP text) and writes <out>.psets.json (property and quantity sets per element, the
 // layout PsetsDataService reads) and <out>.frag, which here is JSON listing the elements
-// ({format, schema, source, elements:[{id, guid, type, name}]}) since the stand-in viewer draws nothing.
+// ({format, schema, source, elements:[{id, guid, type, name, storey}]}) since the stand-in viewer draws
+// nothing; storey is the name of the IfcBuildingStorey the element sits in ("" for none).
 // Progress on stdout: "[n/4] step", "done/total (...)", "Progress: N%". Errors on stderr, exit code 1.
 import fs from 'node:fs';
 import path from 'node:path';
@@ -108,6 +109,19 @@ rels.forEach(([id], n) => {
 });
 
 console.log('[3/4] Dựng hình học 3D (.frag)');
+// element -> the spatial structure it is contained in, or the whole it is a part of (IfcRelAggregates)
+const within = new Map();
+for (const [id, e] of ents) {
+  const [from, to] = e.type === 'IFCRELCONTAINEDINSPATIALSTRUCTURE' ? [5, 4] : e.type === 'IFCRELAGGREGATES' ? [4, 5] : [];
+  if (from === undefined) continue;
+  const a = args(id);
+  for (const r of a[to] || []) if (r && r.ref && a[from] && a[from].ref) within.set(r.ref, a[from].ref);
+}
+const storeyOf = id => {
+  for (let up = within.get(id), n = 0; up && n < 32; up = within.get(up), n++)
+    if (ents.get(up)?.type === 'IFCBUILDINGSTOREY') return plain(args(up)[2]);
+  return '';
+};
 const elements = [];
 const all = [...ents.keys()];
 all.forEach((id, n) => {
@@ -115,7 +129,7 @@ all.forEach((id, n) => {
   if (!/^IFC/.test(e.type) || e.type.startsWith('IFCREL') || !/^\s*'[0-9A-Za-z_$]{22}'/.test(e.raw)) return;
   const a = args(id);
   if (a.length < 7 || !(a[5] && a[5].ref)) return;   // products: they have an object placement
-  elements.push({ id, guid: plain(a[0]), type: e.type, name: plain(a[2]) });
+  elements.push({ id, guid: plain(a[0]), type: e.type, name: plain(a[2]), storey: String(storeyOf(id)) });
   if (n % 5000 === 0) console.log(`Progress: ${Math.round(100 * n / all.length)}%`);
 });
 console.log('Progress: 100%');
