@@ -120,7 +120,7 @@ internal static class EvnovikStore
             db.Database.ExecuteSqlRaw($"INSERT INTO {Table} (Id, Name, Tpl, Rev, Json, Preview, SrcPath, LoadedAt) VALUES ({{0}}, {{1}}, {{2}}, {{3}}, {{4}}, {{5}}, {{6}}, {{7}}) " +
                 "ON CONFLICT(Id) DO UPDATE SET Name = excluded.Name, Tpl = excluded.Tpl, Rev = excluded.Rev, Json = excluded.Json, " +
                 "Preview = excluded.Preview, SrcPath = excluded.SrcPath, LoadedAt = excluded.LoadedAt",
-                r.Id, r.Name, r.Tpl, r.Rev, r.Json, (object?)r.Preview ?? System.DBNull.Value, r.SrcPath, r.LoadedAt);
+                r.Id, r.Name, r.Tpl, r.Rev, r.Json, r.Preview, r.SrcPath, r.LoadedAt);
             n++;
         }
         foreach (var b in before.Where(b => !after.Any(a => a.Id == b.Id)))
