@@ -36,7 +36,7 @@ public static partial class ElementEdit
         int newEdge = MaxEdgeId(ids) + 1;
         var Rs = new RoofEdge { Defines = false, Overhang = 0.0 };
         List<SplitEdge> B1, B2;
-        var p = line.P;
+        var p = line.Q;
         // Re-entrant case where the split line lands on a vertex h: each piece is the chord
         // between vx and h, closed by a new edge carrying id newEdge with Defines false and zero
         // overhang, so the cut does not become an eave.
@@ -82,7 +82,7 @@ public static partial class ElementEdit
         docN.Set(self); docN.Set(other);
         // Elements that are not roofs and attach their top to the old roof now also attach to the
         // new roof, so walls under either half stay attached.
-        foreach (var a in docN.All.Where(x => x.Fam != "roof" && x.AttTop.Contains(e.Id)).ToList())
+        foreach (var a in docN.All.Where(x => x.Fam != "roof" && x.IsAttached && x.AttTop.Contains(e.Id)).ToList())
             docN.Set(a with { AttTop = BimElement.PackAtt(a.AttTop.Concat(new[] { nid }), a.Id) });
         var rc = CommitStep(doc, docN, "Chia " + word + " tại góc lõm");
         if (rc != null) return Result.Fail(rc);
