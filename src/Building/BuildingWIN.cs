@@ -242,7 +242,7 @@ namespace GalvoFen.Building
                 menu.Items.Add(Item("Đặt theo nhịp trục...", () => Report(ElementGridPlaceWIN.ShowFor(this, tid0)), canAt,
                     canAt ? "Đặt 1 " + t.Word + " ở mỗi nhịp giữa 2 giao trục liền nhau trên các trục chọn" : "Cần thư viện " + t.Word + ", ít nhất 2 trục và 1 tầng"));
             }
-            else
+            else if (t.Placement != "hosted")
             {
                 menu.Items.Add(Item("Đặt tại giao trục...", () => Report(ElementGridPlaceWIN.ShowFor(this, tid0)), canAt,
                     canAt ? "Đặt " + t.Word + " tại mọi giao của các trục chọn" + (segs ? ", từ tầng chân tới tầng đỉnh (chia theo tầng được)" : "") : "Cần thư viện " + t.Word + ", ít nhất 2 trục và " + (segs ? "2 tầng" : "1 tầng")));
