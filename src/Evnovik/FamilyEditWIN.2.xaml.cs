@@ -386,7 +386,7 @@ public partial class FamilyEditWIN
             p, p.Id, PlaneNote(p),
             p.Axis, WithValue(_doc.PlaneAxes(), p.Axis),
             p.Ref, p.Template ? new List<string>() : DataDatabase.FamilyRefs.ToList(),
-            pos != null && pos.TryGetValue(p.Id, out var at) ? FamilyEditDoc.Num(at * k) : "",
+            pos != null && pos.TryGetValue(p.Id, out var at) ? FamilyEditDoc.Num(at / k) : "",
             CommitPlane)).ToList();
         GridPlanes.ItemsSource = planeRows;
         GridPlanes.SelectedItem = planeRows.FirstOrDefault(x => x.Id == _selPlane);
@@ -394,7 +394,7 @@ public partial class FamilyEditWIN
 
         var dims = _doc.Dims;
         var dimRows = dims.Select(d => new FamilyEditDimRow(d, d.Id,
-            d.IsEq ? FamilyEditDoc.Num(_doc.Measure(d.From, d.To, d.Axis) * k)
+            d.IsEq ? FamilyEditDoc.Num(_doc.Measure(d.From, d.To, d.Axis) / k)
                 + "  ← " + string.Join(" → ", d.Eq) : d.Label,
             d.Axis, FamilyEditView.AxisIndex(d.Axis), d.From, d.To,
             d.IsEq ? FamilyEditDoc.Num(d.Ref) : d.Value,
