@@ -294,7 +294,6 @@ public static partial class ElementEdit
         var sel = r.Grids?.ToHashSet(StringComparer.Ordinal);
         var cs = Crossings(b).Where(c => sel == null || (sel.Contains(c.A) && sel.Contains(c.B))).ToList();
         if (cs.Count == 0) return Result.Fail("Các trục chọn không cắt nhau.");
-        if (cs.Count * segs.Count > 20000) return Result.Fail("Quá nhiều " + word + " (" + N(cs.Count * segs.Count) + ") trong 1 lần đặt.");
         var doc = ElementService.Instance.Doc; var work = doc.Clone();
         var ids = new List<string>(); int skipped = 0;
         foreach (var c in cs)
@@ -311,13 +310,13 @@ public static partial class ElementEdit
     }
 
     /// Đặt loại vào tầng thấp nhất tại gốc toạ độ dự án (mặt bằng đang mở sẽ cho kéo đến chỗ cần).
-    public static Result PlaceOnLevel(string fam, string type)
+    public static async Task<Result> PlaceOnLevel(string fam, string type)
     {
         var f = EvnovikLibrary.Instance.Get(fam);
         if (f == null) return Result.Fail("Không còn thư viện này trong dự án.");
         var lv = BuildingService.Instance.Doc.Levels.OrderBy(l => l.Elev).FirstOrDefault();
         if (lv == null) return Result.Fail("Dự án chưa có tầng: thêm tầng ở Quản lý công trình.");
-        _ = ElementView.Instance.StartPlaceAsync(fam, type);
+        if (await ElementView.Instance.StartPlaceAsync(fam, type, lv.Id) is { } no) return Result.Fail(no);
         return Result.None("Đặt " + WordOf(fam) + " trên " + lv.Name + ": bấm vào mặt bằng hoặc 3D View.");
     }
 
@@ -412,7 +411,7 @@ public static partial class ElementEdit
         return err != null ? Result.Fail(err) : new Result { Done = true, Ids = done };
     }
 
-    /// Xoá cấu kiện (cùng cấu kiện đặt trên chúng, và bỏ khỏi Gắn đỉnh còn lại).
+    /// Xoá cấu kiện (cùng cấu kiện đặt trên chúng, và bỏ khỏi Gắn đỉnh và nối giao còn lại).
     public static Result Delete(IEnumerable<string> ids)
     {
         EnsureHooked();
@@ -422,6 +421,7 @@ public static partial class ElementEdit
         if (gone.Count == 0) return Result.None();
         foreach (var id in gone) work.Remove(id);
         DropAttachTo(work, gone);
+        DropJoinsTo(work, gone);
         var err = CommitStep(doc, work, "Xoá " + N(gone.Count) + " cấu kiện");
         return err != null ? Result.Fail(err) : new Result { Done = true, Ids = gone.ToList(), Report = "Đã xoá " + N(gone.Count) + " cấu kiện. Ctrl+Z để hoàn tác." };
     }

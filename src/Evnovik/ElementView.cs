@@ -154,11 +154,11 @@ public sealed class ElementView
     // ---------------------------------------------------------------- lệnh gửi trang
 
     /// Bắt đầu đặt loại <paramref name="typeId"/> của thư viện: trang vẽ, xong gửi "elementEdit". null = đã vào chế độ đặt.
-    public async Task<string?> StartPlaceAsync(string familyId, string typeId)
+    public async Task<string?> StartPlaceAsync(string familyId, string typeId, string? levelId = null)
     {
         var f = EvnovikLibrary.Instance.Get(familyId);
         if (f == null) return "Không còn thư viện này trong dự án.";
-        var err = Err(Parse(await Eval(null, "startPlace(" + Js(new { fam = familyId, type = typeId, tpl = f.Row.Tpl, placement = f.Template?.Placement ?? "point" }) + ")")));
+        var err = Err(Parse(await Eval(null, "startPlace(" + Js(new { fam = familyId, type = typeId, tpl = f.Row.Tpl, placement = f.Template?.Placement ?? "point", @base = levelId }) + ")")));
         Placing = err == null;
         if (Placing) EvnovikUi.FocusViewer();
         return err;

@@ -149,7 +149,7 @@ public partial class PlanViewTabUC : UserControl, IEditorTabHeaderProvider, ILiv
 				var tid = td.Id;
 				// The ids are copied into locals before the lambda so each leaf places its own
 				// family and type when clicked later, not the last values seen by the loop.
-				return new CreateSub(td.Name, null, () => BldRun(uc, () => { var r = ElementEdit.PlaceOnLevel(fid, tid); return r.Error ?? r.Report; }));
+				return new CreateSub(td.Name, null, async () => { var r = await ElementEdit.PlaceOnLevel(fid, tid); return await BldRun(uc, () => r.Error ?? r.Report); });
 			}).ToList();
 			if (typeSubs.Count == 0)
 				typeSubs.Add(new CreateSub("Thư viện chưa có loại nào"));
