@@ -158,7 +158,7 @@ public static class EvnovikTemplates
                 RoofSlopeParam = "roofSlope", RoofOverParam = "roofOver", CategoryName = "Mái", CategoryKey = "roof", RibbonGroup = "Kiến trúc", Group = "Kiến trúc công trình", RibbonOrder = 70,
                 RibbonIcon = "M1,12 L8,3 L15,12 Z", NameCode = "MA", MarkPrefix = "MA", EstimateKind = "floor", InstanceBuiltins = Sketch, EstBuiltins = Concrete, Symbols = Cut },
         new() { Id = "door", Name = "Cửa đi", Word = "cửa đi", Placement = "hosted", Json = PointPlanes, HostParam = "t", CategoryName = "Cửa đi", CategoryKey = "door",
-                RibbonGroup = "Kiến trúc", Group = "Kiến trúc công trình", RibbonOrder = 80, RibbonIcon = "M4,1 H12 V15 H4 Z", RibbonSmall = true, JoinMat = "other", NameCode = "CD", MarkPrefix = "D",
+                RibbonGroup = "Kiến trúc", Group = "Kiến trúc công trình", RibbonOrder = 80, RibbonIcon = "M4,1 H12 V15 H4 Z", RibbonSmall = true, JoinMat = "other", NameCode = "CD", MarkPrefix = "CD",
                 InstanceBuiltins = Point, Symbols = Cut },
         new() { Id = "window", Name = "Cửa sổ", Word = "cửa sổ", Placement = "hosted", Json = PointPlanes, HostParam = "t", CategoryName = "Cửa sổ", CategoryKey = "window",
                 RibbonGroup = "Kiến trúc", Group = "Kiến trúc công trình", RibbonOrder = 90, RibbonIcon = "M2,3 H14 V13 H2 Z M8,3 V13 M2,8 H14", RibbonSmall = true, JoinMat = "other", NameCode = "CS", MarkPrefix = "W",
