@@ -28,7 +28,8 @@ public static class ProjectMigrations
     }
 
     /// <summary>
-    /// Moves the legacy JSON schedules (FormatVersion 1 → 2) and timeliners (2 → 3) into data.db.
+    /// Moves the legacy JSON schedules (FormatVersion 1 → 2) and timeliners (2 → 3) into data.db,
+    /// then turns typed material names of library types and elements into project materials.
     /// Both steps write into EstimateContext's database, so they run only once that database is
     /// this project's; each step is idempotent and is tried again on the next open when skipped.
     /// </summary>
@@ -38,5 +39,7 @@ public static class ProjectMigrations
             || !ReferenceEquals(EstimateContext.Instance.ProjectContext, ctx)) return;
         Bim3dJsonMigrator.MigrateIfNeeded(ctx);
         Bim4dJsonMigrator.MigrateIfNeeded(ctx);
+        Evnovik.MatRefs.Upgrade(ctx.DataDbPath, ctx.WorkingFolder, ctx.BackupsFolder,
+            System.IO.Path.GetFileNameWithoutExtension(string.IsNullOrEmpty(ctx.SourceInbPath) ? ctx.WorkingFolder : ctx.SourceInbPath));
     }
 }
