@@ -16,8 +16,6 @@ public sealed record BimElement
 
     public string Id { get; init; } = "";
     public string Tpl { get; init; } = "";
-    /// Mã mẫu (tên khác của Tpl mà mặt bằng dùng).
-    public string TemplateId => Tpl;
     public string Fam { get; init; } = "";
     public string Type { get; init; } = "";
     public double X { get; init; }

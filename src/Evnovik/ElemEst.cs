@@ -105,7 +105,6 @@ public sealed class ElemEstLine : INotifyPropertyChanged
         "add" => "Thêm", "qty" => "Cập nhật khối lượng", "norm" => "Đổi công tác", "task" => "Đổi tiến độ",
         "same" => "Không đổi", "keep" => "Giữ mã sửa tay", "remove" => "Xoá (không còn)", _ => Action,
     };
-    public string Tip => string.IsNullOrEmpty(Warning) ? Note : Note + "\n" + Warning;
 
     /// Công việc tiến độ của dòng khác liên kết đang có ở dòng dự toán.
     public bool TaskChanged(EstimateItem it) =>

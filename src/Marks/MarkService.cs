@@ -99,9 +99,6 @@ public sealed class MarkService
         if (n > 0) Save();
     }
 
-    /// Ký hiệu đã ghi trong sổ của đối tượng, "" khi chưa có.
-    public string BookOf(string key) => D.Book.TryGetValue(key, out var m) ? m : "";
-
     /// Mã loại của nhóm "t:{TypeId}"; nhóm không theo loại thì không có mã.
     static string TypeMarkOf(string group) =>
         group.StartsWith("t:", StringComparison.Ordinal) ? TypeService.Instance.Get(group[2..])?.TypeMark ?? "" : "";
@@ -117,10 +114,6 @@ public sealed class MarkService
         if (persist || n > 0 || pruned > 0) Save();
         return n;
     }
-
-    /// Ký hiệu hiển thị "{mã loại}-{n}" của đối tượng (theo sổ số thứ tự).
-    public string MarkOf(string key, string typeMark) =>
-        D.Seq.TryGetValue(key, out var s) && s != null ? InstMarkSeq.Format(typeMark, s.N) : "";
 
     /// Lệnh JS đẩy ký hiệu hố đào (sổ ký hiệu, khoá "pit:") sang 3D View.
     public static string PitMarksCall()
