@@ -55,4 +55,11 @@ public class EvnovikRulesTests
         Assert.Equal("3AA", TypeMarkAuto.Code(3, 26));
     }
 
+    [Fact]
+    public void Templates_NumberTheirTypeMarksUnderTheirOwnPrefix()
+    {
+        var prefixes = EvnovikTemplates.All.Select(t => t.MarkPrefix).Where(p => p.Length > 0).ToList();
+        Assert.Equal(prefixes.Count, prefixes.Distinct().Count());
+    }
+
 }
