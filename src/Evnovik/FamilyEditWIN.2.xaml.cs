@@ -398,7 +398,7 @@ public partial class FamilyEditWIN
                 + "  ← " + string.Join(" → ", d.Eq) : d.Label,
             d.Axis, FamilyEditView.AxisIndex(d.Axis), d.From, d.To,
             d.IsEq ? FamilyEditDoc.Num(d.Ref) : d.Value,
-            !d.IsEq && _doc.TryLen(d.Value, out double v) ? FamilyEditDoc.Num(v * k) : "",
+            !d.IsEq && _doc.TryLen(d.Value, out double v) ? FamilyEditDoc.Num(v) : "",
             d.Label, CommitDim)).ToList();
         GridDims.ItemsSource = dimRows;
         GridDims.SelectedItem = dimRows.FirstOrDefault(x => x.Id == _selDim);
