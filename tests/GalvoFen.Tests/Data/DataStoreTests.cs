@@ -111,9 +111,12 @@ public class DataStoreTests
         var dir = Directory.CreateTempSubdirectory("b4dold_").FullName;
         try
         {
-            var def = new TimeLinerDefinition { Id = "old", Name = "Tiến độ dự án", ProjectJson = "{\"tasks\":[]}" };
+            // An old timeliner's JSON has no description, so the project built from it holds none. (The
+            // migrator's one-argument save builds it through TimeLinerService, whose project-change
+            // hook reaches WPF and would break later tests here.)
+            var def = new TimeLinerDefinition { Id = "old", Name = "Tiến độ dự án" };
             using var db = EstimateDbContext.CreateNewProjectFile(Path.Combine(dir, "data.db"));
-            new Bim4dRepository(db).SaveDefinition(def);   // the migrator's save
+            new Bim4dRepository(db).SaveDefinition(def, new GanttProject { Description = null });
             Assert.Equal("", db.Bim4dTimeLiners.Single().ProjectDescription);
         }
         finally { SqliteConnection.ClearAllPools(); Directory.Delete(dir, true); }
