@@ -24,6 +24,19 @@ namespace GalvoFen.Anim4D
             var existing = ExistingTypes();
             int gates = 0;
             try { gates = SiteLayoutService.Instance.Doc.Items.Count(i => i.Param?.Kind == "gate"); } catch { }
+            // Hố của tài liệu địa hình dự án: tờ đào đếm hố có kế hoạch đào và số đợt đào, tờ chống
+            // vách đếm hố có hệ chống và số tầng chống.
+            int pits = 0, levels = 0;
+            try
+            {
+                foreach (var p in Terrain.TerrainService.Instance.Doc.Pits)
+                {
+                    int n = set == "dig" ? (p.Dig is { On: true } d ? d.Stages.Count : 0)
+                          : set == "shore" && p.Shoring is { On: true } sh ? sh.Levels.Count : 0;
+                    if (n > 0) { pits++; levels += n; }
+                }
+            }
+            catch { }
             List<Phasing.PhaseView3D.Item> phases;
             try { phases = Phasing.PhaseView3D.FilterItems(); } catch { phases = new(); }
             ColPhase.ItemsSource = phases;
@@ -31,6 +44,8 @@ namespace GalvoFen.Anim4D
             {
                 Exists = existing.Contains(t.Id),
                 Gates = gates,
+                Pits = pits,
+                Levels = levels,
                 PhaseOptions = phases,
             }).ToList();
             foreach (var r in _rows) r.On = !r.Exists && r.Type.DefaultOn;
