@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
 using GalvoFen.Anim4D;
 using Xunit;
 
@@ -111,5 +113,55 @@ public class AnimTests
             Assert.Null(RigDocument.Load(path + ".none"));
         }
         finally { File.Delete(path); }
+    }
+
+    [Fact]
+    public async Task Import_of_a_glb_leaves_its_model_and_node_rig()
+    {
+        // một tam giác, dùng cho nút "Base" và nút con "Arm" dời lên 1 m; "Arm" là xương của skin
+        var bin = new byte[36];
+        float[] pts = { 0, 0, 0, 1, 0, 0, 0, 2, 0 };
+        Buffer.BlockCopy(pts, 0, bin, 0, 36);
+        var json = System.Text.Encoding.UTF8.GetBytes("""
+            {"asset":{"version":"2.0"},"scene":0,"scenes":[{"nodes":[0]}],
+             "nodes":[{"name":"Base","mesh":0,"children":[1]},{"name":"Arm","translation":[0,1,0],"mesh":0}],
+             "skins":[{"joints":[1]}],
+             "meshes":[{"primitives":[{"attributes":{"POSITION":0}}]}],
+             "accessors":[{"bufferView":0,"componentType":5126,"count":3,"type":"VEC3","min":[0,0,0],"max":[1,2,0]}],
+             "bufferViews":[{"buffer":0,"byteLength":36}],"buffers":[{"byteLength":36}]}
+            """);
+        var dir = Path.Combine(Path.GetTempPath(), "animimp_" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(dir);
+        try
+        {
+            var glb = Path.Combine(dir, "May dao.glb");
+            using (var w = new BinaryWriter(File.Create(glb)))
+            {
+                int jl = (json.Length + 3) / 4 * 4;
+                w.Write(0x46546C67); w.Write(2); w.Write(12 + 8 + jl + 8 + bin.Length);
+                w.Write(jl); w.Write(0x4E4F534A); w.Write(json); for (int i = json.Length; i < jl; i++) w.Write((byte)' ');
+                w.Write(bin.Length); w.Write(0x004E4942); w.Write(bin);
+            }
+            var outDir = Path.Combine(dir, "out");
+            var res = await AnimLibraryService.RunImportAsync(glb, outDir, "may_dao", "Máy đào", "auto", null, null, CancellationToken.None);
+            Assert.True(res.Ok, res.ErrorSummary + "\n" + res.ErrorDetail);
+            Assert.Equal(File.ReadAllBytes(glb), File.ReadAllBytes(Path.Combine(outDir, "model.glb")));
+            var rig = RigDocument.Load(Path.Combine(outDir, "rig.json"))!;
+            Assert.Equal(("may_dao", "Máy đào", "equipment", "model.glb"), (rig.Id, rig.Name, rig.Kind, rig.Model));
+            Assert.Equal(new[] { "_than", "Arm" }, rig.Parts.Select(p => p.Id));
+            var arm = rig.Parts[1];
+            Assert.Equal(("Base", "Arm", "_than", "rot"), (rig.Parts[0].Node, arm.Node, arm.Parent, arm.Joint));
+            Assert.Equal(new[] { 0.0, 1, 0 }, arm.Pivot);
+            Assert.Equal(new[] { 1.0, 3, 0 }, rig.Bbox!.Max);
+            Assert.Equal((2, 2), (rig.Stats!.Triangles, rig.Stats.Parts));
+            Assert.Contains(rig.Issues, i => i.Part == "Arm" && i.Code == "GLB_NO_AXIS");
+
+            var ifc = Path.Combine(dir, "a.ifc");
+            File.WriteAllText(ifc, "ISO-10303-21;");
+            var no = await AnimLibraryService.RunImportAsync(ifc, Path.Combine(dir, "out2"), "a", "a", "", null, null, CancellationToken.None);
+            Assert.False(no.Ok);
+            Assert.Contains(".glb", no.ErrorSummary);
+        }
+        finally { Directory.Delete(dir, true); }
     }
 }
