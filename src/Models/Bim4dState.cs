@@ -54,7 +54,7 @@ namespace GalvoFen.Models
             get; set;
         } = new();
 
-        /// <summary>IDs of the completed elements, for O(1) lookups.</summary>
+        /// <summary>IDs of the elements shown but not under way (built, or kept by a pending span's look), for O(1) lookups.</summary>
         public HashSet<string> CompletedIds
         {
             // Same rule as ActiveIds, but for CompletedElements.

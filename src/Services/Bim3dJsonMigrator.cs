@@ -93,6 +93,8 @@ namespace GalvoFen.Services
                         // under its own key.
                         if (string.IsNullOrEmpty(sch.Id)) sch.Id = Guid.NewGuid().ToString();
                         repo.SaveSchedule(sch);
+                        // The view options (phase, Itemize, totals, TplRev) are kept apart from the table.
+                        Schedules.ScheduleOptsStore.Save(EstimateContext.Instance.Db, sch);
                         okCount++;
                     }
                     catch (Exception)
