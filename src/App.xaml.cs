@@ -60,7 +60,9 @@ namespace GalvoFen
                     using var r = cmd.ExecuteReader();
                     while (r.Read()) wiped.Add(r.GetString(0));
                 }
-                SharedMasterDb.Dispose();
+                // Closed, not disposed: the services built on it (an open estimate tab's) reopen the
+                // new file on their next query.
+                conn.Close();
                 SharedMasterDb = null;
                 Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
             }

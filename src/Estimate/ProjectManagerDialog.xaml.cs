@@ -16,8 +16,8 @@ namespace GalvoFen.Estimate
 {
     public partial class ProjectManagerDialog : Window
     {
-        private readonly EstimateRepository _repository;
-        private readonly EstimateDbContext _ctx;
+        private EstimateRepository _repository;
+        private EstimateDbContext _ctx;
         private bool _syncingFromEntity = false;
         private bool _isDirty = false; // Có thay đổi chưa apply?
 
@@ -1128,7 +1128,8 @@ namespace GalvoFen.Estimate
             catch { /* fall back to EstimateService defaults */ }
 
             // The price, resource, alias and norm services of EstimateContext still stand on the
-            // disposed master DB: reopen the context on its project, as a save does.
+            // replaced master DB and hold its caches: reopen the context on its project, as a save
+            // does, and keep this dialog on the project database it reopens.
             try
             {
                 var estimateCtx = EstimateContext.Instance;
@@ -1136,6 +1137,8 @@ namespace GalvoFen.Estimate
                 {
                     estimateCtx.Dispose();
                     estimateCtx.Initialize(project);
+                    _ctx = estimateCtx.Db;
+                    _repository = new EstimateRepository(_ctx);
                 }
             }
             catch (Exception ex) { App.WriteErrorLog("ProjectManagerDialog.ResetMasterDb/EstimateContext", ex); }
