@@ -5,6 +5,7 @@ using System.Linq;
 using GalvoFen.Evnovik;
 using GalvoFen.Models;
 using GalvoFen.Services;
+using GalvoFen.Types;
 
 namespace GalvoFen.Terrain;
 
@@ -89,8 +90,8 @@ public static class TerrainEstimate
                     Want(("k", K(sf.K)), ("compact", K(sf.K))),
                     "Địa hình: lấp hố \"" + pv.Name + "\" sau đợt \"" + st.Name + "\", độ chặt K" + K(sf.K), ds?.FillTaskRef, ds?.FillTaskName);
             }
-            if (pv.Dw is { N: > 0 } dw) AddDw(pv.Id, pv.Name, dw, pit?.SheetTaskRef, pit?.SheetTaskName);
-            if (pv.Pw is { N: > 0 } pw) AddPw(pv.Id, pv.Name, pw, pit?.SheetTaskRef, pit?.SheetTaskName);
+            if (pv.Dw is { N: > 0 } dw) AddDw(pv.Id, pv.Name, dw, pit?.DwTypeId, pit?.SheetTaskRef, pit?.SheetTaskName);
+            if (pv.Pw is { N: > 0 } pw) AddPw(pv.Id, pv.Name, pw, pit?.PwTypeId, pit?.SheetTaskRef, pit?.SheetTaskName);
         }
         foreach (var gv in vol.Grades.Where(g => g.Ok))
         {
@@ -112,8 +113,8 @@ public static class TerrainEstimate
         {
             var w = doc.Walls.FirstOrDefault(x => x.Id == wv.Id);
             string name = w?.Name ?? wv.Name ?? "";
-            if (wv.Dw is { N: > 0 } dw) AddDw(wv.Id, name, dw, w?.SheetTaskRef, w?.SheetTaskName);
-            if (wv.Pw is { N: > 0 } pw) AddPw(wv.Id, name, pw, w?.SheetTaskRef, w?.SheetTaskName);
+            if (wv.Dw is { N: > 0 } dw) AddDw(wv.Id, name, dw, w?.DwTypeId, w?.SheetTaskRef, w?.SheetTaskName);
+            if (wv.Pw is { N: > 0 } pw) AddPw(wv.Id, name, pw, w?.PwTypeId, w?.SheetTaskRef, w?.SheetTaskName);
         }
         foreach (var cv in vol.Covers.Where(c => c.Ok))
         {
@@ -149,16 +150,20 @@ public static class TerrainEstimate
                 Want(("type", s.Type ?? ""), ("mode", o.SheetMode)),
                 "Tường chắn: \"" + name + "\", " + s.N + " cây cừ " + (s.Name ?? s.Type) + (o.SheetMode == "rent" ? ", cừ thuê" : ", cừ mua"), taskRef, taskName);
 
-        // Tường vây, cọc khoan nhồi: bê tông theo cách đổ, dung dịch giữ thành, cốt thép "kg/m³|phần D > 18".
-        void AddCast(string id, string name, string what, double v, string? taskRef, string? taskName)
+        // Tường vây, cọc khoan nhồi: bê tông theo cách đổ, dung dịch giữ thành, cốt thép "kg/m³|phần D > 18";
+        // mỗi lựa chọn theo nhãn Dự toán của loại (estConcrete, estSlurry, estSteel), để trống theo hộp thoại.
+        void AddCast(string id, string name, string what, double v, string? typeId, string? taskRef, string? taskName)
         {
-            Add(KeyPrefix + "conc|" + id, "Tường chắn", "Bê tông " + what + " " + name, o.DwConcrete, v, "m³",
-                o.DwConcrete == "tremie" ? "BT_TUONG_VAY_ONG" : "BT_TUONG_VAY_BOM", Want(("pour", o.DwConcrete)),
-                "Tường chắn: \"" + name + "\", bê tông " + what + (o.DwConcrete == "tremie" ? ", ống đổ" : ", bơm"), taskRef, taskName);
-            Add(KeyPrefix + "slurry|" + id, "Tường chắn", "Dung dịch giữ thành " + what + " " + name, o.DwSlurry, v, "m³",
-                o.DwSlurry == "polyme" ? "DUNG_DICH_POLYME" : "DUNG_DICH_BENTONITE", Want(("slurry", o.DwSlurry)),
-                "Tường chắn: \"" + name + "\", dung dịch " + o.DwSlurry, taskRef, taskName);
-            var sp = o.DwSteel.Split('|');
+            var type = string.IsNullOrEmpty(typeId) ? null : TypeService.Instance.Get(typeId);
+            string Est(string key, string dialog) => type?.Value(key) is string { Length: > 0 } s ? s : dialog;
+            string pour = Est("estConcrete", o.DwConcrete), slurry = Est("estSlurry", o.DwSlurry);
+            Add(KeyPrefix + "conc|" + id, "Tường chắn", "Bê tông " + what + " " + name, pour, v, "m³",
+                pour == "tremie" ? "BT_TUONG_VAY_ONG" : "BT_TUONG_VAY_BOM", Want(("pour", pour)),
+                "Tường chắn: \"" + name + "\", bê tông " + what + (pour == "tremie" ? ", ống đổ" : ", bơm"), taskRef, taskName);
+            Add(KeyPrefix + "slurry|" + id, "Tường chắn", "Dung dịch giữ thành " + what + " " + name, slurry, v, "m³",
+                slurry == "polyme" ? "DUNG_DICH_POLYME" : "DUNG_DICH_BENTONITE", Want(("slurry", slurry)),
+                "Tường chắn: \"" + name + "\", dung dịch " + slurry, taskRef, taskName);
+            var sp = Est("estSteel", o.DwSteel).Split('|');
             double kg = double.TryParse(sp[0], NumberStyles.Float, CultureInfo.InvariantCulture, out var k1) ? k1 : 150;
             double big = sp.Length > 1 && double.TryParse(sp[1], NumberStyles.Float, CultureInfo.InvariantCulture, out var k2) ? Math.Clamp(k2, 0, 1) : 0.75;
             foreach (var (dia, share) in new[] { ("gt18", big), ("le18", 1 - big) })
@@ -166,11 +171,11 @@ public static class TerrainEstimate
                     v * kg / 1000 * share, "tấn", "CT_COT_THEP_TUONG", Want(("diameter", dia)),
                     "Tường chắn: \"" + name + "\", thép " + kg.ToString(CultureInfo.InvariantCulture) + " kg/m³", taskRef, taskName);
         }
-        void AddDw(string id, string name, TerrainDiaphragmInfo dw, string? taskRef, string? taskName)
-            => AddCast(id, name, "tường vây", dw.V, taskRef, taskName);
-        void AddPw(string id, string name, TerrainPileWallInfo pw, string? taskRef, string? taskName)
+        void AddDw(string id, string name, TerrainDiaphragmInfo dw, string? typeId, string? taskRef, string? taskName)
+            => AddCast(id, name, "tường vây", dw.V, typeId, taskRef, taskName);
+        void AddPw(string id, string name, TerrainPileWallInfo pw, string? typeId, string? taskRef, string? taskName)
         {
-            if (pw.Kind == "bored") { AddCast(id, name, "cọc khoan nhồi", pw.VPile, taskRef, taskName); return; }
+            if (pw.Kind == "bored") { AddCast(id, name, "cọc khoan nhồi", pw.VPile, typeId, taskRef, taskName); return; }
             Add(KeyPrefix + "pile|" + id, "Tường chắn", (o.SheetMethod == "ep" ? "Ép cọc " : "Đóng cọc ") + name, pw.Name ?? "",
                 pw.SumLen, "m", o.SheetMethod == "ep" ? "EP_COC_LY_TAM" : "DONG_COC_LY_TAM", Want(("d", pw.D.ToString(CultureInfo.InvariantCulture))),
                 "Tường chắn: \"" + name + "\", " + pw.N + " cọc " + (pw.Name ?? pw.KindName ?? ""), taskRef, taskName);
