@@ -23,7 +23,7 @@ public static class TerrainEstimate
     public static readonly TerrainEstChoice[] SheetModes = [new("rent", "Thuê"), new("buy", "Mua")];
     public static readonly TerrainEstChoice[] DwConcretes = [new("pump", "Bơm"), new("tremie", "Ống đổ (tremie)")];
     public static readonly TerrainEstChoice[] DwSlurries = [new("bentonite", "Bentonite"), new("polyme", "Polyme")];
-    public static readonly TerrainEstChoice[] DwSteels = [new("100|0.75", "Thép 100 kg/m³"), new("150|0.75", "Thép 150 kg/m³"), new("200|0.75", "Thép 200 kg/m³")];
+    public static readonly TerrainEstChoice[] DwSteels = [new("150|0.75", "Thép 150 kg/m³")];   // the first commit's only figure (TerrainEstOptions.DwSteel)
 
     /// <summary>Hệ số đơn vị định mức: số đứng đầu đơn vị ("100m³" → 100, "10 m dài" → 10), không có → 1.</summary>
     public static double UnitFactor(string? unit)
