@@ -30,7 +30,7 @@ public static class ProjectMigrations
     /// <summary>
     /// Moves the legacy JSON schedules (FormatVersion 1 → 2) and timeliners (2 → 3) into data.db,
     /// then turns typed material names of library types and elements into project materials.
-    /// Both steps write into EstimateContext's database, so they run only once that database is
+    /// The steps write into the project's data.db, so they run only once EstimateContext's database is
     /// this project's; each step is idempotent and is tried again on the next open when skipped.
     /// </summary>
     public static void Run(ProjectContext ctx)
