@@ -65,6 +65,9 @@ public static class TerrainEstimate
                 Note = note, Warning = string.Join("; ", notes),
             });
         }
+        // A type's own estimate choice (its "Dự toán" parameter); blank follows the dialog.
+        string Est(string? typeId, string key, string dialog)
+            => (string.IsNullOrEmpty(typeId) ? null : TypeService.Instance.Get(typeId))?.Value(key) is string { Length: > 0 } s ? s : dialog;
 
         foreach (var pv in vol.Pits.Where(p => p.Ok))
         {
@@ -132,38 +135,42 @@ public static class TerrainEstimate
             var pit = doc.Pits.FirstOrDefault(p => p.Id == pi.Id);
             if (pit == null) continue;
             if (pi.Shoring is { Ok: true, SteelT: > 0 } sh)
+            {
+                string kpMode = Est(pit.Shoring?.KpTypeId, "estMode", o.KpMode);
                 Add(KeyPrefix + "shore|" + pi.Id, "Hệ chống", "Lắp dựng hệ chống " + pit.Name, sh.ModeName ?? "", sh.SteelT, "tấn", o.ShoreInstallTemplate,
-                    Want(("mode", o.KpMode), ("rent", o.RentRound)),
-                    "Hệ chống: hố \"" + pit.Name + "\", " + (o.KpMode == "rent" ? "thép thuê" : "thép mua"), pit.KpTaskRef, pit.KpTaskName);
+                    Want(("mode", kpMode), ("rent", o.RentRound)),
+                    "Hệ chống: hố \"" + pit.Name + "\", " + (kpMode == "rent" ? "thép thuê" : "thép mua"), pit.KpTaskRef, pit.KpTaskName);
+            }
             if (pi.Sheet is { N: > 0 } s)
-                AddSheet(pi.Id, pit.Name, s, pit.SheetTaskRef, pit.SheetTaskName);
+                AddSheet(pi.Id, pit.Name, s, pit.SheetTypeId, pit.SheetTaskRef, pit.SheetTaskName);
         }
         foreach (var wi in build?.Walls ?? new())
         {
             var w = doc.Walls.FirstOrDefault(x => x.Id == wi.Id);
-            if (w != null && wi.Sheet is { N: > 0 } s) AddSheet(wi.Id, w.Name, s, w.SheetTaskRef, w.SheetTaskName);
+            if (w != null && wi.Sheet is { N: > 0 } s) AddSheet(wi.Id, w.Name, s, w.SheetTypeId, w.SheetTaskRef, w.SheetTaskName);
         }
 
-        void AddSheet(string id, string name, TerrainSheetInfo s, string? taskRef, string? taskName)
-            => Add(KeyPrefix + "sheet|" + id, "Tường chắn", (o.SheetMethod == "ep" ? "Ép cừ " : "Đóng cừ ") + name, s.Type ?? "",
-                s.SumLen, "m", o.SheetMethod == "ep" ? "EP_CU_LARSEN" : "DONG_CU_LARSEN",
-                Want(("type", s.Type ?? ""), ("mode", o.SheetMode)),
-                "Tường chắn: \"" + name + "\", " + s.N + " cây cừ " + (s.Name ?? s.Type) + (o.SheetMode == "rent" ? ", cừ thuê" : ", cừ mua"), taskRef, taskName);
+        void AddSheet(string id, string name, TerrainSheetInfo s, string? typeId, string? taskRef, string? taskName)
+        {
+            string method = Est(typeId, "estMethod", o.SheetMethod), mode = Est(typeId, "estMode", o.SheetMode);
+            Add(KeyPrefix + "sheet|" + id, "Tường chắn", (method == "ep" ? "Ép cừ " : "Đóng cừ ") + name, s.Type ?? "",
+                s.SumLen, "m", method == "ep" ? "EP_CU_LARSEN" : "DONG_CU_LARSEN",
+                Want(("type", s.Type ?? ""), ("mode", mode)),
+                "Tường chắn: \"" + name + "\", " + s.N + " cây cừ " + (s.Name ?? s.Type) + (mode == "rent" ? ", cừ thuê" : ", cừ mua"), taskRef, taskName);
+        }
 
         // Tường vây, cọc khoan nhồi: bê tông theo cách đổ, dung dịch giữ thành, cốt thép "kg/m³|phần D > 18";
         // mỗi lựa chọn theo nhãn Dự toán của loại (estConcrete, estSlurry, estSteel), để trống theo hộp thoại.
         void AddCast(string id, string name, string what, double v, string? typeId, string? taskRef, string? taskName)
         {
-            var type = string.IsNullOrEmpty(typeId) ? null : TypeService.Instance.Get(typeId);
-            string Est(string key, string dialog) => type?.Value(key) is string { Length: > 0 } s ? s : dialog;
-            string pour = Est("estConcrete", o.DwConcrete), slurry = Est("estSlurry", o.DwSlurry);
+            string pour = Est(typeId, "estConcrete", o.DwConcrete), slurry = Est(typeId, "estSlurry", o.DwSlurry);
             Add(KeyPrefix + "conc|" + id, "Tường chắn", "Bê tông " + what + " " + name, pour, v, "m³",
                 pour == "tremie" ? "BT_TUONG_VAY_ONG" : "BT_TUONG_VAY_BOM", Want(("pour", pour)),
                 "Tường chắn: \"" + name + "\", bê tông " + what + (pour == "tremie" ? ", ống đổ" : ", bơm"), taskRef, taskName);
             Add(KeyPrefix + "slurry|" + id, "Tường chắn", "Dung dịch giữ thành " + what + " " + name, slurry, v, "m³",
                 slurry == "polyme" ? "DUNG_DICH_POLYME" : "DUNG_DICH_BENTONITE", Want(("slurry", slurry)),
                 "Tường chắn: \"" + name + "\", dung dịch " + slurry, taskRef, taskName);
-            var sp = Est("estSteel", o.DwSteel).Split('|');
+            var sp = Est(typeId, "estSteel", o.DwSteel).Split('|');
             double kg = double.TryParse(sp[0], NumberStyles.Float, CultureInfo.InvariantCulture, out var k1) ? k1 : 150;
             double big = sp.Length > 1 && double.TryParse(sp[1], NumberStyles.Float, CultureInfo.InvariantCulture, out var k2) ? Math.Clamp(k2, 0, 1) : 0.75;
             foreach (var (dia, share) in new[] { ("gt18", big), ("le18", 1 - big) })
