@@ -321,7 +321,7 @@ namespace GalvoFen.Services
             {
                 Id = def.Id,
                 Name = def.Name,
-                Description = def.Description,
+                Description = def.Description ?? "",
                 CreatedAt = def.CreatedAt,
                 UpdatedAt = DateTime.Now,
                 ViewStateJson = SerializeViewState(def.ViewState),
@@ -364,7 +364,7 @@ namespace GalvoFen.Services
             GanttProject project)
         {
             existingHeader.Name = def.Name;
-            existingHeader.Description = def.Description;
+            existingHeader.Description = def.Description ?? "";
             existingHeader.UpdatedAt = DateTime.Now;
             existingHeader.ViewStateJson = SerializeViewState(def.ViewState);
 

@@ -106,19 +106,41 @@ public class DataStoreTests
     }
 
     [Fact]
-    public void Old_timeliner_json_without_a_description_is_stored()
+    public void Old_timeliner_json_without_a_description_is_imported_by_the_migrator()
     {
         var dir = Directory.CreateTempSubdirectory("b4dold_").FullName;
+        var est = EstimateContext.Instance;
         try
         {
-            // An old timeliner's JSON has no description, so the project built from it holds none. (The
-            // migrator's one-argument save builds it through TimeLinerService, whose project-change
-            // hook reaches WPF and would break later tests here.)
-            var def = new TimeLinerDefinition { Id = "old", Name = "Tiến độ dự án" };
+            // An old project (format 2) whose timeliner file, in the array form, holds a null description
+            // and a project JSON without one.
+            var ctx = ProjectContext.OpenFolder(dir, isTransient: false);
+            ctx.Manifest.FormatVersion = 2;
+            Directory.CreateDirectory(ctx.Bim4dFolder);
+            File.WriteAllText(ctx.TimeLinerJsonPath,
+                "[{\"id\":\"old\",\"name\":\"Tiến độ dự án\",\"description\":null,\"projectJson\":\"{\\\"tasks\\\":[]}\"}]");
             using var db = EstimateDbContext.CreateNewProjectFile(Path.Combine(dir, "data.db"));
-            new Bim4dRepository(db).SaveDefinition(def, new GanttProject { Description = null });
-            Assert.Equal("", db.Bim4dTimeLiners.Single().ProjectDescription);
+            // EstimateContext opens its database through the WPF App, so the open project database is set directly.
+            typeof(EstimateContext).GetProperty(nameof(EstimateContext.Db))!.SetValue(est, db);
+            typeof(EstimateContext).GetProperty(nameof(EstimateContext.IsInitialized))!.SetValue(est, true);
+
+            Bim4dJsonMigrator.MigrateIfNeeded(ctx);
+
+            var row = db.Bim4dTimeLiners.Single();
+            Assert.Equal(("old", "", ""), (row.Id, row.Description, row.ProjectDescription));
+            Assert.True(File.Exists(ctx.TimeLinerJsonPath + ".migrated"));
         }
-        finally { SqliteConnection.ClearAllPools(); Directory.Delete(dir, true); }
+        finally
+        {
+            typeof(EstimateContext).GetProperty(nameof(EstimateContext.IsInitialized))!.SetValue(est, false);
+            typeof(EstimateContext).GetProperty(nameof(EstimateContext.Db))!.SetValue(est, null);
+            // The migrator started TimeLinerService, whose project-change hook reaches WPF: it is unhooked.
+            var ev = typeof(ProjectContext).GetField(nameof(ProjectContext.CurrentChanged),
+                System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic)!;
+            foreach (var h in ((Delegate?)ev.GetValue(null))?.GetInvocationList() ?? [])
+                if (h.Target is TimeLinerService) ev.SetValue(null, Delegate.Remove((Delegate?)ev.GetValue(null), h));
+            SqliteConnection.ClearAllPools();
+            Directory.Delete(dir, true);
+        }
     }
 }
