@@ -14,11 +14,11 @@ public enum ContractType { TraBienPhap }
 public enum ConsultingFeeMethod { PercentRate = 0, TableLookup = PercentRate, SubEstimate = 2, PercentOfOtherFee = 3 }
 
 /// <summary>
-/// Stored as int: Direct = 0 (always rate-locked on load), SubEstimate = 2 (catalogue default).
-/// TableLookup is the engine's name for a percent row, whose (locked) rate comes from the
+/// Stored as int: PercentRate = 0 (always rate-locked on load), Direct = 2 (column and catalogue
+/// default). TableLookup is the engine's name for a percent row, whose (locked) rate comes from the
 /// regulation table (OtherCostDefinition.ToItem).
 /// </summary>
-public enum OtherCostMethod { Direct = 0, PercentRate = 1, TableLookup = PercentRate, SubEstimate = 2 }
+public enum OtherCostMethod { PercentRate = 0, TableLookup = PercentRate, Direct = 2, SubEstimate = 3 }
 
 public enum EquipmentCategory { Purchase, Fabrication, Installation, Other }
 

@@ -1084,7 +1084,7 @@ namespace GalvoFen.Services
                     Rate         = dbItem.Rate,        DirectAmount = dbItem.DirectAmount,
                     VatRate      = dbItem.VatRate,     IsActive    = dbItem.IsActive,
                     ManualOverride = dbItem.ManualOverride,
-                    IsRateLocked = dbItem.IsRateLocked || dbItem.Method == 0, // migration: Direct → luôn locked
+                    IsRateLocked = dbItem.IsRateLocked || dbItem.Method == 0, // migration: PercentRate (0) → luôn locked
                     InsuranceConfigJson = dbItem.InsuranceConfigJson,
                     Notes        = dbItem.Notes,
                 };

@@ -289,6 +289,22 @@ public sealed class EstimateEngineTests : IDisposable
     }
 
     [Fact]
+    public void Direct_other_cost_reloads_unlocked_with_its_amount_while_a_percent_row_is_locked()
+    {
+        var path = Path.Combine(_dir, "data.db");
+        var p = EstimateProjectTotalsTests.TwoItemProject();
+        p.OtherCostItems.Add(new OtherCostItem { Code = "OC.1", Name = "Rà phá bom mìn", Method = OtherCostMethod.Direct, DirectAmount = 700, IsActive = true });
+        p.OtherCostItems.Add(new OtherCostItem { Code = "OC.KTOAN", Name = "Kiểm toán", Method = OtherCostMethod.PercentRate, Rate = 0.01, IsActive = true });
+        using (var ctx = EstimateDbContext.CreateNewProjectFile(path))
+            new EstimateRepository(ctx).Save(p);
+
+        using var ctx2 = EstimateDbContext.OpenProjectFile(path);
+        var q = new EstimateRepository(ctx2).Load(p.Id)!.OtherCostItems;
+        Assert.Equal((OtherCostMethod.Direct, false, 700.0), (q[0].Method, q[0].IsRateLocked, q[0].AmountBeforeVat));
+        Assert.True(q[1].IsRateLocked);                                 // the load line locks a stored 0
+    }
+
+    [Fact]
     public void Price_package_is_written_and_read_back_and_a_changed_one_is_refused()
     {
         var path = Path.Combine(_dir, "HaNoi_202601.inbprice");
