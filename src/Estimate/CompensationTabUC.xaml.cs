@@ -67,7 +67,7 @@ namespace GalvoFen.Estimate
             RefreshChildButtonsState();
         }
 
-        private void RequestSave() => (DataContext as EstimateVM)?.RequestSave();
+        private void RequestSave() => (DataContext as EstimateVM)?.RequestRatesAndSave();
 
         private void DgItems_CellEditEnding(object sender, DataGridCellEditEndingEventArgs e)
         {

@@ -259,6 +259,13 @@ namespace GalvoFen.Estimate
             Bim5dIntegrationHub.Instance.NotifyCostsRecomputed();
         }
 
+        /// <summary>G_BT / G_K edits feed the TMĐT and the fees on it: rate pass and save, as the rate inputs do.</summary>
+        public void RequestRatesAndSave()
+        {
+            DebounceUpdateConsultingRates();
+            RequestSave();
+        }
+
         /// <summary>Sau khi giá được tra lại từ bên ngoài → cập nhật tỷ lệ chi phí tư vấn.</summary>
         public void RefreshAfterExternalReprice()
         {

@@ -19,7 +19,7 @@ namespace GalvoFen.Estimate
             => (DataContext as EstimateVM)?.Project;
 
         private void RequestSave()
-            => (DataContext as EstimateVM)?.RequestSave();
+            => (DataContext as EstimateVM)?.RequestRatesAndSave();
 
         private void DgItems_CellEditEnding(object sender, DataGridCellEditEndingEventArgs e)
         {
