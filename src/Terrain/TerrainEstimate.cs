@@ -178,14 +178,26 @@ public static class TerrainEstimate
                     v * kg / 1000 * share, "tấn", "CT_COT_THEP_TUONG", Want(("diameter", dia)),
                     "Tường chắn: \"" + name + "\", thép " + kg.ToString(CultureInfo.InvariantCulture) + " kg/m³", taskRef, taskName);
         }
+        // Tường dẫn hướng và dầm mũ đổ bơm như tường, dầm của dự toán cấu kiện; ván khuôn gỗ mặt phía rãnh.
         void AddDw(string id, string name, TerrainDiaphragmInfo dw, string? typeId, string? taskRef, string? taskName)
-            => AddCast(id, name, "tường vây", dw.V, typeId, taskRef, taskName);
+        {
+            AddCast(id, name, "tường vây", dw.V, typeId, taskRef, taskName);
+            if (!dw.Guide) return;
+            Add(KeyPrefix + "guide|" + id, "Tường chắn", "Bê tông tường dẫn hướng " + name, "pump", dw.GuideV, "m³", "BT_TUONG_BOM", Want(),
+                "Tường chắn: \"" + name + "\", tường dẫn hướng 2 bên rãnh", taskRef, taskName);
+            var form = Want();
+            Add(KeyPrefix + "guideform|" + id, "Tường chắn", "Ván khuôn tường dẫn hướng " + name, "", dw.GuideForm, "m²",
+                ElementEstimate.FormTpl(2, "go", false, dw.GuideB, form, out _), form, "Tường chắn: \"" + name + "\", ván khuôn mặt phía rãnh", taskRef, taskName);
+        }
         void AddPw(string id, string name, TerrainPileWallInfo pw, string? typeId, string? taskRef, string? taskName)
         {
-            if (pw.Kind == "bored") { AddCast(id, name, "cọc khoan nhồi", pw.VPile, typeId, taskRef, taskName); return; }
-            Add(KeyPrefix + "pile|" + id, "Tường chắn", (o.SheetMethod == "ep" ? "Ép cọc " : "Đóng cọc ") + name, pw.Name ?? "",
+            if (pw.Kind == "bored") AddCast(id, name, "cọc khoan nhồi", pw.VPile, typeId, taskRef, taskName);
+            else Add(KeyPrefix + "pile|" + id, "Tường chắn", (o.SheetMethod == "ep" ? "Ép cọc " : "Đóng cọc ") + name, pw.Name ?? "",
                 pw.SumLen, "m", o.SheetMethod == "ep" ? "EP_COC_LY_TAM" : "DONG_COC_LY_TAM", Want(("d", pw.D.ToString(CultureInfo.InvariantCulture))),
                 "Tường chắn: \"" + name + "\", " + pw.N + " cọc " + (pw.Name ?? pw.KindName ?? ""), taskRef, taskName);
+            if (pw.Cap)
+                Add(KeyPrefix + "cap|" + id, "Tường chắn", "Bê tông dầm mũ " + name, "pump", pw.VCap, "m³", "BT_DAM_GIANG_SAN_BOM", Want(),
+                    "Tường chắn: \"" + name + "\", dầm mũ tường cọc", taskRef, taskName);
         }
 
         if (missing.Count > 0) warn.Add("Thiếu mẫu công tác: " + string.Join(", ", missing) + ".");

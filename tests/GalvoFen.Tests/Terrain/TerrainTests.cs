@@ -183,6 +183,24 @@ public class TerrainTests
         Assert.Contains(warn, w => w.Contains("BT_TUONG_VAY_BOM"));
     }
 
+    [Fact]
+    public void Estimate_GuideWallsAndCapBeamGetLines()
+    {
+        var doc = new TerrainDoc();
+        var vol = new TerrainVolumeResult
+        {
+            Ok = true,
+            Pits = { new() { Ok = true, Id = "p1", Name = "H1", Dw = new TerrainDiaphragmInfo { N = 4, V = 100, Guide = true, GuideB = 0.2, GuideV = 6, GuideForm = 30 } } },
+            Walls = { new() { Ok = true, Id = "w1", Name = "T1", Pw = new TerrainPileWallInfo { Kind = "bored", N = 10, VPile = 50, Cap = true, VCap = 3 } } },
+        };
+        var warn = new List<string>();
+        var lines = TerrainEstimate.Build(doc, vol, new TerrainEstOptions(), new NormTemplateService(null), warn, null);
+        Assert.Equal(6, lines.Single(l => l.Key == "terrain|guide|p1").Quantity);
+        Assert.Equal(("VK_VAN_KHUON_TUONG", 30.0), lines.Where(l => l.Key == "terrain|guideform|p1").Select(l => (l.TemplateId, l.Quantity)).Single());
+        Assert.Equal(3, lines.Single(l => l.Key == "terrain|cap|w1").Quantity);
+        Assert.Contains(warn, w => w.Contains("BT_DAM_GIANG_SAN_BOM"));    // a missing template warns as the other lines do
+    }
+
     [Theory]
     [InlineData("100m³", 100)]
     [InlineData("m³", 1)]
