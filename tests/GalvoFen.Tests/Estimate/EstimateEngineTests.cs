@@ -1,8 +1,10 @@
 using System.IO.Compression;
 using ClosedXML.Excel;
+using GalvoFen.Evnovik;
 using GalvoFen.Models;
 using GalvoFen.Services;
 using GalvoFen.Services.Seeds;
+using GalvoFen.Terrain;
 using Xunit;
 
 namespace GalvoFen.Tests.Estimate;
@@ -344,14 +346,20 @@ public sealed class EstimateEngineTests : IDisposable
         Assert.Contains(dst.ConsultingRegulations, r => r.Code == "TT12-2021");
     }
 
-    [Fact]
-    public void Shipped_seed_workbooks_import_without_failures()
+    /// <summary>Next to the test assembly when copied with the program's output, else in the source tree.</summary>
+    private static string ShippedSeeds()
     {
-        // Next to the test assembly when copied with the program's output, else in the source tree.
         var seeds = Path.Combine(AppContext.BaseDirectory, "Resources", "Seeds");
         for (var d = new DirectoryInfo(AppContext.BaseDirectory); !Directory.Exists(seeds) && d != null; d = d.Parent)
             seeds = Path.Combine(d.FullName, "src", "Resources", "Seeds");
         Assert.True(Directory.Exists(seeds), seeds);
+        return seeds;
+    }
+
+    [Fact]
+    public void Shipped_seed_workbooks_import_without_failures()
+    {
+        var seeds = ShippedSeeds();
         var scanned = RegulationSeedManifest.Scan(seeds);
         Assert.Equal(Directory.GetFiles(seeds, "*.xlsx").Length, scanned.Count);   // every file name parses
 
@@ -361,6 +369,67 @@ public sealed class EstimateEngineTests : IDisposable
         Assert.Equal(0, report.TotalFilesFailed);
         Assert.Equal(scanned.Count, report.TotalFilesProcessed);
         Assert.Contains(db.ConsultingRegulations, r => r.Code == "TT12-2021");
+    }
+
+    [Fact]
+    public void Shipped_norm_templates_give_every_element_and_terrain_line_its_norm()
+    {
+        var folder = NormTemplateService.SeedFolder;
+        NormTemplateService.SeedFolder = ShippedSeeds();
+        try
+        {
+            var ts = new NormTemplateService(null);
+            ts.Load();
+            var warn = new List<string>();
+            var lines = new List<(string Tpl, NormItem? Norm, string Warning)>();
+            // Every element kind, round and square, a tall column, a ground slab and a masonry wall, under each pour, formwork and brick.
+            var data = ElementEstimate.Parse("""
+                {"ok":true,"els":[
+                {"id":"f1","ok":true,"tpl":"footing","mat":"concrete","nums":{"volume":2,"formworkArea":4,"rebar":90,"sectionX":1.2,"sectionY":1.5}},
+                {"id":"f2","ok":true,"tpl":"footing","mat":"concrete","nums":{"volume":1,"formworkArea":3,"sectionD":1}},
+                {"id":"c1","ok":true,"tpl":"column","mat":"concrete","top":30,"nums":{"volume":1,"formworkArea":5,"rebar":150,"sectionX":0.3,"sectionY":0.3}},
+                {"id":"c2","ok":true,"tpl":"column","mat":"concrete","top":3,"nums":{"volume":1,"formworkArea":4,"sectionD":0.4}},
+                {"id":"w1","ok":true,"tpl":"wall","mat":"concrete","top":8,"nums":{"volume":3,"formworkArea":20,"rebar":200,"sectionX":0.5}},
+                {"id":"w2","ok":true,"tpl":"wall","mat":"masonry","top":3,"nums":{"volume":2,"sectionX":0.2}},
+                {"id":"b1","ok":true,"tpl":"beam","mat":"concrete","top":3,"nums":{"volume":1,"formworkArea":6,"rebar":120}},
+                {"id":"s1","ok":true,"tpl":"floor","mat":"concrete","top":3,"nums":{"volume":5,"formworkArea":60,"formworkDown":50,"rebar":400},"te":{"estGround":"yes"}},
+                {"id":"s2","ok":true,"tpl":"floor","mat":"concrete","top":6,"nums":{"volume":5,"formworkArea":50,"rebar":400}}]}
+                """)!;
+            foreach (var pour in ElementEstimate.Pours)
+                foreach (var form in ElementEstimate.Forms)
+                    foreach (var brick in ElementEstimate.Bricks)
+                        lines.AddRange(ElementEstimate.Build(data, new ElemEstOptions { Pour = pour.Key, Form = form.Key, Brick = brick.Key, Lean = "t100" }, ts, Array.Empty<MixDesign>(), warn)
+                            .Select(l => (l.TemplateId, l.Norm, l.Warning)));
+
+            var doc = new TerrainDoc();
+            doc.Pits.Add(new TerrainPit { Id = "p1", Name = "H1" });
+            var vol = new TerrainVolumeResult
+            {
+                Ok = true,
+                Layers = { new() { Grade = "I" }, new() { Grade = "II" }, new() { Grade = "III" }, new() { Grade = "IV" } },
+                Pits =
+                {
+                    new() { Ok = true, Id = "p1", Name = "H1", Depth = 3, Area = 100, Layers = new[] { 1.0, 2, 3, 4 }, Backfill = new TerrainBackfill { Net = 7, K = 0.95 },
+                        Dig = new TerrainDigVolume { Stages = { new() { Id = "s1", Name = "Đợt 1", Fill = new TerrainDigFill { Net = 2, K = 0.9 } } } },
+                        Dw = new TerrainDiaphragmInfo { N = 4, V = 100, Guide = true, GuideB = 0.2, GuideV = 6, GuideForm = 30 },
+                        Pw = new TerrainPileWallInfo { Kind = "spun", N = 10, SumLen = 80, D = 0.4, Cap = true, VCap = 2 } },
+                    new() { Ok = true, Id = "p2", Name = "H2", Depth = 1, Area = 10, Layers = new[] { 1.0, 1, 1, 1 } },
+                },
+                Grades = { new() { Ok = true, Id = "a1", Name = "S1", Layers = new[] { 5.0, 5, 5, 5 }, Fill = 20, K = 0.98 } },
+                Walls = { new() { Ok = true, Id = "w1", Name = "T1", Pw = new TerrainPileWallInfo { Kind = "bored", N = 10, VPile = 50, Cap = true, VCap = 3 } } },
+                Covers = { new() { Ok = true, Id = "c1", Kind = "concrete", Volume = 10 }, new() { Ok = true, Id = "c2", Kind = "grass", Area = 50 }, new() { Ok = true, Id = "c3", Kind = "gravel", Volume = 4 } },
+            };
+            var build = new TerrainBuildResult { Pits = { new() { Id = "p1", Shoring = new TerrainShoreInfo { Ok = true, SteelT = 5 }, Sheet = new TerrainSheetInfo { N = 40, Type = "SP-IV", SumLen = 480 } } } };
+            foreach (var o in new[] { new TerrainEstOptions(), new TerrainEstOptions { SheetMethod = "rung", SheetMode = "buy", KpMode = "direct", DwConcrete = "tremie", DwSlurry = "polyme" } })
+                lines.AddRange(TerrainEstimate.Build(doc, vol, o, ts, warn, build).Select(l => (l.TemplateId, l.Norm, l.Warning)));
+
+            Assert.DoesNotContain(warn, w => w.StartsWith("Thiếu mẫu công tác"));
+            Assert.All(lines, l => Assert.True(l.Norm != null && !l.Warning.Contains("biến thể") && !l.Warning.Contains("theo mẫu:"), l.Tpl + ": " + l.Warning));
+            Assert.Equal(ts.Count, lines.Select(l => l.Tpl).Distinct().Count());          // every template is asked for
+            Assert.Contains(lines, l => l.Norm!.Code == "AF.89821");                        // plastic wall formwork, steel-box frame
+            Assert.Contains(lines, l => l.Tpl == "BT_COT_BOM" && l.Norm!.Name.EndsWith("> 28 m"));
+        }
+        finally { NormTemplateService.SeedFolder = folder; }
     }
 
     [Fact]
