@@ -244,7 +244,7 @@ public static class AnimLevelService
         {
             // Anchor resolution can fail for the stated reasons only when the anchor came from the
             // task.
-            r.Problem = task == null || task.LinkedIfcIds.Count == 0
+            r.Problem = task == null || task.LinkedIfcIds == null || task.LinkedIfcIds.Count == 0
                 ? "công tác chưa gắn cấu kiện 3D (Attach) nên chưa biết tầng, chọn tầng neo cụ thể"
                 : "cấu kiện của công tác không có tên tầng IFC, chọn tầng neo cụ thể";
             return r;
