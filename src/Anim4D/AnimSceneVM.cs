@@ -843,10 +843,10 @@ namespace GalvoFen.Anim4D
             var row = Objects.FirstOrDefault(o => o.Id == objId);
             var key = row == null ? null : AnimEval.KeyAt(row.Obj, oldT);
             if (row == null || key == null) return false;
-            // The new time is clamped to the scene, and a key already within 0.01 s of it is
+            // The new time is clamped to the scene, and a key already in the same 0.01 s slot is
             // overwritten. The return value tells the caller that such a key was dropped.
             newT = Math.Round(Math.Clamp(newT, 0, Duration), 2);
-            var clash = row.Obj.Keys.FirstOrDefault(x => x != key && Math.Abs(x.T - newT) < 0.01);
+            var clash = row.Obj.Keys.FirstOrDefault(x => x != key && Math.Abs(x.T - newT) < 0.005);
             if (clash != null) row.Obj.Keys.Remove(clash);
             key.T = newT;
             row.Obj.Normalize();
