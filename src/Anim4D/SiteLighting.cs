@@ -44,13 +44,14 @@ public static class SiteLighting
             double[]? beam = null;
             // Beam needs at least two numeric entries; extra entries are dropped, a shorter array
             // leaves beam null.
-            if (e.TryGetProperty("beam", out var b) && b.ValueKind == JsonValueKind.Array && b.GetArrayLength() >= 2 && b[0].TryGetDouble(out var bh) && b[1].TryGetDouble(out var bv)) beam = new[] { bh, bv };
+            if (e.TryGetProperty("beam", out var b) && b.ValueKind == JsonValueKind.Array && b.GetArrayLength() >= 2 && b[0].ValueKind == JsonValueKind.Number && b[1].ValueKind == JsonValueKind.Number && b[0].TryGetDouble(out var bh) && b[1].TryGetDouble(out var bv)) beam = new[] { bh, bv };
             string? model = e.TryGetProperty("model", out var m) && m.ValueKind == JsonValueKind.String ? m.GetString() : null;
             double? tilt = null;
             // Tilt is degrees below horizontal, so a downward dir gives a positive angle; e.g. dir
             // (1,-1,0) gives 45.0. A zero vector or one pointing straight up or down has no
             // horizontal part and keeps tilt null.
             if (e.TryGetProperty("dir", out var dir) && dir.ValueKind == JsonValueKind.Array && dir.GetArrayLength() >= 3
+                && dir[0].ValueKind == JsonValueKind.Number && dir[1].ValueKind == JsonValueKind.Number && dir[2].ValueKind == JsonValueKind.Number
                 && dir[0].TryGetDouble(out var dx) && dir[1].TryGetDouble(out var dy) && dir[2].TryGetDouble(out var dz))
             { double len = Math.Sqrt(dx * dx + dy * dy + dz * dz); if (len > 1e-9 && Math.Sqrt(dx * dx + dz * dz) > 0.001) tilt = Math.Round(Math.Asin(Math.Clamp(-dy / len, -1, 1)) * 180 / Math.PI, 1); }
             lamps.Add(new SiteLampDef(kind, Num("w"), Num("lm"), beam, model, tilt));
