@@ -52,6 +52,8 @@ internal sealed class SitePlan4D
             Problem = "Đang phát mô phỏng 4D: bấm Dừng rồi xuất bộ bản vẽ.";
             return false;
         }
+        if (_vm != null)
+            _saved = _vm.SimDate;
         if (!needDate)
             return true;                  // không cần tiến độ
 
