@@ -742,6 +742,7 @@ public static class SiteTitleBlockReader
                 {
                     var r = sorted[pick];
                     used[pick] = true;
+                    if (r.X > last.X + last.W) cur.S += " ";
                     cur.S += r.S;
                     allChars += r.S.Trim().Length;
                     if (r.Bold) boldChars += r.S.Trim().Length;
