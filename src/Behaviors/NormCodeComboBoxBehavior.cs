@@ -94,8 +94,8 @@ namespace GalvoFen.Behaviors
 
             _states.Add(combo, state);
 
-            // Loaded and Unloaded both stay attached; Unloaded calls Detach, which removes the
-            // state, so a combo that is loaded again no longer has the behavior.
+            // Loaded and Unloaded both stay attached; Unloaded unhooks the edit box and Loaded
+            // hooks it again, so a combo that is loaded again keeps the behavior.
             combo.Loaded += Combo_Loaded;
             combo.Unloaded += Combo_Unloaded;
             combo.PreviewKeyDown += Combo_PreviewKeyDown;
@@ -124,8 +124,13 @@ namespace GalvoFen.Behaviors
             HookEditableTextBox((ComboBox)sender);
 
         /// <summary>Unload — event leak kapatılır.</summary>
-        private static void Combo_Unloaded(object sender, RoutedEventArgs e) =>
-            Detach((ComboBox)sender);
+        private static void Combo_Unloaded(object sender, RoutedEventArgs e)
+        {
+            if (!_states.TryGetValue((ComboBox)sender, out var state)) return;
+            if (state.EditableTextBox is not null)
+                state.EditableTextBox.TextChanged -= EditBox_TextChanged;
+            state.EditableTextBox = null;
+        }
 
         /// <summary>Template uygulandıktan sonra PART_EditableTextBox bulunur ve TextChanged'e abone olunur.</summary>
         private static void HookEditableTextBox(ComboBox combo)
@@ -275,9 +280,17 @@ namespace GalvoFen.Behaviors
                 case Key.Enter:
                     if (combo.IsDropDownOpen && combo.HasItems)
                     {
-                        // Enter with nothing highlighted takes the first candidate; setting
-                        // SelectedIndex raises SelectionChanged, and that applies the norm.
-                        if (combo.SelectedIndex < 0) combo.SelectedIndex = 0;
+                        // Enter takes the highlighted candidate, or the first one when nothing is
+                        // highlighted; setting SelectedIndex raises SelectionChanged, and that applies the norm.
+                        if (combo.SelectedIndex < 0)
+                        {
+                            var highlighted = Enumerable.Range(0, combo.Items.Count)
+                                .Select(i => combo.ItemContainerGenerator.ContainerFromIndex(i) as ComboBoxItem)
+                                .FirstOrDefault(c => c is not null && c.IsHighlighted);
+                            combo.SelectedIndex = highlighted is null
+                                ? 0
+                                : Math.Max(0, combo.ItemContainerGenerator.IndexFromContainer(highlighted));
+                        }
                         // Marking Enter handled stops it from reaching the grid or the window
                         // while the list is open.
                         e.Handled = true;
