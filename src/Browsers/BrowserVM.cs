@@ -72,7 +72,7 @@ namespace GalvoFen.Browsers
                 async () => await BuildTreeFromModelTree(),
                 () => !_isLoading);
             HelpCommand    = new RelayCommand(_ =>
-                Process.Start(new ProcessStartInfo(HelpURL.HelpSearch)));
+                Process.Start(new ProcessStartInfo(HelpURL.HelpSearch) { UseShellExecute = true }));
         }
 
         /// <summary>Lưu danh sách phần tử đang được chọn.</summary>
