@@ -626,7 +626,7 @@ namespace GalvoFen.Building
         {
             _closed = true;
             // ActualWidth and ActualHeight record the real size at closing.
-            _lastBounds = new Rect(Left, Top, ActualWidth, ActualHeight); // nhớ để lần mở sau
+            if (WindowState != WindowState.Minimized) _lastBounds = new Rect(Left, Top, ActualWidth, ActualHeight); // nhớ để lần mở sau
             BuildingService.Instance.Changed -= OnChanged;
             CoordFrameService.Instance.ProjChanged -= OnChanged;
             LibClosed();
