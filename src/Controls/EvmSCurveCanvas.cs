@@ -339,7 +339,7 @@ namespace GalvoFen.Controls
                 dc.DrawLine(StatusPen, new Point(x, _plot.Top), new Point(x, _plot.Bottom));
                 var label = Text(curve.StatusDate.ToString("dd/MM/yyyy"), 9.5, WhiteBrush, true);
                 double lw = label.Width + 10;
-                double lx = Math.Clamp(x - lw / 2, _plot.Left, _plot.Right - lw);
+                double lx = Math.Clamp(x - lw / 2, _plot.Left, Math.Max(_plot.Left, _plot.Right - lw));
                 dc.DrawRoundedRectangle(StatusBrush, null,
                     new Rect(lx, _plot.Top - 7, lw, label.Height + 2), 3, 3);
                 dc.DrawText(label, new Point(lx + 5, _plot.Top - 6));
