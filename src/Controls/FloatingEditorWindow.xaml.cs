@@ -176,7 +176,7 @@ public class FloatingEditorWindow : Window
         {
             // A double click within the top 32 pixels (the 30-pixel header plus a small margin)
             // returns the tab.
-            if (e.GetPosition(this).Y < 32)
+            if (e.GetPosition(this).Y < 32 && !IsFromButton(e.OriginalSource))
                 DockBack();
         };
 
@@ -222,6 +222,14 @@ public class FloatingEditorWindow : Window
         DetachContent();
         RequestDockBack?.Invoke(_tab);
         Close();
+    }
+
+    private static bool IsFromButton(object source)
+    {
+        for (var d = source as DependencyObject; d != null;
+             d = d is Visual ? VisualTreeHelper.GetParent(d) : LogicalTreeHelper.GetParent(d))
+            if (d is System.Windows.Controls.Primitives.ButtonBase) return true;
+        return false;
     }
 
     private void ToggleMaximize()
