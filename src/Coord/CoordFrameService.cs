@@ -280,9 +280,6 @@ namespace GalvoFen.Coord
                         ask.ShowDialog();
                         var choice = ask.Choice;
 
-                        // The doc is cloned after the dialog closes, so changes committed while
-                        // the dialog was open are not lost.
-                        var doc = Doc.Clone();
                         var p   = a.Placement.Clone();
                         if (choice == CoordAskChoice.Center || choice == CoordAskChoice.Map
                                                             || choice == CoordAskChoice.Pbp)
@@ -304,6 +301,9 @@ namespace GalvoFen.Coord
                             p.Mode = string.IsNullOrEmpty(p.Mode) ? "file" : p.Mode;
                         }
 
+                        // The doc is cloned only after the dialog and the suggestion, so changes
+                        // committed while either was pending are not lost.
+                        var doc = Doc.Clone();
                         doc.Models[a.ModelId] = p;
                         // A failed commit is reported but the loop continues. With _doc unchanged,
                         // the model will be asked about again on its next far message.
