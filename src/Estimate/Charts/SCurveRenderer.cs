@@ -390,8 +390,8 @@ public class SCurveRenderer
     /// </summary>
     private void RenderHistogram(ChartLayout layout)
     {
-        // MaxDailyCost is used only as a guard here. Bar heights below are scaled against
-        // TotalCost, the same scale as the curve.
+        // Bar heights below are scaled against MaxDailyCost, so the busiest day fills the
+        // histogram height.
         if (_data!.MaxDailyCost <= 0 || _data.TotalCost <= 0) return;
 
         var barColor = (Color)ColorConverter.ConvertFromString(_options.HistogramColor)!;
@@ -411,8 +411,8 @@ public class SCurveRenderer
             if (pt.Value <= 0) continue;
 
             double x = DateToX(pt.Date, layout);
-            double yTop = ValueToY(pt.Value, layout);
-            double barH = layout.H - layout.BottomMargin - yTop;
+            double barH = layout.HistogramH * (pt.Value / _data.MaxDailyCost);
+            double yTop = layout.H - layout.BottomMargin - barH;
             if (barH < 0.5) continue;
 
             var bar = new Rectangle { Width = barW, Height = barH, Fill = barBrush };
