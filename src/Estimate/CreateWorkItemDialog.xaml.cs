@@ -480,6 +480,19 @@ public partial class CreateWorkItemDialog : Window
     private void ResolveAndPreview()
     {
         _resolvedVariant = _selectedTemplate?.ResolveVariant(_selector);
+        // Cấp phối 2 chỉ giữ khi variant mới vẫn có vữa bê tông cố định thứ hai.
+        if (_mixCode2 != null && string.IsNullOrWhiteSpace(_resolvedVariant?.FixedMixGrade2))
+        {
+            _mixCode2 = null;
+            _mixName2 = "";
+            _mortarFactor2 = 0;
+            if (TxtMix2 != null)
+            {
+                TxtMix2.Text = "(chưa chọn cấp phối)";
+                TxtMix2.Foreground = Brushes.Gray;
+                TxtMix2.FontStyle = FontStyles.Italic;
+            }
+        }
         UpdatePreview();
     }
 
