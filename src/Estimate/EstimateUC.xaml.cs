@@ -268,6 +268,8 @@ public partial class EstimateUC : UserControl
 
     private void OnUcLoadedInitCharts(object? sender, RoutedEventArgs e)
     {
+        Bim5dIntegrationHub.Instance.GanttProjectChanged -= OnHubGanttProjectChanged;
+        Bim5dIntegrationHub.Instance.GanttProjectChanged += OnHubGanttProjectChanged;
         InitSCurveOnce();
         InitHistogramOnce();
     }
