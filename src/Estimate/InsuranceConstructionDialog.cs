@@ -254,7 +254,16 @@ namespace GalvoFen.Estimate
         {
             if (string.IsNullOrWhiteSpace(s)) return 0;
             // Cho phép dấu chấm hoặc phẩy đồng thời
-            s = s.Replace(".", "").Replace(" ", "").Replace(",", ".");
+            s = s.Replace(" ", "");
+            // The last separator is the decimal mark, unless it repeats, or is the only one,
+            // followed by three digits and equal to the culture's group separator.
+            int dec = Math.Max(s.LastIndexOf('.'), s.LastIndexOf(','));
+            if (dec >= 0 && (s.IndexOf(s[dec]) != dec
+                || (s.IndexOfAny(new[] { '.', ',' }) == dec && s.Length - dec == 4
+                    && s[dec].ToString() == CultureInfo.CurrentCulture.NumberFormat.NumberGroupSeparator)))
+                dec = -1;
+            var intPart = (dec < 0 ? s : s.Substring(0, dec)).Replace(".", "").Replace(",", "");
+            s = dec < 0 ? intPart : intPart + "." + s.Substring(dec + 1);
             // Unparseable text becomes 0, which for the override rate means falling back to the
             // table.
             return double.TryParse(s, NumberStyles.Any, CultureInfo.InvariantCulture, out var v) ? v : 0;
