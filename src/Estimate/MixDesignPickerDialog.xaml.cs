@@ -280,7 +280,7 @@ namespace GalvoFen.Estimate
                 var fAgg = Sel(CmbAgg);
                 if (fAgg != null) ms = ms.Where(m => m.AggregateSize == fAgg);
             }
-            else
+            else if (type == MixDesignType.Mortar)
             {
                 var mt = Sel(CmbMortarType);
                 if (mt != null) ms = ms.Where(m => MortarTypeOf(m) == mt);
