@@ -182,8 +182,7 @@ public partial class NormBrowserDialog : Window
         _filteredNorms.Clear();
         if (_normLibrary == null) return;
 
-        // When a query is present, the chapter filter is applied after the 200-result cap, so a
-        // chapter can show fewer matches than exist in it.
+        // When a query is present, the chapter filter is applied before the 200-result cap.
         string query = (TxtSearch.Text ?? "").Trim();
 
         IEnumerable<NormItem> candidates;
@@ -191,11 +190,12 @@ public partial class NormBrowserDialog : Window
         if (!string.IsNullOrEmpty(query))
         {
             // Combine search + chapter filter
-            candidates = _normLibrary.SearchByName(query, 200);
+            candidates = _normLibrary.SearchByName(query,
+                string.IsNullOrEmpty(_currentChapterFilter) ? 200 : int.MaxValue);
             if (!string.IsNullOrEmpty(_currentChapterFilter))
             {
                 candidates = candidates.Where(n => (n.Code ?? "").StartsWith(
-                    _currentChapterFilter, StringComparison.OrdinalIgnoreCase));
+                    _currentChapterFilter, StringComparison.OrdinalIgnoreCase)).Take(200);
             }
         }
         else
