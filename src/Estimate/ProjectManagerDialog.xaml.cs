@@ -656,6 +656,7 @@ namespace GalvoFen.Estimate
                 pi.MachineShiftRegulationCode = newMcReg;
                 pi.UpdatedAt = entity.UpdatedAt;
 
+                ClearDirty();
                 var idx = Projects.IndexOf(pi);
                 if (idx >= 0)
                 {
@@ -1203,7 +1204,9 @@ namespace GalvoFen.Estimate
             // Kiểm tra file đích (Resources/Seeds) đã tồn tại chưa → confirm overwrite
             var seedsDir = Services.Seeds.RegulationSeedManifest.DefaultSeedsDirectory;
             var destPath = System.IO.Path.Combine(seedsDir, fileName);
-            var alreadyExists = System.IO.File.Exists(destPath);
+            var alreadyExists = System.IO.File.Exists(destPath) && !string.Equals(
+                System.IO.Path.GetFullPath(destPath), System.IO.Path.GetFullPath(srcPath),
+                StringComparison.OrdinalIgnoreCase);
 
             var confirm = BTMessage.Show(
                 $"📥 IMPORT THÔNG TƯ MỚI?\n\n" +
@@ -1226,9 +1229,10 @@ namespace GalvoFen.Estimate
             try
             {
                 System.IO.Directory.CreateDirectory(seedsDir);
-                // The copy always overwrites an existing seed of the same name; the confirmation
-                // above warned about that.
-                System.IO.File.Copy(srcPath, destPath, overwrite: true);
+                // The copy overwrites an existing seed of the same name; the confirmation
+                // above warned about that. It is skipped when the source already is the seed file.
+                if (alreadyExists || !System.IO.File.Exists(destPath))
+                    System.IO.File.Copy(srcPath, destPath, overwrite: true);
             }
             catch (Exception copyEx)
             {
