@@ -45,6 +45,7 @@ namespace GalvoFen.Estimate
             _service = service ?? throw new ArgumentNullException(nameof(service));
             IsPickerMode = pickerMode;
             TypeFilter = typeFilter;
+            _currentTypeFilter = typeFilter;
             // Bind the grid before the first ApplyFilters, so the initial rows go into the
             // collection the grid is already showing.
             DgResources.ItemsSource = _filtered;
@@ -161,11 +162,11 @@ namespace GalvoFen.Estimate
         {
             if (e.NewValue is not TreeViewItem tvi) return;
 
-            // The root node carries a null tag, so selecting it clears both the type and the
-            // category filters.
+            // The root node carries a null tag, so selecting it clears the category filter and
+            // returns the type filter to the dialog's own.
             if (tvi.Tag is null)
             {
-                _currentTypeFilter = null;
+                _currentTypeFilter = TypeFilter;
                 _currentCategoryFilter = "";
             }
             else if (tvi.Tag is (ResourceType t, string c))
