@@ -30,7 +30,8 @@ namespace GalvoFen.Estimate
             {
                 // Selection can fire during InitializeComponent, before Loaded; the key is
                 // remembered and applied in OnLoaded.
-                if (!_ready) { _pendingKey = key; return; }
+                _pendingKey = key;
+                if (!_ready) return;
                 ShowView(key);
             }
         }
