@@ -860,7 +860,7 @@ public partial class ResourceEditorPanel : UserControl
             // queued to run after the commit.
             Dispatcher.BeginInvoke(new Action(() =>
             {
-                _currentItem.NotifyComputedChanged();   // PHẢI gọi TRƯỚC refresh số — bump Amount/Total
+                _currentItem?.NotifyComputedChanged();   // PHẢI gọi TRƯỚC refresh số — bump Amount/Total
                 UpdateTotals();
                 UpdateDirtyIndicator();
                 UpdateCounter();
