@@ -234,6 +234,10 @@ public static partial class ElementEdit
             // a reflection changes anything, by toggling Mirror.
             mirror = !mirror;
         }
+        // On a moved or copied host, a point past its end by more than Tol (as when placing) is
+        // rejected; a smaller overshoot is clamped back to the end.
+        if (newHost != null && t > host.PathLength + Tol) return null;
+        t = Math.Min(t, host.PathLength);
         var p = HostPoint(host, t);
         // Position and rotation are always rebuilt from the host axis, and grid attachments are
         // dropped because the point now follows the wall, not a grid crossing.
