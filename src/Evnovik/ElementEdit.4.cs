@@ -178,7 +178,7 @@ public static partial class ElementEdit
         if (Math.Abs(b) <= 1e-9) return (ux, uy);
         // A bulge b sweeps 4·atan(b) in total, so each end's tangent deviates from the chord by
         // half of that. The sign flips between the start and end of the edge.
-        double t = 2 * Math.Atan(b) * (atStart ? 1 : -1), c = Math.Cos(t), s = Math.Sin(t);
+        double t = 2 * Math.Atan(b) * (atStart ? -1 : 1), c = Math.Cos(t), s = Math.Sin(t);
         return (ux * c - uy * s, ux * s + uy * c);
     }
     static List<(double X, double Y)> SplitEdgePts((double X, double Y) p, (double X, double Y) q, double b)
