@@ -644,7 +644,7 @@ public static class ElementEstimate
 
         string eSlump = o.Slump == "auto" || string.IsNullOrEmpty(o.Slump) ? SlumpOf(g) : o.Slump;
 
-        var mix = ConcreteMix(cx.Mixes, o.Cement, eSlump, "4x7", "100", warns);
+        var mix = ConcreteMix(cx.Mixes, o.Cement, eSlump, "4x6", "100", warns);
 
         if (mix == null) noMix.Add("M100 đá 4x6, độ sụt " + eSlump);
 
@@ -697,7 +697,7 @@ public static class ElementEstimate
 
             string eSlump = o.Slump == "auto" || string.IsNullOrEmpty(o.Slump) ? SlumpOf(g) : o.Slump;
 
-            var mix = ConcreteMix(cx.Mixes, o.Cement, eSlump, "4x7", "100", warns);
+            var mix = ConcreteMix(cx.Mixes, o.Cement, eSlump, "4x6", "100", warns);
 
             if (mix == null) noMix.Add("M100 đá 4x6, độ sụt " + eSlump);
 
