@@ -71,8 +71,9 @@ public static class ElementTaskLinks
         }
         catch (Exception)
         {
-            // Any read or parse error gives an empty map rather than an exception. A damaged store
-            // then looks the same as a project with no links.
+            // Any read or parse error gives an empty map rather than an exception. _loaded is
+            // cleared so the next read of Map retries, and Commit does not write over the store.
+            _loaded = false;
             return new();
         }
     }
@@ -87,6 +88,7 @@ public static class ElementTaskLinks
         // Reading Map first lets a changed project database be swapped in and reloaded before the
         // write. Without it, the write could target the database of the project that was open
         // before.
+        if (!_loaded && _db is not null) { err = "Không đọc được liên kết tiến độ của cấu kiện."; return false; }
         _ = Map; // chốt _db hiện thời
         var db = _db;
         if (db is null) { err = "Chưa mở dự án."; return false; }
