@@ -418,7 +418,7 @@ public sealed class EvnovikLibrary
             return terr;
         }
         // ---- ghi DB: cấu kiện (nếu đổi).
-        if (elemsAfter != null) ElementService.Instance.Restore(elemsAfter);
+        if (elemsAfter != null) ElementService.Instance.Restore(elemsAfter.Clone());
         return null;
     }
 
