@@ -66,7 +66,7 @@ public sealed class FamilyEdit3DView : Grid
         lightGroup.Children.Add(new AmbientLight(Color.FromRgb(70, 76, 84)));
         lightGroup.Children.Add(new DirectionalLight(Color.FromRgb(122, 130, 139), new Vector3D(-0.4, -0.3, -0.86)));
         gv.Content = lightGroup;
-        _cam = new PerspectiveCamera { FieldOfView = 42 };
+        _cam = new PerspectiveCamera { FieldOfView = 42, UpDirection = new Vector3D(0, 0, 1) };
         _vp.Children.Add(gv);
         _vp.Children.Add(_model);
         _vp.Camera = _cam;
