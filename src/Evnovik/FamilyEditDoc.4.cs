@@ -130,11 +130,12 @@ public sealed partial class FamilyEditDoc
     /// Visit every point of a solid's profile and its holes.
     private static void VisitPoints(JsonObject s, Action<JsonArray> f)
     {
-        // A profile or hole is visited only when it is a two-element array. Object-form profiles
-        // are skipped here.
+        // Each point of a profile or hole loop is visited when it is a two-element array.
+        // Object-form profiles are skipped here.
         void point(JsonNode n) { if (n is JsonArray a && a.Count == 2) f(a); }
-        point(s["profile"]);
-        if (s["holes"] is JsonArray h) foreach (var l in h) point(l);
+        void loop(JsonNode n) { if (n is JsonArray lp) foreach (var pt in lp) point(pt); }
+        loop(s["profile"]);
+        if (s["holes"] is JsonArray h) foreach (var l in h) loop(l);
     }
 
     /// Đổi MÃ hiện: mọi tham chiếu (kích thước, khối, ký hiệu) đổi theo.
