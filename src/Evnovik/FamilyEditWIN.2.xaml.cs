@@ -257,7 +257,7 @@ public partial class FamilyEditWIN
             items[i++].Render(view);
             // Every eighth item the rest is re-queued on the dispatcher, letting input and layout
             // run between batches instead of rendering the whole list in one go.
-            if (i % 8 == 0) _ = Dispatcher.BeginInvoke(Do);   // các loại cứ sống trong lúc dựng
+            if (i % 8 == 0) _ = Dispatcher.BeginInvoke(new Action(Do), DispatcherPriority.ApplicationIdle);   // các loại cứ sống trong lúc dựng
             else Do();
         }
     }
