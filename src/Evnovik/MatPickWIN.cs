@@ -163,6 +163,7 @@ public partial class MatPickWIN : Window
             // selected.
             if (LstMats.SelectedIndex < 0) LstMats.SelectedIndex = 0;
             (LstMats.ItemContainerGenerator.ContainerFromItem(LstMats.SelectedItem) as ListBoxItem)?.Focus();
+            if (LstMats.SelectedItem is MatPickRow sel) { _typing = true; TxtName.Text = sel.Name; _typing = false; }
         }
     }
 
