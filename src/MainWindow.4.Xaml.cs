@@ -449,9 +449,14 @@ public partial class MainWindow
         {
             Application.Current.SessionEnding += (_, args) =>
             {
-                // The flag is set only when no other handler cancelled the session end, so a
-                // vetoed logoff still prompts on a later close.
+                // The flag is set only when no other handler cancelled the session end, and it is
+                // cleared again if a later handler vetoes it, so a vetoed logoff still prompts on
+                // a later close.
                 if (!args.Cancel) _closeGuardSessionEnding = true;
+                Dispatcher.BeginInvoke(new Action(() =>
+                {
+                    if (args.Cancel) _closeGuardSessionEnding = false;
+                }));
             };
         }
     }
