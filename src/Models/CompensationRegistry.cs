@@ -140,7 +140,7 @@ namespace GalvoFen.Models
             /// </summary>
             public string ChildUnit { get; set; } = "";
             public string ChildNamePrefix { get; set; } = "";
-            public bool DefaultActive { get; set; }
+            public bool DefaultActive { get; set; } = true;
         }
     }
 }
