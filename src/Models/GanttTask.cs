@@ -509,7 +509,22 @@ public class GanttTask : INotifyPropertyChanged
             _percentComplete = Math.Clamp(value, 0, 100);
             OnPropertyChanged(nameof(PercentComplete));
             OnPropertyChanged(nameof(Status));
+            NotifyEvm();
         }
+    }
+
+    private void NotifyEvm()
+    {
+        OnPropertyChanged(nameof(BAC));
+        OnPropertyChanged(nameof(EarnedValue));
+        OnPropertyChanged(nameof(CostVariance));
+        OnPropertyChanged(nameof(CPI));
+        OnPropertyChanged(nameof(EAC));
+        OnPropertyChanged(nameof(ETC));
+        OnPropertyChanged(nameof(VAC));
+        OnPropertyChanged(nameof(SPI));
+        OnPropertyChanged(nameof(ScheduleVariance));
+        OnPropertyChanged(nameof(EVMStatus));
     }
 
     /// <summary>Trạng thái theo % hoàn thành và ngày kết thúc.</summary>
@@ -563,28 +578,28 @@ public class GanttTask : INotifyPropertyChanged
     public double MaterialCost
     {
         get => _materialCost;
-        set { _materialCost = Math.Max(0, value); OnPropertyChanged(nameof(MaterialCost)); OnPropertyChanged(nameof(TotalCost)); }
+        set { _materialCost = Math.Max(0, value); OnPropertyChanged(nameof(MaterialCost)); OnPropertyChanged(nameof(TotalCost)); NotifyEvm(); }
     }
 
     /// <summary>Hao phí nhân công (đ).</summary>
     public double LaborCost
     {
         get => _laborCost;
-        set { _laborCost = Math.Max(0, value); OnPropertyChanged(nameof(LaborCost)); OnPropertyChanged(nameof(TotalCost)); }
+        set { _laborCost = Math.Max(0, value); OnPropertyChanged(nameof(LaborCost)); OnPropertyChanged(nameof(TotalCost)); NotifyEvm(); }
     }
 
     /// <summary>Chi phí máy thi công (MTC) — ca máy (đ).</summary>
     public double MachineCost
     {
         get => _machineCost;
-        set { _machineCost = Math.Max(0, value); OnPropertyChanged(nameof(MachineCost)); OnPropertyChanged(nameof(TotalCost)); }
+        set { _machineCost = Math.Max(0, value); OnPropertyChanged(nameof(MachineCost)); OnPropertyChanged(nameof(TotalCost)); NotifyEvm(); }
     }
 
     /// <summary>Chi phí thầu phụ — nhà thầu phụ thực hiện (đ).</summary>
     public double SubCost
     {
         get => _subCost;
-        set { _subCost = Math.Max(0, value); OnPropertyChanged(nameof(SubCost)); OnPropertyChanged(nameof(TotalCost)); }
+        set { _subCost = Math.Max(0, value); OnPropertyChanged(nameof(SubCost)); OnPropertyChanged(nameof(TotalCost)); NotifyEvm(); }
     }
 
     /// <summary>Tổng chi phí cần bỏ ra = Vật liệu + Nhân công + Máy/MTC + Thầu phụ.</summary>
