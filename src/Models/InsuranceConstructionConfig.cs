@@ -22,7 +22,7 @@ public class InsuranceConstructionConfig : System.ComponentModel.INotifyProperty
         get => _insuredValue;
         // Changes of 0.01 or less are ignored and raise no notification, and IsLargeProject is
         // re-notified because it derives from this value.
-        set { if (Math.Abs(_insuredValue - value) > 0.01) { _insuredValue = value; OnPropertyChanged(); OnPropertyChanged(nameof(IsLargeProject)); } }
+        set { if (Math.Abs(_insuredValue - value) > 0.01) { _insuredValue = value; OnPropertyChanged(); OnPropertyChanged(nameof(IsLargeProject)); OnPropertyChanged(nameof(InstallationRatio)); OnPropertyChanged(nameof(AutoShare)); OnPropertyChanged(nameof(EffectiveShare)); } }
     }
 
     /// <summary>Value of the installation work within the insured value.</summary>
@@ -30,9 +30,9 @@ public class InsuranceConstructionConfig : System.ComponentModel.INotifyProperty
     {
         get => _installationValue;
         // InstallationRatio and AutoShare derive from this field, so they are re-notified.
-        // EffectiveShare is not raised here, even though it follows AutoShare while OverrideShare
+        // EffectiveShare is raised here as well, since it follows AutoShare while OverrideShare
         // is false.
-        set { if (Math.Abs(_installationValue - value) > 0.01) { _installationValue = value; OnPropertyChanged(); OnPropertyChanged(nameof(InstallationRatio)); OnPropertyChanged(nameof(AutoShare)); } }
+        set { if (Math.Abs(_installationValue - value) > 0.01) { _installationValue = value; OnPropertyChanged(); OnPropertyChanged(nameof(InstallationRatio)); OnPropertyChanged(nameof(AutoShare)); OnPropertyChanged(nameof(EffectiveShare)); } }
     }
 
     /// <summary>Computed from InstallationValue / InsuredValue only when InsuredValue > 0;
