@@ -74,9 +74,10 @@ public sealed class PhaseRepository
         catch (Exception ex)
         {
             System.Diagnostics.Debug.WriteLine($"[Phases] đọc store lỗi: {ex.Message}");
+            throw;
         }
-        // Read or parse failures are only logged; the caller gets an empty store and a later Save
-        // overwrites the bad row.
+        // Read or parse failures are logged and rethrown so the caller never mistakes them for an
+        // empty store.
         return new PhaseStore();
     }
 
