@@ -128,8 +128,8 @@ namespace GalvoFen.Plan
                 var s = PhaseViews2D.Get(Def.Key);
                 if (s == null)
                 {
-                    // Colors are reset only when a filter was pushed to this viewer before, so a
-                    // perspective that never had a phase sends no message.
+                    // Colors are reset only when this viewer may still carry a filter, pushed by
+                    // this tab or left by another perspective that held the same slot.
                     if (_perspPhaseOn)
                     {
                         _perspPhaseOn = false;
@@ -375,6 +375,8 @@ namespace GalvoFen.Plan
         internal void AttachLive(LiveViewHost h)
         {
             _live = h;
+            // The slot's viewer may still show another perspective's 4D filter.
+            _perspPhaseOn = true;
             ShowLoading("Chuẩn bị khung xem", 0.04);
         }
 
