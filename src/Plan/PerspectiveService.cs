@@ -548,7 +548,7 @@ namespace GalvoFen.Plan
         public static async Task<PerspectiveDef> DuplicateAsync(PerspectiveDef src, string name = null)
         {
             EnsureWatching();
-            if (src == null) return null;
+            if (src == null || _db == null || !_loadOk) return null;
 
             // Reads the live camera, environment and section from the source's page when it is
             // open, so the copy matches what is on screen rather than the last saved state.
