@@ -224,7 +224,7 @@ public sealed class SchedDrawing : FrameworkElement
         if (t == "l")
         {
             // GetArrayLength throws if a or b is not an array.
-            if (!q.TryGetProperty("a", out var a0) || !q.TryGetProperty("b", out var b0) || a0.GetArrayLength() < 2 || b0.GetArrayLength() < 2) return;
+            if (!q.TryGetProperty("a", out var a0) || !q.TryGetProperty("b", out var b0) || a0.ValueKind != JsonValueKind.Array || b0.ValueKind != JsonValueKind.Array || a0.GetArrayLength() < 2 || b0.GetArrayLength() < 2) return;
             var w = Math.Max(1, D(q, "w") * k);
             dc.DrawLine(PenOf(BrushOf(c), w, k, dash), P(N(a0[0]), N(a0[1])), P(N(b0[0]), N(b0[1])));
             return;
