@@ -98,7 +98,7 @@ namespace GalvoFen
 
         public PropertyVM() : base()
         {
-            HelpCommand = new RelayCommand<object>((p) => { Process.Start(new ProcessStartInfo(HelpURL.HelpProperty)); });
+            HelpCommand = new RelayCommand<object>((p) => { Process.Start(new ProcessStartInfo(HelpURL.HelpProperty) { UseShellExecute = true }); });
             PropertyFilterTextChanged = new RelayCommand<TextBox>((p) =>
             {
                 // Lệnh FILTER: Lọc theo tên thuộc tính
