@@ -67,7 +67,7 @@ public sealed class SceneEnvService
     {
         // The cache is realigned first, so the generation check below compares against the current
         // project.
-        EnsureProject();
+        if (EnsureProject()) Kick();
         if (type == "envHello")
         {
             Kick();
