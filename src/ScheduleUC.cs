@@ -1102,7 +1102,11 @@ namespace GalvoFen
             {
                 // Lưu recipes vào schedule
                 try { ScheduleService.Instance.Update(_vm.Definition); }
-                catch (Exception) { }
+                catch (Exception ex)
+                {
+                    BTMessage.Show("Không lưu được recipes vào schedule.\n" + ex.Message,
+                        "Định mức", MessageButtons.OK, MessageInfo.Warning);
+                }
                 // Refresh grid để cell Định mức update label mới
                 try { ((System.Windows.Data.CollectionView)ScheduleGrid.Items).Refresh(); } catch { }
             }
