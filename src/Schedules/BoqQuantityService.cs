@@ -82,12 +82,13 @@ namespace GalvoFen.Schedules
 
                 foreach (var refItem in item.QuantitySourceRefs)
                 {
-                    if (!scheduleCache.TryGetValue(refItem.ScheduleId, out var vm))
+                    var scheduleKey = refItem.ScheduleId ?? "";
+                    if (!scheduleCache.TryGetValue(scheduleKey, out var vm))
                     {
                         vm = await LoadScheduleVmAsync(refItem.ScheduleId, result, item.Code);
                         // A null result is cached too, so a schedule that is missing or timed out
                         // is tried only once and warned about once per run.
-                        scheduleCache[refItem.ScheduleId] = vm; // cache cả null (đã báo warning)
+                        scheduleCache[scheduleKey] = vm; // cache cả null (đã báo warning)
                     }
 
                     // A ref whose schedule failed to load adds nothing; the line can still be
@@ -297,7 +298,7 @@ namespace GalvoFen.Schedules
                     effective = rowGroupKey;
                 // Ordinal match, so the ref's GroupKey must equal the effective key exactly, with
                 // case kept.
-                if (!string.Equals(effective, refItem.GroupKey, StringComparison.Ordinal)) continue;
+                if (!string.Equals(effective, refItem.GroupKey ?? "", StringComparison.Ordinal)) continue;
                 groupMatches++;
 
                 // No unit scaling is applied here, unlike BuildPlan when AutoUnit is on, so for
