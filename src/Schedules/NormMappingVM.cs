@@ -164,9 +164,10 @@ public class NormMappingVM : BaseViewModel
     private static string SuggestQuantitySource(string? unit)
     {
         if (string.IsNullOrWhiteSpace(unit)) return "{Volume}";
-        // Matching is case-insensitive after trimming; both "m3" and "m³" spellings are accepted,
-        // and any unknown unit falls back to volume.
-        var u = unit.Trim().ToLowerInvariant();
+        // Matching is case-insensitive on the unit without its leading scale, so "100m3" and
+        // "1.000 m" match too; both "m3" and "m³" spellings are accepted, and any unknown unit
+        // falls back to volume.
+        var u = NormUnitScale.Core(unit);
         return u switch
         {
             "m3" or "m³" => "{Volume}",
