@@ -147,7 +147,7 @@ namespace GalvoFen.Schedules
         public NormPickerVM()
         {
             CloseCommand = new RelayCommand<Window>(p => p?.Close());
-            HelpCommand = new RelayCommand(_ => Process.Start(new ProcessStartInfo(HelpURL.HelpScheduleNormPicker)));
+            HelpCommand = new RelayCommand(_ => Process.Start(new ProcessStartInfo(HelpURL.HelpScheduleNormPicker) { UseShellExecute = true }));
 
             _normLib = EstimateContext.Instance?.NormLibrary;
             _searchDebounce = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(SEARCH_DEBOUNCE_MS) };
