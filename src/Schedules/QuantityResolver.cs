@@ -84,6 +84,10 @@ namespace GalvoFen.Schedules
             // 1. Bare name = Quantity data tab (cũ)
             // 2. Bare name = Formula field tên này (Step 3.2 nếu user dùng fx_X reference)
             // 3. Multi-token expression có operator → CUSTOM FORMULA (Step 3.2 — Combined)
+            var builtinResult = ResolveBuiltin(source, row);
+            if (builtinResult.HasValue) return builtinResult;
+            var formulaResult = ResolveFormula(source, row, def);
+            if (formulaResult.HasValue) return formulaResult;
             return ResolveCustom(source, row, def);
         }
 
