@@ -90,7 +90,7 @@ namespace GalvoFen.Schedules
         {
             AddFormulaCommand = new RelayCommand(AddFormula);
             RemoveFormulaCommand = new RelayCommand(RemoveFormula, () => SelectedFormula != null);
-            HelpCommand = new RelayCommand((p) => { Process.Start(new ProcessStartInfo(HelpURL.HelpScheduleFun)); });
+            HelpCommand = new RelayCommand((p) => { Process.Start(new ProcessStartInfo(HelpURL.HelpScheduleFun) { UseShellExecute = true }); });
             CloseCommand = new RelayCommand<Window>(p => { p.DialogResult = false; p.Close(); });
             // OK là nơi áp danh sách Function vào bảng
             OKCommand = new RelayCommand<Window>(p => {
