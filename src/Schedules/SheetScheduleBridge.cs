@@ -207,13 +207,13 @@ internal static class SheetScheduleBridge
     /// <summary>src → định nghĩa bảng thống kê; "galvofen-*" lấy từ BeltarixScheduleCatalog.</summary>
     private static QuantityScheduleDefinition? DefOf(string src)
     {
-        // The "galvofen-" prefix is nine characters, so this branch and the fallback below can
-        // pass different keys to the catalog.
+        // The "galvofen-" prefix is stripped the same way here and in the fallback below, so both
+        // pass the same key to the catalog.
         if (src.StartsWith("galvofen-", StringComparison.Ordinal) && BeltarixScheduleCatalog.Has(src["galvofen-".Length..]))
             return BeltarixScheduleCatalog.GetOrCreate(src["galvofen-".Length..]);
         var d = ScheduleService.Instance.Definitions.FirstOrDefault(d => d.Id == src);
         if (d == null && src.StartsWith("galvofen-", StringComparison.Ordinal))
-            d = BeltarixScheduleCatalog.GetOrCreate(src[8..]);
+            d = BeltarixScheduleCatalog.GetOrCreate(src["galvofen-".Length..]);
         return d;
     }
 
