@@ -308,7 +308,7 @@ public class AutoScheduleService
     }
 
     private static int ExtractNumber(string s) =>
-        int.TryParse(new string(s.Where(char.IsDigit).ToArray()), out var n) ? n : 0;
+        int.TryParse(new string(s.SkipWhile(c => !char.IsDigit(c)).TakeWhile(char.IsDigit).ToArray()), out var n) ? n : 0;
 
     // ==================== DURATION CALC ====================
 
@@ -969,6 +969,7 @@ public class AutoScheduleService
         // (Ở môi trường thực tế, split theo vị trí mặt bằng từ IFC coordinates)
 
         // Tường biên / tường chung làm trước
+        var sharedWallIds = new HashSet<int>();
         if (rp.SharedWallFirst)
         {
             var wallIds = CollectIds(8, superLevelsAll);
@@ -981,6 +982,7 @@ public class AutoScheduleService
                 var tWall = MakeTask("Tường biên và tường chung", 0, TaskType.Task, start, wallDur,
                     _groupColors[8], wallIds.Take(wallIds.Count / Math.Max(rp.UnitCount, 1)));
                 tasks.Add(tWall);
+                sharedWallIds.UnionWith(wallIds.Take(wallIds.Count / Math.Max(rp.UnitCount, 1)));
                 start = tWall.Finish;
             }
         }
@@ -1049,7 +1051,7 @@ public class AutoScheduleService
                     // uses only "No Level" finishing ids.
                     if (!lv.GroupIds.TryGetValue(groupIdx, out var ids)) continue;
                     var subIds = ids.Count / Math.Max(rp.UnitCount, 1);
-                    var splitIds = ids.Skip(u * subIds).Take(subIds).ToList();
+                    var splitIds = ids.Skip(u * subIds).Take(subIds).Where(id => !sharedWallIds.Contains(id)).ToList();
                     if (splitIds.Count == 0) continue;
 
                     int dur = GroupDuration(groupIdx, splitIds.Count, cp.DaysPerElement);
