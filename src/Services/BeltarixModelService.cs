@@ -16,6 +16,7 @@ public sealed class BeltarixModelService
     public static BeltarixModelService Instance { get; } = new();    // Dịch vụ chung — app chỉ có một bộ dữ liệu mô hình.
     private static readonly TimeSpan MaxAge = TimeSpan.FromSeconds(2);    // Cũ thì nạp lại.
     private bool _dirty = true;    // Thay đổi → cần nạp lại — kẻo cache sống cả khi mô hình đã đổi.
+    private int _dirtyGen;    // Tăng mỗi lần MarkDirty; lượt nạp chỉ xoá cờ bẩn khi không có thay đổi mới trong lúc đọc.
     private DateTime _readAt = DateTime.MinValue;
     private bool _hooked;    // Nghe đổi mô hình và đổi dự án để cache không dính dữ liệu cũ. Một lần cho cả phiên.
     /// <summary>Báo sau mỗi lần nạp xong, kèm số phần tử đọc được.</summary>
@@ -42,6 +43,7 @@ public sealed class BeltarixModelService
     public void MarkDirty(bool soon)
     {
         _dirty = true;
+        Interlocked.Increment(ref _dirtyGen);
         if (!soon) return;
         try
         {
@@ -130,6 +132,7 @@ public sealed class BeltarixModelService
 
     private async Task RefreshAsync()
     {
+        int gen = Volatile.Read(ref _dirtyGen);
         await EnsureSchedLibAsync();
         string? json;
         try { json = await SiteBridge.EvalAsync(ReadJs); }
@@ -145,7 +148,7 @@ public sealed class BeltarixModelService
             // The whole map is swapped by reference, never changed in place; GlobalIdsOf relies on
             // this to know when to rebuild its reverse map.
             _keyByRaw = keyByRaw;
-            _dirty = false;
+            if (gen == Volatile.Read(ref _dirtyGen)) _dirty = false;
             _readAt = DateTime.UtcNow;
             // Set only after a successful parse, so a failed read keeps the service dirty.
             try { Refreshed?.Invoke(count); } catch { }
