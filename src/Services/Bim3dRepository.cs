@@ -120,6 +120,14 @@ public class Bim3dRepository
         catch
         {
             tx.Rollback();
+            // Only schedule entities are detached; other entities tracked by the shared context
+            // keep their state.
+            foreach (var entry in _ctx.ChangeTracker.Entries()
+                         .Where(e => e.Entity is Bim3dScheduleEntity or Bim3dScheduleColumnEntity
+                                  or Bim3dFormulaFieldEntity or Bim3dCombineFieldEntity
+                                  or Bim3dCustomParameterEntity or Bim3dCustomParamValueEntity
+                                  or Bim3dNormMappingEntity).ToList())
+                entry.State = EntityState.Detached;
             throw;
         }
     }
