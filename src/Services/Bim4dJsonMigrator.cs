@@ -80,6 +80,7 @@ public static class Bim4dJsonMigrator
 
             // 5. Đưa lên DB -
             int imported = 0;
+            bool failed = false;
             foreach (var d in defs)
             {
                 try
@@ -91,13 +92,21 @@ public static class Bim4dJsonMigrator
                 }
                 catch (Exception)
                 {
+                    failed = true;
                 }
+            }
+
+            if (failed)
+            {
+                if (imported > 0) TimeLinerService.Instance.Reload();
+                return imported > 0;
             }
 
             // 6. Rename JSON legacy + bump version.
             RenameJsonAsMigrated(jsonPath);
-            // The version is raised even when no definition was imported, so a migration that
-            // saved nothing returns false and does not run again.
+            // The version is raised only when every definition was saved; after a failed save
+            // the file stays in place and the next open imports it again if the DB still holds
+            // no timeliner.
             BumpFormatVersion(ctx);
 
             // 7. Reload service để đọc lại dữ liệu từ DB.
