@@ -90,12 +90,16 @@ namespace GalvoFen.Services
 
             Directory.CreateDirectory(outputDirectory);
 
+            var usedFileNames = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             foreach (var bidder in package.Bidders)
             {
                 var bidderResult = new BoqBidderExportResult { BidderId = bidder.Id, BidderName = bidder.Name };
                 try
                 {
                     string fileName = BuildFileName(instance, bidder);
+                    string baseFileName = Path.GetFileNameWithoutExtension(fileName);
+                    for (int n = 2; !usedFileNames.Add(fileName); n++)
+                        fileName = $"{baseFileName}_{n}.xlsx";
                     string filePath = Path.Combine(outputDirectory, fileName);
                     // Warnings from every bidder's file go into one shared list, so a bad formula
                     // key is reported once per formula cell per bidder.
@@ -136,8 +140,8 @@ namespace GalvoFen.Services
         /// <summary>Tên file: BoQ_[tên BoQ]_[tên nhà thầu].xlsx (tên file an toàn).</summary>
         private static string BuildFileName(BoqInstance instance, BoqBidder bidder)
         {
-            // Two bidders whose names sanitize to the same text get the same path, and the later
-            // file overwrites the earlier one.
+            // Two bidders whose names sanitize to the same text get the same name here; the caller
+            // adds a numeric suffix to the later one.
             static string Sanitize(string s)
             {
                 var invalid = Path.GetInvalidFileNameChars();
