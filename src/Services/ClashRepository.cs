@@ -197,7 +197,7 @@ public class ClashRepository
                     }
                 }
             }
-            catch (Exception ex) { System.Diagnostics.Debug.WriteLine($"[Clash] 查詢已核定項目失敗：{ex.Message}"); }
+            catch (Exception ex) { System.Diagnostics.Debug.WriteLine($"[Clash] 查詢已核定項目失敗：{ex.Message}"); throw; }
 
             // 刪除舊的結果群組與項目
             _ctx.ClashItems
