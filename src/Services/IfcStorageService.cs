@@ -195,6 +195,10 @@ public static class IfcStorageService
         var legacyPsets = Path.Combine(ctx.WexbimFolder, LegacyCanonicalPsetsFile);
         if (!File.Exists(legacyFrag)) return;
 
+        var oldIds   = ctx.Manifest.IfcModelIds;
+        var oldNames = ctx.Manifest.IfcModelDisplayNames;
+        string? movedFrag  = null;
+        string? movedPsets = null;
         try
         {
             string modelId      = CreateUniqueModelId(ctx, ctx.Manifest.IfcFileName);
@@ -205,7 +209,8 @@ public static class IfcStorageService
             // is left unchanged, and the catch below lets the project open without the legacy
             // model.
             File.Move(legacyFrag,  canonicalFrag);
-            if (File.Exists(legacyPsets)) File.Move(legacyPsets, canonicalPsets);
+            movedFrag = canonicalFrag;
+            if (File.Exists(legacyPsets)) { File.Move(legacyPsets, canonicalPsets); movedPsets = canonicalPsets; }
 
             ctx.Manifest.IfcModelIds          = new List<string> { modelId };
             ctx.Manifest.IfcModelDisplayNames = new Dictionary<string, string> { [modelId] = ctx.Manifest.IfcFileName };
@@ -214,6 +219,11 @@ public static class IfcStorageService
         catch (Exception)
         {
             // Không block mở project nếu migration thất bại — chỉ bỏ qua IFC mặc định
+            // Trả file về tên legacy để lần mở sau migration chạy lại.
+            ctx.Manifest.IfcModelIds          = oldIds;
+            ctx.Manifest.IfcModelDisplayNames = oldNames;
+            try { if (movedPsets != null) File.Move(movedPsets, legacyPsets); } catch (Exception) { }
+            try { if (movedFrag != null) File.Move(movedFrag, legacyFrag); } catch (Exception) { }
         }
     }
 
