@@ -229,7 +229,7 @@ public static class InbSystemContent
             try
             {
                 var target = Path.Combine(dst, rel.Replace('/', Path.DirectorySeparatorChar));
-                if (!File.Exists(target)) continue;
+                if (!IsSystemPath(target) || !File.Exists(target)) continue;
                 File.SetAttributes(target, File.GetAttributes(target) & ~FileAttributes.ReadOnly);
                 File.Delete(target);
                 report.Removed++;
