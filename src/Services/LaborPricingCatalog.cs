@@ -573,8 +573,9 @@ public class LaborPricingCatalog
     {
 
         // The old rows are deleted and saved before any insert, because the new rows reuse the
-        // same "reg|code" Ids and would clash with tracked deletes. The two saves are separate
-        // calls, so a failure on the second leaves the regulation empty.
+        // same "reg|code" Ids and would clash with tracked deletes. Both saves run inside one
+        // transaction, so a failure on the second leaves the old rows in place.
+        using var tx = _db.Database.CurrentTransaction == null ? _db.Database.BeginTransaction() : null;
         _db.LaborPriceGroups.RemoveRange(_db.LaborPriceGroups.Where(e => e.RegulationCode == reg));
 
         _db.LaborCoefProfiles.RemoveRange(_db.LaborCoefProfiles.Where(e => e.RegulationCode == reg));
@@ -627,6 +628,8 @@ public class LaborPricingCatalog
         }
 
         _db.SaveChanges();
+
+        tx?.Commit();
 
         // Clears the cache after saving so later lookups reload the replaced tables.
         InvalidateCache();
