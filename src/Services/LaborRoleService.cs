@@ -32,7 +32,7 @@ public class LaborRoleService
 
     /// <summary>
     /// When the file is missing, empty, unreadable or holds no roles, the default roles are seeded
-    /// and written back.
+    /// and written back; an unreadable file is first copied to a ".bak" file beside it.
     /// </summary>
     private LaborRoleService()
     {
@@ -115,7 +115,11 @@ public class LaborRoleService
             // would duplicate them.
             foreach (var r in roles) Roles.Add(r);
         }
-        catch { }
+        catch
+        {
+            // An existing file that cannot be read is kept as a copy before the defaults replace it.
+            try { if (File.Exists(_filePath)) File.Copy(_filePath, _filePath + ".bak", true); } catch { }
+        }
     }
 
     private void SeedDefaults()
