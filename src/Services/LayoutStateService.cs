@@ -10,8 +10,8 @@ namespace GalvoFen.Services;
 public class LayoutState
 {
     /// <summary>
-    /// Load treats any file whose Version is below 2 as absent, so a file written without this
-    /// field (deserialized as 0) falls back to defaults.
+    /// Load treats any file whose Version is below 2 as absent, and a file written without this
+    /// field also falls back to defaults.
     /// </summary>
     public int              Version            { get; set; } = 2;
     public double           WindowLeft         { get; set; } = 100;
@@ -81,7 +81,10 @@ public static class LayoutStateService
         try
         {
             if (!File.Exists(_file)) return null;
-            var s = JsonSerializer.Deserialize<LayoutState>(File.ReadAllText(_file), _opts);
+            var json = File.ReadAllText(_file);
+            using (var doc = JsonDocument.Parse(json))
+                if (!doc.RootElement.TryGetProperty("Version", out _)) return null;
+            var s = JsonSerializer.Deserialize<LayoutState>(json, _opts);
             // Invalidate old layouts (v1 didn't have version field = 0)
             if (s == null || s.Version < 2) return null;
             return s;
