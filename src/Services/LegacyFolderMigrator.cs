@@ -111,8 +111,15 @@ namespace GalvoFen.Services
                     // Checked before copying so an existing file is skipped silently instead of
                     // throwing.
                     if (File.Exists(dstFile)) continue;   // không ghi đè
-                    File.Copy(srcFile, dstFile, overwrite: false);
-                    copied++;
+                    try
+                    {
+                        File.Copy(srcFile, dstFile, overwrite: false);
+                        copied++;
+                    }
+                    catch (Exception)
+                    {
+                        // Lỗi I/O trên 1 file — bỏ qua file đó, tiếp tục các file còn lại.
+                    }
                 }
                 foreach (var srcSub in Directory.GetDirectories(srcFolder))
                 {
