@@ -105,9 +105,10 @@ public class MixDesignService
             mix.UpdatedAt = DateTime.Now;
             var entity = MixDesignMapper.ToEntity(mix);
 
-            // Duplicate ShortCodes within one batch are not seen here, because the first is only
-            // Added and not yet saved; both would be inserted.
-            var existing = _db.MixDesigns.FirstOrDefault(x => x.ShortCode == mix.ShortCode);
+            // Entries already tracked in this batch (Added but not yet saved) are checked first,
+            // so a repeated ShortCode updates that entry instead of inserting a second row.
+            var existing = _db.MixDesigns.Local.FirstOrDefault(x => x.ShortCode == mix.ShortCode)
+                ?? _db.MixDesigns.FirstOrDefault(x => x.ShortCode == mix.ShortCode);
             if (existing == null)
             {
                 _db.MixDesigns.Add(entity);
