@@ -313,10 +313,11 @@ public class PsetsDataService
         slot.Data = new Dictionary<string, Dictionary<string, Dictionary<string, string>>>();
         slot.Units = new Dictionary<string, Dictionary<string, string>>(StringComparer.Ordinal);
 
-        // Parsing runs off the calling thread and fills the slot directly. Readers may see partial
-        // data until the task completes.
+        // Parsing runs off the calling thread into a separate dictionary that replaces the slot's
+        // data once parsing completes. Until then readers see the emptied data.
         await Task.Run(() =>
         {
+            var data = new Dictionary<string, Dictionary<string, Dictionary<string, string>>>();
             // Malformed JSON throws here and reaches the awaiting caller, leaving the slot with
             // the emptied Data and Units.
             var root = JsonSerializer.Deserialize<Dictionary<string, JsonElement>>(File.ReadAllText(psetsJsonPath));
@@ -351,8 +352,9 @@ public class PsetsDataService
                     }
                     if (props.Count > 0) psets[pset.Name] = props;
                 }
-                if (psets.Count > 0) slot.Data[key] = psets;
+                if (psets.Count > 0) data[key] = psets;
             }
+            slot.Data = data;
         });
     }
 
