@@ -120,7 +120,8 @@ public sealed class ResourceAliasService
 
         // 1) Xóa mapping cũ
         var old = _ctx.ResourceAliases
-            .Where(a => a.NameNorm == nameNorm && a.UnitNorm == unitNorm).ToList();
+            .Where(a => a.NameNorm == nameNorm && a.UnitNorm == unitNorm).ToList()
+            .Union(_ctx.ResourceAliases.Local.Where(a => a.NameNorm == nameNorm && a.UnitNorm == unitNorm)).ToList();
         // Removal and the adds below are only tracked; nothing reaches the database until Commit
         // is called.
         if (old.Count > 0) _ctx.ResourceAliases.RemoveRange(old);
