@@ -314,7 +314,7 @@ namespace GalvoFen.Services
                     itemStart    = ganttProject.ProjectStart;
                     // ProjectEnd is treated as exclusive here. Linked tasks, by contrast, pass
                     // task.Finish unchanged, so the two paths may differ by one day at the end.
-                    itemEnd      = ganttProject.ProjectEnd.AddDays(-1);
+                    itemEnd      = ganttProject.ProjectEnd != default ? ganttProject.ProjectEnd.AddDays(-1) : itemStart;
                     srcTaskId    = "";
                     srcTaskName  = "(Chưa link tiến độ)";
                     unlinkedItems++;
