@@ -772,6 +772,7 @@ namespace GalvoFen.Services
             var list = JsonSerializer.Deserialize<List<ResourceMaster>>(json, new JsonSerializerOptions { PropertyNameCaseInsensitive = true });
             if (list is null) return 0;
 
+            EnsureCacheLoaded();
             int imported = 0;
             foreach (var rm in list)
             {
