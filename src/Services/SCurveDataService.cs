@@ -135,9 +135,12 @@ namespace GalvoFen.Services
         private static void ComputeSegments(EstimateProject estProject, GanttProject ganttProject, SCurveData result)
         {
             // Unlike the link counts, ids are not trimmed here, so an item linked through "T1 " is
-            // counted as linked but gets no segment. ToDictionary throws on a duplicate task id,
-            // and the coordinator swallows that exception.
-            var taskById = ganttProject.Tasks.ToDictionary(t => t.Id);
+            // counted as linked but gets no segment. Tasks without an id are skipped, and for a
+            // duplicate task id the first task is used.
+            var taskById = ganttProject.Tasks
+                .Where(t => t.Id != null)
+                .GroupBy(t => t.Id)
+                .ToDictionary(g => g.Key!, g => g.First());
 
             foreach (var grp in estProject.ActiveVersion.Items
                 .Where(i => !string.IsNullOrEmpty(i.LinkedTaskId) && taskById.ContainsKey(i.LinkedTaskId))
