@@ -1113,7 +1113,7 @@ internal static partial class VCodeMapData
             M11105|Cần trục ôtô 5t|Cần trục ô tô - sức nâng: 5 t|ca|M11|Cần cẩu, cần trục
             M11106||Cần trục ô tô - sức nâng: 6 t|ca|M11|Cần cẩu, cần trục
             M11110||Cần trục ô tô - sức nâng: 10 t|ca|M11|Cần cẩu, cần trục
-            M11116|Cần trục bánh xích 16 t|Cần trục ô tô - sức nâng: 16 t|ca|M11|Cần cẩu, cần trục
+            M11116||Cần trục ô tô - sức nâng: 16 t|ca|M11|Cần cẩu, cần trục
             M11120||Cần trục ô tô - sức nâng: 20 t|ca|M11|Cần cẩu, cần trục
             M11125||Cần trục ô tô - sức nâng: 25 t|ca|M11|Cần cẩu, cần trục
             M11130||Cần trục ô tô - sức nâng: 30 t|ca|M11|Cần cẩu, cần trục
@@ -1131,7 +1131,7 @@ internal static partial class VCodeMapData
             M11293||Cần cẩu bánh hơi - sức nâng: 125 t ÷ 130 t|ca|M11|Cần cẩu, cần trục
             M11305|Cần cẩu 5 t|Cần cẩu bánh xích - sức nâng: 5 t|ca|M11|Cần cẩu, cần trục
             M11310|Cần cẩu 10 t;Cần cẩu 10 t phục vụ đầm chùm;Cần cẩu 10T phục vụ đầm chùm;Cần cẩu 10t|Cần cẩu bánh xích - sức nâng: 10 t|ca|M11|Cần cẩu, cần trục
-            M11316||Cần cẩu bánh xích - sức nâng: 16 t|ca|M11|Cần cẩu, cần trục
+            M11316|Cần trục bánh xích 16 t|Cần cẩu bánh xích - sức nâng: 16 t|ca|M11|Cần cẩu, cần trục
             M11325||Cần cẩu bánh xích - sức nâng: 25 t|ca|M11|Cần cẩu, cần trục
             M11328||Cần cẩu bánh xích - sức nâng: 28 t|ca|M11|Cần cẩu, cần trục
             M11340||Cần cẩu bánh xích - sức nâng: 40 t|ca|M11|Cần cẩu, cần trục
