@@ -423,9 +423,9 @@ public sealed class ThreeTierPriceExcelImporter
 
         // Hiệu lực giá: ưu tiên ô "Hiệu lực từ"; nếu không đọc được mới dùng "Kỳ giá".
         System.DateTime priceAt;
-        // Hiệu lực từ is parsed as a full date with the invariant culture and is not moved to the
-        // 1st of the month. Only the Kỳ giá fallback is month-aligned.
-        if (System.DateTime.TryParse(hieuLucTu, CultureInfo.InvariantCulture,
+        // Hiệu lực từ is parsed as a full day-first date with the vi-VN culture and is not moved
+        // to the 1st of the month. Only the Kỳ giá fallback is month-aligned.
+        if (System.DateTime.TryParse(hieuLucTu, CultureInfo.GetCultureInfo("vi-VN"),
                 DateTimeStyles.None, out var hlt))
         {
             priceAt = hlt;
@@ -579,7 +579,12 @@ public sealed class ThreeTierPriceExcelImporter
             // Labels match by prefix, case-insensitively, and the first match wins. "Mã tỉnh
             // (VD…)" still matches "Mã tỉnh".
             if (a.Length > 0 && a.StartsWith(label, System.StringComparison.OrdinalIgnoreCase))
-                return GetString(ws, r, 2);
+            {
+                // A real date cell is returned as yyyy-MM-dd, whatever this machine's culture.
+                var v = ws.Cell(r, 2);
+                return v.DataType == XLDataType.DateTime
+                    ? v.GetDateTime().ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) : GetString(ws, r, 2);
+            }
         }
         return "";
     }
@@ -797,6 +802,11 @@ public sealed class ThreeTierPriceExcelImporter
         try
         {
             if (cell == null || cell.IsEmpty()) return null;
+
+            // A compact yyyyMM period stored as a plain number is read as text, not as a date.
+            if (cell.TryGetValue<double>(out var num)
+                && TryParsePeriodText(num.ToString(CultureInfo.InvariantCulture)) is { } compact)
+                return compact;
 
             // A real date cell is snapped to the 1st of its month. Example: 15/03/2025 becomes
             // 01/03/2025.
