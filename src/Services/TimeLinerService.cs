@@ -27,6 +27,9 @@ namespace GalvoFen.Services
         /// </summary>
         private readonly List<TimeLinerDefinition> _definitions = new();
 
+        /// <summary>Timeliner.json có nhưng không đọc được: không ghi đè file cho đến lần tải lại.</summary>
+        private bool _jsonLoadFailed;
+
         #region === Constructor ===
 
         private TimeLinerService()
@@ -72,6 +75,7 @@ namespace GalvoFen.Services
             _definitions.Clear();
             _loadFailed.Clear();
             _saveErrorShown.Clear();
+            _jsonLoadFailed = false;
             Load();
             // Clear registry TRƯỚC DefinitionsChanged: lúc event chạy, registry
             // đã rỗng → resolve về Primary của project MỚI.
@@ -153,7 +157,11 @@ namespace GalvoFen.Services
                     SaveList();
                 }
             }
-            catch { }
+            catch (System.Exception ex)
+            {
+                _jsonLoadFailed = true;
+                App.WriteErrorLog("TimeLinerService.LoadFromJson", ex);
+            }
         }
 
         /// <summary>Ghi danh sách definition ra DB (nguồn chính) hoặc file JSON.</summary>
@@ -204,6 +212,8 @@ namespace GalvoFen.Services
         {
             try
             {
+                if (_jsonLoadFailed)
+                    throw new IOException("Timeliner.json hiện có không đọc được nên không ghi đè.");
                 var path = FilePathTimeliner;
                 Directory.CreateDirectory(Path.GetDirectoryName(path));
                 var json = JsonSerializer.Serialize(_definitions, _listOpts);
