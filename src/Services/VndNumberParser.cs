@@ -257,9 +257,9 @@ public static class VndNumberParser
             return true;
         }
         // Single '.' — VN thousands vs EN decimal.
-        // VN thousands: the dot is immediately followed by exactly 3 digits at the end.
+        // VN thousands: 1-3 digits not starting with 0, the dot, then exactly 3 digits at the end.
         // EN decimal: 1-2 digits, OR more than 3 digits (e.g. 12.5046 quantity, not money).
-        if (tailDigits == 3)
+        if (tailDigits == 3 && sepIdx <= 3 && s[0] != '0')
         {
             normalized = s.Replace(".", "");
             return true;
