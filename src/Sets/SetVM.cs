@@ -148,7 +148,7 @@ namespace GalvoFen.Sets
             // A handler is added on the singleton service for each instance created, and it is
             // never removed.
             CameraAnimationService.Instance.StatusChanged += msg => StatusText = msg;
-            HelpCommand = new RelayCommand<object>((p) => System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(HelpURL.HelpSet)));
+            HelpCommand = new RelayCommand<object>((p) => System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(HelpURL.HelpSet) { UseShellExecute = true }));
             SetSelectedItemChange = new RelayCommand<TreeView>((p) => { if (p != null) SelectedItem = p.SelectedItem as SetItem; });
             NewFolderCommand = new RelayCommand<TreeView>(p =>
             {
@@ -437,7 +437,7 @@ namespace GalvoFen.Sets
 
             foreach (var r in rows)
             {
-                if (!items.ContainsKey(r.Id)) continue;
+                if (string.IsNullOrEmpty(r.Id) || !items.ContainsKey(r.Id)) continue;
                 // A row becomes a root when its ParentId is empty, names no loaded row, or names
                 // the row itself. A dangling parent therefore puts the item at the top level
                 // rather than dropping it.
@@ -1636,7 +1636,8 @@ namespace GalvoFen.Sets
 
             // Viewpoint thả trên diễn hoạt/khung hình = chèn khung hình mới vào đúng vị trí đó.
             if (dragged.Type == SetType.Viewpoint
-                && (target.Type == SetType.Animation || target.Type == SetType.Keyframe))
+                && ((target.Type == SetType.Animation && args.DropPosition == DropPosition.Inside)
+                    || target.Type == SetType.Keyframe))
             {
                 // The same kind of drop as in CanMove. The position is worked out from the target
                 // keyframe: Before puts the frame at its index, and any other drop puts it right
