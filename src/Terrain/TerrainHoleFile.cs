@@ -64,13 +64,14 @@ public sealed class TerrainHoleFile
         else
         {
             string[] lines = File.ReadAllLines(path, System.Text.Encoding.UTF8);
+            bool anyTabSemi = lines.Any(l => l.Contains('\t') || l.Contains(';'));
             foreach (string raw in lines)
             {
                 if (raw.Trim().Length == 0) continue;
-                // The separator is picked per line; any comma-separated line makes the whole file
-                // use '.' decimals.
+                // The separator is picked per line; a file with no tab or semicolon on any line
+                // uses '.' decimals.
                 char d = raw.Contains('\t') ? '\t' : raw.Contains(';') ? ';' : ',';
-                if (d == ',') commaDecimal = false;
+                if (d == ',' && !anyTabSemi) commaDecimal = false;
                 rows.Add(raw.Split(d).Select(c => c.Trim().Trim('"').Trim()).ToArray());
             }
         }
