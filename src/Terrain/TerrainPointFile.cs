@@ -48,8 +48,8 @@ public sealed class TerrainPointFile
             // plain comma-separated lines use '.' for decimals.
             if (line.Contains('\t')) { delims = ['\t']; commaDecimal = true; }
             else if (line.Contains(';')) { delims = [';']; commaDecimal = true; }
-            // ≥2 dấu phẩy, hoặc có phẩy mà không có khoảng trắng: phẩy là dấu tách, '.' là thập phân
-            else if (line.Count(c => c == ',') >= 2 || (line.Contains(',') && !line.Contains(' '))) { delims = [',']; commaDecimal = false; }
+            // ≥2 dấu phẩy (trừ khi mỗi cột cách bằng khoảng trắng có tối đa một phẩy ở giữa), hoặc có phẩy mà không có khoảng trắng: phẩy là dấu tách, '.' là thập phân
+            else if ((line.Count(c => c == ',') >= 2 || (line.Contains(',') && !line.Contains(' '))) && !SpaceWithCommaDecimals(line)) { delims = [',']; commaDecimal = false; }
             else { delims = [' ']; commaDecimal = true; }  // khoảng trắng + phẩy thập phân
 
             // Empty entries are dropped, so runs of spaces do not shift columns; rows may still
@@ -62,6 +62,13 @@ public sealed class TerrainPointFile
             if (nums.Count(double.IsFinite) >= 3) Rows.Add(nums);
             else Skipped++;
         }
+    }
+
+    /// <summary>true: dòng tách bằng khoảng trắng, mỗi cột có tối đa một dấu phẩy thập phân nằm giữa.</summary>
+    private static bool SpaceWithCommaDecimals(string line)
+    {
+        var parts = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+        return parts.Length >= 3 && parts.All(p => p.Count(c => c == ',') <= 1 && !p.StartsWith(',') && !p.EndsWith(','));
     }
 
     private void ReadExcel(string path)
