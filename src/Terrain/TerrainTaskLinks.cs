@@ -188,7 +188,7 @@ public static class TerrainTaskLinks
             return 0;
         try
         {
-            string result = await SiteBridge.EvalAsync("(window.bim4d && window.bim4d.terrain && window.bim4d.terrain.shoreSelectKeys) ? window.bim4d.terrain.shoreSelectKeys("
+            string result = await EvalSelAsync("(window.bim4d && window.bim4d.terrain && window.bim4d.terrain.shoreSelectKeys) ? window.bim4d.terrain.shoreSelectKeys("
                 + JsonSerializer.Serialize(list) + ") : 0");
             return int.TryParse(result, NumberStyles.Integer, CultureInfo.InvariantCulture, out int count) ? count : 0;
         }
