@@ -363,9 +363,9 @@ public partial class TerrainWIN
                 }
                 var lv = ParseLevels(r.LvText, "Cạnh " + r.No, levelCount); if (lv == null) return null;
                 bool? dbl = r.DblKey == "2" ? true : r.DblKey == "1" ? false : null;
-                // An edge that is on, with default pairing and gap, is not stored, so only
+                // An edge that is on, with default pairing, gap and levels, is not stored, so only
                 // departures from the default are kept.
-                if (r.On && dbl == null && gap == null) continue;   // không vẽ, không ghép, khe mặc định: không thêm vào
+                if (r.On && dbl == null && gap == null && lv.Count == 0) continue;   // không vẽ, không ghép, khe mặc định: không thêm vào
                 // The edge points are copied so the stored edge beam does not share the row's
                 // array.
                 wals.Add(new TerrainShoreWaler { P = (double[])r.P.Clone(), On = r.On, Dbl = dbl, Gap = gap, Lv = lv.Count == 0 ? null : lv });
