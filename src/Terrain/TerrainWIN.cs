@@ -431,9 +431,8 @@ namespace GalvoFen.Terrain
             var d = ReadDig(row.Pit);
             if (d == null) return;
             d.Locals = r.Locals;
-            // Min is safe here only if Ok comes with at least one local; the deepest bottom is the
-            // lowest Bottom value.
-            var deep = r.Locals.Min(q => q.Bottom);
+            // The deepest bottom is the lowest Bottom value; with no locals the pit bottom is shown.
+            var deep = r.Locals.Select(q => q.Bottom).DefaultIfEmpty(row.Pit.Bottom).Min();
             if (!d.Stages.Any(s => s.Kind == "local") && d.Stages.Count > 0)
                 Status("Đã lấy " + r.Locals.Count + " đài móng, hố thang (đáy sâu nhất " + CoordText.F(deep, 3) + "). Thêm đợt Cục bộ đài móng (hoặc Gợi ý lại) để đào các hố này.");
             CommitDig(row.Pit.Id, d, "Đã lấy " + r.Locals.Count + " đài móng, hố thang dưới đáy hố (đáy bê tông sâu nhất " + CoordText.F(deep, 3) + ", đọc " + r.Scanned + " cấu kiện). Đang dựng lại...");
