@@ -76,7 +76,7 @@ namespace GalvoFen.Terrain {
                     TxtWallPwCapH.Text = MmText(t.Num("pwCapH"));
                 } else {
                     TxtWallDwGrab.Text = t.Num("dwGrab") is double grab ? NumShort(grab) : "";
-                    TxtWallDwT.Text = t.Num("dwT") is double dwT ? NumShort(dwT) : "";
+                    TxtWallDwT.Text = MmText(t.Num("dwT"));
                     CbbWallDwJoint.SelectedValue = t.Value("dwJoint") as string ?? "cws";
                     ChkWallDwGuide.IsChecked = t.Value("dwGuide") is not false;
                     TxtWallDwGuideH.Text = t.Num("dwGuideH") is double gh ? NumShort(gh) : "";
