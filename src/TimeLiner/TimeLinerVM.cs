@@ -116,7 +116,9 @@ namespace GalvoFen.TimeLiner
             if (src.Count == 0) return null;
             var all = Project.Tasks;
             int lastSrc = src.Max(t => all.IndexOf(t));
+            int topLevel = src.Min(t => t.Level);
             int insertAt = opt.InsertAtEnd ? all.Count : lastSrc + 1;
+            while (insertAt < all.Count && all[insertAt].Level > topLevel) insertAt++;
             return CopyCore(src, insertAt, 0, 0, null, opt, "Sao chép", push: true, out _);
         }
 
@@ -191,7 +193,7 @@ namespace GalvoFen.TimeLiner
 
             int firstIdx = copy.Min(t => all.IndexOf(t));
             int lastIdx = copy.Max(t => all.IndexOf(t));
-            if (insertAt > firstIdx && insertAt <= lastIdx) insertAt = lastIdx + 1;
+            if (insertAt > firstIdx && insertAt <= lastIdx) insertAt = BlockEnd(all, lastIdx);
             if (copy.Max(t => t.Level) + levelShift > MAX_LEVEL)
             {
                 plan.Error = $"Dán vào đây sẽ vượt quá {MAX_LEVEL + 1} cấp của tiến độ. Chọn công tác đích ở cấp cao hơn.";
