@@ -215,7 +215,7 @@ namespace GalvoFen.ViewModels
             Instance = this;
             HelpCommand = new RelayCommand(p =>
             {
-                Process.Start(new ProcessStartInfo(HelpURL.HelpMain));
+                Process.Start(new ProcessStartInfo(HelpURL.HelpMain) { UseShellExecute = true });
             }, null!);
             WindowMinimizeCommand = new(p => p.WindowState = WindowState.Minimized);
             WindowMaximizeCommand = new(p => OnWindowState(p));
