@@ -91,7 +91,7 @@ internal static class PropRowUI {
                 tb.ToolTip=row.Tip.Length>0?row.Tip:null;
                 // Escape restores the row's text without committing. Handled stops the key from
                 // reaching parent controls.
-                tb.KeyDown+=(_,e)=>{if(e.Key==Key.Enter){e.Handled=true;Push();return;}if(e.Key==Key.Escape){e.Handled=true;tb.Text=row.Text;}};
+                tb.KeyDown+=(_,e)=>{if(e.Key==Key.Enter){e.Handled=true;Push();return;}if(e.Key==Key.Escape){e.Handled=true;tb.GetBindingExpression(TextBox.TextProperty)?.UpdateTarget();}};
                 tb.LostKeyboardFocus+=(_,_)=>Push();
                 dk.Children.Add(tb);return dk;
             }
@@ -102,7 +102,7 @@ internal static class PropRowUI {
                 if(row.Hint.Length>0)tb2.Tag=row.Hint;
                 tb2.SetBinding(TextBox.TextProperty,B("Text"));tb2.SetBinding(UIElement.IsEnabledProperty,B("Enabled"));
                 tb2.ToolTip=row.Tip.Length>0?row.Tip:null;
-                tb2.KeyDown+=(_,e)=>{if(e.Key==Key.Enter){e.Handled=true;Push();return;}if(e.Key==Key.Escape){e.Handled=true;tb2.Text=row.Text;}};
+                tb2.KeyDown+=(_,e)=>{if(e.Key==Key.Enter){e.Handled=true;Push();return;}if(e.Key==Key.Escape){e.Handled=true;tb2.GetBindingExpression(TextBox.TextProperty)?.UpdateTarget();}};
                 tb2.LostKeyboardFocus+=(_,_)=>Push();
                 return tb2;
             }
@@ -120,7 +120,7 @@ internal static class PropRowUI {
                 tbm.Tag=row.Hint.Length>0?row.Hint:"Chưa gán";
                 tbm.SetBinding(TextBox.TextProperty,B("Text"));tbm.SetBinding(UIElement.IsEnabledProperty,B("Enabled"));
                 tbm.ToolTip=row.Tip.Length>0?row.Tip:null;
-                tbm.KeyDown+=(_,e)=>{if(e.Key==Key.Enter){e.Handled=true;Push();return;}if(e.Key==Key.Escape){e.Handled=true;tbm.Text=row.Text;}};
+                tbm.KeyDown+=(_,e)=>{if(e.Key==Key.Enter){e.Handled=true;Push();return;}if(e.Key==Key.Escape){e.Handled=true;tbm.GetBindingExpression(TextBox.TextProperty)?.UpdateTarget();}};
                 tbm.LostKeyboardFocus+=(_,_)=>Push();
                 // A chosen material is committed only when its name differs from the current text.
                 // A cancelled picker (null) or any exception commits nothing.
@@ -138,7 +138,7 @@ internal static class PropRowUI {
                 tbt.ToolTip=row.Tip.Length>0?row.Tip:null;
                 // Because AcceptsReturn is set, a plain Enter inserts a line break, and only
                 // Ctrl+Enter commits. Loss of focus also commits.
-                tbt.KeyDown+=(_,e)=>{if(e.Key==Key.Enter&&(Keyboard.Modifiers&ModifierKeys.Control)!=0){e.Handled=true;Push();return;}if(e.Key==Key.Escape){e.Handled=true;tbt.Text=row.Text;}};
+                tbt.KeyDown+=(_,e)=>{if(e.Key==Key.Enter&&(Keyboard.Modifiers&ModifierKeys.Control)!=0){e.Handled=true;Push();return;}if(e.Key==Key.Escape){e.Handled=true;tbt.GetBindingExpression(TextBox.TextProperty)?.UpdateTarget();}};
                 tbt.LostKeyboardFocus+=(_,_)=>Push();
                 return tbt;
             }
