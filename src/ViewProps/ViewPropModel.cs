@@ -70,7 +70,7 @@ namespace GalvoFen.ViewProps
             get => _text;
             // Colour-derived properties are raised only for colour rows, since the other kinds
             // never read them.
-            set { if (value == null) value = ""; if (_text != value) { _text = value; On(); if (Kind == "color") { On(nameof(Swatch)); On(nameof(ColorHex)); On(nameof(ColorLabel)); } } }
+            set { if (value == null) value = ""; if (_text != value) { _text = value; On(); On(nameof(Display)); if (Kind == "color") { On(nameof(Swatch)); On(nameof(ColorHex)); On(nameof(ColorLabel)); } } }
         }
 
         private bool _check;
