@@ -1044,7 +1044,7 @@ namespace GalvoFen.Anim4D
             // Clash handling works the same way as in MoveKey; the returned true means a camera
             // key was overwritten.
             newT = Math.Round(Math.Clamp(newT, 0, Duration), 2);
-            var clash = cam.Keys.FirstOrDefault(x => x != key && Math.Abs(x.T - newT) < 0.01);
+            var clash = cam.Keys.FirstOrDefault(x => x != key && Math.Abs(x.T - newT) < 0.005);
             if (clash != null) cam.Keys.Remove(clash);
             key.T = newT;
             cam.Normalize();
