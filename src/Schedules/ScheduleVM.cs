@@ -331,7 +331,7 @@ namespace GalvoFen.Schedules
         private void InitCommands()
         {
             CloseCommand = new RelayCommand<Window>(p => p?.Close());
-            HelpCommand = new RelayCommand(p => Process.Start(new ProcessStartInfo(HelpURL.HelpSchedule)));
+            HelpCommand = new RelayCommand(p => Process.Start(new ProcessStartInfo(HelpURL.HelpSchedule) { UseShellExecute = true }));
 
             AddFieldCommand = new RelayCommand(AddField, () => SelectedAvailable != null);
             RemoveFieldCommand = new RelayCommand(RemoveField, () => SelectedChosen != null);
