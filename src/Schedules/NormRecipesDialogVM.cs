@@ -42,7 +42,7 @@ namespace GalvoFen.Schedules
 
             CloseCommand = new RelayCommand<Window>(p => p?.Close());
             HelpCommand = new RelayCommand(p => System.Diagnostics.Process.Start(
-				new System.Diagnostics.ProcessStartInfo(GalvoFen.HelpURL.HelpScheduleNormPicker)));
+				new System.Diagnostics.ProcessStartInfo(GalvoFen.HelpURL.HelpScheduleNormPicker) { UseShellExecute = true }));
 
             // Groups must exist before selection, so the first group selected is always the
             // default group added first by BuildGroups.
