@@ -140,7 +140,7 @@ public partial class TerrainWIN : Window
     private void Window_Closed(object sender, EventArgs e)
     {
         _closed = true;
-        _lastBounds = new Rect(Left, Top, ActualWidth, ActualHeight);
+        if (WindowState != WindowState.Minimized) _lastBounds = new Rect(Left, Top, ActualWidth, ActualHeight);
         var svc = TerrainService.Instance;
         svc.Built -= OnBuilt;
         svc.PitDrawn -= OnPitDrawn;
