@@ -113,7 +113,7 @@ public partial class CoordFrameWIN : Window
     {
         _closed = true;
         // Saved before the handlers are removed so the next ShowFor can restore the position.
-        _lastBounds = new Rect(Left, Top, ActualWidth, ActualHeight);
+        if (WindowState != WindowState.Minimized) _lastBounds = new Rect(Left, Top, ActualWidth, ActualHeight);
         CoordFrameService.Instance.Changed -= OnChanged;
         CoordFrameService.Instance.ProjChanged -= OnChanged;
         CoordFrameService.Instance.Picked -= OnPicked;
