@@ -542,7 +542,7 @@ public partial class PhaseWIN : Window
         try { TimeLinerService.Instance.DefinitionsChanged -= OnDefinitionsChanged; } catch { }
         // Bounds are kept in a static field, so the next window opened in the same session reopens
         // where this one was.
-        _lastBounds = new Rect(Left, Top, Width, Height);
+        if (WindowState != WindowState.Minimized) _lastBounds = new Rect(Left, Top, Width, Height);
         // The slot is cleared only if it still points at this window, so a later instance is not
         // forgotten.
         if (ReferenceEquals(_open, this))
