@@ -89,6 +89,17 @@ public class AnimTests
     }
 
     [Fact]
+    public void Lamps_with_text_beam_or_dir_entries_keep_beam_and_tilt_null()
+    {
+        using var doc = System.Text.Json.JsonDocument.Parse("""[{"kind":"flood","w":400,"beam":["100","35"],"dir":["1","-1","0"]}]""");
+        var rig = new RigDocument { Extra = new() { ["lights"] = doc.RootElement.Clone() } };
+        var lamp = Assert.Single(SiteLighting.LampsOf(rig));
+        Assert.Equal(("flood", 400.0), (lamp.Kind, lamp.W!.Value));
+        Assert.Null(lamp.Beam);
+        Assert.Null(lamp.Tilt);
+    }
+
+    [Fact]
     public void TaskEffect_json_round_trip_normalizes_the_definition()
     {
         var d = new TaskEffectDef { Kind = "slide", Dir = "UP", Dist = 500, From = 0.8, To = 0.2, Order = "stagger" };
