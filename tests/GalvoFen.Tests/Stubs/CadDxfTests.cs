@@ -61,6 +61,21 @@ public class CadDxfTests
     }
 
     [Fact]
+    public void Title_block_joins_texts_on_one_line_with_a_space_across_a_gap()
+    {
+        var path = WriteDxf(4, Line(0, 0, 420, 0), Line(0, 0, 0, 297),
+            new (int, object)[] { (0, "TEXT"), (8, "KHUNG"), (10, 255), (20, 25), (30, 0), (40, 3.5), (1, "CHỦ ĐẦU TƯ:") },
+            new (int, object)[] { (0, "TEXT"), (8, "KHUNG"), (10, 280), (20, 25), (30, 0), (40, 3.5), (1, "CÔNG TY A") });
+        try
+        {
+            var tb = SiteTitleBlockReader.Read(path, null);
+
+            Assert.Contains(tb.Texts, t => t.S.Contains("CHỦ ĐẦU TƯ: CÔNG TY A"));
+        }
+        finally { File.Delete(path); }
+    }
+
+    [Fact]
     public void Terrain_from_dxf_has_points_and_a_3d_polyline_and_dwg_is_refused()
     {
         var path = WriteDxf(6,
