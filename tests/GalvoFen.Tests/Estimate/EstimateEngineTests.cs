@@ -433,6 +433,26 @@ public sealed class EstimateEngineTests : IDisposable
     }
 
     [Fact]
+    public void Footing_lean_concrete_takes_the_m100_mix_with_4x6_stone()
+    {
+        var folder = NormTemplateService.SeedFolder;
+        NormTemplateService.SeedFolder = ShippedSeeds();
+        try
+        {
+            var ts = new NormTemplateService(null);
+            ts.Load();
+            var data = ElementEstimate.Parse("""
+                {"ok":true,"els":[{"id":"f1","ok":true,"tpl":"footing","mat":"concrete","nums":{"volume":2,"formworkArea":4,"sectionX":1.2,"sectionY":1.5}}]}
+                """)!;
+            var mix = new MixDesign { CementType = "PCB40", Grade = "M100", Slump = "10-12", AggregateSize = "4x6" };
+            var warn = new List<string>();
+            ElementEstimate.Build(data, new ElemEstOptions { Pour = "cc", Lean = "t100" }, ts, new[] { mix }, warn);
+            Assert.DoesNotContain(warn, w => w.Contains("M100 đá 4x6"));
+        }
+        finally { NormTemplateService.SeedFolder = folder; }
+    }
+
+    [Fact]
     public void Bid_table_workbook_holds_the_bid_prices_at_coefficient_k()
     {
         var p = EstimateProjectTotalsTests.TwoItemProject();
