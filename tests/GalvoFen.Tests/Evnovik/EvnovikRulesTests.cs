@@ -62,4 +62,12 @@ public class EvnovikRulesTests
         Assert.Equal(prefixes.Count, prefixes.Distinct().Count());
     }
 
+    [Fact]
+    public void FamilyPlane_CornerOfASolidProfileCountsAsAUse()
+    {
+        var doc = FamilyEditDoc.FromJson("""
+            {"solids":[{"id":"S1","kind":"solid","shape":"extrude","from":"Z0","to":"Z1","profile":[["A","C"],["B","C"],["B","D"],["A","D"]]}]}
+            """);
+        Assert.Contains("Khối S1 (biên dạng)", doc.PlaneUses("A"));
+    }
 }
