@@ -49,4 +49,28 @@ public class ElementGeometryTests
         Assert.Contains("nằm ngoài", ElementEdit.CheckSketch(new[] { sq, hole }, "sàn"));
         Assert.Contains("Cung gần kín", ElementEdit.CheckSketchB(new[] { sq }, new[] { new double[] { 60, 0, 0, 0 } }, "sàn"));
     }
+
+    [Fact]
+    public void RoofReentrantGables_ArcEdgeBulgingOutTurnsItsCornerReflex()
+    {
+        var e = new BimElement
+        {
+            Sketch = new[] { new List<(double X, double Y)> { (0, 0), (4, 0), (8, 1), (8, 5), (0, 5) } },
+            SketchB = new[] { new List<double> { 0, 0.3, 0, 0, 0 } },
+        };
+        var outer = new List<RoofEdge> { RoofEdge.Default, new RoofEdge(null, false), RoofEdge.Default, RoofEdge.Default, RoofEdge.Default };
+        var g = Assert.Single(ElementEdit.RoofReentrantGables(e, outer));
+        Assert.Equal((1, 1, true), (g.Edge, g.Vertex, g.Arc));
+    }
+
+    [Fact]
+    public void HostedXf_OnANewHostRejectsAPointPastItsEnd()
+    {
+        var work = new ElementDoc();
+        work.Set(new BimElement { Id = "w1", X = 0, Y = 0, X2 = 4, Y2 = 0 });
+        work.Set(new BimElement { Id = "w2", X = 0, Y = 5, X2 = 2, Y2 = 5 });
+        var door = new BimElement { Id = "d1", Host = "w1", HostT = 3 };
+        Assert.Null(ElementEdit.HostedXf(work, door, ElementEdit.Xf.Move(0, 5), "w2"));
+        Assert.Equal(2, ElementEdit.HostedXf(work, door with { HostT = 2.000001 }, ElementEdit.Xf.Move(0, 5), "w2")!.HostT);
+    }
 }
