@@ -24,6 +24,7 @@ public sealed class PhaseService
 
     private EstimateDbContext? _db;
     private PhaseStore _store = new();
+    private bool _unread; // hồ sơ đã lưu đọc lỗi: không ghi đè
 
     private PhaseService()
     {
@@ -43,7 +44,8 @@ public sealed class PhaseService
             var db = Db;
             if (db != null && !ReferenceEquals(db, _db))
             {
-                _store = new PhaseRepository(db).Load();
+                try { _store = new PhaseRepository(db).Load(); _unread = false; }
+                catch (Exception) { _store = new PhaseStore(); _unread = true; }
                 _db = db;
             }
             return _store;
@@ -53,7 +55,9 @@ public sealed class PhaseService
     public void Save()
     {
         var db = Db ?? throw new InvalidOperationException("Chưa mở dự án.");
-        new PhaseRepository(db).Save(Store);
+        var store = Store;
+        if (_unread) throw new InvalidOperationException("Không đọc được hồ sơ giai đoạn đã lưu.");
+        new PhaseRepository(db).Save(store);
         Changed?.Invoke();
     }
 
