@@ -466,6 +466,7 @@ public partial class PlanViewTabUC : UserControl, IEditorTabHeaderProvider, ILiv
     internal void AttachLive(Plan.LiveViewHost h)
     {
         _live = h;
+        _viewPhaseOn = true; // a recycled frame may still show another view's 4D filter
         ShowLoading("Chuẩn bị khung xem", 0.04);
     }
     internal void DetachLive()
