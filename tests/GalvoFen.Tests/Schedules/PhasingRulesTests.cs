@@ -6,6 +6,7 @@ using GalvoFen.Models;
 using GalvoFen.Phasing;
 using GalvoFen.Services;
 using GalvoFen.TimeLiner;
+using Microsoft.EntityFrameworkCore;
 using Xunit;
 
 namespace GalvoFen.Tests.Schedules;
@@ -132,6 +133,20 @@ public class PhasingRulesTests
             Assert.True(Assert.Single(back.Overrides).Temporary);
             Assert.Equal(UnlinkedRule.Hidden, back.Settings.Unlinked);
             Assert.False(back.Settings.UnlinkedAsExisting);
+        }
+        finally { try { Directory.Delete(dir, true); } catch { } }
+    }
+
+    [Fact]
+    public void Phase_store_that_cannot_be_read_is_not_taken_for_an_empty_one()
+    {
+        var dir = Path.Combine(Path.GetTempPath(), "gf-phase-" + Guid.NewGuid().ToString("N"));
+        try
+        {
+            using var db = EstimateDbContext.CreateNewProjectFile(Path.Combine(dir, "data.db"));
+            var repo = new PhaseRepository(db);
+            db.Database.ExecuteSqlRaw("INSERT INTO b4d_PhaseStore (Key, Json) VALUES ('store', {0})", "{\"phases\":[{\"id\":\"A\"");
+            Assert.ThrowsAny<Exception>(() => repo.Load());
         }
         finally { try { Directory.Delete(dir, true); } catch { } }
     }
