@@ -85,4 +85,38 @@ public class TimeLinerRulesTests
         var l2 = tasks.First(t => t.LinkedIfcIds.Contains("5"));
         Assert.True(l2.Start >= l1.Finish);
     }
+
+    [Fact]
+    public void Auto_schedule_orders_levels_named_with_their_elevation_by_level_number()
+    {
+        var p = new AutoScheduleParams { BuildingType = BuildingType.Townhouse };
+        p.Common.StartDate = new DateTime(2026, 3, 2);
+        var tree = new Dictionary<string, Dictionary<string, List<int>>>
+        {
+            ["Level 2 (+7.000)"] = new() { ["IFCCOLUMN"] = new() { 5 } },
+            ["Level 1 (+3.500)"] = new() { ["IFCCOLUMN"] = new() { 1 } },
+        };
+        var (tasks, _) = AutoScheduleService.Instance.Generate(p, tree, WorkCalendar.Default);
+
+        var l1 = tasks.First(t => t.LinkedIfcIds.Contains("1"));
+        var l2 = tasks.First(t => t.LinkedIfcIds.Contains("5"));
+        Assert.True(l2.Start >= l1.Finish);
+    }
+
+    [Fact]
+    public void Auto_schedule_for_a_rowhouse_links_each_shared_wall_once()
+    {
+        var p = new AutoScheduleParams { BuildingType = BuildingType.Rowhouse };
+        p.Rowhouse.UnitCount = 2;
+        p.Rowhouse.SharedWallFirst = true;
+        p.Common.StartDate = new DateTime(2026, 3, 2);
+        var tree = new Dictionary<string, Dictionary<string, List<int>>>
+        {
+            ["Level 1"] = new() { ["IFCCOLUMN"] = new() { 1, 2 }, ["IFCWALL"] = new() { 3, 4, 5, 6 } },
+        };
+        var (tasks, _) = AutoScheduleService.Instance.Generate(p, tree, WorkCalendar.Default);
+
+        var links = tasks.SelectMany(t => t.LinkedIfcIds).ToList();
+        Assert.Equal(links.Distinct().Count(), links.Count);
+    }
 }
