@@ -145,4 +145,17 @@ public class ScheduleRulesTests
         }
         finally { try { Directory.Delete(dir, true); } catch { } }
     }
+
+    [Fact]
+    public void Bare_quantity_source_reads_the_Qto_column_of_that_name()
+    {
+        var def = new QuantityScheduleDefinition { Columns = new() { "Qto_NetSideArea" } };
+        var row = new QuantityRow();
+        row["Qto_NetSideArea"] = "12.5";
+
+        var r = QuantityResolver.Instance.Resolve("NetSideArea", row, def);
+
+        Assert.True(r.HasValue);
+        Assert.Equal(12.5, r.Value);
+    }
 }
