@@ -50,4 +50,25 @@ public class BoqTemplateTests
         line.Quantity = 14;
         Assert.True(line.IsManuallyOverridden);
     }
+
+    [Fact]
+    public void Issuing_to_two_bidders_of_the_same_name_writes_a_file_for_each()
+    {
+        var dir = Directory.CreateTempSubdirectory("boqbid_").FullName;
+        try
+        {
+            var boq = new BoqInstance { Name = "Nhà xưởng" };
+            boq.LineItems.Add(new BoqLineItem { Code = "1", Description = "Bê tông móng", Unit = "m³", Quantity = 10 });
+            var package = new BoqBidPackage { Name = "Gói 1" };
+            package.Bidders.Add(new BoqBidder { Name = "Công ty A" });
+            package.Bidders.Add(new BoqBidder { Name = "Công ty A" });
+
+            var result = new BoqTenderExcelExportService().ExportBidPackage(boq, package, dir);
+
+            Assert.True(result.AllSucceeded);
+            Assert.Equal(2, result.BidderResults.Select(r => r.FilePath).Distinct().Count());
+            Assert.All(result.BidderResults, r => Assert.True(File.Exists(r.FilePath)));
+        }
+        finally { Directory.Delete(dir, true); }
+    }
 }
