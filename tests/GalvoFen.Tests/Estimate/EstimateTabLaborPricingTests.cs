@@ -56,4 +56,15 @@ public class EstimateTabLaborPricingTests : IDisposable
         Assert.Equal(0, vm.DayRate);
         Assert.Contains("'I'", vm.WarningText);
     }
+
+    [Fact]
+    public void A_replace_that_fails_part_way_keeps_the_old_rows()
+    {
+        var twice = new[] { new LaborPriceGroupEntity { Code = "N2", Name = "Nhóm II" }, new LaborPriceGroupEntity { Code = "N2", Name = "Nhóm II" } };
+
+        Assert.ThrowsAny<Exception>(() => _catalog.ReplaceRegulation("TT13/2021", twice,
+            Array.Empty<LaborCoefProfileEntity>(), Array.Empty<LaborGroupMappingEntity>()));
+
+        Assert.Equal(1, _catalog.Count());
+    }
 }
