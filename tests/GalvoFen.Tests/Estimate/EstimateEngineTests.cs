@@ -178,6 +178,17 @@ public sealed class EstimateEngineTests : IDisposable
     }
 
     [Fact]
+    public void Mix_design_import_with_a_code_twice_keeps_the_later_entry()
+    {
+        var svc = new MixDesignService(Master());
+
+        int n = svc.UpsertRange(new[] { new MixDesign { ShortCode = "M1", Name = "Vữa cũ" }, new MixDesign { ShortCode = "M1", Name = "Vữa mới" } });
+
+        Assert.Equal(2, n);
+        Assert.Equal("Vữa mới", svc.GetByShortCode("M1")!.Name);
+    }
+
+    [Fact]
     public void Estimate_context_publishes_the_rate_catalogues_and_mix_designs_on_the_master_db()
     {
         var db = Master();
