@@ -66,4 +66,21 @@ public class Bim5dLinkTests
             hub.SetEstimateProject(null);
         }
     }
+
+    [Fact]
+    public void Histogram_places_unlinked_items_when_the_schedule_has_no_end_date()
+    {
+        var version = new EstimateVersion();
+        version.Items.Add(Item("i1", 10, (ResourceType.Labor, 0.5, 400)));
+        var est = new EstimateProject();
+        est.Versions.Add(version);
+        est.ActiveVersion = version;
+        var gantt = new GanttProject { ProjectStart = new DateTime(2026, 3, 9), ProjectEnd = default };
+
+        var data = ResourceHistogramDataService.Instance.Compute(est, gantt,
+            new GalvoFen.Estimate.Charts.ResourceHistogramOptions { DataSource = HistogramDataSource.Estimate });
+
+        Assert.NotNull(data);
+        Assert.Equal(1, data!.UnlinkedItemCount);
+    }
 }
