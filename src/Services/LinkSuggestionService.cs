@@ -56,8 +56,9 @@ public class LinkSuggestionService
             .Select(t => new TaskTokens(t, NormalizeAndTokenize(t.Name)))
             .ToList();
 
-        // ToDictionary throws on duplicate task IDs, which aborts the whole call.
-        var allTasksById = ganttProject.Tasks.ToDictionary(t => t.Id);
+        // Tasks without an id are skipped, and for a duplicate task id the first task is used.
+        var allTasksById = ganttProject.Tasks.Where(t => t.Id != null).GroupBy(t => t.Id)
+            .ToDictionary(g => g.Key!, g => g.First());
 
         foreach (var item in estProject.ActiveVersion.Items)
         {
