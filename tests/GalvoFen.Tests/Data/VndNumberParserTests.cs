@@ -18,6 +18,13 @@ public class VndNumberParserTests
         Assert.Equal(expected, v, 6);
     }
 
+    [Fact]
+    public void A_dot_after_more_than_three_digits_is_a_decimal_point()
+    {
+        Assert.True(VndNumberParser.TryParse("1234.567", out var v));
+        Assert.Equal(1234.567, v, 6);
+    }
+
     [Theory]
     [InlineData("")]
     [InlineData("abc")]
