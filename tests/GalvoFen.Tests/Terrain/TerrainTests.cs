@@ -41,6 +41,20 @@ public class TerrainTests
     }
 
     [Fact]
+    public void PointFile_SpaceSeparatedWithDecimalCommas()
+    {
+        var path = Tmp(".txt");
+        File.WriteAllLines(path, new[] { "1190000,5 601000,25 3,5", "1190010,5 601005,25 3,7", "1190020,5 601010,25 3,9" });
+        try
+        {
+            var f = TerrainPointFile.Read(path);
+            Assert.Equal(3, f.Rows.Count);
+            Assert.Equal(new[] { 1190000.5, 601000.25, 3.5 }, f.Rows[0]);
+        }
+        finally { File.Delete(path); }
+    }
+
+    [Fact]
     public void LandXml_ReadsSurface_SkipsHiddenFaces_ConvertsFeet()
     {
         var path = Tmp(".xml");
