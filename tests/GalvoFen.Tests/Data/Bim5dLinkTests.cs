@@ -83,4 +83,28 @@ public class Bim5dLinkTests
         Assert.NotNull(data);
         Assert.Equal(1, data!.UnlinkedItemCount);
     }
+
+    [Fact]
+    public void S_curve_is_computed_when_two_tasks_share_an_id()
+    {
+        var version = new EstimateVersion();
+        version.Items.Add(Item("i1", 1, (ResourceType.Material, 1, 5_000)));
+        version.Items[0].LinkedTaskId = "t1";
+        var est = new EstimateProject();
+        est.Versions.Add(version);
+        est.ActiveVersion = version;
+        var gantt = new GanttProject { IncludeSaturday = false };
+        foreach (var name in new[] { "Móng", "Móng (bản sao)" })
+        {
+            var t = new GanttTask { Id = "t1", Name = name };
+            gantt.Tasks.Add(t);
+            t.SetDates(new DateTime(2026, 3, 9, 8, 0, 0), new DateTime(2026, 3, 10, 17, 0, 0));
+        }
+
+        var data = SCurveDataService.Instance.Compute(est, gantt);
+
+        Assert.NotNull(data);
+        Assert.Equal("Móng", Assert.Single(data!.Segments).TaskName);
+        Assert.Equal(5_000, data.TotalCost, 6);
+    }
 }
