@@ -50,4 +50,26 @@ public class EstimateTabPriceImportTests : IDisposable
         Assert.Equal(100000, entry.UnitPriceExVat);
         Assert.Equal(110000, entry.UnitPriceIncVat);
     }
+
+    [Fact]
+    public void A_period_typed_as_the_number_202502_takes_effect_on_1_February_2025()
+    {
+        string xlsx = Path.Combine(_dir, "gia.xlsx");
+        using (var wb = new XLWorkbook())
+        {
+            var ws = wb.AddWorksheet("2_CapII_Tinh");
+            ws.Cell(1, 1).Value = "Mã tỉnh";
+            object[] row = { "01", "Hà Nội", "VL.X1", "Cát vàng", "m3", "NCC A", "", "", "", "", "", 100000, 110000, "", "", 202502 };
+            for (int c = 0; c < row.Length; c++)
+                ws.Cell(2, c + 1).Value = XLCellValue.FromObject(row[c]);
+            wb.SaveAs(xlsx);
+        }
+
+        using var db = MasterDbContext.OpenOrCreate(Path.Combine(_dir, "master.db"));
+        var aliases = new VCodeAliasMapService(db);
+        new ThreeTierPriceExcelImporter(new PriceCatalogService(db, aliases), new ResourceMasterService(db), aliases).Import(xlsx);
+
+        var entry = Assert.Single(db.PriceEntries.Where(p => p.ResourceId == "VL.X1").ToList());
+        Assert.Equal(new DateTime(2025, 2, 1), entry.EffectiveFrom);
+    }
 }
