@@ -286,7 +286,7 @@ public sealed class BeltarixModelService
         try
         {
             if (rest.Count > 0) n += await TerrainTaskLinks.SelectAsync(rest);
-            else await SiteBridge.EvalAsync("(function(){ var t = window.bim4d && window.bim4d.terrain; if (t && t.shoreClearSel) t.shoreClearSel(); return 0; })()");
+            else await TerrainTaskLinks.EvalSelAsync("(function(){ var t = window.bim4d && window.bim4d.terrain; if (t && t.shoreClearSel) t.shoreClearSel(); return 0; })()");
             var items = site.Where(k => k.StartsWith(SiteItem, StringComparison.Ordinal)).Select(k => k[SiteItem.Length..]).ToList();
             var route = site.FirstOrDefault(k => k.StartsWith(SiteRoute, StringComparison.Ordinal))?[SiteRoute.Length..];
             var road = site.FirstOrDefault(k => k.StartsWith(SiteRoad, StringComparison.Ordinal))?[SiteRoad.Length..];
@@ -462,7 +462,7 @@ public sealed class BeltarixModelService
         try
         {
             if (rest.Count > 0) n += await TerrainTaskLinks.SelectAsync(rest);
-            else await SiteBridge.EvalAsync("(function(){ var t = window.bim4d && window.bim4d.terrain; if (t && t.shoreClearSel) t.shoreClearSel(); return 0; })()");
+            else await TerrainTaskLinks.EvalSelAsync("(function(){ var t = window.bim4d && window.bim4d.terrain; if (t && t.shoreClearSel) t.shoreClearSel(); return 0; })()");
             var items = site.Where(k => k.StartsWith(SiteItem, StringComparison.Ordinal)).Select(k => k[SiteItem.Length..]).ToList();
             var routes = site.Where(k => k.StartsWith(SiteRoute, StringComparison.Ordinal)).Select(k => k[SiteRoute.Length..]).ToList();
             var roads = site.Where(k => k.StartsWith(SiteRoad, StringComparison.Ordinal)).Select(k => k[SiteRoad.Length..]).ToList();
