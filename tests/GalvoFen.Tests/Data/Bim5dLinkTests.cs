@@ -66,4 +66,45 @@ public class Bim5dLinkTests
             hub.SetEstimateProject(null);
         }
     }
+
+    [Fact]
+    public void Histogram_places_unlinked_items_when_the_schedule_has_no_end_date()
+    {
+        var version = new EstimateVersion();
+        version.Items.Add(Item("i1", 10, (ResourceType.Labor, 0.5, 400)));
+        var est = new EstimateProject();
+        est.Versions.Add(version);
+        est.ActiveVersion = version;
+        var gantt = new GanttProject { ProjectStart = new DateTime(2026, 3, 9), ProjectEnd = default };
+
+        var data = ResourceHistogramDataService.Instance.Compute(est, gantt,
+            new GalvoFen.Estimate.Charts.ResourceHistogramOptions { DataSource = HistogramDataSource.Estimate });
+
+        Assert.NotNull(data);
+        Assert.Equal(1, data!.UnlinkedItemCount);
+    }
+
+    [Fact]
+    public void S_curve_is_computed_when_two_tasks_share_an_id()
+    {
+        var version = new EstimateVersion();
+        version.Items.Add(Item("i1", 1, (ResourceType.Material, 1, 5_000)));
+        version.Items[0].LinkedTaskId = "t1";
+        var est = new EstimateProject();
+        est.Versions.Add(version);
+        est.ActiveVersion = version;
+        var gantt = new GanttProject { IncludeSaturday = false };
+        foreach (var name in new[] { "Móng", "Móng (bản sao)" })
+        {
+            var t = new GanttTask { Id = "t1", Name = name };
+            gantt.Tasks.Add(t);
+            t.SetDates(new DateTime(2026, 3, 9, 8, 0, 0), new DateTime(2026, 3, 10, 17, 0, 0));
+        }
+
+        var data = SCurveDataService.Instance.Compute(est, gantt);
+
+        Assert.NotNull(data);
+        Assert.Equal("Móng", Assert.Single(data!.Segments).TaskName);
+        Assert.Equal(5_000, data.TotalCost, 6);
+    }
 }

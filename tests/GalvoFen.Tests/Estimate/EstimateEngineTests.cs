@@ -178,6 +178,17 @@ public sealed class EstimateEngineTests : IDisposable
     }
 
     [Fact]
+    public void Mix_design_import_with_a_code_twice_keeps_the_later_entry()
+    {
+        var svc = new MixDesignService(Master());
+
+        int n = svc.UpsertRange(new[] { new MixDesign { ShortCode = "M1", Name = "Vữa cũ" }, new MixDesign { ShortCode = "M1", Name = "Vữa mới" } });
+
+        Assert.Equal(2, n);
+        Assert.Equal("Vữa mới", svc.GetByShortCode("M1")!.Name);
+    }
+
+    [Fact]
     public void Estimate_context_publishes_the_rate_catalogues_and_mix_designs_on_the_master_db()
     {
         var db = Master();
@@ -428,6 +439,26 @@ public sealed class EstimateEngineTests : IDisposable
             Assert.Equal(ts.Count, lines.Select(l => l.Tpl).Distinct().Count());          // every template is asked for
             Assert.Contains(lines, l => l.Norm!.Code == "AF.89821");                        // plastic wall formwork, steel-box frame
             Assert.Contains(lines, l => l.Tpl == "BT_COT_BOM" && l.Norm!.Name.EndsWith("> 28 m"));
+        }
+        finally { NormTemplateService.SeedFolder = folder; }
+    }
+
+    [Fact]
+    public void Footing_lean_concrete_takes_the_m100_mix_with_4x6_stone()
+    {
+        var folder = NormTemplateService.SeedFolder;
+        NormTemplateService.SeedFolder = ShippedSeeds();
+        try
+        {
+            var ts = new NormTemplateService(null);
+            ts.Load();
+            var data = ElementEstimate.Parse("""
+                {"ok":true,"els":[{"id":"f1","ok":true,"tpl":"footing","mat":"concrete","nums":{"volume":2,"formworkArea":4,"sectionX":1.2,"sectionY":1.5}}]}
+                """)!;
+            var mix = new MixDesign { CementType = "PCB40", Grade = "M100", Slump = "10-12", AggregateSize = "4x6" };
+            var warn = new List<string>();
+            ElementEstimate.Build(data, new ElemEstOptions { Pour = "cc", Lean = "t100" }, ts, new[] { mix }, warn);
+            Assert.DoesNotContain(warn, w => w.Contains("M100 đá 4x6"));
         }
         finally { NormTemplateService.SeedFolder = folder; }
     }
