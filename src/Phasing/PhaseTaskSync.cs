@@ -519,7 +519,7 @@ public static class PhaseTaskSync
         var terrainItems = TerrainItems(owned, wantTerrain);
         if (terrainItems.Count > 0)
         {
-            var (tc, blocked, blockedCount, tErr) = TerrainTaskLinks.SyncLinks(defId, terrainItems);
+            var (tc, ownedSlots, blockedCount, tErr) = TerrainTaskLinks.SyncLinks(defId, terrainItems);
             if (tErr is not null)
             {
                 // Ghi lỗi: giữ nguyên sở hữu cũ.
@@ -531,10 +531,10 @@ public static class PhaseTaskSync
             {
                 terrainChangedCount = tc;
                 terrainBlocked = blockedCount;
-                // Where a terrain entity is already attached to some other task, the link is left
-                // in place but kept as owned, so the next run still tracks it.
+                // A slot that the sync wrote, or already held and was asked to own, stays owned, so
+                // the next run still tracks it.
                 foreach (var (key, (entityKey, isOut, _)) in wantTerrain)
-                    if (blocked.Contains(entityKey + (isOut ? OutTag : InTag))) stillOwned.Add(key);
+                    if (ownedSlots.Contains(entityKey + (isOut ? OutTag : InTag))) stillOwned.Add(key);
             }
         }
 

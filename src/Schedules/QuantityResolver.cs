@@ -82,8 +82,8 @@ namespace GalvoFen.Schedules
 
             // No braces — try các nguồn theo thứ tự priority:
             // 1. Bare name = Quantity data tab (cũ)
-            // 2. Bare name = Formula field tên này (Step 3.2 nếu user dùng fx_X reference)
-            // 3. Multi-token expression có operator → CUSTOM FORMULA (Step 3.2 — Combined)
+            // 2. Bare name = Formula field tên này (nếu user dùng fx_X reference)
+            // 3. Multi-token expression có operator → CUSTOM FORMULA
             var builtinResult = ResolveBuiltin(source, row);
             if (builtinResult.HasValue) return builtinResult;
             var formulaResult = ResolveFormula(source, row, def);
@@ -203,7 +203,7 @@ namespace GalvoFen.Schedules
 
         private ResolverResult ResolveCustom(string expression, QuantityRow row, QuantityScheduleDefinition def)
         {
-            // Step 3.2: eval expression custom với variables từ row.
+            // Eval expression custom với variables từ row.
             // Variables: mọi Quantity column + Formula fields đã name.
             // User có thể viết: "fx_Area_Net_Side * Qty_Count" hoặc "Qty_Length * 2".
 
