@@ -4,7 +4,7 @@ using Xunit;
 namespace GalvoFen.Tests.Stubs;
 
 /// <summary>Model append without the window: IFC → .frag cache, then import into the project and the
-/// viewer folder (issue 22).</summary>
+/// viewer folder.</summary>
 public class ModelLoadingTests
 {
     static Func<string, Task<bool>> Converter(string fragPath, string content, bool ok, List<string> reasons) => reason =>
