@@ -487,16 +487,7 @@ public class GanttTask : INotifyPropertyChanged
             if (_baselineCost == newV) return;
             _baselineCost = newV;
             OnPropertyChanged(nameof(BaselineCost));
-            OnPropertyChanged(nameof(BAC));
-            OnPropertyChanged(nameof(EarnedValue));
-            OnPropertyChanged(nameof(CostVariance));
-            OnPropertyChanged(nameof(CPI));
-            OnPropertyChanged(nameof(EAC));
-            OnPropertyChanged(nameof(ETC));
-            OnPropertyChanged(nameof(VAC));
-            OnPropertyChanged(nameof(SPI));
-            OnPropertyChanged(nameof(ScheduleVariance));
-            OnPropertyChanged(nameof(EVMStatus));
+            NotifyEvm();
         }
     }
 
