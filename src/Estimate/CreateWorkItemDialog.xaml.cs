@@ -482,17 +482,7 @@ public partial class CreateWorkItemDialog : Window
         _resolvedVariant = _selectedTemplate?.ResolveVariant(_selector);
         // Cấp phối 2 chỉ giữ khi variant mới vẫn có vữa bê tông cố định thứ hai.
         if (_mixCode2 != null && string.IsNullOrWhiteSpace(_resolvedVariant?.FixedMixGrade2))
-        {
-            _mixCode2 = null;
-            _mixName2 = "";
-            _mortarFactor2 = 0;
-            if (TxtMix2 != null)
-            {
-                TxtMix2.Text = "(chưa chọn cấp phối)";
-                TxtMix2.Foreground = Brushes.Gray;
-                TxtMix2.FontStyle = FontStyles.Italic;
-            }
-        }
+            ResetMix2();
         UpdatePreview();
     }
 
@@ -609,9 +599,6 @@ public partial class CreateWorkItemDialog : Window
         _mixSlump = "";
         _mixAggregate = "";
         _mixSandKind = "";
-        _mixCode2 = null;
-        _mixName2 = "";
-        _mortarFactor2 = 0;
         // The null checks cover calls that can happen before the XAML elements exist.
         if (TxtMix != null)
         {
@@ -619,13 +606,21 @@ public partial class CreateWorkItemDialog : Window
             TxtMix.Foreground = Brushes.Gray;
             TxtMix.FontStyle = FontStyles.Italic;
         }
+        ResetMix2();
+        if (PanelMix2 != null) PanelMix2.Visibility = Visibility.Collapsed;
+    }
+
+    private void ResetMix2()
+    {
+        _mixCode2 = null;
+        _mixName2 = "";
+        _mortarFactor2 = 0;
         if (TxtMix2 != null)
         {
             TxtMix2.Text = "(chưa chọn cấp phối)";
             TxtMix2.Foreground = Brushes.Gray;
             TxtMix2.FontStyle = FontStyles.Italic;
         }
-        if (PanelMix2 != null) PanelMix2.Visibility = Visibility.Collapsed;
     }
 
     #endregion
