@@ -979,10 +979,11 @@ public class AutoScheduleService
                 // task. The remaining ids are split per unit and floor below or picked up by the
                 // fallback.
                 var wallDur = GroupDuration(8, wallIds.Count / Math.Max(rp.UnitCount, 1), cp.DaysPerElement);
+                var firstWallIds = wallIds.Take(wallIds.Count / Math.Max(rp.UnitCount, 1)).ToList();
                 var tWall = MakeTask("Tường biên và tường chung", 0, TaskType.Task, start, wallDur,
-                    _groupColors[8], wallIds.Take(wallIds.Count / Math.Max(rp.UnitCount, 1)));
+                    _groupColors[8], firstWallIds);
                 tasks.Add(tWall);
-                sharedWallIds.UnionWith(wallIds.Take(wallIds.Count / Math.Max(rp.UnitCount, 1)));
+                sharedWallIds.UnionWith(firstWallIds);
                 start = tWall.Finish;
             }
         }
