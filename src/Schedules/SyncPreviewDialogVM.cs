@@ -60,14 +60,17 @@ namespace GalvoFen.Schedules
             foreach (var op in plan.Operations)
                 Operations.Add(op);
 
-            // Clears Force only on Update rows; Update rows are applied with or without Force, so
-            // this does not change how many operations are written.
+            // Turns Update rows into unforced NoChange rows, which ApplyPlan skips; ticking Force
+            // on such a row writes its update again.
             SkipAllUpdatesCommand = new RelayCommand(_ =>
             {
                 foreach (var op in Operations.Where(o => o.Action == SyncAction.Update))
+                {
+                    op.Action = SyncAction.NoChange;
                     op.ForceApply = false;
-                // Force does not change Action, so the Create/Update/Skip counts in SummaryText
-                // stay the same; the property is raised so the bound text is refreshed.
+                }
+                // The changed Action moves these rows from the Update to the Skip count; the
+                // property is raised so the bound text is refreshed.
                 OnPropertyChanged(nameof(SummaryText));
             });
 
