@@ -79,6 +79,7 @@ namespace GalvoFen.Schedules
                 double total = 0;
                 bool anyResolved = false;
                 bool anyNonEmpty = false;
+                bool anyFailed = false;
 
                 foreach (var refItem in item.QuantitySourceRefs)
                 {
@@ -91,9 +92,9 @@ namespace GalvoFen.Schedules
                         scheduleCache[scheduleKey] = vm; // cache cả null (đã báo warning)
                     }
 
-                    // A ref whose schedule failed to load adds nothing; the line can still be
-                    // updated from its other refs.
-                    if (vm == null) continue;
+                    // A ref whose schedule failed to load adds nothing and keeps the line's old
+                    // quantity, since a sum of the other refs alone would understate it.
+                    if (vm == null) { anyFailed = true; continue; }
 
                     var q = ResolveOneRef(vm, refItem, result, item.Code, out bool emptySource);
                     if (q.HasValue)
@@ -104,11 +105,12 @@ namespace GalvoFen.Schedules
                         // as resolved, so the line is set to 0, not skipped.
                         if (!emptySource) anyNonEmpty = true;
                     }
+                    else anyFailed = true;
                 }
 
-                // With no ref resolved the old quantity is kept and the line counts as failed;
-                // partial success still writes the sum of resolved refs.
-                if (anyResolved)
+                // Unless every ref resolved, the old quantity is kept and the line counts as
+                // failed.
+                if (anyResolved && !anyFailed)
                 {
                     // Khối lượng của dòng BoQ là tính toán từ nguồn: chế độ nhập tay tạm nới,
                     // không đánh dấu IsManuallyEdited, không refresh lên QTO.
