@@ -181,8 +181,7 @@ public class ResourceHistogramCoordinator : IDisposable
 
     private void OnCostsRecomputed(object? sender, EventArgs e)
     {
-        // A cost recompute also clears any manual time range before the redraw.
-        InvalidateTimeRangeOverride();
+        // A cost recompute keeps the manual time range, as the S-curve does.
         ScheduleRedraw();
     }
 
