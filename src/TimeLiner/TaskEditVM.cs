@@ -387,6 +387,9 @@ namespace GalvoFen.TimeLiner
             }
         }
 
+        /// <summary>Set by the window: the detailed labour rows' error, or null when they are valid.</summary>
+        public Func<string?>? LaborError { get; set; }
+
         // ==== Notes ====
         public string Notes { get => _notes; set { _notes = value; OnPropertyChanged(); } }
 
@@ -430,6 +433,9 @@ namespace GalvoFen.TimeLiner
                     return false;
                 }
             }
+            // Detailed labour rows are checked here too, so invalid rows block the commit.
+            if (IsLaborDetailed && LaborError?.Invoke() is string laborErr)
+            { errorMessage = "Nhân công: " + laborErr; return false; }
             errorMessage = "";
             return true;
         }

@@ -16,6 +16,7 @@ namespace GalvoFen.TimeLiner
             InitializeComponent();
             _task = task;
             _vm = new TaskEditVM(task, parentVm);
+            _vm.LaborError = () => LaborEditArea.Validate(out var err) ? null : err;
             DataContext = _vm;
             Loaded += OnLoaded;
         }
@@ -103,8 +104,8 @@ namespace GalvoFen.TimeLiner
 
         public new bool? ShowDialog()
         {
-            // Labour validation runs after the dialog closes, so a detailed-labour error returns
-            // false after the task fields were already committed.
+            // Labour rows are validated with the other fields before OK or Apply commits; this
+            // check only catches rows made invalid after an Apply.
             base.ShowDialog();
             if (_vm.Result == 1 || _vm.Result == 2)
             {
