@@ -353,12 +353,11 @@ namespace GalvoFen
             // _focusVersion tells whether a newer request or BackToTestList has replaced this one,
             // so stale results are dropped.
             int version = ++_focusVersion;
-            _focusedItem = item;
             _vm.ViewerTouched = true;
 
             // Tuần tự hoá: chờ tác vụ chụp ảnh trước hoàn tất trước khi dẫn cặp mới,
             // tránh capture cặp cũ chồng chéo với lệnh viewpoint mới.
-            if (_captureTask != null && !_captureTask.IsCompleted)
+            while (_captureTask != null && !_captureTask.IsCompleted)
             {
                 try { await _captureTask; } catch { }
                 // Waiting for the capture can take a while, and the user may have picked another
@@ -367,6 +366,7 @@ namespace GalvoFen
             }
 
             // Draw liner + zoom camera vào cặp xung đột
+            _focusedItem = item;
             var t = mw.SendClashFocusPairPublic(item.GlobalIdA, item.GlobalIdB, item.ViewpointJson);
             _focusTask = t;
             bool ok;
