@@ -234,10 +234,11 @@ namespace GalvoFen.Plan
             }
 
             // Forced results (actions, first load) always apply. Background refreshes skip an
-            // unchanged model and never overwrite a cell being edited.
+            // unchanged model, still polling while the page is loading, and never overwrite a cell
+            // being edited.
             if (!force)
             {
-                if (raw == _lastRaw) return;
+                if (raw == _lastRaw) { if (_tries > 0 && _tries < 12) ScheduleRetry(); return; }
                 if (EditingNow()) return;
             }
 
