@@ -102,13 +102,11 @@ namespace GalvoFen
                         brushBinding.UpdateSource(); // Force push to ViewModel
                     }
 
-                    // ✅ STEP 2: Update Color - FORCE by clearing first
+                    // ✅ STEP 2: Update Color - FORCE through UpdateSource
                     BindingExpression? colorBinding = BindingOperations.GetBindingExpression(this, SelectedColorProperty);
                     if (colorBinding != null)
                     {
-                        // Clear to null first to ensure property change triggers
-                        this.SetCurrentValue(SelectedColorProperty, (Color?)null);
-                        // Then set actual value
+                        // Set actual value; UpdateSource pushes it even though it did not change
                         this.SetCurrentValue(SelectedColorProperty, color);
                         colorBinding.UpdateSource(); // Force push to ViewModel
                     }
@@ -184,7 +182,7 @@ namespace GalvoFen
         // ✅ Property Changed Callback
         private static void OnSelectedColorChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
-            // Called for every change, including the null step used to force a re-pick.
+            // Called for every real change; a re-pick of the same color does not come here.
             var colorPickerButton = (ColorPickerButton)d;
             var oldColor = (Color?)e.OldValue;
             var newColor = (Color?)e.NewValue;
