@@ -1091,6 +1091,10 @@ namespace GalvoFen.Services
             // SETS-015 (26-05-2026) — bảng b3d_SetItems cho BIM 3D Sets (tree Sets/Views/Animation).
             MigrateSetsSchema();
 
+            // BIM 3D schedules (v2.8.0) and BIM 4D TimeLiner (v2.8.2) tables.
+            MigrateBim3dSchema();
+            MigrateBim4dSchema();
+
             // BIM 4D Animation (19.0.0) — 4 bảng: AppearanceProfiles + AnimScenes + AnimInserts + TaskEffects.
             MigrateAnimSchema();
 
@@ -1607,8 +1611,8 @@ namespace GalvoFen.Services
         /// </summary>
         public void ConfigureBim3dModel(ModelBuilder modelBuilder)
         {
-            // No ToTable call is made here, so EF's default table names are used for these
-            // entities. No MigrateSchema step creates them on older files.
+            // No ToTable call is made here; the [Table] attributes on the entities name the
+            // tables. MigrateBim3dSchema creates them on older files.
             modelBuilder.Entity<Bim3dScheduleEntity>(e =>
             {
                 e.HasKey(x => x.Id);
@@ -1664,6 +1668,110 @@ namespace GalvoFen.Services
                 // per group. The non-unique index above serves ordered reads by OrderIndex.
                 e.HasIndex(x => new { x.ScheduleId, x.GroupKey, x.NormCode }).IsUnique();
             });
+        }
+
+        /// <summary>
+        /// BIM 3D schema safety-net: CREATE TABLE IF NOT EXISTS for the b3d_ schedule tables and
+        /// their indexes, as <see cref="ConfigureBim3dModel"/> maps them, on files made before them.
+        /// </summary>
+        public void MigrateBim3dSchema()
+        {
+            try
+            {
+                Database.ExecuteSqlRaw(@"
+                    CREATE TABLE IF NOT EXISTS b3d_Schedules (
+                        Id               TEXT NOT NULL PRIMARY KEY,
+                        Name             TEXT NOT NULL,
+                        Category         TEXT NOT NULL,
+                        FilterText       TEXT NOT NULL,
+                        GroupByField     TEXT NOT NULL,
+                        SortByField      TEXT NOT NULL,
+                        SumByFieldsJson  TEXT NOT NULL,
+                        CreatedAt        TEXT NOT NULL,
+                        UpdatedAt        TEXT NOT NULL
+                    );
+                    CREATE INDEX IF NOT EXISTS IX_b3d_Schedules_Name ON b3d_Schedules (Name);");
+                Database.ExecuteSqlRaw(@"
+                    CREATE TABLE IF NOT EXISTS b3d_ScheduleColumns (
+                        Id            INTEGER NOT NULL PRIMARY KEY AUTOINCREMENT,
+                        ScheduleId    TEXT    NOT NULL REFERENCES b3d_Schedules (Id) ON DELETE CASCADE,
+                        ColumnName    TEXT    NOT NULL,
+                        OrderIndex    INTEGER NOT NULL,
+                        DisplayName   TEXT    NOT NULL,
+                        Alignment     TEXT    NOT NULL,
+                        NumberFormat  TEXT    NOT NULL,
+                        Unit          TEXT    NOT NULL,
+                        Bold          INTEGER NOT NULL,
+                        Italic        INTEGER NOT NULL,
+                        Underline     INTEGER NOT NULL,
+                        ForeColor     TEXT    NOT NULL,
+                        Width         INTEGER NOT NULL
+                    );
+                    CREATE INDEX IF NOT EXISTS IX_b3d_ScheduleColumns_ScheduleId_OrderIndex
+                        ON b3d_ScheduleColumns (ScheduleId, OrderIndex);");
+                Database.ExecuteSqlRaw(@"
+                    CREATE TABLE IF NOT EXISTS b3d_FormulaFields (
+                        Id          INTEGER NOT NULL PRIMARY KEY AUTOINCREMENT,
+                        ScheduleId  TEXT    NOT NULL REFERENCES b3d_Schedules (Id) ON DELETE CASCADE,
+                        Name        TEXT    NOT NULL,
+                        Expression  TEXT    NOT NULL
+                    );
+                    CREATE INDEX IF NOT EXISTS IX_b3d_FormulaFields_ScheduleId ON b3d_FormulaFields (ScheduleId);");
+                Database.ExecuteSqlRaw(@"
+                    CREATE TABLE IF NOT EXISTS b3d_CombineFields (
+                        Id            INTEGER NOT NULL PRIMARY KEY AUTOINCREMENT,
+                        ScheduleId    TEXT    NOT NULL REFERENCES b3d_Schedules (Id) ON DELETE CASCADE,
+                        Name          TEXT    NOT NULL,
+                        SegmentsJson  TEXT    NOT NULL,
+                        Prefix        TEXT    NOT NULL,
+                        Suffix        TEXT    NOT NULL
+                    );
+                    CREATE INDEX IF NOT EXISTS IX_b3d_CombineFields_ScheduleId ON b3d_CombineFields (ScheduleId);");
+                Database.ExecuteSqlRaw(@"
+                    CREATE TABLE IF NOT EXISTS b3d_CustomParameters (
+                        Id             INTEGER NOT NULL PRIMARY KEY AUTOINCREMENT,
+                        ScheduleId     TEXT    NOT NULL REFERENCES b3d_Schedules (Id) ON DELETE CASCADE,
+                        Name           TEXT    NOT NULL,
+                        Type           INTEGER NOT NULL,
+                        QuantityField  TEXT    NULL,
+                        DefaultValue   TEXT    NOT NULL,
+                        Description    TEXT    NOT NULL,
+                        Multiplier     REAL    NOT NULL
+                    );
+                    CREATE INDEX IF NOT EXISTS IX_b3d_CustomParameters_ScheduleId_Name
+                        ON b3d_CustomParameters (ScheduleId, Name);");
+                Database.ExecuteSqlRaw(@"
+                    CREATE TABLE IF NOT EXISTS b3d_CustomParamValues (
+                        Id             INTEGER NOT NULL PRIMARY KEY AUTOINCREMENT,
+                        ScheduleId     TEXT    NOT NULL REFERENCES b3d_Schedules (Id) ON DELETE CASCADE,
+                        EntityLabel    TEXT    NOT NULL,
+                        ParameterName  TEXT    NOT NULL,
+                        Value          TEXT    NOT NULL
+                    );
+                    CREATE UNIQUE INDEX IF NOT EXISTS IX_b3d_CustomParamValues_ScheduleId_EntityLabel_ParameterName
+                        ON b3d_CustomParamValues (ScheduleId, EntityLabel, ParameterName);
+                    CREATE INDEX IF NOT EXISTS IX_b3d_CustomParamValues_EntityLabel ON b3d_CustomParamValues (EntityLabel);");
+                Database.ExecuteSqlRaw(@"
+                    CREATE TABLE IF NOT EXISTS b3d_NormMappings (
+                        Id              TEXT    NOT NULL PRIMARY KEY,
+                        ScheduleId      TEXT    NOT NULL REFERENCES b3d_Schedules (Id) ON DELETE CASCADE,
+                        GroupKey        TEXT    NOT NULL,
+                        NormCode        TEXT    NOT NULL,
+                        TaskName        TEXT    NOT NULL,
+                        QuantitySource  TEXT    NOT NULL,
+                        Multiplier      REAL    NOT NULL,
+                        Notes           TEXT    NULL,
+                        OrderIndex      INTEGER NOT NULL
+                    );
+                    CREATE INDEX IF NOT EXISTS IX_b3d_NormMappings_ScheduleId_GroupKey_OrderIndex
+                        ON b3d_NormMappings (ScheduleId, GroupKey, OrderIndex);
+                    CREATE UNIQUE INDEX IF NOT EXISTS IX_b3d_NormMappings_ScheduleId_GroupKey_NormCode
+                        ON b3d_NormMappings (ScheduleId, GroupKey, NormCode);");
+            }
+            catch (Exception)
+            {
+                // Table may already exist — safe to ignore (IF NOT EXISTS dedupes).
+            }
         }
 
         // ── BIM 4D TimeLiner (v2.8.2) ─────────────────────────────────────────
@@ -1733,6 +1841,116 @@ namespace GalvoFen.Services
                 e.HasKey(x => new { x.TaskId, x.ItemId });
                 e.HasIndex(x => x.ItemId);
             });
+        }
+
+        /// <summary>
+        /// BIM 4D schema safety-net: CREATE TABLE IF NOT EXISTS for the b4d_ TimeLiner tables and
+        /// their indexes, as <see cref="ConfigureBim4dModel"/> maps them, on files made before them.
+        /// </summary>
+        public void MigrateBim4dSchema()
+        {
+            try
+            {
+                Database.ExecuteSqlRaw(@"
+                    CREATE TABLE IF NOT EXISTS b4d_TimeLiners (
+                        Id                  TEXT    NOT NULL PRIMARY KEY,
+                        Name                TEXT    NOT NULL,
+                        Description         TEXT    NOT NULL,
+                        CreatedAt           TEXT    NOT NULL,
+                        UpdatedAt           TEXT    NOT NULL,
+                        ProjectName         TEXT    NOT NULL,
+                        ProjectDescription  TEXT    NOT NULL,
+                        ProjectStart        TEXT    NOT NULL,
+                        ProjectEnd          TEXT    NOT NULL,
+                        WorkWeekStartDow    INTEGER NOT NULL,
+                        IncludeSaturday     INTEGER NOT NULL,
+                        IncludeSunday       INTEGER NOT NULL,
+                        ViewStateJson       TEXT    NULL
+                    );
+                    CREATE INDEX IF NOT EXISTS IX_b4d_TimeLiners_Name ON b4d_TimeLiners (Name);");
+                Database.ExecuteSqlRaw(@"
+                    CREATE TABLE IF NOT EXISTS b4d_Tasks (
+                        Id                    TEXT    NOT NULL PRIMARY KEY,
+                        TimeLinerId           TEXT    NOT NULL REFERENCES b4d_TimeLiners (Id) ON DELETE CASCADE,
+                        WbsCode               TEXT    NOT NULL,
+                        Name                  TEXT    NOT NULL,
+                        Level                 INTEGER NOT NULL,
+                        OrderIndex            INTEGER NOT NULL,
+                        IsExpanded            INTEGER NOT NULL,
+                        Start                 TEXT    NOT NULL,
+                        Finish                TEXT    NOT NULL,
+                        BaselineStart         TEXT    NOT NULL,
+                        BaselineFinish        TEXT    NOT NULL,
+                        ActualStart           TEXT    NOT NULL,
+                        ActualFinish          TEXT    NOT NULL,
+                        TaskType              INTEGER NOT NULL,
+                        BimColor              TEXT    NOT NULL,
+                        AttachColor           TEXT    NOT NULL,
+                        EndColor              TEXT    NOT NULL,
+                        Sim4DType             INTEGER NOT NULL,
+                        Status                INTEGER NOT NULL,
+                        PercentComplete       REAL    NOT NULL,
+                        ActualCost            REAL    NOT NULL,
+                        MaterialCost          REAL    NOT NULL,
+                        LaborCost             REAL    NOT NULL,
+                        MachineCost           REAL    NOT NULL,
+                        SubCost               REAL    NOT NULL,
+                        TotalManDays          REAL    NOT NULL,
+                        PeoplePerDayOverride  REAL    NULL,
+                        AvgSkillLevel         REAL    NOT NULL,
+                        IsLaborDetailed       INTEGER NOT NULL,
+                        Notes                 TEXT    NOT NULL,
+                        EarlyStart            TEXT    NOT NULL,
+                        EarlyFinish           TEXT    NOT NULL,
+                        LateStart             TEXT    NOT NULL,
+                        LateFinish            TEXT    NOT NULL,
+                        TotalFloat            REAL    NOT NULL,
+                        IsCritical            INTEGER NOT NULL
+                    );
+                    CREATE INDEX IF NOT EXISTS IX_b4d_Tasks_TimeLinerId_OrderIndex ON b4d_Tasks (TimeLinerId, OrderIndex);");
+                Database.ExecuteSqlRaw(@"
+                    CREATE TABLE IF NOT EXISTS b4d_Dependencies (
+                        Id             INTEGER NOT NULL PRIMARY KEY AUTOINCREMENT,
+                        TimeLinerId    TEXT    NOT NULL REFERENCES b4d_TimeLiners (Id) ON DELETE CASCADE,
+                        PredecessorId  TEXT    NOT NULL,
+                        SuccessorId    TEXT    NOT NULL,
+                        DepType        INTEGER NOT NULL,
+                        LagDays        INTEGER NOT NULL
+                    );
+                    CREATE INDEX IF NOT EXISTS IX_b4d_Dependencies_TimeLinerId ON b4d_Dependencies (TimeLinerId);
+                    CREATE INDEX IF NOT EXISTS IX_b4d_Dependencies_PredecessorId ON b4d_Dependencies (PredecessorId);
+                    CREATE INDEX IF NOT EXISTS IX_b4d_Dependencies_SuccessorId ON b4d_Dependencies (SuccessorId);");
+                Database.ExecuteSqlRaw(@"
+                    CREATE TABLE IF NOT EXISTS b4d_LaborAssignments (
+                        Id              INTEGER NOT NULL PRIMARY KEY AUTOINCREMENT,
+                        TaskId          TEXT    NOT NULL REFERENCES b4d_Tasks (Id) ON DELETE CASCADE,
+                        Role            TEXT    NOT NULL,
+                        SkillLevel      REAL    NOT NULL,
+                        Count           INTEGER NOT NULL,
+                        EstimateItemId  TEXT    NULL,
+                        OrderIndex      INTEGER NOT NULL
+                    );
+                    CREATE INDEX IF NOT EXISTS IX_b4d_LaborAssignments_TaskId_OrderIndex
+                        ON b4d_LaborAssignments (TaskId, OrderIndex);");
+                Database.ExecuteSqlRaw(@"
+                    CREATE TABLE IF NOT EXISTS b4d_TaskIfcLinks (
+                        TaskId       TEXT NOT NULL REFERENCES b4d_Tasks (Id) ON DELETE CASCADE,
+                        EntityLabel  TEXT NOT NULL,
+                        PRIMARY KEY (TaskId, EntityLabel)
+                    );
+                    CREATE INDEX IF NOT EXISTS IX_b4d_TaskIfcLinks_EntityLabel ON b4d_TaskIfcLinks (EntityLabel);");
+                Database.ExecuteSqlRaw(@"
+                    CREATE TABLE IF NOT EXISTS b4d_TaskItemLinks (
+                        TaskId  TEXT NOT NULL REFERENCES b4d_Tasks (Id) ON DELETE CASCADE,
+                        ItemId  TEXT NOT NULL,
+                        PRIMARY KEY (TaskId, ItemId)
+                    );
+                    CREATE INDEX IF NOT EXISTS IX_b4d_TaskItemLinks_ItemId ON b4d_TaskItemLinks (ItemId);");
+            }
+            catch (Exception)
+            {
+                // Table may already exist — safe to ignore (IF NOT EXISTS dedupes).
+            }
         }
 
         // ── BIM 3D Sets tree (v2.16.2 — SETS-015) ──

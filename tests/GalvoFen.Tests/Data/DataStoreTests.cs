@@ -1,6 +1,7 @@
 using GalvoFen.Models;
 using GalvoFen.Services;
 using Microsoft.Data.Sqlite;
+using Microsoft.EntityFrameworkCore;
 using Xunit;
 
 namespace GalvoFen.Tests.Data;
@@ -46,6 +47,43 @@ public class DataStoreTests
                                       "b4d_LaborAssignments", "b4d_TaskIfcLinks", "b4d_TaskItemLinks", "b4d_TaskEffects" })
                 Assert.Contains(t, project);
             Assert.Throws<EstimateDbContext.ProjectFileAlreadyExistsException>(() => EstimateDbContext.CreateNewProjectFile(data));
+        }
+        finally { SqliteConnection.ClearAllPools(); Directory.Delete(dir, true); }
+    }
+
+    [Fact]
+    public void Project_file_made_before_the_bim_schedule_and_timeliner_tables_gets_them_as_the_model_maps_them()
+    {
+        var dir = Directory.CreateTempSubdirectory("b3d4d_").FullName;
+        var path = Path.Combine(dir, "data.db");
+        var bim = "'b3d_Schedules','b3d_ScheduleColumns','b3d_FormulaFields','b3d_CombineFields','b3d_CustomParameters','b3d_CustomParamValues'," +
+                  "'b3d_NormMappings','b4d_TimeLiners','b4d_Tasks','b4d_Dependencies','b4d_LaborAssignments','b4d_TaskIfcLinks','b4d_TaskItemLinks'";
+        // columns, keys, cascades and indexes of those tables, one sorted line each
+        string Schema()
+        {
+            using var conn = new SqliteConnection($"Data Source={path};Pooling=False");
+            conn.Open();
+            using var cmd = conn.CreateCommand();
+            cmd.CommandText = $@"SELECT m.name || ' ' || c.name || ' ' || c.type || ' ' || c.""notnull"" || ' ' || c.pk FROM sqlite_master m, pragma_table_info(m.name) c WHERE m.name IN ({bim})
+                UNION SELECT m.name || ' fk ' || f.""from"" || ' ' || f.""table"" || ' ' || f.on_delete FROM sqlite_master m, pragma_foreign_key_list(m.name) f WHERE m.name IN ({bim})
+                UNION SELECT m.name || ' ix ' || i.name || ' ' || i.""unique"" FROM sqlite_master m, pragma_index_list(m.name) i WHERE m.name IN ({bim}) AND i.origin = 'c' ORDER BY 1";
+            var lines = new List<string>();
+            using var r = cmd.ExecuteReader();
+            while (r.Read()) lines.Add(r.GetString(0));
+            return string.Join("\n", lines);
+        }
+        try
+        {
+            using (EstimateDbContext.CreateNewProjectFile(path)) { }
+            var fresh = Schema();
+            using (var db = EstimateDbContext.OpenProjectFile(path))
+                foreach (var t in bim.Split(',').Reverse()) db.Database.ExecuteSqlRaw($"DROP TABLE {t.Trim('\'')}");
+
+            using (EstimateDbContext.OpenProjectFile(path)) { }
+            SqliteConnection.ClearAllPools();
+
+            Assert.Contains("b4d_Tasks ix IX_b4d_Tasks_TimeLinerId_OrderIndex 0", fresh);
+            Assert.Equal(fresh, Schema());
         }
         finally { SqliteConnection.ClearAllPools(); Directory.Delete(dir, true); }
     }
