@@ -101,10 +101,10 @@ namespace GalvoFen.Estimate
         {
             var project = GetProject(); if (project == null) return;
             int n = 1;
-            // The number is 1 plus the count of existing loose items. After deletions it can
-            // repeat an existing code, e.g. deleting BT.01 out of BT.01 and BT.02 gives BT.02
-            // again.
+            // The number is 1 plus the count of existing loose items, moved on past any code
+            // already in use, e.g. deleting BT.01 out of BT.01 and BT.02 gives BT.03.
             foreach (var it in project.CompensationItems) if (!it.IsParent && string.IsNullOrEmpty(it.ParentCode)) n++;
+            while (project.CompensationItems.Any(it => string.Equals(it.Code, $"BT.{n:D2}", StringComparison.OrdinalIgnoreCase))) n++;
             var item = new CompensationItem { Code = $"BT.{n:D2}", Name = "Khoản bồi thường mới", Category = "Khác",
                                               Unit = "m²", Quantity = 0, UnitPrice = 0, IsParent = false, ParentCode = "", IsActive = true };
             project.CompensationItems.Add(item);
