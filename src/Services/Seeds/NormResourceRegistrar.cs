@@ -85,7 +85,7 @@ public sealed class NormResourceRegistrar
     }
 
     /// <summary>
-    /// Mã VL/NC/MTC: FNV-1a 32-bit từ tên gốc → 4 chữ số cố định, ổn định giữa
+    /// Mã VL/NC/MTC: FNV-1a 32-bit từ tên gốc → 10 chữ số cố định, ổn định giữa
     /// các lần chạy, không dùng GUID.
     /// </summary>
     private static string GenerateResourceCode(string name, ResourceType type)
@@ -105,9 +105,9 @@ public sealed class NormResourceRegistrar
             hash ^= c;
             hash *= 16777619u;
         }
-        // Taking the hash modulo 10000 leaves only 10000 codes per prefix, so different names can
-        // share a code.
-        return $"{prefix}-{hash % 10000u:D4}";
+        // The whole 32-bit hash is kept as ten digits, so distinct names practically never share
+        // a code.
+        return $"{prefix}-{hash:D10}";
     }
 
     /// <summary>Key normalize tên: lower + bỏ khoảng trống thừa.</summary>

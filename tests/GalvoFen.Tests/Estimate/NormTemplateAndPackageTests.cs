@@ -135,4 +135,27 @@ public sealed class NormTemplateAndPackageTests : IDisposable
         Assert.False(wrong.Ok);
         Assert.Empty(wrong.Norms);
     }
+
+    [Fact]
+    public void Registrar_gives_two_distinct_material_names_two_codes()
+    {
+        var t = new NormTemplate { TemplateId = "thep", Name = "Thép" };
+        t.Variants.Add(new NormTemplateVariant { Resources =
+        {
+            new NormResource { Type = ResourceType.Material, Name = "Thép tròn D12", Unit = "kg" },
+            new NormResource { Type = ResourceType.Material, Name = "Thép hình L38", Unit = "kg" },
+        } });
+        File.WriteAllText(Path.Combine(_dir, "Thep_NormTemplates.json"), System.Text.Json.JsonSerializer.Serialize(new[] { t }));
+        var folder = NormTemplateService.SeedFolder;
+        NormTemplateService.SeedFolder = _dir;
+        try
+        {
+            var ts = new NormTemplateService();
+            ts.Load();
+            var codes = new List<string>();
+            new GalvoFen.Services.Seeds.NormResourceRegistrar(ts, (code, name, unit, type, doc) => { codes.Add(code); return new ResourceMaster(); }).RegisterAll();
+            Assert.Equal(2, codes.Distinct().Count());
+        }
+        finally { NormTemplateService.SeedFolder = folder; }
+    }
 }
